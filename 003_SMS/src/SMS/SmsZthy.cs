@@ -25,8 +25,10 @@ namespace Sms
         const string Username2 = "YOUR_USERNAME_2";
         const string MyPasswd2 = "YOUR_PASSWORD_2";
 
-        const string url      = "https://api-shss.zthysms.com/v2/sendSms";
-        const string urlTp    = "https://api-shss.zthysms.com/v2/sendSmsTp";
+        // 接口地址: 配置 SmsZthyHost 可指向他处, 默认服务商地址
+        static readonly string host   = System.Configuration.ConfigurationManager.AppSettings["SmsZthyHost"] ?? "https://api-shss.zthysms.com";
+        static readonly string url    = host + "/v2/sendSms";
+        static readonly string urlTp  = host + "/v2/sendSmsTp";
 
 
         public static string SignSend(List<string> companySignList)
@@ -57,7 +59,7 @@ namespace Sms
                 payload["signatureList"]   = signatureList;
                 payload["tKey"]            = timestamp;
 
-                string responseString = Post("https://api-shss.zthysms.com/sms/v1/sign/report", payload, Username2, pwdstr);
+                string responseString = Post(host + "/sms/v1/sign/report", payload, Username2, pwdstr);
                 return responseString;
             }
             catch (Exception ex)
@@ -84,7 +86,7 @@ namespace Sms
                 payload["sign"] = "【" + companySign + "】";
                 payload["tKey"] = timestamp;
 
-                string responseString = Post("https://api-shss.zthysms.com/sms/v1/sign/query", payload, Username2, pwdstr);
+                string responseString = Post(host + "/sms/v1/sign/query", payload, Username2, pwdstr);
                 return responseString;
             }
             catch (Exception ex)
