@@ -150,6 +150,7 @@ namespace Print
             {
                 Code128 codeTxt = new Code128();
                 Bitmap codeTxtbit = codeTxt.GetCodeImage(printCode, Code128.Encode.Code128C, ev.Graphics);
+                ev.Graphics.DrawImage(codeTxtbit, Math.Max(0, (pWidth - codeTxtbit.Width) / 2), prtLineY);
             }
         }
 
@@ -216,6 +217,7 @@ namespace Print
             {
                 Code128 codeTxt = new Code128();
                 Bitmap codeTxtbit = codeTxt.GetCodeImage(printCode, Code128.Encode.Code128C, ev.Graphics);
+                ev.Graphics.DrawImage(codeTxtbit, Math.Max(0, (pWidth - codeTxtbit.Width) / 2), prtLineY);
             }
 
  
