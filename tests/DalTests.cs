@@ -54,7 +54,7 @@ namespace Tests
         [Fact]
         public void Config_ReadFromConfigurationFile()
         {
-            Assert.Equal("System.Data.SqlClient", Config.Instance.Provider);
+            Assert.Equal("SqlServer.MariaDB", Config.Instance.Provider);
             Assert.Equal("", Config.Instance.ConnStringZ);
         }
     }

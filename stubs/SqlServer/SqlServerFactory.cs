@@ -1,0 +1,154 @@
+// 替身 (stand-in): SQL Server 在这里跑不起来. 本工厂登记在配置文件的 <system.data><DbProviderFactories> 下
+// (invariant 名 "SqlServer.MariaDB", 由 appSettings 的 Provider 选中), 把项目发出的 T-SQL 改写 (见 Tsql.cs)
+// 后经 MySqlConnector 在 127.0.0.1 的 MariaDB 上执行; 连接打开后设 sql_mode='MSSQL' ([名字], N'..', ||).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using MySqlConnector;
+
+namespace SqlServer
+{
+    public sealed class SqlServerFactory : DbProviderFactory
+    {
+        public static readonly SqlServerFactory Instance = new SqlServerFactory();
+
+        public override DbConnection CreateConnection() => new TsqlConnection();
+        public override DbCommand CreateCommand() => new TsqlCommand();
+        public override DbParameter CreateParameter() => new MySqlParameter(); // 名字可不带 @ ("store_id" 对 @store_id)
+    }
+
+    public sealed class TsqlConnection : DbConnection
+    {
+        internal readonly MySqlConnection Inner = new MySqlConnection();
+        private string connectionString;
+
+        /// <summary>SQL Server 式的连接串 (server=..;database=..;uid=..;pwd=..), MySqlConnector 也认这些键</summary>
+        public override string ConnectionString
+        {
+            get => connectionString;
+            set
+            {
+                connectionString = value;
+                // 允许 @变量: DBHelper 对长时间段会发 "declare @startdate datetime;set @startdate=..."
+                Inner.ConnectionString = new MySqlConnectionStringBuilder(value ?? "") { AllowUserVariables = true }.ConnectionString;
+            }
+        }
+
+        public override string Database => Inner.Database;
+        public override string DataSource => Inner.DataSource;
+        public override string ServerVersion => Inner.ServerVersion;
+        public override ConnectionState State => Inner.State;
+        public override void ChangeDatabase(string databaseName) => Inner.ChangeDatabase(databaseName);
+        public override void Close() => Inner.Close();
+
+        public override void Open()
+        {
+            Inner.Open();
+            using (var cmd = new MySqlCommand("SET sql_mode='MSSQL'", Inner))
+            {
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        // SQL Server 默认 READ COMMITTED
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) =>
+            Inner.BeginTransaction(isolationLevel == IsolationLevel.Unspecified ? IsolationLevel.ReadCommitted : isolationLevel);
+
+        protected override DbCommand CreateDbCommand() => new TsqlCommand { Connection = this };
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Inner.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+
+    public sealed class TsqlCommand : DbCommand
+    {
+        private readonly MySqlCommand inner = new MySqlCommand();
+        private TsqlConnection connection;
+        private static readonly ConcurrentDictionary<string, string> primaryKeys = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public override string CommandText { get; set; }
+        public override int CommandTimeout { get => inner.CommandTimeout; set => inner.CommandTimeout = value; }
+        public override CommandType CommandType { get => inner.CommandType; set => inner.CommandType = value; }
+        public override bool DesignTimeVisible { get; set; }
+        public override UpdateRowSource UpdatedRowSource { get; set; }
+
+        protected override DbConnection DbConnection
+        {
+            get => connection;
+            set
+            {
+                connection = (TsqlConnection)value;
+                inner.Connection = connection?.Inner;
+            }
+        }
+
+        protected override DbParameterCollection DbParameterCollection => inner.Parameters;
+        protected override DbTransaction DbTransaction { get => inner.Transaction; set => inner.Transaction = (MySqlTransaction)value; }
+        protected override DbParameter CreateDbParameter() => new MySqlParameter();
+        public override void Cancel() => inner.Cancel();
+        public override void Prepare() { }
+
+        public override int ExecuteNonQuery()
+        {
+            inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(CommandText), "$1$2$3$5");
+            return inner.ExecuteNonQuery();
+        }
+
+        public override object ExecuteScalar()
+        {
+            using (DbDataReader reader = ExecuteDbDataReader(CommandBehavior.Default))
+            {
+                return reader.Read() ? reader.GetValue(0) : null;
+            }
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            string sql = Tsql.Rewrite(CommandText);
+            Match m = Tsql.UpdateOutput.Match(sql);
+            if (m.Success)
+            {
+                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值
+                string table = m.Groups[2].Value, key = PrimaryKey(table);
+                var keys = new List<string>();
+                inner.CommandText = "select " + key + " from " + table + m.Groups[5].Value;
+                using (MySqlDataReader reader = inner.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        keys.Add(Literal(reader.GetValue(0)));
+                    }
+                }
+                inner.CommandText = m.Result("$1$2$3$5");
+                inner.ExecuteNonQuery();
+                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + table +
+                      (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
+            }
+            inner.CommandText = sql;
+            return inner.ExecuteReader(behavior);
+        }
+
+        private string PrimaryKey(string table) => primaryKeys.GetOrAdd(table, t =>
+        {
+            using (var cmd = new MySqlCommand("select column_name from information_schema.key_column_usage where table_schema=database() and constraint_name='PRIMARY' and table_name=@t", inner.Connection, inner.Transaction))
+            {
+                cmd.Parameters.AddWithValue("@t", t);
+                return cmd.ExecuteScalar() as string ?? throw new InvalidOperationException("表 " + t + " 没有主键, 不能 update .. output");
+            }
+        });
+
+        private static string Literal(object value) => value is string s
+            ? "'" + s.Replace("\\", "\\\\").Replace("'", "''") + "'"
+            : Convert.ToString(value, CultureInfo.InvariantCulture);
+    }
+}
