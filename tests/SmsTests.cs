@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Data;
+using CyriFen;
 using Sms;
 using Stubs;
 using Xunit;
@@ -24,6 +27,32 @@ namespace Tests
                 Assert.Equal("", SmsZthy.SmsYuDingSend("12345", "示例餐厅", "您已预订"));
                 Assert.Equal("", SmsZthy.SmsSend("13800138000", "示例餐厅", "送您一张券"));
                 Assert.Single(server.Received);
+            }
+        }
+    
+        [Fact]
+        public void SmsSend_RecordsInDbSms_ChargesStoreOnlyWhenSent()
+        {
+            var db = DBHelper.DBNList[0];
+            if (db.ExecuteScalar("select OBJECT_ID(N'db_store', N'U')") == null)
+                db.ExecuteNonQuery("CREATE TABLE [dbo].[db_store]([store_id][int] NOT NULL,[store_smsnumbe][int] NULL,CONSTRAINT[PK_db_store] PRIMARY KEY CLUSTERED([store_id] ASC))");
+            if (db.ExecuteScalar("select OBJECT_ID(N'db_sms', N'U')") == null)
+                db.ExecuteNonQuery("CREATE TABLE [dbo].[db_sms]([sms_id][int] IDENTITY(1, 1) NOT NULL,[sms_company][int] NULL,[sms_store][int] NULL,[sms_member][int] NULL,[sms_tel][nvarchar] (2000) NULL,[sms_msg][nvarchar] (1000) NULL,[sms_statu][smallint] NULL,[sms_api][nvarchar] (20) NULL,[sms_numbe][decimal](18, 2) NULL,[sms_bizid][nvarchar] (50) NULL,[sms_adddate][datetime] NULL,CONSTRAINT[PK_db_sms] PRIMARY KEY CLUSTERED([sms_id] ASC))");
+            var store = DBHelper.CreateParameter("store", DbType.Int32, 990001);
+            db.ExecuteNonQuery("delete from db_sms where sms_store=@store;delete from db_store where store_id=@store", store);
+            db.ExecuteNonQuery("insert into db_store(store_id,store_smsnumbe) values(@store,10)", store);
+
+            var accounts = new Dictionary<string, string> { { "YOUR_USERNAME_2", "YOUR_PASSWORD_2" } };
+            using (var server = new SmsServer("http://127.0.0.1:18650/", accounts))
+            {
+                Assert.True(SmsSend.SmsYuDingSend(0, "1", "990001", "7", "13800138000", "示例餐厅", "您的验证码为 1234", 1));
+                Assert.False(SmsSend.SmsYuDingSend(0, "1", "990001", "7", "12345", "示例餐厅", "您的验证码为 1234", 1));
+                var rows = DALHelp.Selects(0, "select sms_tel,sms_msg,sms_statu,sms_numbe,sms_bizid from db_sms where sms_store=@store order by sms_id", store);
+                Assert.Equal(2, rows.Count);
+                Assert.Equal(new object[] { "13800138000", "【示例餐厅】您的验证码为 1234", 1, 1m, Assert.Single(server.Received).MsgId },
+                    new[] { rows[0]["sms_tel"], rows[0]["sms_msg"], Convert.ToInt32(rows[0]["sms_statu"]), Convert.ToDecimal(rows[0]["sms_numbe"]), rows[0]["sms_bizid"] });
+                Assert.Equal(0, Convert.ToInt32(rows[1]["sms_statu"]));
+                Assert.Equal(9, Convert.ToInt32(db.ExecuteScalar("select store_smsnumbe from db_store where store_id=@store", store)));
             }
         }
     }
