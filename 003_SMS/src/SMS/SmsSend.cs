@@ -43,7 +43,7 @@ namespace Sms
         /// <summary>
         /// 计费条数: 含签名 70 字以内 1 条, 超出按 67 字一条
         /// </summary>
-        public static decimal SmsNumbe(string sign, string msg)
+        private static decimal SmsNumbe(string sign, string msg)
         {
             int len = ("【" + sign + "】" + msg).Length;
             return len <= 70 ? 1 : (len + 66) / 67;
