@@ -19,6 +19,7 @@ namespace CyriFen
     public class Utils
     {
         private static readonly ConcurrentDictionary<string, object> cache = new ConcurrentDictionary<string, object>();
+        private static readonly ConcurrentDictionary<string, DateTime> expires = new ConcurrentDictionary<string, DateTime>();
         private static readonly Random rnd = new Random();
         private static int idSeq = 0;
 
@@ -42,6 +43,7 @@ namespace CyriFen
         /// </summary>
         public static void SetCache(string key, object value)
         {
+            expires.TryRemove(key, out _);
             if (value == null)
             {
                 cache.TryRemove(key, out _);
@@ -52,8 +54,21 @@ namespace CyriFen
             }
         }
 
+        /// <summary>
+        /// 写缓存, seconds 秒后失效
+        /// </summary>
+        public static void SetCache(string key, object value, int seconds)
+        {
+            SetCache(key, value);
+            expires[key] = DateTime.Now.AddSeconds(seconds);
+        }
+
         public static object GetCache(string key)
         {
+            if (expires.TryGetValue(key, out DateTime end) && end < DateTime.Now)
+            {
+                SetCache(key, null);
+            }
             cache.TryGetValue(key, out object value);
             return value;
         }
@@ -168,11 +183,11 @@ namespace CyriFen
         /// <summary>
         /// 生成 min 到 max (含) 之间的随机数
         /// </summary>
-        public static int CreateRnd(int min, int max)
+        public static string CreateRnd(int min, int max)
         {
             lock (rnd)
             {
-                return rnd.Next(min, max + 1);
+                return rnd.Next(min, max + 1).ToString();
             }
         }
 

@@ -11,7 +11,7 @@ namespace BLL
     /// <summary>
     /// 基础BLL类，包含通用的查询和操作方法
     /// </summary>
-    public class BaseBLL
+    public partial class BaseBLL
     {
         private static bool IsSafeField(string field)
         {

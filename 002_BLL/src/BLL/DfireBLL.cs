@@ -62,7 +62,7 @@ namespace BLL
 
                     NetHelper net = new NetHelper();
                     net.Url = url;
-                    net.Method = NetHelper.RequestMethod.Post;
+                    net.Method = NetHelper.RequestMethod.POST;
                     net.PostData = Signature;
 
                     string response = net.SendRequest();
@@ -151,7 +151,7 @@ namespace BLL
                 {
                     //发送到2dfire收集者
                     NetHelper net_2dfire = new NetHelper();
-                    net_2dfire.Method = NetHelper.RequestMethod.Post;
+                    net_2dfire.Method = NetHelper.RequestMethod.POST;
                     net_2dfire.Url = config_website + "/Api/Yuding/YudingGetData.aspx";
                     net_2dfire.Timeout = 300 * 1000;
 

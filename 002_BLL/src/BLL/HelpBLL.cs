@@ -720,7 +720,7 @@ namespace BLL
                     DataTable mallDt = DBHelper.DBNList[datas_index].ExecuteReader("select mall_id from db_mall with (nolock) where mall_adddate>=dateadd(MINUTE,-" + befortime.ToString() + "-5,getdate()) and mall_adddate<=dateadd(MINUTE,-5,getdate()) and mall_ispay=0 and mall_iscancel=0");
                     foreach (DataRow drm in mallDt.Rows)
                     {
-                        ReturnModel rmg = MallBLL.MallCancel(datas_index, drm["mall_id"].ToString(), "system");
+                        ReturnModel rmg = MallBLL.MallCancel(datas_index, drm["mall_id"].ToString(), "system", "");
                     }
 
                     if (DateTime.Now.Hour >= 9 && DateTime.Now.Hour < 21)
@@ -876,7 +876,7 @@ namespace BLL
                             {
                                 List<string> appid_list = new List<string>();
                                 appid_list.Add(company["company_appid"].ToString());
-                                GestBLL.SearchTemplate(datas_index, appid_list);
+                                GestBLL.SearchTemplate(datas_index, appid_list, "");
                             }
                         }
                     }

@@ -431,7 +431,7 @@ namespace BLL
                     if (member_openid2 != ""
                         && weixinorder != "" && weixinappid2 != "" && weixinsecret2 != "")
                     {
-                        Weixin.WXMessageBLL.sendOrder(member_company, order_store,
+                        WXMessageBLL.sendOrder(member_company, order_store,
                             member_openid2, "消费撤销", ((Convert.ToDecimal(dicdatas["order_money"]))).ToString("F2"),
                             (Convert.ToDecimal(dicdatas["order_moneyy"]) + Convert.ToDecimal(dicdatas["order_moneysongy"])).ToString("F2"), dicdatas["order_bianhao"].ToString(), storename, weixinappid2, weixinsecret2, weixinorder);
                     }

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace BLL
 {
-    public class KdsBLL
+    public partial class KdsBLL
     {
         private static bool IsSafeField(string field)
         {

@@ -156,7 +156,7 @@ namespace CyriFen
         /// <summary>
         /// 查询, 返回首行 (无则 null)
         /// </summary>
-        public DataRow ExecuteReader(string SqlCommandText, bool IsSingleRow, params IDbDataParameter[] SQLParameters)
+        public DataRow ExecuteReader(string SqlCommandText, bool isClosedCon, params IDbDataParameter[] SQLParameters)
         {
             DataTable dt = ExecuteReader(SqlCommandText, SQLParameters);
             return dt != null && dt.Rows.Count > 0 ? dt.Rows[0] : null;

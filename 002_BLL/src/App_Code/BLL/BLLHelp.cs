@@ -276,7 +276,7 @@ namespace BLL
             }
             return returnModel;
         }
-        public static Dictionary<string, object> SelectKey(int datas_index, string bzhu, object key, string abiao, string ziduanStr)
+        public static Dictionary<string, object> SelectKey(int datas_index, string bzhu, object key, string abiao, string ziduanStr = "*")
         {
             return DALHelp.SelectKey(datas_index, bzhu, key, abiao, ziduanStr);
         }

@@ -15,7 +15,7 @@ namespace BLL
         /// 查询系统配置
         /// </summary>
         /// <returns></returns>
-        public static ReturnModel ConfigOne(int datas_index, string sessionid)
+        public static ReturnModel ConfigOne(int datas_index, string sessionid = "")
         {
             ReturnModel rem = new ReturnModel();
             try

@@ -9,7 +9,7 @@ using System.Web;
 
 namespace BLL
 {
-    public class YudingBLL
+    public partial class YudingBLL
     {
         public static ReturnModel YudingInsert(int datas_index, Dictionary<string, object> info, string smsaction, string call_id, string sessionid)
         {

@@ -249,7 +249,7 @@ namespace BLL
             rm.data = BLLHelp.SelectKey(datas_index, "juanstock_id", juanstock_id, "db_juanstock with (nolock)", "*");
             return rm;
         }
-        public static ReturnModel JuanStockInsert(int datas_index, Dictionary<string, object> juanstockInfo, int issms, int iswx, string sessionid, TSHelper tspara = null)
+        public static ReturnModel JuanStockInsert(int datas_index, Dictionary<string, object> juanstockInfo, int issms = 0, int iswx = 0, string sessionid = "", TSHelper tspara = null)
         {
             ReturnModel rm = new ReturnModel();
             Dictionary<string, object> loginInfo = new Dictionary<string, object>();

@@ -4,7 +4,7 @@ using System.Data;
 
 namespace BLL
 {
-    public class OrderBLL
+    public partial class OrderBLL
     {
         // 合并撤销订单
         public static CyriFen.ReturnModel HebingAfter(int datas_index, string order_id, string sessionid)

@@ -157,10 +157,12 @@ namespace BLL
             return returnModel;
         }
 
+#if false
         private static bool IsSafeField(string field)
         {
             return field != null && Regex.IsMatch(field, @"^[A-Za-z_][A-Za-z0-9_\.]*$");
         }
+#endif
 
         /// <summary>
         /// 条件
