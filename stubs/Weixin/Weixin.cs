@@ -101,6 +101,7 @@ namespace Weixin.Api
     }
 }
 
+// 调用者 using 了这个命名空间, 但不调用其中任何东西
 namespace Weixin.Model
 {
     internal static class Stub { }

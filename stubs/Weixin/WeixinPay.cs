@@ -9,10 +9,10 @@ namespace WeixinPay
     public class PayClient
     {
         public PayClient(string appId, string appSecret, string mchId, string key, bool isSp, string subAppId, string subMchId) { }
-        /// <summary>扫码支付下单: 没有二维码链接</summary>
-        public string BuildPackage(PackageInfo package) { return ""; }
-        /// <summary>小程序支付下单: 没有预支付单</summary>
-        public PayRequestInfo BuildPayRequest(PackageInfo package, string prepayId, string jsapi) { return new PayRequestInfo(); }
+        /// <summary>扫码支付下单: 失败 (调用者的 catch 回答系统错误并记日志)</summary>
+        public string BuildPackage(PackageInfo package) { throw new System.InvalidOperationException(WxPayApi.Fail); }
+        /// <summary>小程序支付下单: 失败</summary>
+        public PayRequestInfo BuildPayRequest(PackageInfo package, string prepayId, string jsapi) { throw new System.InvalidOperationException(WxPayApi.Fail); }
     }
 
     public static class Refund
@@ -56,7 +56,7 @@ namespace WeixinPay.Domain
 
     public class PayRequestInfo
     {
-        public string appId = "", timeStamp = "", nonceStr = "", package = "", signType = "", paySign = "", jsapi = "";
+        public string appId, timeStamp, nonceStr, package, signType, paySign, jsapi;
     }
 }
 
@@ -98,6 +98,7 @@ namespace WeixinPay.Lib
     }
 }
 
+// 调用者 using 了这个命名空间, 但不调用其中任何东西
 namespace WxPayAPI
 {
     internal static class Stub { }
