@@ -34,8 +34,7 @@ namespace Tests
         public void SmsSend_RecordsInDbSms_ChargesStoreOnlyWhenSent()
         {
             var db = DBHelper.DBNList[0];
-            if (db.ExecuteScalar("select OBJECT_ID(N'db_store', N'U')") == null)
-                db.ExecuteNonQuery("CREATE TABLE [dbo].[db_store]([store_id][int] NOT NULL,[store_smsnumbe][int] NULL,CONSTRAINT[PK_db_store] PRIMARY KEY CLUSTERED([store_id] ASC))");
+            KdsServer.SQL.CreateDatabase();
             if (db.ExecuteScalar("select OBJECT_ID(N'db_sms', N'U')") == null)
                 db.ExecuteNonQuery("CREATE TABLE [dbo].[db_sms]([sms_id][int] IDENTITY(1, 1) NOT NULL,[sms_company][int] NULL,[sms_store][int] NULL,[sms_member][int] NULL,[sms_tel][nvarchar] (2000) NULL,[sms_msg][nvarchar] (1000) NULL,[sms_statu][smallint] NULL,[sms_api][nvarchar] (20) NULL,[sms_numbe][decimal](18, 2) NULL,[sms_bizid][nvarchar] (50) NULL,[sms_adddate][datetime] NULL,CONSTRAINT[PK_db_sms] PRIMARY KEY CLUSTERED([sms_id] ASC))");
             var store = DBHelper.CreateParameter("store", DbType.Int32, 990001);

@@ -160,9 +160,18 @@ namespace CyriFen
             return MD5(str).ToUpper();
         }
 
+        /// <summary>
+        /// URL 编码 (空格为 +, 其他为 %xx); 不用 HttpUtility: Mono 上它会换掉程序的配置系统
+        /// </summary>
         public static string UrlEncode(string str, Encoding encoding)
         {
-            return HttpUtility.UrlEncode(str, encoding);
+            StringBuilder sb = new StringBuilder();
+            foreach (byte b in encoding.GetBytes(str))
+            {
+                char c = (char)b;
+                sb.Append(char.IsLetterOrDigit(c) && b < 128 || "-_.!*()".IndexOf(c) >= 0 ? c.ToString() : c == ' ' ? "+" : "%" + b.ToString("x2"));
+            }
+            return sb.ToString();
         }
 
         public static string EncodeBase64(string code_type, string code)

@@ -11,7 +11,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using Microsoft.AspNet.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -125,7 +124,7 @@ namespace Microsoft.AspNet.SignalR
                         break;
                     case "send":
                         string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                        answer = Invoke(Get(q), JObject.Parse(HttpUtility.ParseQueryString(body)["data"])).ToString(Formatting.None);
+                        answer = Invoke(Get(q), JObject.Parse(FormValue(body, "data"))).ToString(Formatting.None);
                         break;
                     case "abort":
                         if (conns.TryGetValue(q["connectionToken"] ?? "", out Conn gone)) End(gone, true);
@@ -232,6 +231,17 @@ namespace Microsoft.AspNet.SignalR
         {
             foreach (var c in conns.Values.Where(c => c.Polls == 0 && (DateTime.Now - c.Seen).TotalSeconds > DisconnectTimeout).ToList())
                 if (conns.TryRemove(c.Id, out Conn gone)) End(gone, false);
+        }
+
+        /// <summary>表单内容 (a=1&amp;b=2) 中的一项; 不用 HttpUtility: Mono 上它会换掉程序的配置系统</summary>
+        static string FormValue(string body, string key)
+        {
+            foreach (string pair in body.Split('&'))
+            {
+                string[] kv = pair.Split(new[] { '=' }, 2);
+                if (kv[0] == key) return Uri.UnescapeDataString(kv.Length > 1 ? kv[1].Replace('+', ' ') : "");
+            }
+            return null;
         }
     }
 }
