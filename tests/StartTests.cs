@@ -42,6 +42,8 @@ namespace Tests
                 Assert.True(got.TryTake(out string id, 10000));
                 Assert.Equal(conn.ConnectionId, id);
             }
+            string api = new NetHelper { Url = Form1.config.kdsurl + "/Api/nothing", Method = NetHelper.RequestMethod.POST, PostData = "{}" }.SendRequest();
+            Assert.Contains("未知接口", api);
         }
 
         [Fact]

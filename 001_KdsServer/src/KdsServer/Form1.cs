@@ -8,7 +8,9 @@ using System.Media;
 using System.Threading;
 using System.Windows.Forms;
 using CyriFen;
+using CyriFen.Net;
 using Microsoft.Owin.Hosting;
+using Newtonsoft.Json;
 
 namespace KdsServer
 {
@@ -45,6 +47,11 @@ namespace KdsServer
         public static int pagetype = 2;
 
         public static IDisposable hubHost;
+
+        /// <summary>
+        /// 本机接口 (kdsurl/Api/...), 见 Api
+        /// </summary>
+        public static HttpServer apiHost;
 
         public static Listener listener;
 
@@ -94,6 +101,7 @@ namespace KdsServer
                 }
                 hubHost = WebApp.Start(config.kdsurl);
                 lstAddItem("KdsHub 已启动: " + config.kdsurl, false);
+                apiHost = new HttpServer(config.kdsurl + "/Api/", Api);
                 listener = new Listener();
                 DataYstBLL.KdsTime3 = new System.Threading.Timer(DataYstBLL.KdsTime_Tick2, null, 0, 10000);
                 lstAddItem("9100 端口监听中, 数据类型: " + config.databasetype, false);
@@ -102,6 +110,19 @@ namespace KdsServer
             {
                 Log.WriteSysLog(ex.ToString());
                 lstAddItem("启动失败: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>
+        /// 本机接口: kdsurl/Api/名称[/动作], 请求内容为 JSON, 返回 JSON
+        /// </summary>
+        public static string Api(string path, string body)
+        {
+            string[] parts = path.Trim('/').Split('/');
+            switch (parts.Length > 1 ? parts[1] : "")
+            {
+                default:
+                    return JsonConvert.SerializeObject(new ReturnModel { code = -1, msg = "未知接口: " + path });
             }
         }
 
