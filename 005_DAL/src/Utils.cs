@@ -97,7 +97,7 @@ namespace CyriFen
         {
             get
             {
-                return AppDomain.CurrentDomain.BaseDirectory;
+                return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             }
         }
 
