@@ -40,7 +40,7 @@ namespace SqlServer
         // 按序的正则改写 (占位后的语句上)
         private static readonly (Regex, MatchEvaluator)[] rules = new (string, string)[]
         {
-            (@"\s*\bwith\s*\(\s*nolock\s*\)", ""),
+            (@"\s*\bwith\s*\(\s*(?:nolock|holdlock)\s*\)", ""),
             (@"\[dbo\]\.|\bdbo\.", ""),
             (@"\b(?:non)?clustered\b\s*", ""),
             (@"\[(?:n(?=varchar|char|text))?(varchar|char|text|(?:tiny|small|big)?int|decimal|numeric|float|real|bit|datetime|date|time|money|image)\]", "$1"), // n 类型也用库的 utf8mb4
@@ -79,6 +79,7 @@ namespace SqlServer
 
             sql = Call(sql, "datediff", a => parts.TryGetValue(a[0], out string[] p) && a.Length == 3
                 ? "timestampdiff(" + p[0] + ",date_format(" + a[1] + "," + hold("'" + p[1] + "'") + "),date_format(" + a[2] + "," + hold("'" + p[1] + "'") + "))" : null);
+            sql = Call(sql, "datepart", a => parts.TryGetValue(a[0], out string[] p) && a.Length == 2 ? "extract(" + p[0] + " from " + a[1] + ")" : null);
             sql = Call(sql, "dateadd", a => parts.TryGetValue(a[0], out string[] p) && a.Length == 3 ? "timestampadd(" + p[0] + "," + a[1] + "," + a[2] + ")" : null);
             sql = Call(sql, "convert", a =>
             {

@@ -5,6 +5,7 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Media;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CyriFen;
@@ -121,6 +122,17 @@ namespace KdsServer
             string[] parts = path.Trim('/').Split('/');
             switch (parts.Length > 1 ? parts[1] : "")
             {
+                case "KdsCode":
+                    // KdsCode 的公开静态方法, 按名称调用: 参数为请求字典 (或原文 / 无), 结果 (ReturnModel/PageModel/string) 答为 JSON
+                    MethodInfo m = parts.Length > 2 ? typeof(KdsCode).GetMethod(parts[2], BindingFlags.Public | BindingFlags.Static) : null;
+                    if (m == null)
+                    {
+                        goto default;
+                    }
+                    ParameterInfo[] ps = m.GetParameters();
+                    object[] args = ps.Length == 0 ? new object[0] : new object[] { ps[0].ParameterType == typeof(string) ? body : (object)(JsonConvert.DeserializeObject<Dictionary<string, object>>(body) ?? new Dictionary<string, object>()) };
+                    object result = m.Invoke(null, args);
+                    return result as string ?? JsonConvert.SerializeObject(result);
                 default:
                     return JsonConvert.SerializeObject(new ReturnModel { code = -1, msg = "未知接口: " + path });
             }

@@ -793,6 +793,9 @@ namespace BLL
             return rmodel;
         }
 
+        // 百度接口地址: 配置 BaiduHost 可指向他处, 默认百度的地址
+        static readonly string baiduHost = System.Configuration.ConfigurationManager.AppSettings["BaiduHost"] ?? "https://aip.baidubce.com";
+
         /// <summary>
         /// 百度AI地址解析 - 获取TOKEN
         /// </summary>
@@ -800,13 +803,13 @@ namespace BLL
         {
             string token = string.Empty;
             int cacheTime = 600;
-            token = HttpRuntime.Cache.Get("baiduToken_" + appid) as string;
+            token = Utils.GetCache("baiduToken_" + appid) as string;
             if (string.IsNullOrEmpty(token))
             {
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
                 h.SecurityProtocolType = "tls1";
-                h.Url = "https://aip.baidubce.com/oauth/2.0/token";
+                h.Url = baiduHost + "/oauth/2.0/token";
                 h.PostData = "grant_type=client_credentials&client_id=" + appid + "&client_secret=" + secret;
 
                 string rehtml = h.SendRequest();
@@ -814,7 +817,7 @@ namespace BLL
                 if(reobj.ContainsKey("access_token"))
                 {
                     token = reobj["access_token"].ToString();
-                    HttpRuntime.Cache.Insert("baiduToken_" + appid, token, null, DateTime.Now.AddSeconds(cacheTime), Cache.NoSlidingExpiration);
+                    Utils.SetCache("baiduToken_" + appid, token, cacheTime);
                 }
             }
             return token;
