@@ -83,7 +83,7 @@ namespace KdsServer
                 List<Dictionary<string, object>> list5 = new List<Dictionary<string, object>>();
                 if (ordertype != "结账单")
                 {
-                    string connectionString = Form1.config.connstr2 + "Port=5432;encoding=UNICODE";
+                    string connectionString = Form1.config.connstr2 + "Port=5432;encoding=UTF8";
                     NpgsqlConnection conn = new NpgsqlConnection(connectionString);
                     conn.Open();
                     string sql4 = "";
@@ -351,7 +351,7 @@ namespace KdsServer
                 else
                 {
                     //查询挂单信息
-                    string connectionString = Form1.config.connstr2 + "Port=5432;encoding=UNICODE";
+                    string connectionString = Form1.config.connstr2 + "Port=5432;encoding=UTF8";
                     NpgsqlConnection conn = new NpgsqlConnection(connectionString);
                     conn.Open();
                     string sql = "select biz_bs.id as idapi from canyin.biz_bs where biz_bs.code=@bs_code";
