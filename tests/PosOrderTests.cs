@@ -7,6 +7,7 @@ using CyriFen;
 using KdsServer;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Npgsql;
 using Stubs;
 using Xunit;
@@ -132,7 +133,7 @@ namespace Tests
         }
 
         [Fact]
-        public void YstOrder_PostedToApi_ReachesScreenAndPrinter()
+        public void Type7Ticket_ParsedAsYstOrder_ReachesScreenAndPrinter()
         {
             KdsProgram.Start();
             var got = new BlockingCollection<string>();
@@ -140,14 +141,39 @@ namespace Tests
             using (Screen(got))
             {
                 Kitchen(printer);
-                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                var goods = new Dictionary<string, object>();
-                foreach (string k in "addtype,areaparent,unitname2,sizename,method,memo,pkgname,unitnumbe,catename".Split(','))
-                    goods[k] = "";
-                goods["bianhao"] = "Y9201"; goods["datetime"] = now; goods["areaname"] = "A08"; goods["renshu"] = 2; goods["saletype"] = "堂食"; goods["againprint"] = "0";
-                goods["goodsname"] = "宫保鸡丁"; goods["server_mode"] = 1; goods["numbe"] = 1; goods["unitname"] = "份"; goods["serve_way"] = 0;
-                Assert.Contains("\"code\":0", Post("OrderYst", new { ordertype = "点单", bianhao = "Y9201", datetime = now, goodslist = new[] { goods } }));
+                Form1.config.databasetype = "7";
+                DateTime now = DateTime.Now;
+                // 类型 7 的 POS 用 #t 单类, #a 台号, #b 单号, #r 人数, #p 打印时间, #d 下单时间, #loop 菜品 (套餐|类别|菜名|数量|单位|..) 标出各项
+                byte[] ticket = gbk.GetBytes("\x1b@#t总单#t\n#aA08#a\n#c大厅#c\n#b0012#b\n#r2#r\n#p" + now.ToString("yyyy-MM-dd HH:mm:ss") + "#p\n#d"
+                    + now.AddSeconds(-5).ToString("HH:mm:ss") + "#d\n#loop|热菜|宫保鸡丁|1|份|||#loop\n");
+                using (var pos = new TcpClient("127.0.0.1", 9100))
+                {
+                    pos.GetStream().Write(ticket, 0, ticket.Length);
+                    Assert.Equal(1, pos.GetStream().ReadByte());
+                }
                 AssertReached(got, printer, "宫保鸡丁");
+            }
+        }
+
+        /// <summary>类型 6 和 15 的单从 POS 自己的 SQL Server 读 (这里跑不了); 读出的行 (DataSHBLL / DataCmomoBLL 取的列) 交本机的 BLL: 分给厨师 9201, 带出品单</summary>
+        [Theory]
+        [InlineData("6")]
+        [InlineData("15")]
+        public void Type6And15_PosRows_RouteToCookWithPrintList(string type)
+        {
+            KdsProgram.Start();
+            using (var printer = new NetPrinter())
+            {
+                Kitchen(printer);
+                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                var ss = new { idapi = type + "01", saletype = "", datetime = now, memo = "", renshu = 2, area_idapi = "1", area_name = "A08", area_parent = "大厅" };
+                var row = new { cygoods_type = 1, idapi = type + "011", goods_idapi = "501", goods_cate2api = "0", cygoods_pkgflg = 0, addtype = 0, cygoods_pkgparentapi = "0", goods_name = "宫保鸡丁",
+                    goods_numbe = 1, unit_name = "份", datetime = now, goods_memo = "", memo = "", cygoods_method = "", serveway = "", istemp = 0, cygoods_order = 1, cygoods_sizename = "", cygoods_price = 38 };
+                string args = JsonConvert.SerializeObject(new { company = "1", store = "1", ordertype = "点单", ssList = new[] { ss }, list = new[] { row }, list2 = new object[0], list3 = new object[0], list4 = new object[0], list5 = new object[0], datas_index = 0 });
+                JObject ret = JObject.Parse(type == "6" ? BLL.KdsOrderSHBLL.KdsOrderSH(args) : BLL.KdsOrderCmomoBLL.KdsOrderCmomo(args));
+                Assert.Equal("9201", (string)ret["loginlist"][0]);
+                Assert.Equal("宫保鸡丁", (string)ret["gongxulist"][0]["cygoods_goodsname"]);
+                Assert.Equal(printer.Port.ToString(), (string)ret["gongxulist"][0]["printlist"][0]["print_port"]);
             }
         }
     }

@@ -123,10 +123,6 @@ namespace KdsServer
             {
                 case "OrderSelf": // 自助点餐的订单 (DataSelfBLL.OrderOne 的 postData)
                     return JsonConvert.SerializeObject(DataSelfBLL.OrderOne(JsonConvert.DeserializeObject<Dictionary<string, object>>(body)));
-                case "OrderYst": // YST 的订单 (DataYstBLL.OrderOne 的参数): ordertype, bianhao, datetime, goodslist
-                    Dictionary<string, object> yst = JsonConvert.DeserializeObject<Dictionary<string, object>>(body);
-                    DataYstBLL.OrderOne(yst["ordertype"].ToString(), yst["bianhao"].ToString(), yst["datetime"].ToString(), 0, JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(yst["goodslist"].ToString()));
-                    return JsonConvert.SerializeObject(new ReturnModel { code = 0, msg = "SUCCESS" });
                 default:
                     return JsonConvert.SerializeObject(new ReturnModel { code = -1, msg = "未知接口: " + path });
             }
