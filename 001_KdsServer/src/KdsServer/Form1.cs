@@ -133,6 +133,8 @@ namespace KdsServer
                     object[] args = ps.Length == 0 ? new object[0] : new object[] { ps[0].ParameterType == typeof(string) ? body : (object)(JsonConvert.DeserializeObject<Dictionary<string, object>>(body) ?? new Dictionary<string, object>()) };
                     object result = m.Invoke(null, args);
                     return result as string ?? JsonConvert.SerializeObject(result);
+                case "OrderSelf": // 自助点餐的订单 (DataSelfBLL.OrderOne 的 postData)
+                    return JsonConvert.SerializeObject(DataSelfBLL.OrderOne(JsonConvert.DeserializeObject<Dictionary<string, object>>(body)));
                 default:
                     return JsonConvert.SerializeObject(new ReturnModel { code = -1, msg = "未知接口: " + path });
             }
