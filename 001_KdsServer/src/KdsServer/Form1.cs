@@ -67,6 +67,9 @@ namespace KdsServer
             lstLog.Dock = DockStyle.Fill;
             lstLog.HorizontalScrollbar = true;
             Controls.Add(lstLog);
+            Button btnTongbu = new Button { Text = "同步数据", Dock = DockStyle.Top };
+            btnTongbu.Click += (s, e) => new Thread(TongbuAll) { IsBackground = true }.Start();
+            Controls.Add(btnTongbu);
             Load += (s, e) => new Thread(() => Start()) { IsBackground = true }.Start();
         }
 
@@ -110,6 +113,21 @@ namespace KdsServer
             {
                 Log.WriteSysLog(ex.ToString());
                 lstAddItem("启动失败: " + ex.Message, true);
+            }
+        }
+
+        /// <summary>
+        /// 同步数据: 从云端 (wklurl) 下发各表到本地库, 逐项记日志
+        /// </summary>
+        public static void TongbuAll()
+        {
+            foreach (Func<ReturnModel> tongbu in new Func<ReturnModel>[] { Tongbu.TongbuConfig, Tongbu.TongbuCompany, Tongbu.TongbuStore, Tongbu.TongbuLogin,
+                Tongbu.TongbuGongxu, Tongbu.TongbuPerson, Tongbu.TongbuPersongoods, Tongbu.TongbuKds, Tongbu.TongbuKdsgoods, Tongbu.TongbuKdsperson,
+                Tongbu.TongbuPrint, Tongbu.TongbuPrintD, Tongbu.TongbuPditem, Tongbu.TongbuGoods, Tongbu.TongbuGoodscate, Tongbu.TongbuMethod,
+                Tongbu.TongbuArea, Tongbu.TongbuAreaCate })
+            {
+                ReturnModel ret = tongbu();
+                lstAddItem(tongbu.Method.Name + ": " + ret.msg, ret.code != 0);
             }
         }
 
