@@ -25,7 +25,7 @@ namespace Tests
         }
 
         /// <summary>一块已 UserConnected 的屏, 按到达顺序记下收到的 方法:参数</summary>
-        class Screen : IDisposable
+        internal class Screen : IDisposable
         {
             public HubConnection Conn;
             public IHubProxy Hub;
