@@ -172,27 +172,13 @@ namespace CyriFen
 
         private DataTable Reader(string SqlCommandText, int timeout, IDbDataParameter[] SQLParameters)
         {
-            IDbConnection conn = Connection;
-            IDbCommand cmd = DbProvier.CreateCommand();
-            cmd.CommandTimeout = timeout;
-            try
+            return Run(SqlCommandText, timeout, SQLParameters, cmd =>
             {
-                DBHelper.PrepareCommand(conn, cmd, SqlCommandText, SQLParameters);
                 using (IDataReader rs = cmd.ExecuteReader())
                 {
                     return DBHelper.DataReaderToDataTable(rs);
                 }
-            }
-            catch (Exception e)
-            {
-                Log.WriteSysLog(e.ToString() + "|" + SqlCommandText + ParameterString(SQLParameters));
-                throw new Exception("系统错误!");
-            }
-            finally
-            {
-                cmd.Parameters.Clear();
-                DBConnClose(conn);
-            }
+            });
         }
 
         /// <summary>
@@ -200,13 +186,25 @@ namespace CyriFen
         /// </summary>
         public string ExecuteScalar(string SqlCommandText, params IDbDataParameter[] SQLParameters)
         {
+            return Run(SqlCommandText, 30, SQLParameters, cmd =>
+            {
+                object result = cmd.ExecuteScalar();
+                return result == null || result == DBNull.Value ? null : result.ToString();
+            });
+        }
+
+        /// <summary>
+        /// 打开连接执行查询; 出错时记日志并抛出 "系统错误!"
+        /// </summary>
+        private T Run<T>(string SqlCommandText, int timeout, IDbDataParameter[] SQLParameters, Func<IDbCommand, T> run)
+        {
             IDbConnection conn = Connection;
             IDbCommand cmd = DbProvier.CreateCommand();
+            cmd.CommandTimeout = timeout;
             try
             {
                 DBHelper.PrepareCommand(conn, cmd, SqlCommandText, SQLParameters);
-                object result = cmd.ExecuteScalar();
-                return result == null || result == DBNull.Value ? null : result.ToString();
+                return run(cmd);
             }
             catch (Exception e)
             {
