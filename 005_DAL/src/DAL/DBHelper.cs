@@ -282,7 +282,7 @@ namespace CyriFen
         /// 关闭数据库连接
         /// </summary>
         /// <param name="conn">执行Command命令对象</param>
-        private static void DBConnClose(System.Data.IDbConnection conn)
+        internal static void DBConnClose(System.Data.IDbConnection conn)
         {
             try
             {

@@ -41,22 +41,6 @@ namespace CyriFen
             }
         }
 
-        private static void DBConnClose(IDbConnection conn)
-        {
-            try
-            {
-                if (conn.State == ConnectionState.Open)
-                {
-                    conn.Close();
-                }
-                conn.Dispose();
-            }
-            catch (Exception e)
-            {
-                Err.ErrString = e.ToString();
-            }
-        }
-
         private static string ParameterString(IDbDataParameter[] SQLParameters)
         {
             string str = "";
@@ -103,7 +87,7 @@ namespace CyriFen
             finally
             {
                 cmd.Parameters.Clear();
-                DBConnClose(conn);
+                DBHelper.DBConnClose(conn);
             }
             return affectRows;
         }
@@ -141,7 +125,7 @@ namespace CyriFen
             finally
             {
                 cmd.Parameters.Clear();
-                DBConnClose(conn);
+                DBHelper.DBConnClose(conn);
             }
         }
 
@@ -214,7 +198,7 @@ namespace CyriFen
             finally
             {
                 cmd.Parameters.Clear();
-                DBConnClose(conn);
+                DBHelper.DBConnClose(conn);
             }
         }
     }
