@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net.Sockets;
 using System.Text;
 using CyriFen;
 using KdsServer;
@@ -101,11 +100,7 @@ namespace Tests
                 ticket.AddRange(gbk.GetBytes("点单"));
                 ticket.AddRange(new byte[] { 29, 33, 0, 10 });
                 ticket.AddRange(gbk.GetBytes("营业流水：B001\n时间：" + now + "\n宫保鸡丁  1份\n\n"));
-                using (var pos = new TcpClient("127.0.0.1", 9100))
-                {
-                    pos.GetStream().Write(ticket.ToArray(), 0, ticket.Count);
-                    Assert.Equal(1, pos.GetStream().ReadByte());
-                }
+                Assert.Equal(1, TicketTests.Send(ticket.ToArray()));
                 AssertReached(got, printer, "宫保鸡丁");
             }
         }
@@ -146,11 +141,7 @@ namespace Tests
                 // 类型 7 的 POS 用 #t 单类, #a 台号, #b 单号, #r 人数, #p 打印时间, #d 下单时间, #loop 菜品 (套餐|类别|菜名|数量|单位|..) 标出各项
                 byte[] ticket = gbk.GetBytes("\x1b@#t总单#t\n#aA08#a\n#c大厅#c\n#b0012#b\n#r2#r\n#p" + now.ToString("yyyy-MM-dd HH:mm:ss") + "#p\n#d"
                     + now.AddSeconds(-5).ToString("HH:mm:ss") + "#d\n#loop|热菜|宫保鸡丁|1|份|||#loop\n");
-                using (var pos = new TcpClient("127.0.0.1", 9100))
-                {
-                    pos.GetStream().Write(ticket, 0, ticket.Length);
-                    Assert.Equal(1, pos.GetStream().ReadByte());
-                }
+                Assert.Equal(1, TicketTests.Send(ticket));
                 AssertReached(got, printer, "宫保鸡丁");
             }
         }

@@ -30,7 +30,7 @@ namespace Tests
             At, Big, "1." + dish, Small, "  ", Big, "1/份\n" + Line, "开单:" + time, Small, "\n操作:" + time, Small, "\n");
 
         /// <summary>发到 9100, 返回收银机收到的应答字节</summary>
-        static int Send(byte[] ticket)
+        internal static int Send(byte[] ticket)
         {
             using (var c = new TcpClient("127.0.0.1", 9100))
             {
