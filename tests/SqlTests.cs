@@ -29,7 +29,7 @@ namespace Tests
         [Fact]
         public void DALHelp_InsertReturnsKey_ThenSelectUpdateDelete()
         {
-            Assert.Single(DBHelper.DBNList); // ConnString: 一个库
+            Assert.Equal(Config.Instance.ConnString, DBHelper.DBNList[0].Connstring); // ConnString: 程序的库 (业务层测试另加其库)
             Table("t_dal");
             string id = DALHelp.Insert(0, Row("甲", 5), "t_dal", "t_id");
             string id2 = DALHelp.Insert(0, Row("乙", 6), "t_dal", "t_id");

@@ -1,5 +1,5 @@
 // 替身: 云端 (Form1.wklurl 所指的服务器)。本机回环上的 HTTP 服务, 以自己的库 (同一 MariaDB 上的 kds_cloud, 经 SQL Server
-// 替身访问, 表照程序本地库建) 回答程序发来的请求:
+// 替身访问, 新库由业务层的建表脚本 002_BLL/Database.sql 建) 回答程序发来的请求:
 //  - Tongbu 的同步: Api/Admin/System.ashx, Api/Gest/Gest.ashx, Api/Admin/Login.ashx, Api/Admin/Kds.ashx, Api/Admin/Base.ashx,
 //    请求 {action, datas_index, whereObj, sort, company_id/store_id} 交给业务层的同名方法 (GestBLL.ConfigOne, KdsBLL.GongxuSelect ...),
 //    答其 ReturnModel 的 JSON (data / list);
@@ -8,7 +8,6 @@
 // 单独运行: Cloud.exe [前缀, 默认 http://127.0.0.1:8090/] [库名, 默认 kds_cloud] (Cloud.exe.config 的 ConnString 是程序的本地库)
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -62,18 +61,18 @@ namespace Stubs
         };
 
         /// <summary>
-        /// 在 DBHelper.DBNList[0] (程序本地库) 的服务器上建库 database (表同本地库), 加入 DBNList (Dispose 时移出), 并在 prefix 上应答
+        /// 在 DBHelper.DBNList[0] (程序本地库) 的服务器上建库 database (没有表时载入 Database.sql), 加入 DBNList (Dispose 时移出), 并在 prefix 上应答
         /// </summary>
         public Cloud(string prefix, string database = "kds_cloud")
         {
             DBNHelper local = DBHelper.DBNList[0];
             local.ExecuteNonQuery("create database if not exists " + database + " character set utf8mb4");
-            foreach (DataRow row in local.ExecuteReader("select table_name as t from information_schema.tables where table_schema=database()").Rows)
-            {
-                local.ExecuteNonQuery("create table if not exists " + database + "." + row["t"] + " like " + row["t"]);
-            }
             string connstr = Regex.Replace(local.Connstring, @"database=[^;]*", "database=" + database, RegexOptions.IgnoreCase);
             cloudDb = new DBNHelper(local.Provider, connstr);
+            if (cloudDb.ExecuteScalar("select OBJECT_ID(N'db_store', N'U')") == null)
+            {
+                SqlServer.TsqlCommand.Run(connstr, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database.sql")));
+            }
             DBHelper.DBNList.Add(cloudDb);
             Db = DBHelper.DBNList.Count - 1;
             server = new HttpServer(prefix, Answer);

@@ -98,11 +98,33 @@ namespace SqlServer
         public override void Cancel() => inner.Cancel();
         public override void Prepare() { }
 
+        /// <summary>脚本 (如 002_BLL/Database.sql) 按 GO 行分批, 逐批执行</summary>
         public override int ExecuteNonQuery()
         {
-            inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(CommandText), "$1$2$3$5");
-            return inner.ExecuteNonQuery();
+            int rows = 0;
+            foreach (string batch in Regex.Split(CommandText, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+            {
+                if (batch.Trim() != "")
+                {
+                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$5");
+                    rows += inner.ExecuteNonQuery();
+                }
+            }
+            return rows;
         }
+
+        /// <summary>在连接串所指的库上执行 T-SQL 脚本 (按 GO 行分批; DBHelper 会把不以 select/create.. 开头的语句当存储过程)</summary>
+        public static int Run(string connectionString, string script)
+        {
+            using (var conn = new TsqlConnection { ConnectionString = connectionString })
+            {
+                conn.Open();
+                return new TsqlCommand { Connection = conn, CommandText = script }.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>把脚本载入库: SqlServer.exe "server=127.0.0.1;database=..;uid=..;pwd=.." 002_BLL/Database.sql</summary>
+        public static void Main(string[] args) => Run(args[0], System.IO.File.ReadAllText(args[1]));
 
         public override object ExecuteScalar()
         {
