@@ -973,6 +973,7 @@ CREATE TABLE [dbo].[db_data](
   [data_id][int] IDENTITY(1, 1) NOT NULL,
   [data_name][nvarchar] (50) NULL DEFAULT '',
   [data_index][smallint] NULL DEFAULT 0,
+  [data_connstr][varchar] (500) NULL DEFAULT '',
   CONSTRAINT[PK_db_data] PRIMARY KEY CLUSTERED([data_id] ASC))
 GO
 

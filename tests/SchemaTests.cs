@@ -13,7 +13,8 @@ namespace Tests
         [Fact]
         public void Script_LoadsIntoEmptyDatabase_EveryTable_StoreInsertGetsNewKey()
         {
-            int db = BllDb.Create("_schema");
+            DBHelper.DBNList.Add(BllDb.Create("_schema"));
+            int db = DBHelper.DBNList.Count - 1;
             var tables = DALHelp.Selects(db, "select table_name as t from information_schema.tables where table_schema=database()").Select(r => r["t"].ToString()).ToList();
             Assert.Equal(88, tables.Count);
             Assert.Contains("db_yuding", tables);
