@@ -1,59 +1,49 @@
 // 替身: 百度开放平台的 OAuth token 接口 (APIBLL.BaiduGetToken 所调的 /oauth/2.0/token)。本机回环上的 HTTP 服务:
 // 按应用表校验 grant_type=client_credentials、client_id (API Key)、client_secret (Secret Key), 成功时发新的 access_token
 // (有效期 30 天) 并记下, 出错时答 {"error":..,"error_description":..} (HTTP 400/401)。参数可在查询串或表单中。
+// 又答 NLP 地址识别 /rpc/2.0/nlp/v1/address (APIBLL.AddressBaiduSelect 所调): 查询串的 access_token 须是发出过的,
+// 否则答 {"error_code":110,..}; 把请求 {"text":..} 拆成省 province、市 city、区县 county、详细地址 detail、姓名 person、
+// 手机号 phonenum (同百度答的字段)。
 // 单独运行: Baidu.exe http://127.0.0.1:18660/ API_KEY:SECRET_KEY ...
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace Stubs
 {
-    public class BaiduServer : IDisposable
+    public class BaiduServer : HttpStub
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> clients;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
         /// <summary>发出的 access_token -> client_id</summary>
         public readonly Dictionary<string, string> Issued = new Dictionary<string, string>();
 
-        public BaiduServer(string prefix, Dictionary<string, string> clients)
+        public BaiduServer(string prefix, Dictionary<string, string> clients) : base(prefix)
         {
             this.clients = clients;
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            listener.BeginGetContext(OnContext, null);
         }
 
-        private void OnContext(IAsyncResult iar)
+        protected override string Answer(HttpListenerRequest request, string body, HttpListenerResponse response)
         {
-            HttpListenerContext ctx;
-            try
-            {
-                ctx = listener.EndGetContext(iar);
-                listener.BeginGetContext(OnContext, null);
-            }
-            catch (Exception) { return; } // 已停止
             Dictionary<string, object> answer;
-            if (ctx.Request.Url.AbsolutePath != "/oauth/2.0/token")
+            if (request.Url.AbsolutePath == "/rpc/2.0/nlp/v1/address")
             {
-                ctx.Response.StatusCode = 404;
+                answer = Address(Form(request.Url.Query), body);
+            }
+            else if (request.Url.AbsolutePath != "/oauth/2.0/token")
+            {
+                response.StatusCode = 404;
                 answer = Error("invalid_request", "unknown path");
             }
             else
             {
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                Dictionary<string, string> req = Form(ctx.Request.Url.Query.TrimStart('?') + "&" + body);
-                answer = Token(req, out int status);
-                ctx.Response.StatusCode = status;
+                answer = Token(Form(request.Url.Query.TrimStart('?') + "&" + body), out int status);
+                response.StatusCode = status;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(answer));
-            ctx.Response.ContentType = "application/json";
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            return json.Serialize(answer);
         }
 
         private Dictionary<string, object> Token(Dictionary<string, string> req, out int status)
@@ -85,32 +75,40 @@ namespace Stubs
             };
         }
 
-        // a=1&b=2 (表单编码) -> 字典
-        private static Dictionary<string, string> Form(string text)
+        // 地址识别: 手机号、姓名 (空白或标点隔开的短词)、地址 (省 / 市 / 区县 / 其余为详细地址)
+        private Dictionary<string, object> Address(Dictionary<string, string> query, string body)
         {
-            Dictionary<string, string> form = new Dictionary<string, string>();
-            foreach (string pair in text.Split('&'))
+            query.TryGetValue("access_token", out string token);
+            lock (Issued)
             {
-                int eq = pair.IndexOf('=');
-                if (eq > 0)
-                    form[Decode(pair.Substring(0, eq))] = Decode(pair.Substring(eq + 1));
+                if (token == null || !Issued.ContainsKey(token))
+                    return new Dictionary<string, object> { { "error_code", 110 }, { "error_msg", "Access token invalid or no longer valid" } };
             }
-            return form;
-        }
-
-        private static string Decode(string s)
-        {
-            return Uri.UnescapeDataString(s.Replace('+', ' '));
+            string text;
+            try { text = Convert.ToString(json.Deserialize<Dictionary<string, object>>(body)["text"]) ?? ""; }
+            catch (Exception) { return new Dictionary<string, object> { { "error_code", 282004 }, { "error_msg", "invalid parameter(s)" } }; }
+            string phone = Regex.Match(text, "1[3-9][0-9]{9}").Value;
+            string address = "", person = "";
+            foreach (string part in Regex.Split(phone == "" ? text : text.Replace(phone, " "), @"[\s,，;；:：]+"))
+            {
+                if (Regex.IsMatch(part, "[省市区县旗]") && part.Length > address.Length)
+                    address = part;
+                else if (part.Length >= 2 && part.Length <= 4 && !Regex.IsMatch(part, "[0-9]"))
+                    person = part;
+            }
+            Match m = Regex.Match(address, "^(?<p>北京市|天津市|上海市|重庆市|.+?(?:省|自治区|特别行政区))?(?<c>.+?(?:市|自治州|地区|盟))?(?<d>.+?(?:区|县|旗|市))?(?<x>.*)$");
+            string province = m.Groups["p"].Value;
+            string city = m.Groups["c"].Value != "" ? m.Groups["c"].Value : province.EndsWith("市") ? province : "";
+            return new Dictionary<string, object>
+            {
+                { "log_id", DateTime.Now.Ticks }, { "text", text }, { "province", province }, { "city", city }, { "county", m.Groups["d"].Value },
+                { "town", "" }, { "detail", m.Groups["x"].Value }, { "person", person }, { "phonenum", phone }, { "lat", 0 }, { "lng", 0 }
+            };
         }
 
         private static Dictionary<string, object> Error(string error, string description)
         {
             return new Dictionary<string, object> { { "error", error }, { "error_description", description } };
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
 
         public static void Main(string[] args)

@@ -3,7 +3,9 @@
 //  - Tongbu 的同步: Api/Admin/System.ashx, Api/Gest/Gest.ashx, Api/Admin/Login.ashx, Api/Admin/Kds.ashx, Api/Admin/Base.ashx,
 //    请求 {action, datas_index, whereObj, sort, company_id/store_id} 交给业务层的同名方法 (GestBLL.ConfigOne, KdsBLL.GongxuSelect ...),
 //    答其 ReturnModel 的 JSON (data / list);
-//  - 各数据类的订单: Api/Kds/<postype>.aspx 由同样的 KdsOrder*BLL 在云端库上处理, 答其结果。
+//  - 各数据类的订单: Api/Kds/<postype>.aspx 由同样的 KdsOrder*BLL 在云端库上处理, 答其结果;
+//  - 收银接口 (DfireBLL / Pos51BLL.Send) 上传的当日营业: Api/Yuding/YudingGetData.aspx {company, store, databasetype, list, list2},
+//    业务层没有处理它的代码: 原样记在 Yuding, 答 {"code":0,"msg":"收到 n 条"}。
 // 替身只有一个库: 请求中的 datas_index 都指它。
 // 单独运行: Cloud.exe [前缀, 默认 http://127.0.0.1:8090/] [库名, 默认 kds_cloud] (Cloud.exe.config 的 ConnString 是程序的本地库)
 using System;
@@ -26,6 +28,9 @@ namespace Stubs
         private readonly DBNHelper cloudDb;
 
         private readonly HttpServer server;
+
+        /// <summary>收到的营业上传 (Api/Yuding/YudingGetData.aspx)</summary>
+        public readonly List<Dictionary<string, object>> Yuding = new List<Dictionary<string, object>>();
 
         private delegate ReturnModel Select(int datas_index, Dictionary<string, object> whereObj, string orderStr, string sessionid);
 
@@ -86,6 +91,12 @@ namespace Stubs
             {
                 request["datas_index"] = Db;
                 return order(JsonConvert.SerializeObject(request));
+            }
+            if (path.EndsWith("/Yuding/YudingGetData.aspx"))
+            {
+                lock (Yuding)
+                    Yuding.Add(request);
+                return JsonConvert.SerializeObject(new ReturnModel { code = 0, msg = "收到 " + ((Newtonsoft.Json.Linq.JArray)request["list"]).Count + " 条" });
             }
             string key = name + "/" + Str(request, "action");
             if (actions.TryGetValue(key, out Func<int, Dictionary<string, object>, ReturnModel> action))

@@ -4,7 +4,6 @@
 // 单独运行: SmsServer.exe http://127.0.0.1:18650/ 用户名:密码 ... (收到的短信逐条打印)
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,9 +18,8 @@ namespace Stubs
         public DateTime Time;
     }
 
-    public class SmsServer : IDisposable
+    public class SmsServer : HttpStub
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> accounts;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private long nextId = DateTime.Now.Ticks / 10000;
@@ -29,38 +27,24 @@ namespace Stubs
         /// <summary>收到并接受的短信 (每个号码一条)</summary>
         public readonly List<SmsMessage> Received = new List<SmsMessage>();
 
-        public SmsServer(string prefix, Dictionary<string, string> accounts)
+        public SmsServer(string prefix, Dictionary<string, string> accounts) : base(prefix)
         {
             this.accounts = accounts;
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            listener.BeginGetContext(OnContext, null);
         }
 
-        private void OnContext(IAsyncResult iar)
+        protected override string Answer(HttpListenerRequest request, string body, HttpListenerResponse response)
         {
-            HttpListenerContext ctx;
-            try
-            {
-                ctx = listener.EndGetContext(iar);
-                listener.BeginGetContext(OnContext, null);
-            }
-            catch (Exception) { return; } // 已停止
             Dictionary<string, object> answer;
-            if (ctx.Request.HttpMethod != "POST" || ctx.Request.Url.AbsolutePath != "/v2/sendSms")
+            if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/v2/sendSms")
             {
-                ctx.Response.StatusCode = 404;
+                response.StatusCode = 404;
                 answer = Error(404, "接口不存在");
             }
             else
             {
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 answer = SendSms(body);
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(answer));
-            ctx.Response.ContentType = "application/json;charset=utf-8";
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            return json.Serialize(answer);
         }
 
         private Dictionary<string, object> SendSms(string body)
@@ -113,11 +97,6 @@ namespace Stubs
                     sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
 
         public static void Main(string[] args)

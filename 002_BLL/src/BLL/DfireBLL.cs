@@ -9,7 +9,8 @@ namespace BLL
 {
     public class DfireBLL
     {
-        private static string url = "https://gateway.2dfire.com";
+        // 网关地址: 配置 DfireHost 可指向他处, 默认二维火的地址
+        private static string url = System.Configuration.ConfigurationManager.AppSettings["DfireHost"] ?? "https://gateway.2dfire.com";
 
         /// <summary>
         /// 拉取订单

@@ -388,6 +388,12 @@ namespace BLL
         #endregion
 
 
+        // 易联云、快递鸟、汇聚、代理IP接口地址: 配置 YlyHost、KdniaoHost、JoinpayHost、ProxyHost 可指向他处, 默认各服务的地址
+        static readonly string ylyHost = System.Configuration.ConfigurationManager.AppSettings["YlyHost"] ?? "http://open.10ss.net:8888";
+        static readonly string kdniaoHost = System.Configuration.ConfigurationManager.AppSettings["KdniaoHost"] ?? "http://api.kdniao.com";
+        static readonly string joinpayHost = System.Configuration.ConfigurationManager.AppSettings["JoinpayHost"] ?? "https://www.joinpay.com";
+        static readonly string proxyHost = System.Configuration.ConfigurationManager.AppSettings["ProxyHost"] ?? "https://proxy.yunkv.com";
+
         /// <summary>
         /// 易联云 4
         /// </summary>
@@ -457,7 +463,7 @@ namespace BLL
 
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
-                h.Url = "http://open.10ss.net:8888";
+                h.Url = ylyHost;
                 h.PostData = form;
                 string rehtml = h.SendRequest();
                 if (rehtml.StartsWith("-1"))
@@ -561,7 +567,7 @@ namespace BLL
                 Dic.Add("DataType", "2");
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
-                h.Url = "http://api.kdniao.com/Ebusiness/EbusinessOrderHandle.aspx";
+                h.Url = kdniaoHost + "/Ebusiness/EbusinessOrderHandle.aspx";
                 //组装页面请求参数
                 StringBuilder sPara = new StringBuilder();
                 foreach (var temp in Dic)
@@ -632,7 +638,7 @@ namespace BLL
                 Dic.Add("DataType", "2");
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
-                h.Url = "http://api.kdniao.com/Ebusiness/EbusinessOrderHandle.aspx";
+                h.Url = kdniaoHost + "/Ebusiness/EbusinessOrderHandle.aspx";
                 //组装页面请求参数
                 StringBuilder sPara = new StringBuilder();
                 foreach (var temp in Dic)
@@ -695,7 +701,7 @@ namespace BLL
 
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
-                h.Url = "https://www.joinpay.com/payment/pay/singlePay";
+                h.Url = joinpayHost + "/payment/pay/singlePay";
                 h.ContentType = "application/json";
                 string p1_userNo = mchid;
                 string p2_productCode = "BANK_PAY_DAILY_ORDER";
@@ -763,7 +769,7 @@ namespace BLL
 
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
-                h.Url = "https://www.joinpay.com/trade/closeOrder.action";
+                h.Url = joinpayHost + "/trade/closeOrder.action";
 
                 string p1_MerchantNo = mchid;
                 string p2_OrderNo = bianhao;
@@ -838,7 +844,7 @@ namespace BLL
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
                 h.ContentType = "application/json";
-                h.Url = "https://aip.baidubce.com/rpc/2.0/nlp/v1/address?charset=UTF-8&access_token=" + token;
+                h.Url = baiduHost + "/rpc/2.0/nlp/v1/address?charset=UTF-8&access_token=" + token;
                 Dictionary<string, object> postData = new Dictionary<string, object>();
                 postData.Add("text", address);
                 h.PostData = Newtonsoft.Json.JsonConvert.SerializeObject(postData);
@@ -889,7 +895,7 @@ namespace BLL
         public static string getAddress(string num)
         {
             netAddress.Method = NetHelper.RequestMethod.POST;
-            netAddress.Url = "https://proxy.yunkv.com/allocate?Key=YOUR_PROXY_KEY&Num=" + num + "&AreaId=&DataFormat=txt&DataSeparator=%2C&Detail=0";
+            netAddress.Url = proxyHost + "/allocate?Key=YOUR_PROXY_KEY&Num=" + num + "&AreaId=&DataFormat=txt&DataSeparator=%2C&Detail=0";
             string rehtml = netAddress.SendRequest();
 
             return rehtml;

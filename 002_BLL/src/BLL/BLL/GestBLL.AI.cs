@@ -266,6 +266,8 @@ namespace BLL
             }
             return rem;
         }
+        // AI 接口地址: 配置 AIHost 可指向他处, 默认方舟的地址
+        static readonly string aiHost = System.Configuration.ConfigurationManager.AppSettings["AIHost"] ?? "https://ark.cn-beijing.volces.com";
         /// <summary>
         /// AI接口请求
         /// </summary>
@@ -277,7 +279,7 @@ namespace BLL
             try
             {
                 string token = "YOUR_API_KEY";
-                string url = "https://ark.cn-beijing.volces.com/api/v3/chat/completions";
+                string url = aiHost + "/api/v3/chat/completions";
                 Dictionary<string, object> data = new Dictionary<string, object>();
                 List<Dictionary<string, string>> messages = new List<Dictionary<string, string>>();
                 messages.Add(new Dictionary<string, string>() { { "role", "user" }, { "content", message } });

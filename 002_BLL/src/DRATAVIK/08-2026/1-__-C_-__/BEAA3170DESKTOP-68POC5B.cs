@@ -8,7 +8,8 @@ namespace BLL
 {
     public class Pos51BLL
     {
-        private static string url = "https://ydt.51pos.com/api";
+        // 接口地址: 配置 Pos51Host 可指向他处, 默认 51pos 的地址
+        private static string url = (System.Configuration.ConfigurationManager.AppSettings["Pos51Host"] ?? "https://ydt.51pos.com") + "/api";
 
         public static ReturnModel Send(int datas_index, DataRow apiInfo, string currDate, string config_website)
         {
@@ -68,7 +69,7 @@ namespace BLL
                 {
                     net.Method = NetHelper.RequestMethod.POST;
                     net.ContentType = "application/json";
-                    net.Url = "https://ydt.51pos.com/api/POSSaleReportDetail/Get_PR_scRpt_posSaleDtl";
+                    net.Url = url + "/POSSaleReportDetail/Get_PR_scRpt_posSaleDtl";
                     net.PostData = "{\"page\":1,\"perPage\":20,\"orderby\":\"\",\"columns\":{\"YSWarehouseNo\":\"" + warehouseNo + "\",\"begin\":\"" + currDate + "\",\"end\":\"" + currDate + "\",\"TimeType\":\"N\",\"bTime\":\"00:00\",\"eTime\":\"23:59\",\"checkedTime\":\"N\",\"active\":\"first\"}}";
                     net.Authorization = "Bearer " + token;
                     responseText = net.SendRequest();

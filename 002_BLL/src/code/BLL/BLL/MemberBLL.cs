@@ -882,6 +882,8 @@ namespace BLL
             rm.msg = "手机号不存在";
             return rm;
         }
+        // 会员接口 (天财 CRM) 地址: 配置 ScrmHost 可指向他处, 默认其地址
+        static readonly string scrmHost = System.Configuration.ConfigurationManager.AppSettings["ScrmHost"] ?? "https://scrm.wuuxiang.com";
         public static ReturnModel MemberOneByApi(int datas_index, ReturnModel rm, string store_id)
         {
             try
@@ -908,7 +910,7 @@ namespace BLL
                         ((Dictionary<string, object>)rm.data)["isapi"] = 1;
                         ((Dictionary<string, object>)rm.data)["memberclass_pic2"] = "";
                         ((Dictionary<string, object>)rm.data)["memberclass_name2"] = "";
-                        string url = "https://scrm.wuuxiang.com/crm7api/";
+                        string url = scrmHost + "/crm7api/";
                         string secret = api["api_secret"].ToString();
                         string appid = api["api_appid"].ToString();
                         NetHelper netHelper = new NetHelper();
@@ -1880,7 +1882,7 @@ namespace BLL
                             Dictionary<string, object> api = DALHelp.SelectOne(datas_index, "select top 1 api_company,api_store,api_appid,api_secret,api_attr from db_api with (nolock) where api_store=@api_store and api_type='会员接口' and api_code='tcsl' and api_appid<>'' and api_secret<>''", DBHelper.CreateParameter("api_store", DbType.Int32, op["member_store"]));
                             if (api.Count > 0)
                             {
-                                string url = "https://scrm.wuuxiang.com/crm7api/";
+                                string url = scrmHost + "/crm7api/";
                                 string secret = api["api_secret"].ToString();
                                 string appid = api["api_appid"].ToString();
                                 NetHelper netHelper = new NetHelper();
