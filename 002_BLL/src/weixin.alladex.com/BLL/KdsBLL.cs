@@ -415,7 +415,7 @@ namespace BLL
             {
                 return re;
             }
-            re.data = BLLHelp.SelectKey(datas_index, "cygoods_id", cygoods_id, "db_cygoods with (nolock) left join db_goods", "db_cygoods.*,db_goods.goods_idapi");
+            re.data = BLLHelp.SelectKey(datas_index, "cygoods_id", cygoods_id, "db_cygoods with (nolock) left join db_goods with (nolock) on goods_id=cygoods_goods", "db_cygoods.*,db_goods.goods_idapi");
             return re;
         }
         /// <summary>
