@@ -18,13 +18,12 @@ namespace Tests
         private const string Date = "2030-05-01";
 
         /// <summary>公司与门店 (同号, 有效期内), 其员工登录的会话 "S" + 门店号; 答员工号</summary>
-        private static int Store(int id, string set = "")
+        private static int Store(int id)
         {
             var p = DBHelper.CreateParameter("id", DbType.Int32, id);
             Dbn.ExecuteNonQuery("insert into db_company(company_id,company_name,company_isok,company_sign) values(@id,N'预订公司',1,N'公司签名')", p);
-            Dbn.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_tel,store_address,store_isok,store_ischeck,store_enddate,store_smsnumbe,store_shiduanset"
-                + set.Split('=')[0] + ") values(@id,@id,N'一号店','010-1234',N'某路1号',1,1,'2099-01-01',10,'09:00|11:00|10:00@11:00|14:00|12:00@14:00|17:00|15:00@17:00|21:00|18:00@21:00|23:59|22:00'"
-                + (set == "" ? "" : "," + set.Split('=')[1]) + ")", p);
+            Dbn.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_tel,store_address,store_isok,store_ischeck,store_enddate,store_smsnumbe,store_shiduanset) "
+                + "values(@id,@id,N'一号店','010-1234',N'某路1号',1,1,'2099-01-01',10,'09:00|11:00|10:00@11:00|14:00|12:00@14:00|17:00|15:00@17:00|21:00|18:00@21:00|23:59|22:00')", p);
             return Login(id, "S" + id, "销售甲");
         }
 
@@ -262,6 +261,69 @@ namespace Tests
             Assert.Equal(2, ids.Count);
             Assert.Equal("操作成功", YudingBLL.DangweiDeletes(Db, ids, "S1503").msg);
             Assert.Equal(Date, Convert.ToDateTime(Assert.Single((List<Dictionary<string, object>>)YudingBLL.DangweiPage(Db, 1, 10, new Dictionary<string, object> { { "dangwei_store", 1503 } }, "", "S1503").list)["dangwei_date"]).ToString("yyyy-MM-dd"));
+        }
+
+        [Fact]
+        public void Ydrizi_Shuadan_Hyddes_InsertPageSelectOneUpdateLookDelete_CallTodayMarksReservation()
+        {
+            int login = Store(1504);
+            int a1 = Area(1504, "E01", 6);
+            // 刷单检查: 门店开启 "当天来电", 接单人为销售 (class 2), 会员当天来过电
+            Dbn.ExecuteNonQuery("update db_store set store_shuadan=1 where store_id=1504;update db_login set login_class=2 where login_id=@l", DBHelper.CreateParameter("l", login));
+            int member = Convert.ToInt32(Dbn.ExecuteScalar("insert into db_member(member_company,member_store,member_code,member_name,member_sex) output inserted.member_id values(1504,1504,'13500135000',N'周八',N'先生')"));
+            Dbn.ExecuteNonQuery("insert into db_call(call_company,call_store,call_member,call_tel,call_adddate,call_statu) values(1504,1504,@m,'13500135000',@d,0)",
+                DBHelper.CreateParameter("m", member), DBHelper.CreateParameter("d", DbType.DateTime, DateTime.Now));
+            var yuding = Yuding(1504, login, a1.ToString(), "周八");
+            yuding["yuding_member"] = member;
+            int yd = Convert.ToInt32(YudingBLL.YudingInsert(Db, yuding, "1", "0", "S1504").attr);
+
+            // 预订日志: 新增订单 (type 1) 之外再记一条
+            var rz = new Dictionary<string, object> { { "ydrizi_company", 1504 }, { "ydrizi_store", 1504 }, { "ydrizi_login", login }, { "ydrizi_memo", "客户要求靠窗" }, { "ydrizi_islook", 0 }, { "ydrizi_yuding", yd }, { "ydrizi_duixian", 2 } };
+            Assert.Equal("操作成功", YudingBLL.YdriziInsert(Db, rz, "S1504").msg);
+            PageModel page = YudingBLL.YdriziPage(Db, 1, 10, new Dictionary<string, object> { { "ydrizi_store", 1504 } }, "order by ydrizi_id", "S1504");
+            var list = (List<Dictionary<string, object>>)page.list;
+            Assert.Equal(new[] { "新增订单 桌台(E01) 内部代订人(销售甲)", "客户要求靠窗" }, list.Select(r => r["ydrizi_memo"]));
+            Assert.Equal(new object[] { "周八", "E01", "销售甲" }, new[] { list[1]["yuding_username"], list[1]["yuding_areastr"], list[1]["login_name"] });
+            var no99 = new Dictionary<string, object> { { "ydrizi_store", 1504 }, { "ydrizi_type", "no99" }, { "keyfield", "ydrizi_memo" }, { "keyword", "靠窗" } };
+            int rid = Convert.ToInt32(Assert.Single((List<Dictionary<string, object>>)YudingBLL.YdriziSelect(Db, no99, "order by ydrizi_id desc", "S1504").list)["ydrizi_id"]);
+            Assert.Equal("操作成功", YudingBLL.YdriziUpdate(Db, new Dictionary<string, object> { { "ydrizi_id", rid }, { "ydrizi_memo", "客户要求靠窗位" } }, "S1504").msg);
+            Assert.Equal("客户要求靠窗位", ((Dictionary<string, object>)YudingBLL.YdriziOne(Db, rid).data)["ydrizi_memo"]);
+            Assert.Equal("操作成功", YudingBLL.YdriziLook(Db, "1504", "", "S1504").msg);
+            Assert.Equal("", YudingBLL.YdriziLook(Db, "1504", "", "S1504").msg); // 已无未读, 不答 "操作成功"
+            Assert.Equal(2, YudingBLL.YdriziPage(Db, 1, 10, new Dictionary<string, object> { { "ydrizi_store", 1504 }, { "ydrizi_islook", 1 } }, "", "S1504").count);
+            Assert.Equal("操作成功", YudingBLL.YdriziDelete(Db, rid, "S1504").msg);
+            Assert.Equal(1, YudingBLL.YdriziPage(Db, 1, 10, new Dictionary<string, object> { { "ydrizi_store", 1504 } }, "", "S1504").count);
+
+            // 刷单记录: 预订时记下的一条, 再加一条
+            var sd = new Dictionary<string, object> { { "shuadan_company", 1504 }, { "shuadan_store", 1504 }, { "shuadan_yuding", yd }, { "shuadan_type", 3 }, { "shuadan_memo", "内部代订人更改" } };
+            Assert.Equal("操作成功", YudingBLL.ShuadanInsert(Db, sd, "S1504").msg);
+            var sw = new Dictionary<string, object> { { "shuadan_store", 1504 }, { "count", "1" }, { "shuadan_islook", 0 } };
+            PageModel spage = YudingBLL.ShuadanPage(Db, 1, 10, sw, "order by shuadan_id", "S1504");
+            var slist = (List<Dictionary<string, object>>)spage.list;
+            Assert.Equal(new object[] { 1, "销售甲创建此订单，客户当天曾致电预订台", 3, "内部代订人更改" }, slist.SelectMany(r => new[] { Convert.ToInt32(r["shuadan_type"]), r["shuadan_memo"] }));
+            Assert.Equal(new object[] { "周八", "销售甲" }, new[] { slist[0]["yuding_username"], slist[0]["login_name"] });
+            int sid = Convert.ToInt32(slist[1]["shuadan_id"]);
+            Assert.Equal("操作成功", YudingBLL.ShuadanLook(Db, "", sid.ToString(), "S1504").msg);
+            var count = (Dictionary<string, object>)YudingBLL.ShuadanPage(Db, 1, 10, sw, "", "S1504").data;
+            Assert.Equal(new[] { 2, 1, 1 }, new[] { "numbe", "numbe1", "numbe0" }.Select(k => Convert.ToInt32(count[k])));
+            Assert.Equal("操作成功", YudingBLL.ShuadanUpdate(Db, new Dictionary<string, object> { { "shuadan_id", sid }, { "shuadan_memo", "已核实" } }, "S1504").msg);
+            Assert.Equal("已核实", ((Dictionary<string, object>)YudingBLL.ShuadanOne(Db, sid).data)["shuadan_memo"]);
+            sw = new Dictionary<string, object> { { "shuadan_store", 1504 }, { "shuadan_type", 3 } };
+            Assert.Equal(sid, Convert.ToInt32(Assert.Single((List<Dictionary<string, object>>)YudingBLL.ShuadanSelect(Db, sw, "order by shuadan_id", "S1504").list)["shuadan_id"]));
+            Assert.Equal("操作成功", YudingBLL.ShuadanDelete(Db, sid, "S1504").msg);
+            Assert.Equal(1, YudingBLL.ShuadanPage(Db, 1, 10, new Dictionary<string, object> { { "shuadan_store", 1504 } }, "", "S1504").count);
+
+            // 活跃度变化 (由会员活跃度计算写入): 按门店、活跃度查
+            foreach (int h in new[] { 2, 3 })
+            {
+                Dbn.ExecuteNonQuery("insert into db_hyddes(hyddes_company,hyddes_store,hyddes_member,hyddes_login1,hyddes_yuding,hyddes_huoyuedu,hyddes_huoyueduold,hyddes_adddate) values(1504,1504,@m,@l,@y,@h,1,@d)",
+                    DBHelper.CreateParameter("m", member), DBHelper.CreateParameter("l", login), DBHelper.CreateParameter("y", yd), DBHelper.CreateParameter("h", h), DBHelper.CreateParameter("d", DbType.DateTime, DateTime.Now));
+            }
+            var hw = new Dictionary<string, object> { { "hyddes_store", 1504 } };
+            Assert.Equal(2, YudingBLL.HyddesPage(Db, 1, 10, hw, "", "S1504").count);
+            hw["hyddes_huoyuedu"] = 3;
+            var hy = Assert.Single((List<Dictionary<string, object>>)YudingBLL.HyddesSelect(Db, hw, "order by hyddes_id", "S1504").list);
+            Assert.Equal(new object[] { "周八", "销售甲", "E01", "一号店" }, new[] { hy["member_name"], hy["login_name"], hy["yuding_areastr"], hy["store_name"] });
         }
     }
 }

@@ -40,7 +40,7 @@ namespace SqlServer
         // 按序的正则改写 (占位后的语句上)
         private static readonly (Regex, MatchEvaluator)[] rules = new (string, string)[]
         {
-            (@"\s*\bwith\s*\(\s*(?:nolock|holdlock)\s*\)", ""),
+            (@"\s*\bwith\s*\(\s*(?:nolock|holdlock)\s*\)", " "), // "with (nolock)where" 后的词不粘连
             (@"\[dbo\]\.|\bdbo\.", ""),
             (@"\b(?:non)?clustered\b\s*", ""),
             (@"\[(?:n(?=varchar|char|text))?(varchar|char|text|(?:tiny|small|big)?int|decimal|numeric|float|real|bit|datetime|date|time|money|image)\]", "$1"), // n 类型也用库的 utf8mb4
