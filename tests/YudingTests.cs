@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Linq;
 using BLL;
 using CyriFen;
+using Stubs;
 using Xunit;
 
 namespace Tests
@@ -324,6 +326,55 @@ namespace Tests
             hw["hyddes_huoyuedu"] = 3;
             var hy = Assert.Single((List<Dictionary<string, object>>)YudingBLL.HyddesSelect(Db, hw, "order by hyddes_id", "S1504").list);
             Assert.Equal(new object[] { "周八", "销售甲", "E01", "一号店" }, new[] { hy["member_name"], hy["login_name"], hy["yuding_areastr"], hy["store_name"] });
+        }
+
+        [Fact]
+        public void YudingSms_TemplateFilled_SentThroughProviderOnInsertAndCancel_WrongTelNotSent_WxText()
+        {
+            int login = Store(1505);
+            // 门店签名与预订、取消模板; 代订人为销售 (class 2) 时另附代订人一行
+            Dbn.ExecuteNonQuery("update db_store set store_sign=N'一号店',store_yudingmsg=@m1,store_yudingmsg0=@m0,store_yudingmsg2=@m2 where store_id=1505;update db_login set login_class=2,login_code='13912345678' where login_id=@l",
+                DBHelper.CreateParameter("m1", "#某先生/女士#您好，已为您预订#公历日期(带年份)##午餐/晚餐##开餐时间# #区域(桌台)# #人数#人，#门店名称#(#门店地址#)"),
+                DBHelper.CreateParameter("m0", "代订人#代订人姓名# #代订人电话#"), DBHelper.CreateParameter("m2", "#姓名##性别#，您#公历日期#的预订已取消"), DBHelper.CreateParameter("l", login));
+            int cate = Convert.ToInt32(Dbn.ExecuteScalar("insert into db_areacate(areacate_company,areacate_store,areacate_name) output inserted.areacate_id values(1505,1505,N'二楼')"));
+            int a1 = Area(1505, "牡丹厅", 12);
+            Dbn.ExecuteNonQuery("update db_area set area_cate=@c where area_id=@a", DBHelper.CreateParameter("c", cate), DBHelper.CreateParameter("a", a1));
+            int member = Convert.ToInt32(Dbn.ExecuteScalar("insert into db_member(member_company,member_store,member_code,member_name,member_sex) output inserted.member_id values(1505,1505,'13800138000',N'吴九',N'先生')"));
+            var yuding = Yuding(1505, login, a1.ToString(), "吴九");
+            yuding["yuding_member"] = member;
+            string text = "吴先生您好，已为您预订2030年5月1日晚餐18:00 二楼(牡丹厅) 8人，一号店(某路1号)";
+
+            var accounts = new Dictionary<string, string> { { "YOUR_USERNAME_2", "YOUR_PASSWORD_2" } };
+            using (var server = new SmsServer(ConfigurationManager.AppSettings["SmsZthyHost"] + "/", accounts))
+            {
+                // 调用方选 "发短信" (smsaction 2) 下单: 通知预订人
+                int yd = Convert.ToInt32(YudingBLL.YudingInsert(Db, yuding, "2", "0", "S1505").attr);
+                var m = Assert.Single(server.Received);
+                Assert.Equal(new[] { "13800138000", "【一号店】" + text + "\r\n代订人销售甲 13912345678" }, new[] { m.Mobile, m.Content });
+                var sms = Row("select sms_store,sms_tel,sms_statu,sms_bizid,sms_msg from db_sms where sms_store=1505");
+                Assert.Equal(new object[] { 1, m.MsgId, m.Content }, new[] { Convert.ToInt32(sms["sms_statu"]), sms["sms_bizid"], sms["sms_msg"] });
+                Assert.Equal(8, Convert.ToInt32(Row("select store_smsnumbe from db_store where store_id=1505")["store_smsnumbe"])); // 超 70 字, 计 2 条
+                Assert.Equal(1, Convert.ToInt32(Row("select yuding_smsnum from db_yuding where yuding_id=@p0", yd)["yuding_smsnum"]));
+                Assert.Equal("发送短信", Row("select ydrizi_memo from db_ydrizi where ydrizi_yuding=@p0 and ydrizi_type=99", yd)["ydrizi_memo"]);
+                var one = (Dictionary<string, object>)YudingBLL.YudingOne(Db, yd, "S1505").data;
+                Assert.Equal(text, YudingBLL.GetYudingSms(Db, "1505", "1505", "", Dbn.ExecuteScalar("select store_yudingmsg from db_store where store_id=1505"), one).msg);
+
+                // 撤单并通知: 取消模板
+                Assert.Equal("操作成功", YudingBLL.YudingUpdate(Db, new Dictionary<string, object> { { "yuding_id", yd }, { "yuding_statu", -1 } }, "", "2", "2", "S1505").msg);
+                Assert.Equal("【一号店】吴九先生，您2030年5月1日的预订已取消", server.Received[1].Content);
+
+                // 号码不对: 不发
+                one["yuding_usertel"] = "1380013800";
+                Assert.Equal("发送失败", YudingBLL.SendYudingSms(Db, one, 1, "S1505").msg);
+                Assert.Equal(2, server.Received.Count);
+
+                // 微信分享的预订文字 (不经短信): 同一模板, 分享图取系统网址
+                Dbn.ExecuteNonQuery("insert into db_config(config_id,config_website) select 1,'http://kds.example' from (select 1 as x) t where not exists (select 1 from db_config where config_id=1)");
+                string site = SqlDao.ConfigDao.ConfigOne(Db, false)["config_website"].ToString();
+                ReturnModel wx = YudingBLL.GetYudingSmsWx(Db, yd.ToString(), 1, "S1505");
+                Assert.Equal(new[] { text + "\r\n代订人销售甲 13912345678", site + "/Images/sharepic.jpg" }, new[] { wx.msg, wx.attr });
+                Assert.Equal(2, server.Received.Count);
+            }
         }
     }
 }
