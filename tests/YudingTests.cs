@@ -138,6 +138,7 @@ namespace Tests
             PageModel page = YudingBLL.AreaLockPage(Db, 1, 5, where, "order by arealock_id", "", "S1501");
             Assert.Equal(8, page.count);
             Assert.Equal(5, ((List<Dictionary<string, object>>)page.list).Count);
+            Assert.Equal(3, ((List<Dictionary<string, object>>)YudingBLL.AreaLockPage(Db, 2, 5, where, "order by arealock_id", "", "S1501").list).Count);
             Assert.Equal("锁台 B01,B02 " + Date + "到2030-05-02 午餐,晚餐 APP端", Row("select rizi_memo from db_rizi where rizi_store=1501 and rizi_class=N'锁台'")["rizi_memo"]);
             where["arealock_area"] = a2;
             where["arealock_shiduan"] = "晚餐";
@@ -152,7 +153,7 @@ namespace Tests
             Assert.Equal(4, YudingBLL.AreaLockPage(Db, 1, 10, new Dictionary<string, object> { { "arealock_store", 1501 } }, "", "", "S1501").count);
 
             // 桌台锁: 甲锁住, 乙不能动; 甲放开后, 手机开台遇已预订的桌台也不能锁
-            int login2 = Login(1501, "S1501b", "销售乙");
+            Login(1501, "S1501b", "销售乙");
             var areas = new List<string> { a1.ToString() };
             Assert.Equal("操作成功", YudingBLL.LLockLock(Db, "1501", "1501", areas, Date, "晚餐", "", "", "", "1", "S1501", 0).msg);
             ReturnModel held = YudingBLL.LLockLock(Db, "1501", "1501", areas, Date, "晚餐", "", "", "", "1", "S1501b", 0);
@@ -203,7 +204,8 @@ namespace Tests
             // 跟进: 预订上计数; 对消息的跟进使消息可看
             int msg = Convert.ToInt32(Dbn.ExecuteScalar("insert into db_msg(msg_company,msg_store,msg_member,msg_content,msg_canlook) output inserted.msg_id values(1502,1502,@m,N'生日提醒',0)", DBHelper.CreateParameter("m", member)));
             var g1 = new Dictionary<string, object> { { "genjin_company", 1502 }, { "genjin_store", 1502 }, { "genjin_login", login }, { "genjin_member", member }, { "genjin_yuding", yd }, { "genjin_memo", "确认菜单" } };
-            Assert.Equal(new object[] { "操作成功", "-1" }, new[] { YudingBLL.GenjinInsert(Db, g1, "S1502") }.SelectMany(r => new[] { r.msg, r.attr }));
+            ReturnModel gr = YudingBLL.GenjinInsert(Db, g1, "S1502");
+            Assert.Equal(new[] { "操作成功", "-1" }, new[] { gr.msg, gr.attr });
             var g2 = new Dictionary<string, object> { { "genjin_company", 1502 }, { "genjin_store", 1502 }, { "genjin_login", login }, { "genjin_member", member }, { "genjin_msg", msg }, { "genjin_memo", "已祝福" } };
             Assert.Equal("1", YudingBLL.GenjinInsert(Db, g2, "S1502").attr);
             Assert.Equal(1, Convert.ToInt32(Row("select msg_canlook from db_msg where msg_id=@p0", msg)["msg_canlook"]));
