@@ -67,7 +67,7 @@ namespace BLL
                 return rm;
             }
 
-            int juansnum = Convert.ToInt16(CyriFen.DBHelper.DBNList[datas_index].ExecuteNonQuery(
+            int juansnum = Convert.ToInt16(CyriFen.DBHelper.DBNList[datas_index].ExecuteScalar(
                 "select count(*) from db_juanstock where juanstock_orderfrom=@juanstock_orderfrom and (juanstock_statu>0 or juanstock_member<>@member_id)",
                 new IDbDataParameter[] {
                 CyriFen.DBHelper.CreateParameter("member_id", DbType.Int32, member["member_id"]),

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using BLL;
+using CyriFen;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>业务层: 订单与售后、结算与日结、优惠券库存 (公司/门店号 1550-1569)</summary>
+    public class OrderTests
+    {
+        internal static int Db => BllDb.Index;
+
+        internal static IDbDataParameter P(string name, object value) => DBHelper.CreateParameter(name, value);
+
+        /// <summary>公司与其门店 (同号), 门店管理员的登录会话 "S" + 号</summary>
+        internal static string Shop(int id)
+        {
+            var db = DBHelper.DBNList[Db];
+            db.ExecuteNonQuery("insert into db_company(company_id,company_name,company_pinpai,company_isok) values(@c,N'测试公司',N'品牌',1)", P("c", id));
+            db.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_ischeck,store_enddate) values(@c,@c,N'一号店',1,1,@d)", P("c", id), P("d", DateTime.Today.AddYears(1)));
+            db.ExecuteNonQuery("insert into db_login(login_company,login_store1,login_code,login_name,login_isok,login_adminsuper,login_sessionid) values(@c,@c,'admin',N'收银',1,1,@s)", P("c", id), P("s", "S" + id));
+            return "S" + id;
+        }
+
+        /// <summary>门店的会员, 返回 member_id</summary>
+        internal static int Member(int shop, string code, decimal money, decimal piaoke = 0)
+        {
+            var info = new Dictionary<string, object> { { "member_company", shop }, { "member_store", shop }, { "member_code", code }, { "member_name", "会员" + code.Substring(7) },
+                { "member_isok", 1 }, { "member_money", money }, { "member_moneypiaoke", piaoke }, { "member_adddate", DateTime.Now } };
+            return Convert.ToInt32(DALHelp.Insert(Db, info, "db_member", "member_id"));
+        }
+
+        internal static Dictionary<string, object> Row(string table, string key, object id) => DALHelp.SelectKey(Db, key, id, table, "*");
+
+        private static Dictionary<string, object> Order(int shop, int member, params object[] kv)
+        {
+            var info = new Dictionary<string, object> { { "order_company", shop }, { "order_store", shop }, { "order_member", member } };
+            for (int i = 0; i < kv.Length; i += 2)
+            {
+                info[(string)kv[i]] = kv[i + 1];
+            }
+            return info;
+        }
+
+        [Fact]
+        public void SellSave_OrderOnePageSelect_SellAfterReverses()
+        {
+            string sid = Shop(1550);
+            int m = Member(1550, "13915500001", 100);
+            ReturnModel r = OrderBLL.SellSave(Db, Order(1550, m, "order_money", 80, "order_moneyf", 50, "order_xjf", 30, "order_xjtype", "现金"), new List<Dictionary<string, object>>(), sid);
+            Assert.Equal("操作成功", r.msg);
+            int id = Convert.ToInt32(r.data["order_id"]);
+            // 多笔支付: 主单 + 每种支付一行 (order_xjflg -1, 列表不计)
+            var pays = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "xjtype", "微信" }, { "money", 12 } }, new Dictionary<string, object> { { "xjtype", "现金" }, { "money", 8 } } };
+            Assert.Equal(0, OrderBLL.SellSave(Db, Order(1550, m, "order_money", 20, "order_xjf", 20), pays, sid).code);
+            Assert.Equal(50m, Convert.ToDecimal(Row("db_member", "member_id", m)["member_money"]));
+
+            var one = OrderBLL.OrderOne(Db, id, "").data;
+            Assert.Equal(1, Convert.ToInt32(one["order_type"]));
+            Assert.Equal(50m, Convert.ToDecimal(one["order_moneyf"]));
+            Assert.Equal(50m, Convert.ToDecimal(one["order_moneyy"]));
+            PageModel page = OrderBLL.OrderPage(Db, 1, 10, new Dictionary<string, object> { { "order_company", 1550 } }, "order by order_id", sid);
+            Assert.Equal(2, page.count);
+            Assert.Equal("50.00", page.data["order_xjf"]);
+            Assert.Equal("50.00", page.data["order_moneyf"]);
+            Assert.Equal("会员0001", page.list[0]["member_name"]);
+            var sel = OrderBLL.OrderSelect(Db, new Dictionary<string, object> { { "order_member", m }, { "order_xjtype", "no" } }, "order by order_id", "", "", sid).list;
+            Assert.Equal(4, sel.Count);
+
+            // 撤销: 反向单 (order_idfrom 为原单), 余额退回; 再撤一次不许
+            Assert.Equal("操作成功", OrderBLL.SellAfter(Db, id.ToString(), sid).msg);
+            var back = OrderBLL.OrderOneFrom(Db, id).data;
+            Assert.Equal(-50m, Convert.ToDecimal(back["order_moneyf"]));
+            Assert.Equal(1, Convert.ToInt32(back["order_isafter"]));
+            Assert.Equal("13915500001", back["member_code"]);
+            Assert.Equal(3, Convert.ToInt32(OrderBLL.OrderOne(Db, id, "").data["order_statu"]));
+            Assert.Equal(100m, Convert.ToDecimal(Row("db_member", "member_id", m)["member_money"]));
+            Assert.Equal("当前订单状态不允许撤销，操作失败", OrderBLL.SellAfter(Db, id.ToString(), sid).msg);
+            Assert.Equal("没有任何数据，操作失败", OrderBLL.SellSave(Db, Order(1550, m), new List<Dictionary<string, object>>(), sid).msg);
+        }
+
+        [Fact]
+        public void MoneySaveMoveSave_AfterReverses_MoneyAfterNeedsTheBalance()
+        {
+            string sid = Shop(1551);
+            int m = Member(1551, "13915510001", 0);
+            // 充值 100 送 20
+            ReturnModel r = OrderBLL.MoneySave(Db, Order(1551, m, "order_money", 120, "order_moneys", 100, "order_moneysongs", 20, "order_xjtype", "现金"),
+                new List<Dictionary<string, object>>(), new List<Dictionary<string, object>>(), sid);
+            Assert.Equal("操作成功", r.msg);
+            int id = Convert.ToInt32(r.data["order_id"]);
+            var mem = Row("db_member", "member_id", m);
+            Assert.Equal(100m, Convert.ToDecimal(mem["member_money"]));
+            Assert.Equal(20m, Convert.ToDecimal(mem["member_moneysong"]));
+            Assert.Equal(1, Convert.ToInt32(Row("db_order", "order_id", id)["order_isfirstmoney"]));
+
+            // 移动端存入 30 (order_type 4), 撤销后扣回
+            r = OrderBLL.MoveSave(Db, Order(1551, m, "member_class2", "0", "order_money", 30, "order_moneys", 30), sid);
+            Assert.Equal("操作成功", r.msg);
+            Assert.Equal(4, Convert.ToInt32(r.data["order_type"]));
+            Assert.Equal(130m, Convert.ToDecimal(Row("db_member", "member_id", m)["member_money"]));
+            Assert.Equal("操作成功", OrderBLL.MoveAfter(Db, r.data["order_id"].ToString(), sid).msg);
+            Assert.Equal(100m, Convert.ToDecimal(Row("db_member", "member_id", m)["member_money"]));
+            Assert.Equal(-30m, Convert.ToDecimal(OrderBLL.OrderOneFrom(Db, Convert.ToInt32(r.data["order_id"])).data["order_moneys"]));
+
+            // 花掉一部分后不能撤销充值; 退回消费后可以
+            r = OrderBLL.SellSave(Db, Order(1551, m, "order_money", 60, "order_moneyf", 60), new List<Dictionary<string, object>>(), sid);
+            Assert.Equal("余额不足，操作失败", OrderBLL.MoneyAfter(Db, id.ToString(), sid).msg);
+            Assert.Equal(0, OrderBLL.SellAfter(Db, r.data["order_id"].ToString(), sid).code);
+            r = OrderBLL.MoneyAfter(Db, id.ToString(), sid);
+            Assert.Equal("操作成功", r.msg);
+            Assert.Equal(-100m, Convert.ToDecimal(r.data["order_moneys"]));
+            mem = Row("db_member", "member_id", m);
+            Assert.Equal(0m, Convert.ToDecimal(mem["member_money"]));
+            Assert.Equal(0m, Convert.ToDecimal(mem["member_moneysong"]));
+        }
+
+        [Fact]
+        public void HebingSavePiaoSave_AfterReverses()
+        {
+            string sid = Shop(1552);
+            int to = Member(1552, "13915520001", 10), from = Member(1552, "13915520002", 50);
+            int juan = Convert.ToInt32(DALHelp.Insert(Db, new Dictionary<string, object> { { "juan_company", 1552 }, { "juan_name", "十元券" }, { "juan_money", 10 }, { "juan_isok", 1 } }, "db_juan", "juan_id"));
+            var stock = new Dictionary<string, object> { { "juanstock_company", 1552 }, { "juanstock_store", 1552 }, { "juanstock_member", from }, { "juanstock_juan", juan }, { "juanstock_number", 2 } };
+            Assert.Equal(0, OrderBLL.JuanStockInsert(Db, stock).code);
+
+            // 合并: 转出方的余额与券归转入方; 撤销后各回原处
+            ReturnModel r = OrderBLL.HebingSave(Db, Order(1552, to, "order_member_hebing", from), sid);
+            Assert.Equal("操作成功", r.msg);
+            string oid = r.data["order_id"].ToString();
+            Assert.Equal(50m, Convert.ToDecimal(r.data["order_moneys"]));
+            Assert.Equal(-50m, Convert.ToDecimal(r.data2["order_moneys"]));
+            Assert.Equal(60m, Convert.ToDecimal(Row("db_member", "member_id", to)["member_money"]));
+            Assert.Equal(0m, Convert.ToDecimal(Row("db_member", "member_id", from)["member_money"]));
+            var juans = new Dictionary<string, object> { { "juanstock_member", to } };
+            Assert.Equal(2, OrderBLL.JuanStockSelect(Db, juans, "order by juanstock_id", sid).list.Count);
+            r = OrderBLL.HebingAfter(Db, oid, sid);
+            Assert.Equal("操作成功", r.msg);
+            Assert.Equal(10m, Convert.ToDecimal(Row("db_member", "member_id", to)["member_money"]));
+            Assert.Equal(50m, Convert.ToDecimal(Row("db_member", "member_id", from)["member_money"]));
+            Assert.Empty(OrderBLL.JuanStockSelect(Db, juans, "order by juanstock_id", sid).list);
+            Assert.Equal(2, Convert.ToInt32(Row("db_member", "member_id", from)["member_juannumber"]));
+
+            // 转入的券用过一张后不能撤销合并
+            oid = OrderBLL.HebingSave(Db, Order(1552, to, "order_member_hebing", from), sid).data["order_id"].ToString();
+            Assert.Equal(0, OrderBLL.JuanStockUse(Db, Convert.ToInt32(OrderBLL.JuanStockSelect(Db, juans, "order by juanstock_id", sid).list[0]["juanstock_id"]), sid).code);
+            Assert.Equal("转出的优惠券有被使用过，无法撤销", OrderBLL.HebingAfter(Db, oid, sid).msg);
+
+            // 开票: 可开票额减少, 撤销后恢复; 超出可开票额不许
+            int p = Member(1552, "13915520003", 0, 100);
+            r = OrderBLL.PiaoSave(Db, Order(1552, p, "order_fapiao", 60), sid);
+            Assert.Equal("操作成功", r.msg);
+            Assert.Equal(3, Convert.ToInt32(r.data["order_type"]));
+            var mem = Row("db_member", "member_id", p);
+            Assert.Equal(40m, Convert.ToDecimal(mem["member_moneypiaoke"]));
+            Assert.Equal(60m, Convert.ToDecimal(mem["member_moneypiao"]));
+            Assert.Equal("可开票金额不足，操作失败", OrderBLL.PiaoSave(Db, Order(1552, p, "order_fapiao", 60), sid).msg);
+            Assert.Equal("操作成功", OrderBLL.PiaoAfter(Db, r.data["order_id"].ToString(), sid).msg);
+            Assert.Equal(100m, Convert.ToDecimal(Row("db_member", "member_id", p)["member_moneypiaoke"]));
+        }
+    }
+}
