@@ -1718,7 +1718,7 @@ CREATE TABLE [dbo].[db_order](
   [order_moneybegin][decimal] (18, 2) NULL DEFAULT 0,
   [order_bianhao][varchar] (50) NULL DEFAULT '',
   [order_isline][smallint] NULL DEFAULT 0,
-  [order_xjflg][decimal] (18, 2) NULL DEFAULT 0,
+  [order_xjflg][smallint] NULL DEFAULT 0,
   [order_xjparent][int] NULL DEFAULT 0,
   [order_ido][varchar] (100) NULL DEFAULT '',
   [order_machine][int] NULL DEFAULT 0,

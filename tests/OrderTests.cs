@@ -118,6 +118,78 @@ namespace Tests
         }
 
         [Fact]
+        public void RijieJiesuan_GatherTheDaysOrders_SaveOnePageUpdateDelete()
+        {
+            string sid = Shop(1553);
+            var db = DBHelper.DBNList[Db];
+            db.ExecuteNonQuery("insert into db_paytype(paytype_company,paytype_name,paytype_order,paytype_isok) values(1553,N'现金',2,1),(1553,N'微信',1,1)");
+            int m = Member(1553, "13915530001", 0);
+            var none = new List<Dictionary<string, object>>();
+            Assert.Equal(0, OrderBLL.MoneySave(Db, Order(1553, m, "order_money", 100, "order_moneys", 100, "order_xjtype", "现金"), none, none, sid).code);
+            Assert.Equal(0, OrderBLL.SellSave(Db, Order(1553, m, "order_money", 50, "order_moneyf", 30, "order_xjf", 20, "order_xjtype", "微信"), none, sid).code);
+            // 现金 10 + 微信 5 付的一单, 撤销
+            var pays = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "xjtype", "现金" }, { "money", 10 } }, new Dictionary<string, object> { { "xjtype", "微信" }, { "money", 5 } } };
+            string back = OrderBLL.SellSave(Db, Order(1553, m, "order_money", 15, "order_xjf", 15), pays, sid).data["order_id"].ToString();
+            Assert.Equal(0, OrderBLL.SellAfter(Db, back, sid).code);
+
+            // 当日订单汇总: 充值、储值消费、按支付方式的现金消费与退回、撤销
+            var day = new Dictionary<string, object> { { "order_company", 1553 }, { "order_store", 1553 }, { "order_xjtype", "no" }, { "startdate", DateTime.Today }, { "enddate", DateTime.Today.AddDays(1) } };
+            var rj = OrderBLL.RijieOrderSelect(Db, day, "order by rijie_num", sid).list[0];
+            Assert.Equal(1, Convert.ToInt32(rj["rijie_moneysnum"]));
+            Assert.Equal(100m, Convert.ToDecimal(rj["rijie_moneys_1"]));
+            Assert.Equal(30m, Convert.ToDecimal(rj["rijie_moneyf"]));
+            Assert.Equal(10m, Convert.ToDecimal(rj["rijie_xjf_1"]));
+            Assert.Equal(25m, Convert.ToDecimal(rj["rijie_xjf_2"]));
+            Assert.Equal(-10m, Convert.ToDecimal(rj["rijie_xjf2_1"]));
+            Assert.Equal(-5m, Convert.ToDecimal(rj["rijie_xjf2_2"]));
+            Assert.Equal(65m, Convert.ToDecimal(rj["rijie_moneyfz"]));
+            Assert.Equal(1, Convert.ToInt32(rj["rijie_moneyfznum2"]));
+            Assert.Equal(-15m, Convert.ToDecimal(rj["rijie_moneyfz2"]));
+            Assert.Equal(1, Convert.ToInt32(rj["rijie_member"]));
+            var js = OrderBLL.JiesuanOrderSelect(Db, day, "order by jiesuan_moneysnum", sid).list[0];
+            Assert.Equal(100m, Convert.ToDecimal(js["jiesuan_moneys"]));
+            Assert.Equal(-10m, Convert.ToDecimal(js["jiesuan_xjf2_1"]));
+
+            // 结算: 存两次, 按门店列出与合计, 读一条, 改
+            var info = new Dictionary<string, object> { { "jiesuan_company", 1553 }, { "jiesuan_store", 1553 }, { "jiesuan_startdate", DateTime.Today }, { "jiesuan_enddate", DateTime.Today.AddDays(1) },
+                { "jiesuan_moneysnum", js["jiesuan_moneysnum"] }, { "jiesuan_moneys", js["jiesuan_moneys"] }, { "jiesuan_moneyf", js["jiesuan_moneyf"] } };
+            Assert.Equal("操作成功", OrderBLL.JiesuanInsert(Db, info, sid).msg);
+            info["jiesuan_startdate"] = DateTime.Today.AddDays(-1);
+            info["jiesuan_enddate"] = DateTime.Today;
+            Assert.Equal("操作成功", OrderBLL.JiesuanInsert(Db, info, sid).msg);
+            Assert.Equal("请先登录1", OrderBLL.JiesuanInsert(Db, info, "").msg);
+            var store = new Dictionary<string, object> { { "jiesuan_store", 1553 } };
+            PageModel jp = OrderBLL.JiesuanPage(Db, 1, 10, store, "order by jiesuan_enddate desc", sid);
+            Assert.Equal(2, jp.count);
+            Assert.Equal("200.00", jp.data["jiesuan_moneys"]);
+            Assert.Equal("一号店", jp.list[0]["store_name"]);
+            int jid = Convert.ToInt32(jp.list[0]["jiesuan_id"]);
+            Assert.Equal(2, OrderBLL.JiesuanSelect(Db, store, "order by jiesuan_id", sid).list.Count);
+            Assert.Equal(0, OrderBLL.JiesuanUpdate(Db, new Dictionary<string, object> { { "jiesuan_id", jid }, { "jiesuan_uploadnum", 3 } }, sid).code);
+            Assert.Equal(3, Convert.ToInt32(OrderBLL.JiesuanOne(Db, jid).data["jiesuan_uploadnum"]));
+
+            // 日结: 存两天, 列出与合计, 改, 删
+            foreach (int d in new[] { 0, -1 })
+            {
+                var rijie = new Dictionary<string, object> { { "rijie_company", 1553 }, { "rijie_store", 1553 }, { "rijie_date", DateTime.Today.AddDays(d) },
+                    { "rijie_moneysnum", rj["rijie_moneysnum"] }, { "rijie_moneys", rj["rijie_moneys"] }, { "rijie_moneyfz", rj["rijie_moneyfz"] } };
+                Assert.Equal("操作成功", OrderBLL.RijieInsert(Db, rijie, sid).msg);
+            }
+            Assert.Equal("请先登录1", OrderBLL.RijieInsert(Db, new Dictionary<string, object>(), "").msg);
+            var rstore = new Dictionary<string, object> { { "rijie_store", 1553 }, { "startdate", DateTime.Today.AddDays(-1) } };
+            PageModel rp = OrderBLL.RijiePage(Db, 1, 10, rstore, "order by rijie_date desc", sid);
+            Assert.Equal(2, rp.count);
+            Assert.Equal("130.00", rp.data["rijie_moneyfz"]);
+            int rid = Convert.ToInt32(rp.list[0]["rijie_id"]);
+            Assert.Equal(DateTime.Today, Convert.ToDateTime(OrderBLL.RijieOne(Db, rid).data["rijie_date"]));
+            Assert.Equal(0, OrderBLL.RijieUpdate(Db, new Dictionary<string, object> { { "rijie_id", rid }, { "rijie_company", 1553 }, { "rijie_store", 1553 }, { "rijie_date", DateTime.Today }, { "rijie_kaitai", 7 } }, sid).code);
+            Assert.Equal(7, Convert.ToInt32(OrderBLL.RijieSelect(Db, rstore, "order by rijie_date desc", sid).list[0]["rijie_kaitai"]));
+            Assert.Equal(0, OrderBLL.RijieDelete(Db, rid.ToString(), sid).code);
+            Assert.Single(OrderBLL.RijieSelect(Db, rstore, "order by rijie_date desc", sid).list);
+            Assert.Contains("删除门店日结", db.ExecuteScalar("select max(rizi_memo) from db_rizi where rizi_company=1553 and rizi_memo like N'删除%'"));
+        }
+
+        [Fact]
         public void HebingSavePiaoSave_AfterReverses()
         {
             string sid = Shop(1552);

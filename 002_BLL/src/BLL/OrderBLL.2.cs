@@ -304,7 +304,7 @@ namespace BLL
                         dicdatas0["order_moneyy"] = dicMember["member_money"];
                         dicdatas0["order_moneysongy"] = dicMember["member_moneysong"];
                         dicdatas0["order_pointy"] = dicMember["member_point"];
-                        dicdatas0["order_type"] = 2;
+                        dicdatas0["order_type"] = 1;
                         dicdatas0["order_isafter"] = 1;
                         dicdatas0["order_statu"] = 3;
                         dicdatas0["order_company"] = item["order_company"];
