@@ -190,6 +190,66 @@ namespace Tests
         }
 
         [Fact]
+        public void JuanStock_InsertPageUseGiveDelete_JuansInsertFromGoods_CreateJuanstockInfoFromRule()
+        {
+            string sid = Shop(1554);
+            int a = Member(1554, "13915540001", 0), b = Member(1554, "13915540002", 0);
+            int juan = Convert.ToInt32(DALHelp.Insert(Db, new Dictionary<string, object> { { "juan_company", 1554 }, { "juan_name", "十元券" }, { "juan_money", 10 }, { "juan_isok", 1 } }, "db_juan", "juan_id"));
+            var stock = new Dictionary<string, object> { { "juanstock_company", 1554 }, { "juanstock_store", 1554 }, { "juanstock_member", a }, { "juanstock_juan", juan }, { "juanstock_number", 3 },
+                { "juanstock_stores", ",1554," }, { "juanstock_startdate", DateTime.Today }, { "juanstock_enddate", DateTime.Today.AddDays(30) } };
+            Assert.Equal("操作成功", OrderBLL.JuanStockInsert(Db, stock, 0, 0, sid).msg);
+            Assert.Equal(3, Convert.ToInt32(Row("db_member", "member_id", a)["member_juannumber"]));
+            int frozen = Member(1554, "13915540003", 0);
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_member set member_isok=0 where member_id=@m", P("m", frozen));
+            stock["juanstock_member"] = frozen;
+            stock["juanstock_number"] = 1;
+            Assert.Equal("会员已冻结，操作失败", OrderBLL.JuanStockInsert(Db, stock, 0, 0, sid).msg);
+
+            // 分页: 每页 2 张, 第 2 页 1 张; 合计券面额
+            var mine = new Dictionary<string, object> { { "juanstock_member", a }, { "juanstock_stores", 1554 } };
+            PageModel page = OrderBLL.JuanStockPage(Db, 1, 2, mine, "order by juanstock_id", sid);
+            Assert.Equal(3, page.count);
+            Assert.Equal(2, page.list.Count);
+            Assert.Equal("30.00", page.data["juan_money"]);
+            Assert.Equal("一号店", page.list[0]["juanstock_storestr"]);
+            var page2 = OrderBLL.JuanStockPage(Db, 2, 2, mine, "order by juanstock_id", sid).list;
+            Assert.Single(page2);
+            int[] ids = { Convert.ToInt32(page.list[0]["juanstock_id"]), Convert.ToInt32(page.list[1]["juanstock_id"]), Convert.ToInt32(page2[0]["juanstock_id"]) };
+
+            // 核销一张, 送出一张, 作废一张; 各自不能再来
+            Assert.Equal("操作成功", OrderBLL.JuanStockUse(Db, ids[0], sid).msg);
+            Assert.Equal(2, Convert.ToInt32(OrderBLL.JuanStockOne(Db, ids[0]).data["juanstock_statu"]));
+            Assert.Equal("当前状态不能核销", OrderBLL.JuanStockUse(Db, ids[0], sid).msg);
+            Assert.Equal("优惠券领取成功", OrderBLL.JuanStockSong(Db, ids[1], b.ToString()).msg);
+            Assert.Equal("领取失败，优惠券已被领取", OrderBLL.JuanStockSong(Db, ids[1], a.ToString()).msg);
+            Assert.Equal(a, Convert.ToInt32(OrderBLL.JuanStockOne(Db, ids[1]).data["juanstock_memberfrom"]));
+            Assert.Equal("操作成功", OrderBLL.JuanStockDelete(Db, ids[2], sid).msg);
+            Assert.Equal(4, Convert.ToInt32(OrderBLL.JuanStockOne(Db, ids[2]).data["juanstock_statu"]));
+            Assert.Equal("当前状态不能作废", OrderBLL.JuanStockDelete(Db, ids[0], sid).msg);
+            Assert.Equal(0, Convert.ToInt32(Row("db_member", "member_id", a)["member_juannumber"]));
+            Assert.Equal(1, Convert.ToInt32(Row("db_member", "member_id", b)["member_juannumber"]));
+
+            // 券包商品: 每份 2 张, 买 2 份
+            int goods = Convert.ToInt32(DALHelp.Insert(Db, new Dictionary<string, object> { { "goods_company", 1554 }, { "goods_name", "券包" }, { "goods_type", 9 } }, "db_goods", "goods_id"));
+            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_acjuan(acjuan_company,acjuan_goods,acjuan_juan,acjuan_numbermember,acjuan_tian,acjuan_stores) values(1554,@g,@j,2,30,'')", P("g", goods), P("j", juan));
+            var buy = new Dictionary<string, object> { { "juanstock_company", 1554 }, { "juanstock_store", 1554 }, { "juanstock_member", b }, { "juanstock_goods", goods }, { "juanstock_login", 0 }, { "juanstock_memo2", "" }, { "number", 2 } };
+            Assert.Equal("操作成功", OrderBLL.JuansInsert(Db, buy, sid).msg);
+            var got = OrderBLL.JuanStockSelect(Db, new Dictionary<string, object> { { "juanstock_goods", goods } }, "order by juanstock_id", sid).list;
+            Assert.Equal(4, got.Count);
+            Assert.Equal(DateTime.Today.AddDays(29), Convert.ToDateTime(got[0]["juanstock_enddate"]));
+            Assert.Equal(5, Convert.ToInt32(Row("db_member", "member_id", b)["member_juannumber"]));
+
+            // 活动规则的券: 待发的券行与通知用的名称、到期日
+            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_acjuan(acjuan_company,acjuan_rule,acjuan_juan,acjuan_numbermember,acjuan_tian,acjuan_tianyanhou,acjuan_stores) values(1554,15541,@j,1,7,1,''),(1554,15541,@j,2,7,0,'')", P("j", juan));
+            ReturnModel info = OrderBLL.CreateJuanstockInfo(Db, "1554", "0", "15541");
+            Assert.Equal(2, info.list.Count);
+            Assert.Equal(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), info.list[0]["juanstock_startdate"]);
+            Assert.Equal(2, Convert.ToInt32(info.list[1]["juanstock_number"]));
+            Assert.Equal("十元券1张等", info.data["keyword1"]);
+            Assert.Equal(DateTime.Today.AddDays(7).ToString("yyyy-MM-dd"), info.data["keyword2"]);
+        }
+
+        [Fact]
         public void HebingSavePiaoSave_AfterReverses()
         {
             string sid = Shop(1552);
