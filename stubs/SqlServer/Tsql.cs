@@ -81,6 +81,7 @@ namespace SqlServer
                 ? "timestampdiff(" + p[0] + ",date_format(" + a[1] + "," + hold("'" + p[1] + "'") + "),date_format(" + a[2] + "," + hold("'" + p[1] + "'") + "))" : null);
             sql = Call(sql, "datepart", a => parts.TryGetValue(a[0], out string[] p) && a.Length == 2 ? "extract(" + p[0] + " from " + a[1] + ")" : null);
             sql = Call(sql, "dateadd", a => parts.TryGetValue(a[0], out string[] p) && a.Length == 3 ? "timestampadd(" + p[0] + "," + a[1] + "," + a[2] + ")" : null);
+            sql = Call(sql, "len", a => a.Length == 1 ? "char_length(rtrim(" + a[0] + "))" : null); // LEN 不计尾部空格
             sql = Call(sql, "convert", a =>
             {
                 if (a.Length == 2)

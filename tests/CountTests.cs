@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BLL;
+using CyriFen;
+using Xunit;
+using static Tests.OrderTests;
+
+namespace Tests
+{
+    /// <summary>业务层: 统计报表 (CountBLL) 与目标 (MubiaoBLL), 在自建的行上 (公司/门店号 1570-1599)</summary>
+    public class CountTests
+    {
+        /// <summary>插一行 (列名, 值, ...), 返回主键</summary>
+        private static int Add(string table, params object[] kv)
+        {
+            var info = new Dictionary<string, object>();
+            for (int i = 0; i < kv.Length; i += 2)
+            {
+                info[(string)kv[i]] = kv[i + 1];
+            }
+            return Convert.ToInt32(DALHelp.Insert(Db, info, table, table.Substring(3) + "_id"));
+        }
+
+        /// <summary>第二家门店 (同公司)</summary>
+        private static void Store(int company, int store) =>
+            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_ischeck,store_enddate) values(@s,@c,N'二号店',1,1,@d)", P("s", store), P("c", company), P("d", DateTime.Today.AddYears(1)));
+
+        private static Dictionary<string, object> By(List<Dictionary<string, object>> list, string key, object value) => list.Single(r => r[key].ToString() == value.ToString());
+
+        private static decimal D(object v) => Convert.ToDecimal(v);
+
+        [Fact]
+        public void OrderAndMoneyCounts_SumTheOrdersByStore()
+        {
+            string sid = Shop(1570);
+            Store(1570, 1571);
+            int person = Add("db_person", "person_company", 1570, "person_name", "店员甲");
+            // A (一号店) 充 100 送 10, 本店花 30+现金 20, 二号店花 40; B (二号店) 充 50, 花 10
+            int a = Add("db_member", "member_company", 1570, "member_store", 1570, "member_code", "13915700001", "member_name", "甲", "member_money", 30, "member_moneysong", 10, "member_moneycount", 100, "member_adddate", DateTime.Now);
+            int b = Add("db_member", "member_company", 1570, "member_store", 1571, "member_code", "13915700002", "member_name", "乙", "member_money", 40, "member_adddate", DateTime.Now);
+            foreach (object[] o in new[]
+            {
+                new object[] { 1570, a, 1570, 2, "order_moneys", 100, "order_moneysongs", 10, "order_isfirstmoney", 1, "order_person", person },
+                new object[] { 1570, a, 1570, 1, "order_moneyf", 30, "order_xjf", 20 },
+                new object[] { 1571, a, 1570, 1, "order_moneyf", 40 },
+                new object[] { 1571, b, 1571, 2, "order_moneys", 50, "order_person", person },
+                new object[] { 1571, b, 1571, 1, "order_moneyf", 10 },
+            })
+            {
+                Add("db_order", new object[] { "order_company", 1570, "order_store", o[0], "order_member", o[1], "order_storemember", o[2], "order_type", o[3], "order_statu", 2, "order_adddate", DateTime.Now }.Concat(o.Skip(4)).ToArray());
+            }
+            var company = new Dictionary<string, object> { { "company", 1570 } };
+
+            PageModel page = CountBLL.OrderPage(Db, 1, 10, new Dictionary<string, object> { { "order_company", 1570 }, { "count_group", "order_store" } }, "order by order_store", sid);
+            Assert.Equal(2, page.count);
+            Assert.Equal(3, Convert.ToInt32(By(page.list, "count_name", "二号店")["numbe"]));
+            Assert.Equal(50m, D(By(page.list, "order_store", 1571)["moneyf"]));
+            Assert.Equal(5, Convert.ToInt32(page.data["numbe"]));
+            Assert.Equal(160m, D(page.data["moneysz"]));
+            Assert.Equal(100m, D(page.data["moneyfz"]));
+            var day = Assert.Single(CountBLL.OrderSelect(Db, new Dictionary<string, object> { { "order_company", 1570 }, { "count_group", "10" } }, "order by count_name", sid).list);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), day["count_name"]);
+            Assert.Equal(50m, D(day["moneyxus"]));
+
+            // 跨店: 一号店的卡在二号店花了 40
+            var money = CountBLL.OrderMoneyCount(Db, company, "order by store_id", sid).list;
+            Assert.Equal(110m, D(By(money, "store_id", 1570)["moneyz"]));
+            Assert.Equal(80m, D(By(money, "store_id", 1570)["chaez"]));
+            Assert.Equal(40m, D(By(money, "store_id", 1571)["selltzb"]));
+            var wl = CountBLL.OrderMoneyWLCount(Db, new Dictionary<string, object> { { "company", 1570 }, { "count_group", "" } }, "order by store_id", sid).list;
+            Assert.Equal(-40m, D(By(wl, "store_id", 1570)["chaez"]));
+            Assert.Equal(40m, D(By(wl, "store_id", 1571)["intoz"]));
+            // 余额: 期初 = 现余额 - 充值 + 消费
+            var y = CountBLL.OrderMoneyYCount(Db, company, "order by store_id", sid).list;
+            Assert.Equal(70m, D(By(y, "member_store", 1570)["sell"]));
+            Assert.Equal(0m, D(By(y, "member_store", 1570)["jieyuz"]));
+            Assert.Equal(40m, D(By(y, "member_store", 1571)["moneyy"]));
+            // 店员充值提成: 两单两位会员, 首充 100
+            var tc = Assert.Single(CountBLL.OrderTichengCount(Db, company, "order by order_person", "").list);
+            Assert.Equal("店员甲", tc["person_name"]);
+            Assert.Equal(2, Convert.ToInt32(tc["moneys_nummember"]));
+            Assert.Equal(100m, D(tc["moneynews"]));
+            Assert.Equal(150m, D(tc["moneys"]));
+            var mc = CountBLL.OrderMemberCount(Db, new Dictionary<string, object> { { "company", 1570 }, { "count_group", "store" } }, "order by count_name", sid).list;
+            Assert.Equal(100m, D(By(mc, "count_name", "一号店")["moneynews"]));
+            Assert.Equal(50m, D(By(mc, "count_name", "二号店")["moneyxus"]));
+            // 月度: 日结的开台数, 消费一次/两次的会员, 充值, 储值会员数
+            Add("db_rijie", "rijie_company", 1570, "rijie_store", 1570, "rijie_date", DateTime.Today, "rijie_kaitai", 5);
+            var month = Assert.Single(CountBLL.OrderMonthCount(Db, new Dictionary<string, object> { { "company", 1570 }, { "count_group", "7" } }, "order by count_name", sid).list);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM"), month["count_name"]);
+            Assert.Equal(5, Convert.ToInt32(month["kaitai"]));
+            Assert.Equal(1, Convert.ToInt32(month["one"]));
+            Assert.Equal(1, Convert.ToInt32(month["two"]));
+            Assert.Equal(150m, D(month["moneys"]));
+            Assert.Equal(1, Convert.ToInt32(month["chuzhi"]));
+        }
+
+        [Fact]
+        public void MemberCounts_ByStoreClassAndActivity()
+        {
+            string sid = Shop(1572);
+            Store(1572, 1573);
+            int c1 = Add("db_memberclass", "memberclass_company", 1572, "memberclass_type", 1, "memberclass_name", "普通", "memberclass_isok", 1);
+            int c2 = Add("db_memberclass", "memberclass_company", 1572, "memberclass_type", 2, "memberclass_name", "金卡", "memberclass_isok", 1);
+            int m1 = Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "13915720001", "member_name", "无名", "member_huoyuedu", 5, "member_class", c1, "member_class2", c2, "member_adddate", DateTime.Now);
+            Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "A1572", "member_name", "乙", "member_sex", "未知", "member_huoyuedu", 2, "member_adddate", DateTime.Now);
+            Add("db_member", "member_company", 1572, "member_store", 1573, "member_code", "13915720003", "member_name", "丙", "member_huoyuedu", 5, "member_class", c1, "member_adddate", DateTime.Now);
+
+            var w = new Dictionary<string, object> { { "member_company", 1572 }, { "count_group", "member_store" } };
+            var list = CountBLL.MemberCountSelect(Db, w, "order by member_store", sid).list;
+            Assert.Equal(2, Convert.ToInt32(By(list, "count_name", "一号店")["membernumber"]));
+            Assert.Equal(1, Convert.ToInt32(By(list, "count_name", "二号店")["membernumber"]));
+            // 资料不全: 无名、非手机号
+            w["selfpageid"] = "Count_MemberCount161";
+            var one = By(CountBLL.MemberCountSelect(Db, w, "order by member_store", sid).list, "member_store", 1572);
+            Assert.Equal(1, Convert.ToInt32(one["membernumber_1"]));
+            Assert.Equal(1, Convert.ToInt32(one["membernumber_2"]));
+            Assert.Equal(1, Convert.ToInt32(one["membernumber_4"]));
+            Assert.Equal(3, Convert.ToInt32(CountBLL.MemberCountPage(Db, 1, 10, w, "order by member_store", sid).data["membernumber_3"]));
+            // 按级别与活跃度
+            w["selfpageid"] = "Count_MemberCount115";
+            w["count_group"] = "member_class";
+            PageModel page = CountBLL.MemberCountPage(Db, 1, 10, w, "order by member_class", sid);
+            Assert.Equal(2, page.count);
+            Assert.Equal(2, Convert.ToInt32(By(page.list, "count_name", "普通")["membernumber_class_" + c1]));
+            Assert.Equal(2, Convert.ToInt32(page.data["membernumber_5"]));
+            Assert.Equal(3, Convert.ToInt32(page.data["membernumber"]));
+            // 活跃度变化 (db_hyddes): 沉睡->活跃 一位, 活跃->流失 一位
+            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 5, "hyddes_huoyueduold", 1, "hyddes_adddate", DateTime.Now);
+            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 4, "hyddes_huoyueduold", 5, "hyddes_adddate", DateTime.Now);
+            var h = new Dictionary<string, object> { { "hyddes_company", 1572 }, { "selfpageid", "Count_MemberCount118" }, { "count_group", "member_store" } };
+            var des = Assert.Single(CountBLL.MemberCountPage(Db, 1, 10, h, "order by hyddes_store", sid).list);
+            Assert.Equal("一号店", des["count_name"]);
+            Assert.Equal(1, Convert.ToInt32(des["membernumber_6"]));
+            Assert.Equal(1, Convert.ToInt32(des["membernumber_47"]));
+            Assert.Equal(0, Convert.ToInt32(des["membernumber_chae"]));
+            Assert.Single(CountBLL.MemberCountSelect(Db, h, "order by hyddes_store", sid).list);
+            // 首页: 会员总数与今日新增
+            var sys = CountBLL.SystemCount(Db, "1572", "").data;
+            Assert.Equal(3, sys["memberall"]);
+            Assert.Equal(3, sys["membertoday"]);
+        }
+    }
+}
