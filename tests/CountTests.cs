@@ -141,5 +141,107 @@ namespace Tests
             Assert.Equal(3, sys["memberall"]);
             Assert.Equal(3, sys["membertoday"]);
         }
+
+        [Fact]
+        public void YudingCounts_ByStoreShiduanAreaAndMember()
+        {
+            string sid = Shop(1574);
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_store set store_shiduan4=1 where store_id=1574");
+            int cate = Add("db_areacate", "areacate_company", 1574, "areacate_store", 1574, "areacate_name", "大厅", "areacate_isok", 1);
+            int a1 = Add("db_area", "area_company", 1574, "area_store", 1574, "area_cate", cate, "area_name", "A1", "area_isok", 1);
+            int a2 = Add("db_area", "area_company", 1574, "area_store", 1574, "area_cate", cate, "area_name", "A2", "area_isok", 1);
+            int m = Add("db_member", "member_company", 1574, "member_store", 1574, "member_code", "13915740001", "member_name", "甲", "member_adddate", DateTime.Now);
+            // 午餐 2 桌 500 元 (昨天订), 晚餐 1 桌, 晚餐 3 桌已退订
+            DateTime noon = DateTime.Today.AddHours(12), night = DateTime.Today.AddHours(18);
+            foreach (object[] y in new[]
+            {
+                new object[] { 3, noon, "午餐", a1, 2, 10, 500, DateTime.Now.AddDays(-1) },
+                new object[] { 3, night, "晚餐", a2, 1, 4, 0, DateTime.Now },
+                new object[] { -1, night, "晚餐", a1, 3, 12, 0, DateTime.Now },
+            })
+            {
+                Add("db_yuding", "yuding_company", 1574, "yuding_store", 1574, "yuding_member", m, "yuding_statu", y[0], "yuding_date", y[1], "yuding_date2", y[1], "yuding_shiduan", y[2],
+                    "yuding_area", y[3], "yuding_areas", y[3].ToString(), "yuding_zuoshu", y[4], "yuding_renshu", y[5], "yuding_money", y[6], "yuding_adddate", y[7]);
+            }
+
+            var w = new Dictionary<string, object> { { "yuding_company", 1574 }, { "count_group", "yuding_store" } };
+            PageModel page = CountBLL.YudingPage(Db, 1, 10, w, "order by yuding_store", sid);
+            var row = Assert.Single(page.list);
+            Assert.Equal("一号店", row["count_name"]);
+            Assert.Equal(3, Convert.ToInt32(row["numbe"]));
+            Assert.Equal(3, Convert.ToInt32(row["zuoshu"]));
+            Assert.Equal(500m, D(row["money"]));
+            Assert.Equal(3, Convert.ToInt32(row["backzuoshu"]));
+            Assert.Equal(3, Convert.ToInt32(Assert.Single(CountBLL.YudingSelect(Db, w, "order by yuding_store", sid).list)["numbe"]));
+            // 已到店的: 桌数、有消费的桌数、提前一天以上的
+            w["yuding_statu"] = "all2";
+            w["count_group"] = "yuding_shiduan";
+            var list = CountBLL.YudingPage(Db, 1, 10, w, "order by count_name", sid).list;
+            Assert.Equal(2, list.Count);
+            Assert.Equal(2, Convert.ToInt32(By(list, "count_name", "午餐")["zuoshuyes"]));
+            Assert.Equal(1, Convert.ToInt32(By(list, "count_name", "午餐")["numbe1day"]));
+            Assert.Equal("50.0%", By(list, "count_name", "晚餐")["numbe_lv"]);
+            // 首页按日: 午餐/晚餐的单数与桌数
+            var idx = Assert.Single(CountBLL.YudingCountIndex(Db, new Dictionary<string, object> { { "yuding_store", 1574 }, { "yuding_statu", "all2" }, { "count_group", "10" } }, "", sid).list);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), idx["count_name"]);
+            Assert.Equal(2, Convert.ToInt32(idx["zuoshu2"]));
+            Assert.Equal(1, Convert.ToInt32(idx["numbe4"]));
+            Assert.Equal(3, Convert.ToInt32(Assert.Single(CountBLL.YudingCountIndex2(Db, new Dictionary<string, object> { { "yuding_company", 1574 } }, "order by yuding_store", sid).list)["numbe"]));
+            // 上座率: 大厅 2 张台, 当日到店 2 单
+            var lv = new Dictionary<string, object> { { "yuding_store", 1574 }, { "yuding_statu", "all2" }, { "count_group", "10" } };
+            PageModel lvp = CountBLL.YudingLvPage(Db, 1, 10, lv, "order by count_name", sid);
+            Assert.Equal(2, Convert.ToInt32(lvp.list[0]["numbe_" + cate]));
+            Assert.Equal("100.0%", lvp.data["numbe_lv_" + cate]);
+            Assert.Equal("100.0%", Assert.Single(CountBLL.YudingLvSelect(Db, lv, "order by count_name", sid).list)["numbe_lv_" + cate]);
+            Assert.Equal("请选择一个门店", CountBLL.YudingLvPage(Db, 1, 10, new Dictionary<string, object> { { "count_group", "10" } }, "", sid).msg);
+            // 宴会按台: 每张台当日的午餐/晚餐
+            var yh = CountBLL.YanhuiCount(Db, lv, "", "", sid).list;
+            Assert.Equal(2, yh.Count);
+            Assert.Equal(1, Convert.ToInt32(((List<Dictionary<string, object>>)By(yh, "area_name", "A1")["list"])[0]["numbe2"]));
+            Assert.Equal(1, Convert.ToInt32(((List<Dictionary<string, object>>)By(yh, "area_name", "A2")["list"])[0]["numbe4"]));
+            // 频次: 甲到店两次
+            var pc = Assert.Single(CountBLL.YudingPinCiCount(Db, new Dictionary<string, object> { { "company", 1574 }, { "count_group", "store" } }, "order by count_name", sid).list);
+            Assert.Equal(1, Convert.ToInt32(pc["two"]));
+            Assert.Equal(0, Convert.ToInt32(pc["one"]));
+        }
+
+        [Fact]
+        public void CallAndMsgCounts_ByStoreAndHour()
+        {
+            string sid = Shop(1576);
+            // 来电: 接听并订台、未接、内部、接听未订; 同一号码两次
+            foreach (object[] c in new[] { new object[] { "13900001576", 0, 1, 0 }, new object[] { "13900002576", 1, 0, 0 }, new object[] { "13900001576", 0, 0, 1 }, new object[] { "13900003576", 0, 0, 0 } })
+            {
+                Add("db_call", "call_company", 1576, "call_store", 1576, "call_tel", c[0], "call_statu", c[1], "call_yuding", c[2], "call_isneibu", c[3], "call_adddate", DateTime.Now);
+            }
+            var w = new Dictionary<string, object> { { "call_company", 1576 }, { "selfpageid", "" }, { "count_group", "call_store" } };
+            PageModel page = CountBLL.CallPage(Db, 1, 10, w, "order by call_store", sid);
+            var row = Assert.Single(page.list);
+            Assert.Equal("一号店", row["count_name"]);
+            Assert.Equal(4, Convert.ToInt32(row["numbez"]));
+            Assert.Equal(1, Convert.ToInt32(row["numbeno"]));
+            Assert.Equal(1, Convert.ToInt32(row["numbeneibu"]));
+            Assert.Equal(1, Convert.ToInt32(page.data["numbeok"]));
+            w["distinct"] = "1";
+            Assert.Equal(3, Convert.ToInt32(Assert.Single(CountBLL.CallSelect(Db, w, "order by call_store", sid).list)["numbez"]));
+            var hour = Assert.Single(CountBLL.CallSelect(Db, new Dictionary<string, object> { { "call_company", 1576 }, { "selfpageid", "Count_CallCount132" }, { "count_group", "hh" } }, "", sid).list);
+            Assert.Equal(DateTime.Now.Hour, Convert.ToInt32(hour["count_name"]));
+            Assert.Equal(1, Convert.ToInt32(hour["noyuding_1576"]));
+
+            // 消息: 类型 2 两条 (一条已处理), 类型 4 一条已读
+            foreach (object[] m in new[] { new object[] { 2, 1, 0 }, new object[] { 2, 0, 0 }, new object[] { 4, 0, 1 } })
+            {
+                Add("db_msg", "msg_company", 1576, "msg_store", 1576, "msg_type", m[0], "msg_statu", m[1], "msg_islook", m[2], "msg_adddate", DateTime.Now);
+            }
+            var mw = new Dictionary<string, object> { { "msg_company", 1576 }, { "count_group", "msg_store" } };
+            PageModel mp = CountBLL.MsgCountPage(Db, 1, 10, mw, "order by msg_store", sid);
+            var msg = Assert.Single(mp.list);
+            Assert.Equal(3, Convert.ToInt32(msg["msgnumber"]));
+            Assert.Equal(2, Convert.ToInt32(msg["msgnumber2"]));
+            Assert.Equal(1, Convert.ToInt32(msg["msgnumber2_1"]));
+            Assert.Equal(1, Convert.ToInt32(mp.data["msgnumber4_2"]));
+            mw["count_group"] = "10";
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Assert.Single(CountBLL.MsgCountSelect(Db, mw, "order by count_name", sid).list)["count_name"]);
+        }
     }
 }

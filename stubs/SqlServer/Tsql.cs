@@ -65,6 +65,9 @@ namespace SqlServer
             (@"(?<=\breturning\b.*)\binserted\.", ""),
             // update T set .. from T join .. where .. -> update T join .. set .. where ..
             (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.+?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
+            // cross apply STRING_SPLIT(x, ',') -> 每段一行的 json_table (列 value)
+            (@"\bcross\s+apply\s+string_split\s*\(\s*([\w.@]+)\s*,\s*N?(" + L + @")\s*\)",
+                "join json_table(concat('[\"',replace($1,$2,'\",\"'),'\"]'),'$$[*]' columns(value varchar(1000) path '$$')) as string_split"),
         }.Select(r => (new Regex(r.Item1, IO), (MatchEvaluator)(m => m.Result(r.Item2)))).ToArray();
 
         private static readonly Regex top = new Regex(@"\bselect\s+(distinct\s+)?top\s*\(?\s*(\d+)\s*\)?\s+", IO);
