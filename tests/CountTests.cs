@@ -243,5 +243,123 @@ namespace Tests
             mw["count_group"] = "10";
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Assert.Single(CountBLL.MsgCountSelect(Db, mw, "order by count_name", sid).list)["count_name"]);
         }
+
+        [Fact]
+        public void KdsCounts_GoodsStepsOrdersAndRatings()
+        {
+            string sid = Shop(1578);
+            int gx = Add("db_gongxu", "gongxu_company", 1578, "gongxu_name", "炒锅", "gongxu_isok", 1);
+            int cook = Add("db_person", "person_company", 1578, "person_name", "厨师乙");
+            DateTime t = DateTime.Today.AddHours(11);
+            // 两桌: A8 已出齐 (要求 11:10, 实际 11:20), A9 未出
+            int o1 = Add("db_cyorder", "cyorder_company", 1578, "cyorder_store", 1578, "cyorder_areaname", "A8", "cyorder_idapi", "o1", "cyorder_statu", 1, "cyorder_adddate", t,
+                "cyorder_servewaydate", t, "cyorder_fdate", t.AddMinutes(10), "cyorder_fdatetrue", t.AddMinutes(20));
+            int o2 = Add("db_cyorder", "cyorder_company", 1578, "cyorder_store", 1578, "cyorder_areaname", "A9", "cyorder_idapi", "o2", "cyorder_statu", 0, "cyorder_adddate", t, "cyorder_fdate", t.AddMinutes(30));
+            // 菜: 宫保鸡丁 2 份已出 (晚 10 分), 鱼香肉丝 1 份未出, 米饭退了
+            int g1 = Add("db_cygoods", "cygoods_company", 1578, "cygoods_store", 1578, "cygoods_cyorder", o1, "cygoods_idapi", "g1", "cygoods_goodsname", "宫保鸡丁", "cygoods_numbetrue", 2, "cygoods_price", 30,
+                "cygoods_statu", 1, "cygoods_adddate", t, "cygoods_servewaydate", t, "cygoods_fdate", t.AddMinutes(10), "cygoods_fdatetrue", t.AddMinutes(20));
+            int g2 = Add("db_cygoods", "cygoods_company", 1578, "cygoods_store", 1578, "cygoods_cyorder", o2, "cygoods_idapi", "g2", "cygoods_goodsname", "鱼香肉丝", "cygoods_numbetrue", 1, "cygoods_price", 20,
+                "cygoods_adddate", t, "cygoods_fdate", t.AddMinutes(30));
+            Add("db_cygoods", "cygoods_company", 1578, "cygoods_store", 1578, "cygoods_cyorder", o2, "cygoods_idapi", "g3", "cygoods_goodsname", "米饭", "cygoods_numbetrue", 0, "cygoods_price", 2, "cygoods_adddate", t);
+            // 工序: 炒锅做宫保鸡丁 (11:05 开始, 11:20 完成, 评 5 分), 鱼香肉丝未完 (评 4 分)
+            Add("db_cygongxu", "cygongxu_company", 1578, "cygongxu_store", 1578, "cygongxu_cygoods", g1, "cygongxu_gongxu", gx, "cygongxu_person", cook, "cygongxu_numbetrue", 2, "cygongxu_statu", 1,
+                "cygongxu_point", 1, "cygongxu_pingjia", 5, "cygongxu_adddate", t.AddMinutes(5), "cygongxu_fdate", t.AddMinutes(10), "cygongxu_fdatetrue", t.AddMinutes(20));
+            Add("db_cygongxu", "cygongxu_company", 1578, "cygongxu_store", 1578, "cygongxu_cygoods", g2, "cygongxu_gongxu", gx, "cygongxu_person", cook, "cygongxu_numbetrue", 1,
+                "cygongxu_point", 1, "cygongxu_pingjia", 4, "cygongxu_adddate", t.AddMinutes(5), "cygongxu_fdate", t.AddMinutes(30));
+
+            var goods = new Dictionary<string, object> { { "cygoods_company", 1578 }, { "count_group", "cygoods_goods" } };
+            PageModel gp = CountBLL.CygoodsPage(Db, 1, 2, goods, "order by count_name", sid);
+            Assert.Equal(3, gp.count);
+            Assert.Equal(2, gp.list.Count);
+            Assert.Equal(3m, D(gp.data["numbe2"]));
+            Assert.Equal(1, Convert.ToInt32(gp.data["numbeback"]));
+            Assert.Equal(1, Convert.ToInt32(gp.data["chaotime"]));
+            Assert.Equal(80m, D(gp.data["money"]));
+            Assert.Single(CountBLL.CygoodsPage(Db, 2, 2, goods, "order by count_name", sid).list);
+            goods["count_group"] = "cygoods_store";
+            Assert.Equal(3, Convert.ToInt32(Assert.Single(CountBLL.CygoodsSelect(Db, goods, "order by cygoods_store", sid).list)["numbe"]));
+
+            var steps = new Dictionary<string, object> { { "cygongxu_company", 1578 }, { "count_group", "cygongxu_person" } };
+            var cooks = Assert.Single(CountBLL.CygongxuPage(Db, 1, 10, steps, "order by cygongxu_person", sid).list);
+            Assert.Equal("厨师乙", cooks["count_name"]);
+            Assert.Equal(3m, D(cooks["numbe2"]));
+            Assert.Equal(1, Convert.ToInt32(cooks["numbetrue1"]));
+            Assert.Equal(1, Convert.ToInt32(cooks["chaotime"]));
+            Assert.Equal(7.5m, D(cooks["avgtime"])); // 完成的一道 15 分钟, 未完的计 0
+            Assert.Equal(80m, D(cooks["money"]));
+            Assert.Equal(3m, D(cooks["point"]));
+            steps["count_group"] = "cygongxu_gongxu";
+            Assert.Equal("炒锅", Assert.Single(CountBLL.CygongxuSelect(Db, steps, "order by cygongxu_gongxu", sid).list)["count_name"]);
+            var rate = Assert.Single(CountBLL.CypingjiaPage(Db, 1, 10, steps, "order by cygongxu_gongxu", sid).list);
+            Assert.Equal(9m, D(rate["points"]));
+            Assert.Equal(1, Convert.ToInt32(rate["numbe5"]));
+            Assert.Equal(1, Convert.ToInt32(Assert.Single(CountBLL.CypingjiaSelect(Db, steps, "order by cygongxu_gongxu", sid).list)["numbe4"]));
+
+            var orders = new Dictionary<string, object> { { "cyorder_company", 1578 }, { "count_group", "cyorder_areaname" } };
+            PageModel op = CountBLL.CyorderPage(Db, 1, 10, orders, "order by count_name", sid);
+            Assert.Equal(2, op.count);
+            Assert.Equal(1, Convert.ToInt32(op.data["chaotime"]));
+            Assert.Equal(20m, D(By(op.list, "count_name", "A8")["avgtime"]));
+            orders["count_group"] = "hh";
+            var hour = Assert.Single(CountBLL.CyorderSelect(Db, orders, "order by count_name", sid).list);
+            Assert.Equal(11, Convert.ToInt32(hour["count_name"]));
+            Assert.Equal(2, Convert.ToInt32(hour["numbe"]));
+        }
+
+        [Fact]
+        public void JuanCounts_ByCouponAndActivity()
+        {
+            string sid = Shop(1580);
+            int m = Add("db_member", "member_company", 1580, "member_store", 1580, "member_code", "13915800001", "member_isok", 1, "member_adddate", DateTime.Now);
+            int ten = Add("db_juan", "juan_company", 1580, "juan_name", "十元券", "juan_money", 10);
+            int five = Add("db_juan", "juan_company", 1580, "juan_name", "五元券", "juan_money", 5);
+            int active = Add("db_active", "active_company", 1580, "active_name", "开业");
+            int order = Add("db_order", "order_company", 1580, "order_store", 1580, "order_member", m, "order_type", 1, "order_statu", 2, "order_money", 100, "order_juanf", 10, "order_adddate", DateTime.Now);
+            // 十元券两张 (一张用在消费单上), 五元券一张已作废
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_statu", 2, "juanstock_order", order, "juanstock_adddate", DateTime.Now);
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_adddate", DateTime.Now);
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", five, "juanstock_statu", 4, "juanstock_adddate", DateTime.Now);
+
+            var w = new Dictionary<string, object> { { "juanstock_company", 1580 }, { "count_group", "juanstock_juan" } };
+            PageModel page = CountBLL.JuanStockPage(Db, 1, 10, w, "order by juanstock_juan", sid);
+            Assert.Equal(2, page.count);
+            Assert.Equal(20m, D(By(page.list, "count_name", "十元券")["money"]));
+            Assert.Equal(25m, D(page.data["money"]));
+            Assert.Equal(2, Convert.ToInt32(By(CountBLL.JuanStockSelect(Db, w, "order by juanstock_juan", sid).list, "count_name", "十元券")["numbe"]));
+            var act = Assert.Single(CountBLL.ActiveCount(Db, new Dictionary<string, object> { { "company", 1580 }, { "active_id", "no0" }, { "count_group", "juanstock_active" } }, "order by juanstock_active", sid).list);
+            Assert.Equal("开业", act["count_name"]);
+            Assert.Equal(2, Convert.ToInt32(act["numbe"]));
+            Assert.Equal(1, Convert.ToInt32(act["juanstock_statu2"]));
+            Assert.Equal(100m, D(act["order_money"]));
+            Assert.Equal(10m, D(act["order_juanf"]));
+        }
+
+        [Fact]
+        public void MubiaoSave_OnePageSelect_UpdatesByIdAndNeedsALogin()
+        {
+            string sid = Shop(1582);
+            var year = new List<Dictionary<string, object>>();
+            for (int month = 1; month <= 3; month++)
+            {
+                year.Add(new Dictionary<string, object> { { "mubiao_id", 0 }, { "mubiao_company", 1582 }, { "mubiao_store", 1582 }, { "mubiao_year", 2025 }, { "mubiao_month", month },
+                    { "mubiao_money", 10000 * month }, { "mubiao_danmoney", 100 }, { "money", 123 }, { "count_name", month + "月" } });
+            }
+            ReturnModel r = MubiaoBLL.MubiaoSave(Db, year, sid);
+            Assert.Equal("操作成功", r.msg);
+            int id = Convert.ToInt32(r.list[1]["mubiao_id"]);
+            Assert.Equal(20000m, D(MubiaoBLL.MubiaoOne(Db, id).data["mubiao_money"]));
+            Assert.Contains("目标设置 2025", DBHelper.DBNList[Db].ExecuteScalar("select max(rizi_memo) from db_rizi where rizi_company=1582"));
+
+            // 再存: 有 mubiao_id 的改, 不新增
+            Assert.Equal(0, MubiaoBLL.MubiaoSave(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "mubiao_id", id }, { "mubiao_company", 1582 }, { "mubiao_year", 2025 }, { "mubiao_money", 25000 } } }, sid).code);
+            var w = new Dictionary<string, object> { { "mubiao_company", 1582 }, { "mubiao_year", 2025 } };
+            PageModel page = MubiaoBLL.MubiaoPage(Db, 1, 2, w, "order by mubiao_month", sid);
+            Assert.Equal(3, page.count);
+            Assert.Equal(25000m, D(page.list[1]["mubiao_money"]));
+            Assert.Single(MubiaoBLL.MubiaoPage(Db, 2, 2, w, "order by mubiao_month", sid).list);
+            w["mubiao_month"] = 3;
+            Assert.Equal(30000m, D(Assert.Single(MubiaoBLL.MubiaoSelect(Db, w, "order by mubiao_month", sid).list)["mubiao_money"]));
+            Assert.Equal("请先登录1", MubiaoBLL.MubiaoSave(Db, year, "").msg);
+        }
     }
 }

@@ -485,7 +485,7 @@ namespace BLL
                 {
                     countField_field += ",juanstock_juan,juan_name as count_name";
                     countField_from += ",juanstock_juan from db_juanstock with (nolock) left join db_juan with (nolock) on juan_id=juanstock_juan " + where.where + " group by juanstock_juan";
-                    countField_from += ") as tmp2";
+                    countField_from += ") as tmp2 left join db_juan with (nolock) on juan_id=juanstock_juan";
                     countField_where = "juanstock_juan";
                 }
                 string countField_skuby = "";
