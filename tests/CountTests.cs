@@ -12,15 +12,7 @@ namespace Tests
     public class CountTests
     {
         /// <summary>插一行 (列名, 值, ...), 返回主键</summary>
-        private static int Add(string table, params object[] kv)
-        {
-            var info = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2)
-            {
-                info[(string)kv[i]] = kv[i + 1];
-            }
-            return Convert.ToInt32(DALHelp.Insert(Db, info, table, table.Substring(3) + "_id"));
-        }
+        private static int Add(string table, params object[] kv) => Convert.ToInt32(DALHelp.Insert(Db, Kv(kv), table, table.Substring(3) + "_id"));
 
         /// <summary>第二家门店 (同公司)</summary>
         private static void Store(int company, int store) =>

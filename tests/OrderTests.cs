@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using BLL;
 using CyriFen;
 using Xunit;
@@ -34,15 +35,19 @@ namespace Tests
 
         internal static Dictionary<string, object> Row(string table, string key, object id) => DALHelp.SelectKey(Db, key, id, table, "*");
 
-        private static Dictionary<string, object> Order(int shop, int member, params object[] kv)
+        /// <summary>字段表: 列名, 值, ...</summary>
+        internal static Dictionary<string, object> Kv(params object[] kv)
         {
-            var info = new Dictionary<string, object> { { "order_company", shop }, { "order_store", shop }, { "order_member", member } };
+            var info = new Dictionary<string, object>();
             for (int i = 0; i < kv.Length; i += 2)
             {
                 info[(string)kv[i]] = kv[i + 1];
             }
             return info;
         }
+
+        private static Dictionary<string, object> Order(int shop, int member, params object[] kv) =>
+            Kv(new object[] { "order_company", shop, "order_store", shop, "order_member", member }.Concat(kv).ToArray());
 
         [Fact]
         public void SellSave_OrderOnePageSelect_SellAfterReverses()
