@@ -11,6 +11,9 @@ namespace Tests
     /// <summary>业务层: 统计报表 (CountBLL) 与目标 (MubiaoBLL), 在自建的行上 (公司/门店号 1570-1599)</summary>
     public class CountTests
     {
+        /// <summary>行的时刻: 今天中午 (按日、按时的统计不受跑测试的时刻影响)</summary>
+        private static readonly DateTime Noon = DateTime.Today.AddHours(12);
+
         /// <summary>插一行 (列名, 值, ...), 返回主键</summary>
         private static int Add(string table, params object[] kv) => Convert.ToInt32(DALHelp.Insert(Db, Kv(kv), table, table.Substring(3) + "_id"));
 
@@ -29,8 +32,8 @@ namespace Tests
             Store(1570, 1571);
             int person = Add("db_person", "person_company", 1570, "person_name", "店员甲");
             // A (一号店) 充 100 送 10, 本店花 30+现金 20, 二号店花 40; B (二号店) 充 50, 花 10
-            int a = Add("db_member", "member_company", 1570, "member_store", 1570, "member_code", "13915700001", "member_name", "甲", "member_money", 30, "member_moneysong", 10, "member_moneycount", 100, "member_adddate", DateTime.Now);
-            int b = Add("db_member", "member_company", 1570, "member_store", 1571, "member_code", "13915700002", "member_name", "乙", "member_money", 40, "member_adddate", DateTime.Now);
+            int a = Add("db_member", "member_company", 1570, "member_store", 1570, "member_code", "13915700001", "member_name", "甲", "member_money", 30, "member_moneysong", 10, "member_moneycount", 100, "member_adddate", Noon);
+            int b = Add("db_member", "member_company", 1570, "member_store", 1571, "member_code", "13915700002", "member_name", "乙", "member_money", 40, "member_adddate", Noon);
             foreach (object[] o in new[]
             {
                 new object[] { 1570, a, 1570, 2, "order_moneys", 100, "order_moneysongs", 10, "order_isfirstmoney", 1, "order_person", person },
@@ -40,7 +43,7 @@ namespace Tests
                 new object[] { 1571, b, 1571, 1, "order_moneyf", 10 },
             })
             {
-                Add("db_order", new object[] { "order_company", 1570, "order_store", o[0], "order_member", o[1], "order_storemember", o[2], "order_type", o[3], "order_statu", 2, "order_adddate", DateTime.Now }.Concat(o.Skip(4)).ToArray());
+                Add("db_order", new object[] { "order_company", 1570, "order_store", o[0], "order_member", o[1], "order_storemember", o[2], "order_type", o[3], "order_statu", 2, "order_adddate", Noon }.Concat(o.Skip(4)).ToArray());
             }
             var company = new Dictionary<string, object> { { "company", 1570 } };
 
@@ -95,9 +98,9 @@ namespace Tests
             Store(1572, 1573);
             int c1 = Add("db_memberclass", "memberclass_company", 1572, "memberclass_type", 1, "memberclass_name", "普通", "memberclass_isok", 1);
             int c2 = Add("db_memberclass", "memberclass_company", 1572, "memberclass_type", 2, "memberclass_name", "金卡", "memberclass_isok", 1);
-            int m1 = Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "13915720001", "member_name", "无名", "member_huoyuedu", 5, "member_class", c1, "member_class2", c2, "member_adddate", DateTime.Now);
-            Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "A1572", "member_name", "乙", "member_sex", "未知", "member_huoyuedu", 2, "member_adddate", DateTime.Now);
-            Add("db_member", "member_company", 1572, "member_store", 1573, "member_code", "13915720003", "member_name", "丙", "member_huoyuedu", 5, "member_class", c1, "member_adddate", DateTime.Now);
+            int m1 = Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "13915720001", "member_name", "无名", "member_huoyuedu", 5, "member_class", c1, "member_class2", c2, "member_adddate", Noon);
+            Add("db_member", "member_company", 1572, "member_store", 1572, "member_code", "A1572", "member_name", "乙", "member_sex", "未知", "member_huoyuedu", 2, "member_adddate", Noon);
+            Add("db_member", "member_company", 1572, "member_store", 1573, "member_code", "13915720003", "member_name", "丙", "member_huoyuedu", 5, "member_class", c1, "member_adddate", Noon);
 
             var w = new Dictionary<string, object> { { "member_company", 1572 }, { "count_group", "member_store" } };
             var list = CountBLL.MemberCountSelect(Db, w, "order by member_store", sid).list;
@@ -119,8 +122,8 @@ namespace Tests
             Assert.Equal(2, Convert.ToInt32(page.data["membernumber_5"]));
             Assert.Equal(3, Convert.ToInt32(page.data["membernumber"]));
             // 活跃度变化 (db_hyddes): 沉睡->活跃 一位, 活跃->流失 一位
-            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 5, "hyddes_huoyueduold", 1, "hyddes_adddate", DateTime.Now);
-            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 4, "hyddes_huoyueduold", 5, "hyddes_adddate", DateTime.Now);
+            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 5, "hyddes_huoyueduold", 1, "hyddes_adddate", Noon);
+            Add("db_hyddes", "hyddes_company", 1572, "hyddes_store", 1572, "hyddes_member", m1, "hyddes_huoyuedu", 4, "hyddes_huoyueduold", 5, "hyddes_adddate", Noon);
             var h = new Dictionary<string, object> { { "hyddes_company", 1572 }, { "selfpageid", "Count_MemberCount118" }, { "count_group", "member_store" } };
             var des = Assert.Single(CountBLL.MemberCountPage(Db, 1, 10, h, "order by hyddes_store", sid).list);
             Assert.Equal("一号店", des["count_name"]);
@@ -142,14 +145,14 @@ namespace Tests
             int cate = Add("db_areacate", "areacate_company", 1574, "areacate_store", 1574, "areacate_name", "大厅", "areacate_isok", 1);
             int a1 = Add("db_area", "area_company", 1574, "area_store", 1574, "area_cate", cate, "area_name", "A1", "area_isok", 1);
             int a2 = Add("db_area", "area_company", 1574, "area_store", 1574, "area_cate", cate, "area_name", "A2", "area_isok", 1);
-            int m = Add("db_member", "member_company", 1574, "member_store", 1574, "member_code", "13915740001", "member_name", "甲", "member_adddate", DateTime.Now);
+            int m = Add("db_member", "member_company", 1574, "member_store", 1574, "member_code", "13915740001", "member_name", "甲", "member_adddate", Noon);
             // 午餐 2 桌 500 元 (昨天订), 晚餐 1 桌, 晚餐 3 桌已退订
             DateTime noon = DateTime.Today.AddHours(12), night = DateTime.Today.AddHours(18);
             foreach (object[] y in new[]
             {
-                new object[] { 3, noon, "午餐", a1, 2, 10, 500, DateTime.Now.AddDays(-1) },
-                new object[] { 3, night, "晚餐", a2, 1, 4, 0, DateTime.Now },
-                new object[] { -1, night, "晚餐", a1, 3, 12, 0, DateTime.Now },
+                new object[] { 3, noon, "午餐", a1, 2, 10, 500, Noon.AddDays(-1) },
+                new object[] { 3, night, "晚餐", a2, 1, 4, 0, Noon },
+                new object[] { -1, night, "晚餐", a1, 3, 12, 0, Noon },
             })
             {
                 Add("db_yuding", "yuding_company", 1574, "yuding_store", 1574, "yuding_member", m, "yuding_statu", y[0], "yuding_date", y[1], "yuding_date2", y[1], "yuding_shiduan", y[2],
@@ -204,7 +207,7 @@ namespace Tests
             // 来电: 接听并订台、未接、内部、接听未订; 同一号码两次
             foreach (object[] c in new[] { new object[] { "13900001576", 0, 1, 0 }, new object[] { "13900002576", 1, 0, 0 }, new object[] { "13900001576", 0, 0, 1 }, new object[] { "13900003576", 0, 0, 0 } })
             {
-                Add("db_call", "call_company", 1576, "call_store", 1576, "call_tel", c[0], "call_statu", c[1], "call_yuding", c[2], "call_isneibu", c[3], "call_adddate", DateTime.Now);
+                Add("db_call", "call_company", 1576, "call_store", 1576, "call_tel", c[0], "call_statu", c[1], "call_yuding", c[2], "call_isneibu", c[3], "call_adddate", Noon);
             }
             var w = new Dictionary<string, object> { { "call_company", 1576 }, { "selfpageid", "" }, { "count_group", "call_store" } };
             PageModel page = CountBLL.CallPage(Db, 1, 10, w, "order by call_store", sid);
@@ -217,13 +220,13 @@ namespace Tests
             w["distinct"] = "1";
             Assert.Equal(3, Convert.ToInt32(Assert.Single(CountBLL.CallSelect(Db, w, "order by call_store", sid).list)["numbez"]));
             var hour = Assert.Single(CountBLL.CallSelect(Db, new Dictionary<string, object> { { "call_company", 1576 }, { "selfpageid", "Count_CallCount132" }, { "count_group", "hh" } }, "", sid).list);
-            Assert.Equal(DateTime.Now.Hour, Convert.ToInt32(hour["count_name"]));
+            Assert.Equal(12, Convert.ToInt32(hour["count_name"]));
             Assert.Equal(1, Convert.ToInt32(hour["noyuding_1576"]));
 
             // 消息: 类型 2 两条 (一条已处理), 类型 4 一条已读
             foreach (object[] m in new[] { new object[] { 2, 1, 0 }, new object[] { 2, 0, 0 }, new object[] { 4, 0, 1 } })
             {
-                Add("db_msg", "msg_company", 1576, "msg_store", 1576, "msg_type", m[0], "msg_statu", m[1], "msg_islook", m[2], "msg_adddate", DateTime.Now);
+                Add("db_msg", "msg_company", 1576, "msg_store", 1576, "msg_type", m[0], "msg_statu", m[1], "msg_islook", m[2], "msg_adddate", Noon);
             }
             var mw = new Dictionary<string, object> { { "msg_company", 1576 }, { "count_group", "msg_store" } };
             PageModel mp = CountBLL.MsgCountPage(Db, 1, 10, mw, "order by msg_store", sid);
@@ -302,15 +305,15 @@ namespace Tests
         public void JuanCounts_ByCouponAndActivity()
         {
             string sid = Shop(1580);
-            int m = Add("db_member", "member_company", 1580, "member_store", 1580, "member_code", "13915800001", "member_isok", 1, "member_adddate", DateTime.Now);
+            int m = Add("db_member", "member_company", 1580, "member_store", 1580, "member_code", "13915800001", "member_isok", 1, "member_adddate", Noon);
             int ten = Add("db_juan", "juan_company", 1580, "juan_name", "十元券", "juan_money", 10);
             int five = Add("db_juan", "juan_company", 1580, "juan_name", "五元券", "juan_money", 5);
             int active = Add("db_active", "active_company", 1580, "active_name", "开业");
-            int order = Add("db_order", "order_company", 1580, "order_store", 1580, "order_member", m, "order_type", 1, "order_statu", 2, "order_money", 100, "order_juanf", 10, "order_adddate", DateTime.Now);
+            int order = Add("db_order", "order_company", 1580, "order_store", 1580, "order_member", m, "order_type", 1, "order_statu", 2, "order_money", 100, "order_juanf", 10, "order_adddate", Noon);
             // 十元券两张 (一张用在消费单上), 五元券一张已作废
-            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_statu", 2, "juanstock_order", order, "juanstock_adddate", DateTime.Now);
-            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_adddate", DateTime.Now);
-            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", five, "juanstock_statu", 4, "juanstock_adddate", DateTime.Now);
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_statu", 2, "juanstock_order", order, "juanstock_adddate", Noon);
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", ten, "juanstock_active", active, "juanstock_adddate", Noon);
+            Add("db_juanstock", "juanstock_company", 1580, "juanstock_store", 1580, "juanstock_member", m, "juanstock_juan", five, "juanstock_statu", 4, "juanstock_adddate", Noon);
 
             var w = new Dictionary<string, object> { { "juanstock_company", 1580 }, { "count_group", "juanstock_juan" } };
             PageModel page = CountBLL.JuanStockPage(Db, 1, 10, w, "order by juanstock_juan", sid);
