@@ -140,10 +140,11 @@ namespace SqlServer
             Match m = Tsql.UpdateOutput.Match(sql);
             if (m.Success)
             {
-                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值
-                string table = m.Groups[2].Value, key = PrimaryKey(table);
+                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值 (deleted.x 改前读出)
+                string table = m.Groups[2].Value, key = table + "." + PrimaryKey(table);
+                string from = table + Regex.Match(m.Groups[3].Value, @"^(.*?)\s+set\s", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
                 var keys = new List<string>();
-                inner.CommandText = "select " + key + " from " + table + m.Groups[5].Value;
+                inner.CommandText = "select " + key + " from " + from + m.Groups[5].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
                 {
                     while (reader.Read())
@@ -151,10 +152,24 @@ namespace SqlServer
                         keys.Add(Literal(reader.GetValue(0)));
                     }
                 }
+                string rows = " from " + from + (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
+                DataTable deleted = null;
+                if (Regex.IsMatch(m.Groups[4].Value, @"\bdeleted\.", RegexOptions.IgnoreCase))
+                {
+                    deleted = new DataTable();
+                    inner.CommandText = "select " + Regex.Replace(m.Groups[4].Value, @"\bdeleted\.", "", RegexOptions.IgnoreCase) + rows;
+                    using (MySqlDataReader reader = inner.ExecuteReader())
+                    {
+                        deleted.Load(reader);
+                    }
+                }
                 inner.CommandText = m.Result("$1$2$3$5");
                 inner.ExecuteNonQuery();
-                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + table +
-                      (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
+                if (deleted != null)
+                {
+                    return deleted.CreateDataReader();
+                }
+                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + rows;
             }
             inner.CommandText = sql;
             return inner.ExecuteReader(behavior);

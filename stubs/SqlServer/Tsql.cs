@@ -13,8 +13,8 @@ namespace SqlServer
         private const string L = @"\x01\d+\x02"; // 占位的字符串常量
         private static readonly Regex literal = new Regex(@"'(?:[^']|'')*'");
 
-        /// <summary>update T set .. output inserted.x,.. [where ..]: 组 2 表, 4 输出列, 5 条件 (由命令分步执行)</summary>
-        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
+        /// <summary>update T [join ..] set .. output inserted.x/deleted.x,.. [where ..]: 组 2 表, 3 联接与 set, 4 输出列, 5 条件 (由命令分步执行)</summary>
+        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left\s+|inner\s+)?join\s+.+?\s+)?set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
 
         // T-SQL 日期部分 -> MariaDB 单位, 及截到该单位的格式 (DATEDIFF 数的是跨过的边界)
         private static readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
@@ -60,6 +60,8 @@ namespace SqlServer
             (@"\+\s*(?=N?" + L + @"|cast\s*\([^()]*\bas\s+n?(?:var)?char\b)", "|| "),
             (@"(\brow_number\s*\(\s*\)\s*over\s*\((?:[^()]|\([^()]*\))*\)\s*\w+)\s*,\s*\*", "*,$1"),
             (@"\bdeclare\s+@\w+\s+\w+(?:\s*\(\s*\d+\s*\))?\s*;", ""),
+            // 文本列与其续列相加 (mallitem_goodsitem+mallitem_goodsitem2: 规格名的两段) -> ||
+            (@"\b([A-Za-z_]\w*)\s*\+\s*\1(\d)\b", "$1 || $1$2"),
             // insert .. output inserted.k values(..) -> insert .. values(..) returning k
             (@"^(\s*insert\s+into\s+[^(]+\([^)]*\))\s*output\s+(.+?)\s+(values\s*\(.*\))\s*;?\s*$", "$1 $3 returning $2"),
             (@"(?<=\breturning\b.*)\binserted\.", ""),

@@ -130,7 +130,7 @@ namespace BLL
                         dictionary2 = DALHelp.SelectOne(datas_index, "select top 1 company_appid,company_secret from db_company with (nolock) where company_iszjt=1");
                     }
                 }
-                Dictionary<string, object> dictionary3 = MemberDao.MemberLoginById(datas_index, text7);
+                Dictionary<string, object> dictionary3 = StoreDao.StoreByID(datas_index, text7);
                 if (dictionary3.Count == 0)
                 {
                     returnModel.code = -1;
