@@ -261,5 +261,147 @@ namespace Tests
             var money = Row("select money_class,money_money,money_memo from db_money where money_orderbianhao='B166401'");
             Assert.Equal(new object[] { "消费", 20m, "消费退款" }, new[] { money["money_class"], Convert.ToDecimal(money["money_money"]), money["money_memo"] });
         }
+
+        private const string WeixinFail = "{\"errcode\":-1,\"errmsg\":\"微信平台不可用\"}";
+
+        [Fact]
+        public void Live_AddThroughWechatFails_RoomsPageUpdateFetchDelete()
+        {
+            Company(1670, ",company_jointype,company_appid,company_secret", ",1,'wx1670','sec'");
+            var info = new Dictionary<string, object> { { "live_company", 1670 }, { "live_name", "新品直播" }, { "live_share", "s.jpg" }, { "live_cover", "c.jpg" }, { "live_feeds", "f.jpg" } };
+            ReturnModel add = LiveBLL.LiveInsert(Db, info, "");
+            Assert.Equal(new object[] { -1, WeixinFail }, new object[] { add.code, add.msg });
+            Assert.Equal(0m, Dec("select count(*) from db_live where live_company=1670"));
+
+            Exec("insert into db_live(live_company,live_api,live_idapi,live_name,live_statu,live_isok) values(1670,'wx','r1',N'一号间',1,1),(1670,'wx','r2',N'二号间',2,1)");
+            PageModel page = LiveBLL.LivePage(Db, 1, 10, new Dictionary<string, object> { { "company", 1670 } }, "order by live_id", "");
+            Assert.Equal(2, page.count);
+            var rows = (List<Dictionary<string, object>>)page.list;
+            int id = Convert.ToInt32(rows[0]["live_id"]), id2 = Convert.ToInt32(rows[1]["live_id"]);
+            Assert.Equal(0, LiveBLL.LiveUpdate(Db, new Dictionary<string, object> { { "live_id", id }, { "live_name", "首场" } }, "").code);
+            Assert.Equal(0, LiveBLL.LiveUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "live_id", id }, { "live_order", 2 } }, new Dictionary<string, object> { { "live_id", id2 }, { "live_order", 1 } } }, "").code);
+            var one = (Dictionary<string, object>)LiveBLL.LiveOne(Db, id).data;
+            Assert.Equal(new object[] { "首场", 2 }, new object[] { one["live_name"], Convert.ToInt32(one["live_order"]) });
+            // 从微信取直播间状态: 替身失败, 行不变
+            ReturnModel fetch = LiveBLL.LiveWXGet(Db, "1670", "");
+            Assert.Equal(new object[] { -1, WeixinFail }, new object[] { fetch.code, fetch.msg });
+            Assert.Equal(0, LiveBLL.LiveDelete(Db, id2, "").code);
+            Assert.Equal(1m, Dec("select count(*) from db_live where live_company=1670"));
+        }
+
+        [Fact]
+        public void LiveGoodsAndRoomGoods_WechatCallsFail_RowsPageUpdateDelete()
+        {
+            Company(1671, ",company_jointype,company_appid,company_secret", ",1,'wx1671','sec'");
+            ReturnModel add = LiveBLL.LiveGoodsInsert(Db, new Dictionary<string, object> { { "livegoods_company", 1671 }, { "livegoods_name", "酱鸭" }, { "livegoods_pic", "p.jpg" } }, "");
+            Assert.Equal(new object[] { -1, WeixinFail }, new object[] { add.code, add.msg });
+            Exec("insert into db_livegoods(livegoods_company,livegoods_api,livegoods_idapi,livegoods_name,livegoods_statu,livegoods_price) values(1671,'wx','g1',N'酱鸭',2,30),(1671,'wx','g2',N'卤蛋',0,2)");
+            Exec("insert into db_live(live_company,live_api,live_idapi,live_name) values(1671,'wx','r1671',N'间1671')");
+            int live = Convert.ToInt32(Dec("select live_id from db_live where live_company=1671"));
+            var goods = DALHelp.Selects(Db, "select livegoods_id,livegoods_idapi from db_livegoods where livegoods_company=1671 order by livegoods_id");
+            int g1 = Convert.ToInt32(goods[0]["livegoods_id"]), g2 = Convert.ToInt32(goods[1]["livegoods_id"]);
+
+            // 审核过的商品改价: 微信同步失败只记日志, 库里照改
+            Assert.Equal(0, LiveBLL.LiveGoodsUpdate(Db, new Dictionary<string, object> { { "livegoods_id", g1 }, { "livegoods_price", 28 } }, "").code);
+            Assert.Equal(28m, Dec("select livegoods_price from db_livegoods where livegoods_id=" + g1));
+            Assert.Equal(0, LiveBLL.LiveGoodsUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "livegoods_id", g2 }, { "livegoods_isok", 1 } } }, "").code);
+            Assert.Equal(1, Convert.ToInt32(LiveBLL.LiveGoodsOne(Db, g2).data["livegoods_isok"]));
+            foreach (ReturnModel r in new[] { LiveBLL.LiveGoodsStatu(Db, "1671", new List<string> { "g1" }, ""), LiveBLL.LiveGoodsWXGet(Db, "1671", ""), LiveBLL.LiveGoodsDelete(Db, g2, ""),
+                LiveBLL.RoomGoodsInsert(Db, "1671", live.ToString(), "r1671", goods) })
+            {
+                Assert.Equal(new object[] { -1, WeixinFail }, new object[] { r.code, r.msg });
+            }
+            Assert.Equal(0m, Dec("select count(*) from db_roomgoods where roomgoods_live=" + live));
+            Assert.Equal(2m, Dec("select count(*) from db_livegoods where livegoods_company=1671"));
+
+            // 直播间的商品: 已上架的不再列入可选
+            Exec("insert into db_roomgoods(roomgoods_company,roomgoods_livegoods,roomgoods_live) values(1671,'" + g1 + "'," + live + ")");
+            PageModel room = LiveBLL.RoomGoodsPage(Db, 1, 10, new Dictionary<string, object> { { "roomgoods_live", live } }, "");
+            Assert.Equal("酱鸭", Assert.Single((List<Dictionary<string, object>>)room.list)["livegoods_name"]);
+            PageModel free = LiveBLL.LiveGoodsPage(Db, 1, 10, new Dictionary<string, object> { { "livegoods_company", 1671 }, { "live_id", live } }, "", "");
+            Assert.Equal("卤蛋", Assert.Single((List<Dictionary<string, object>>)free.list)["livegoods_name"]);
+            Assert.Equal(0, LiveBLL.RoomGoodsDelete(Db, Convert.ToInt32(((List<Dictionary<string, object>>)room.list)[0]["roomgoods_id"])).code);
+            Assert.Equal(2, LiveBLL.LiveGoodsPage(Db, 1, 10, new Dictionary<string, object> { { "livegoods_company", 1671 }, { "live_id", live } }, "", "").count);
+        }
+
+        [Fact]
+        public void ShopGoods_AddFromTemplateThroughWechatFails_DuplicatePageUpdateStatu()
+        {
+            Company(1672, ",company_appid,company_secret", ",'wx1672','sec'");
+            Member(1673, 1672, ",member_sessionid", ",'M1673'");
+            Exec("insert into db_goods(goods_id,goods_company,goods_name,goods_price) values(1672,1672,N'商品1672',15)");
+            var info = new Dictionary<string, object> { { "shopgoods_company", 1672 }, { "shopgoods_goods", 1672 }, { "shopgoods_member", 0 }, { "shopgoods_name", "商品1672" }, { "shopgoods_pic", "p.jpg" } };
+            ReturnModel add = LiveBLL.ShopGoodsInsert(Db, info, "");
+            Assert.Equal(new object[] { -1, "微信平台不可用" }, new object[] { add.code, add.msg });
+            Assert.Equal("直播商品模板不存在，请联系商城管理员", LiveBLL.ShopGoodsInsertApp(Db, "wx1672", "1672", "M1673").msg);
+
+            // 商城的模板 (shopgoods_member 0) 与会员的一件
+            Exec("insert into db_shopgoods(shopgoods_company,shopgoods_goods,shopgoods_member,shopgoods_name,shopgoods_url,shopgoods_idapi,shopgoods_statu) values(1672,1672,0,N'商品1672','pages/goods?id=1672','s0',1),(1672,1672,1673,N'商品1672','u','s1',1)");
+            Assert.Equal("小商店商品重复", LiveBLL.ShopGoodsInsert(Db, info, "").msg);
+            Assert.Equal("小商店商品重复", LiveBLL.ShopGoodsInsertApp(Db, "wx1672", "1672", "M1673").msg);
+            Exec("delete from db_shopgoods where shopgoods_member=1673");
+            ReturnModel app = LiveBLL.ShopGoodsInsertApp(Db, "wx1672", "1672", "M1673");
+            Assert.Equal(new object[] { -1, "微信平台不可用" }, new object[] { app.code, app.msg });
+            Exec("insert into db_shopgoods(shopgoods_company,shopgoods_goods,shopgoods_member,shopgoods_name,shopgoods_idapi,shopgoods_statu) values(1672,1672,1673,N'商品1672','s1',1)");
+
+            PageModel page = LiveBLL.ShopGoodsPage(Db, 1, 10, new Dictionary<string, object> { { "shopgoods_company", 1672 } }, "order by shopgoods_id", "");
+            Assert.Equal(2, page.count);
+            int mine = Convert.ToInt32(((List<Dictionary<string, object>>)page.list)[1]["shopgoods_id"]);
+            Assert.Equal("s1", LiveBLL.ShopGoodsOne(Db, mine).data["shopgoods_idapi"]);
+            Assert.Equal("小商店商品重复", LiveBLL.ShopGoodsUpdate(Db, new Dictionary<string, object> { { "shopgoods_id", mine }, { "shopgoods_member", 0 } }, "").msg);
+            Assert.Equal("微信平台不可用", LiveBLL.ShopGoodsUpdate(Db, new Dictionary<string, object> { { "shopgoods_id", mine }, { "shopgoods_member", 1673 }, { "shopgoods_name", "改名" } }, "").msg);
+            // 审核状态: 微信取不到, 不改
+            Assert.Equal(0, LiveBLL.ShopGoodsStatu(Db, "1672", new List<string> { "s0", "s1" }, "").code);
+            Assert.Equal(2m, Dec("select sum(shopgoods_statu) from db_shopgoods where shopgoods_company=1672"));
+            ReturnModel del = LiveBLL.ShopGoodsDelete(Db, mine, "M1673", "");
+            Assert.Equal(new object[] { -1, WeixinFail }, new object[] { del.code, del.msg });
+            Assert.Equal("商品1672", LiveBLL.ShopGoodsOne(Db, mine).data["shopgoods_name"]);
+        }
+
+        [Fact]
+        public void WeixinPay_NativeMicroQueryTransfersReceiver_StandInAnswersUnpaidOrFailed()
+        {
+            Config();
+            Company(1674, ",company_appid,company_secret", ",'wx1674','sec'");
+            // 扫码充值: 档位, 平台公司 (CompanyById 把 "1" 换成 库序号*10000+1, 各类共用) 开通支付后下单, 替身不给二维码
+            Exec("insert into db_smsrule(smsrule_id,smsrule_company,smsrule_name,smsrule_money,smsrule_numbe) values(1674,1674,N'短信1000条',50,1000)");
+            Assert.Equal("充值档位不存在", WeixinPayBLL.NativeBuildPay(Db, "1675", "1674", "1674", "0", 0, "c1").msg);
+            int platform = Db * 10000 + 1;
+            try
+            {
+                Exec("insert into db_company(company_id,company_isok) select " + platform + ",1 where not exists(select 1 from db_company where company_id=" + platform + ")");
+            }
+            catch (Exception)
+            {
+                // 并行的测试类可能同时加上
+            }
+            Exec("update db_company set company_appid2='wxp',company_mchid='mchp',company_mchkey='keyp' where company_id=" + platform + " and (company_appid2='' or company_mchid='' or company_mchkey='')");
+            GestDao.CompanyById(Db, "1", false);
+            ReturnModel native = WeixinPayBLL.NativeBuildPay(Db, "1674", "1674", "1674", "0", 0, "c1");
+            Assert.Equal(new object[] { -1, "系统错误", "" }, new object[] { native.code, native.msg, native.attr });
+            Assert.Contains("\t|System.InvalidOperationException: 微信支付不可用", WxPayLog());
+
+            // 付款码支付: 未开通时不支持; 开通后替身回答失败 (未付)
+            Assert.Equal("暂不支持在线支付", WeixinPayBLL.MicroPaySubmit(Db, "1674", "1674", "B1674", "134567890123456789", "12.50").msg);
+            Exec("update db_company set company_mchid='mch1674',company_mchkey='key1674',company_cert='c1674.p12' where company_id=1674");
+            GestDao.CompanyById(Db, "1674", false);
+            ReturnModel micro = WeixinPayBLL.MicroPaySubmit(Db, "1674", "1674", "B1674", "134567890123456789", "12.50");
+            Assert.NotEqual(0, micro.code);
+            Assert.Equal("return_code=FAIL<br>return_msg=微信支付不可用", micro.msg);
+            var query = new WeixinPay.Lib.WxPayData();
+            query.SetValue("out_trade_no", "B1674");
+            WeixinPayBLL.Query(new WeixinPay.Lib.PayConfig(), query, out int succ);
+            Assert.Equal(2, succ); // 非 ORDERNOTEXIST: 仍当支付中
+
+            // 企业付款与分账接收方: 证书未上传时拦下; 有证书时替身回答失败
+            Assert.Equal("公司微信证书未上传，无法付款", WeixinPayBLL.Transfers(Db, "1674", "o1674", "T1674", 5m, 1).msg);
+            Cert("c1674.p12");
+            var receiver = new Dictionary<string, string> { { "type", "PERSONAL_OPENID" }, { "account", "o1674" }, { "relation_type", "PARTNER" } };
+            foreach (ReturnModel r in new[] { WeixinPayBLL.Transfers(Db, "1674", "o1674", "T1674", 5m, 1), WeixinPayBLL.AddReceiver(Db, "wx1674", receiver, 1),
+                WeixinPayBLL.MallCommissionFinish(Db, "wx1674", "B1674", "WX1674", "无需分帐"), WeixinPayBLL.MallRefund(Db, "1674", "B1674", "R1674", 30m, 10m, 1, 1) })
+            {
+                Assert.Equal(new object[] { 99, "微信支付不可用" }, new object[] { r.code, r.msg });
+            }
+        }
     }
 }
