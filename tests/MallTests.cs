@@ -6,32 +6,35 @@ using BLL;
 using CyriFen;
 using SqlDao;
 using Xunit;
+using static Tests.BllRows;
 
 namespace Tests
 {
-    /// <summary>佣金、商城、直播、微信支付 (业务层; 公司/门店号 1650-1699)</summary>
-    public class MallTests
+    /// <summary>业务层测试的行 (在 BllDb 的库里, 用各自的公司/门店号)</summary>
+    internal static class BllRows
     {
-        private static int Db => BllDb.Index;
+        internal static int Db => BllDb.Index;
 
-        private static void Exec(string sql) => DBHelper.DBNList[Db].ExecuteNonQuery(sql);
+        internal static void Exec(string sql) => DBHelper.DBNList[Db].ExecuteNonQuery(sql);
 
-        private static Dictionary<string, object> Row(string sql) => DALHelp.SelectOne(Db, sql);
+        internal static Dictionary<string, object> Row(string sql) => DALHelp.SelectOne(Db, sql);
+
+        internal static decimal Dec(string sql) => Convert.ToDecimal(DBHelper.DBNList[Db].ExecuteScalar(sql));
 
         /// <summary>公司及同号门店</summary>
-        private static void Company(int id, string extra = "", string values = "")
+        internal static void Company(int id, string extra = "", string values = "")
         {
             Exec("insert into db_company(company_id,company_name,company_pinpai,company_isok" + extra + ") values(" + id + ",N'公司" + id + "',N'品牌" + id + "',1" + values + ")");
             Exec("insert into db_store(store_id,store_company,store_name,store_isok,store_ischeck,store_enddate) values(" + id + "," + id + ",N'门店" + id + "',1,1,'2099-12-31')");
         }
 
-        private static void Member(int id, int company, string extra = "", string values = "")
+        internal static void Member(int id, int company, string extra = "", string values = "")
         {
             Exec("insert into db_member(member_id,member_company,member_store,member_code,member_name,member_isok" + extra + ") values(" + id + "," + company + "," + company + ",'138000" + id + "',N'会员" + id + "',1" + values + ")");
         }
 
         /// <summary>系统参数 (config_id 1, 各测试类共用): 没有时加上, 再刷新缓存</summary>
-        private static void Config()
+        internal static void Config()
         {
             try
             {
@@ -44,23 +47,32 @@ namespace Tests
             ConfigDao.ConfigOne(Db, false);
         }
 
-        /// <summary>公司的微信证书文件 (Upload\cert\..): 有了才走到微信支付</summary>
-        private static void Cert(string file)
+        /// <summary>公司的微信证书文件 (Upload\cert\.., 留在程序目录): 上传了才走到微信支付</summary>
+        internal static void Cert(string file, bool uploaded = true)
         {
             string path = Utils.GetMapPath("Upload\\cert\\" + file);
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, "");
+            if (uploaded)
+            {
+                System.IO.File.WriteAllText(path, "");
+            }
+            else
+            {
+                System.IO.File.Delete(path);
+            }
         }
 
-        private static decimal Dec(string sql) => Convert.ToDecimal(DBHelper.DBNList[Db].ExecuteScalar(sql));
-
         /// <summary>公司的管理员登录 (db_login 的会话号)</summary>
-        private static string Login(int company)
+        internal static string Login(int company)
         {
             Exec("insert into db_login(login_company,login_code,login_name,login_isok,login_adminsuper,login_sessionid) values(" + company + ",'a" + company + "',N'管理员',1,1,'S" + company + "')");
             return "S" + company;
         }
+    }
 
+    /// <summary>佣金、商城、直播、微信支付 (业务层; 公司/门店号 1650-1699)</summary>
+    public class MallTests
+    {
         /// <summary>商城商品 (goods_type 8, 管库存) 与开通微信支付的公司、门店、带会话的会员</summary>
         private static void MallShop(int id)
         {
@@ -77,7 +89,11 @@ namespace Tests
         }
 
         /// <summary>微信支付的日志 (Temp\\WXPay, 调用者的 catch 记下替身的回答)</summary>
-        private static string WxPayLog() => System.IO.File.ReadAllText(Utils.GetCurrentPhysicalPath + "Temp\\WXPay\\" + DateTime.Now.ToString("yyyyMMdd") + ".sys");
+        private static string WxPayLog()
+        {
+            string path = Utils.GetCurrentPhysicalPath + "Temp\\WXPay\\" + DateTime.Now.ToString("yyyyMMdd") + ".sys";
+            return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "";
+        }
 
         private static string MallId(ReturnModel r) => ((Dictionary<string, object>)r.data)["mall_id"].ToString();
 
@@ -182,11 +198,12 @@ namespace Tests
             Assert.Equal(7m, Dec("select goods_stock from db_goods where goods_id=1660"));
 
             // 微信下单: 支付替身不给预付单, 订单仍未付
+            int logged = WxPayLog().Length;
             ReturnModel pay = WeixinPayBLL.WeixinBuildPay(Db, id);
             Assert.Equal(-1, pay.code);
             Assert.Equal("系统错误", pay.msg);
             Assert.Equal(0, Convert.ToInt32(Row("select mall_ispay from db_mall where mall_id=" + id)["mall_ispay"]));
-            Assert.Contains("\t" + id + "||System.InvalidOperationException: 微信支付不可用", WxPayLog());
+            Assert.Contains("\t" + id + "||System.InvalidOperationException: 微信支付不可用", WxPayLog().Substring(logged));
 
             // 手工收款, 备注, 分页 (带明细), 完成
             Assert.Equal(0, MallBLL.MallPay(Db, id, "9", "", session).code);
@@ -377,9 +394,10 @@ namespace Tests
             }
             Exec("update db_company set company_appid2='wxp',company_mchid='mchp',company_mchkey='keyp' where company_id=" + platform + " and (company_appid2='' or company_mchid='' or company_mchkey='')");
             GestDao.CompanyById(Db, "1", false);
+            int logged = WxPayLog().Length;
             ReturnModel native = WeixinPayBLL.NativeBuildPay(Db, "1674", "1674", "1674", "0", 0, "c1");
             Assert.Equal(new object[] { -1, "系统错误", "" }, new object[] { native.code, native.msg, native.attr });
-            Assert.Contains("\t|System.InvalidOperationException: 微信支付不可用", WxPayLog());
+            Assert.Contains("\t|System.InvalidOperationException: 微信支付不可用", WxPayLog().Substring(logged));
 
             // 付款码支付: 未开通时不支持; 开通后替身回答失败 (未付)
             Assert.Equal("暂不支持在线支付", WeixinPayBLL.MicroPaySubmit(Db, "1674", "1674", "B1674", "134567890123456789", "12.50").msg);
@@ -394,6 +412,7 @@ namespace Tests
             Assert.Equal(2, succ); // 非 ORDERNOTEXIST: 仍当支付中
 
             // 企业付款与分账接收方: 证书未上传时拦下; 有证书时替身回答失败
+            Cert("c1674.p12", false);
             Assert.Equal("公司微信证书未上传，无法付款", WeixinPayBLL.Transfers(Db, "1674", "o1674", "T1674", 5m, 1).msg);
             Cert("c1674.p12");
             var receiver = new Dictionary<string, string> { { "type", "PERSONAL_OPENID" }, { "account", "o1674" }, { "relation_type", "PARTNER" } };
