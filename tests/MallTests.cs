@@ -165,6 +165,8 @@ namespace Tests
             Member(1657, 1655, ",member_openid", ",'o1657'");
             Exec("insert into db_gys(gys_id,gys_company,gys_name,gys_isok,gys_check) values(1655,1655,N'供应商1655',1,1)");
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            // 小程序按 appid 查公司的佣金 (公司行由 appid 读入缓存, 下面的佣金用同一缓存)
+            Assert.Equal(0, CommissionBLL.CommissionPage(Db, 1, 10, new Dictionary<string, object> { { "appid", "wx1655" } }, "", "").count);
             // 供应商: 2*3 结算进供应商余额
             CommissionBLL.CommissionGys(Db, "1655", "1656", "165501", "B165501", 3, 0, now, 0, "", "165501", "1655", "", "", 2m, 2m, 3m, 0m, 0, 1);
             Assert.Equal(new[] { 6m, 6m, 6m }, new[] { Dec("select gys_money from db_gys where gys_id=1655"), Dec("select gys_commissionok from db_gys where gys_id=1655"), Dec("select commission_moneyjie from db_commission where commission_order=165501 and commission_gys=1655") });
@@ -183,6 +185,7 @@ namespace Tests
             var c = Row("select commission_member,commission_money,commission_statu,commission_goto from db_commission where commission_order=165503");
             Assert.Equal(new[] { 1657, 8, 1, 1 }, new[] { Convert.ToInt32(c["commission_member"]), Convert.ToInt32(c["commission_money"]), Convert.ToInt32(c["commission_statu"]), Convert.ToInt32(c["commission_goto"]) });
             Assert.Equal(new[] { 4m, 12m }, new[] { Dec("select member_money from db_member where member_id=1657"), Dec("select member_commissionok from db_member where member_id=1657") });
+            Assert.Equal(3, CommissionBLL.CommissionPage(Db, 1, 10, new Dictionary<string, object> { { "appid", "wx1655" } }, "", "").count);
         }
 
         [Fact]
