@@ -238,6 +238,8 @@ namespace Tests
             Assert.Equal(7m, Dec("select goods_stock from db_goods where goods_id=1662"));
             Assert.Equal(-1, MallBLL.MallCancel(Db, cancel, "", "").code);
             Assert.Equal(0, MallBLL.MallCancel(Db, cancel, "M1663", "").code);
+            // 取消时会员缓存换成按会话读的行: 按编号读的佣金列仍在 (佣金、供应商用)
+            Assert.Equal(0m, Convert.ToDecimal(MemberDao.MemberLoginById(Db, "1663")["member_commission"]));
             Assert.Equal(new[] { 0, 1 }, new[] { Convert.ToInt32(Row("select mall_statu from db_mall where mall_id=" + cancel)["mall_statu"]), Convert.ToInt32(Row("select mall_iscancel from db_mall where mall_id=" + cancel)["mall_iscancel"]) });
             Assert.Equal(new[] { 10m, 0m }, new[] { Dec("select goods_stock from db_goods where goods_id=1662"), Dec("select goods_sellnumber from db_goods where goods_id=1662") });
             Assert.Equal(0, MallBLL.MallDelete(Db, cancel, "M1663", "").code);
