@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using BLL;
 using CyriFen;
@@ -82,13 +81,13 @@ namespace Tests
             Exec("insert into db_goods(goods_id,goods_company,goods_name,goods_type,goods_isok,goods_stocktype,goods_stock,goods_price) values(" + id + "," + id + ",N'商品" + id + "',8,1,1,10,15)");
         }
 
-        private static ReturnModel Buy(int id, decimal number, string paytype = "1")
+        private static ReturnModel Buy(int id, decimal number)
         {
             var item = new Dictionary<string, object> { { "goods_id", id }, { "buy_num", number }, { "goods_price", 15 }, { "goodsitem_name", "大份" }, { "goodsitem_name2", "加辣" } };
-            return MallBLL.MallInsert(Db, id.ToString(), (id + 1).ToString(), 15 * number, 0, new List<Dictionary<string, object>> { item }, "", paytype, "1", "");
+            return MallBLL.MallInsert(Db, id.ToString(), (id + 1).ToString(), 15 * number, 0, new List<Dictionary<string, object>> { item }, "", "1", "1", "");
         }
 
-        /// <summary>微信支付的日志 (Temp\\WXPay, 调用者的 catch 记下替身的回答)</summary>
+        /// <summary>微信支付的日志 (Temp\WXPay, 调用者的 catch 记下替身的回答)</summary>
         private static string WxPayLog()
         {
             string path = Utils.GetCurrentPhysicalPath + "Temp\\WXPay\\" + DateTime.Now.ToString("yyyyMMdd") + ".sys";
