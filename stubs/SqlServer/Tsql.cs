@@ -55,9 +55,9 @@ namespace SqlServer
             // stuff((select ','+x from .. [order by ..] for xml path('')),1,1,'') -> group_concat
             (@"\bstuff\s*\(\s*\(\s*select\s+(" + L + @")\s*\+\s*(.+?)\s+from\s+(.+?)(?:\s+(order\s+by\s+.+?))?\s+for\s+xml\s+path\s*\(\s*" + L + @"\s*\)\s*\)\s*,\s*1\s*,\s*1\s*,\s*" + L + @"\s*\)",
                 "(select group_concat($2 $4 separator $1) from $3)"),
-            // 字符串的 + 连接 (一边是字符串常量或转成字符的 cast) -> ||
-            (@"(" + L + @"|\bcast\s*\([^()]*\bas\s+n?(?:var)?char\b[^()]*(?:\(\s*\d+\s*\))?\s*\))\s*\+", "$1 ||"),
-            (@"\+\s*(?=N?" + L + @"|cast\s*\([^()]*\bas\s+n?(?:var)?char\b)", "|| "),
+            // 字符串的 + 连接 (一边是字符串常量、char(n) 或转成字符的 cast; 其前连着的列/参数的 + 也是) -> ||
+            (@"(" + L + @"|\bchar\s*\(\s*\d+\s*\)|\bcast\s*\([^()]*\bas\s+n?(?:var)?char\b[^()]*(?:\(\s*\d+\s*\))?\s*\))\s*\+", "$1 ||"),
+            (@"\+\s*(?=(?:[@\w.]+\s*\+\s*)*(?:N?" + L + @"|char\s*\(\s*\d+\s*\)|cast\s*\([^()]*\bas\s+n?(?:var)?char\b))", "|| "),
             (@"(\brow_number\s*\(\s*\)\s*over\s*\((?:[^()]|\([^()]*\))*\)\s*\w+)\s*,\s*\*", "*,$1"),
             (@"\bdeclare\s+@\w+\s+\w+(?:\s*\(\s*\d+\s*\))?\s*;", ""),
             // insert .. output inserted.k values(..) -> insert .. values(..) returning k
