@@ -19,7 +19,7 @@ namespace Tests
         {
             DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_company(company_id,company_name,company_pinpai,company_sign,company_isok,company_money) values(@id,N'测试公司',N'测试品牌',N'测试',1,@money)",
                 DBHelper.CreateParameter("id", id), DBHelper.CreateParameter("money", company_money));
-            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_ischeck,store_enddate,store_smsnumbe) values(@id,@id,N'一号店',1,1,@end,10)",
+            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_sign,store_isok,store_ischeck,store_enddate,store_smsnumbe) values(@id,@id,N'一号店',N'测试',1,1,@end,10)",
                 DBHelper.CreateParameter("id", id), DBHelper.CreateParameter("end", DateTime.Today.AddYears(1)));
             DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_login(login_company,login_store1,login_code,login_name,login_isok,login_adminsuper,login_sessionid) values(@id,@id,'admin',N'管理员',1,1,@s)",
                 DBHelper.CreateParameter("id", id), DBHelper.CreateParameter("s", "S" + id));
@@ -250,6 +250,30 @@ namespace Tests
             Assert.Equal(2, outs.count);
             Assert.Equal("36.00", outs.data["summoney"]);
             Assert.Equal(2, MoneyBLL.OutSelect(Db, owhere, "order by out_id", s).list.Count);
+        }
+        [Fact]
+        public void MemberDao_LookupsByCodeCardOpenIdUnionIdSession_CacheById()
+        {
+            string s = Shop(1605);
+            var info = new Dictionary<string, object> { { "member_company", 1605 }, { "member_store", 1605 }, { "member_code", "A1605" }, { "member_name", "卡会员" }, { "member_openid", "o1605" }, { "member_openid2", "p1605" }, { "member_unionid", "u1605" } };
+            string id = MemberBLL.MemberInsert(Db, info, s).attr;
+            // 不以 1 开头的号按卡号找
+            Assert.Equal(id, SqlDao.MemberDao.MemberLoginByCode(Db, "1605", "A1605")["member_id"].ToString());
+            Assert.Equal("一号店", SqlDao.MemberDao.MemberLoginByOpenId(Db, "1605", "o1605")["store_name"]);
+            Assert.Equal(id, SqlDao.MemberDao.MemberLoginByOpenId2(Db, "1605", "p1605")["member_id"].ToString());
+            Assert.Equal(id, SqlDao.MemberDao.MemberLoginByUnionId(Db, "1605", "u1605")["member_id"].ToString());
+            Assert.Empty(SqlDao.MemberDao.MemberLoginByUnionId(Db, "1600", "u1605"));
+            Assert.Equal(id, SqlDao.MemberDao.MemberLoginBySessionId(Db, info["member_sessionid"].ToString())["member_id"].ToString());
+
+            // 按表 ID: 缓存的行, 直到不用缓存再读
+            Assert.Equal("卡会员", SqlDao.MemberDao.MemberLoginById(Db, id)["member_name"]);
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_member set member_name=N'改名' where member_id=" + id);
+            Assert.Equal("卡会员", SqlDao.MemberDao.MemberLoginById(Db, id)["member_name"]);
+            Assert.Equal("改名", SqlDao.MemberDao.MemberLoginById(Db, id, false)["member_name"]);
+            Assert.True(SqlDao.MemberDao.MemberOpera(Db, id, "s1605"));
+            Assert.Equal(id, SqlDao.MemberDao.MemberLoginBySessionId(Db, "s1605")["member_id"].ToString());
+            Assert.Equal(0, SqlDao.MemberDao.SelectMemberNumbeByUpdate(Db, Convert.ToInt32(id), "A1605", "1605"));
+            Assert.Equal(1, SqlDao.MemberDao.SelectMemberNumbeByUpdate(Db, 0, "A1605", "1605"));
         }
     }
 }

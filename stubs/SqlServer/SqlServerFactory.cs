@@ -137,13 +137,24 @@ namespace SqlServer
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             string sql = Tsql.Rewrite(CommandText);
+            if (inner.Transaction == null && Tsql.NoLock.IsMatch(CommandText))
+            {
+                // 事务外的 with (nolock) 读: 下一事务 (即这一句) 读未提交的行, 如另一连接的事务中刚插入的
+                using (var cmd = new MySqlCommand("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED", inner.Connection))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
             Match m = Tsql.UpdateOutput.Match(sql);
             if (m.Success)
             {
-                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值
-                string table = m.Groups[2].Value, key = PrimaryKey(table);
+                // update .. output inserted.x [from ..] where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值;
+                // from 派生表 (select .. from 表 ..) as T 时改的是其中的表
+                string from = m.Groups["f"].Success ? m.Groups["f"].Value : m.Groups[2].Value;
+                string table = from.StartsWith("(") ? Regex.Match(from, @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value : m.Groups[2].Value;
+                string key = PrimaryKey(table), alias = m.Groups[2].Value + "." + key;
                 var keys = new List<string>();
-                inner.CommandText = "select " + key + " from " + table + m.Groups[5].Value;
+                inner.CommandText = "select " + alias + " from " + from + m.Groups[5].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
                 {
                     while (reader.Read())
@@ -151,10 +162,10 @@ namespace SqlServer
                         keys.Add(Literal(reader.GetValue(0)));
                     }
                 }
-                inner.CommandText = m.Result("$1$2$3$5");
+                string inKeys = keys.Count == 0 ? " where 1=0" : " where " + table + "." + key + " in (" + string.Join(",", keys) + ")";
+                inner.CommandText = m.Result("$1") + table + m.Result("$3") + inKeys;
                 inner.ExecuteNonQuery();
-                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + table +
-                      (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
+                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + (from.StartsWith("(") ? table : from) + inKeys;
             }
             inner.CommandText = sql;
             return inner.ExecuteReader(behavior);

@@ -13,8 +13,14 @@ namespace SqlServer
         private const string L = @"\x01\d+\x02"; // 占位的字符串常量
         private static readonly Regex literal = new Regex(@"'(?:[^']|'')*'");
 
-        /// <summary>update T set .. output inserted.x,.. [where ..]: 组 2 表, 4 输出列, 5 条件 (由命令分步执行)</summary>
-        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
+        /// <summary>
+        /// update T set .. output inserted.x,.. [from T join .. | from (select .. from 表 ..) as T] [where ..]: 组 2 表, 4 输出列, 5 条件,
+        /// f from 后的来源 (由命令分步执行)
+        /// </summary>
+        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+output\s+(.+?)(?:\s+from\s+(?<f>\2\b.+?|\(\s*select\b.+\)\s+(?:as\s+)?\2))?(\s+where\s+.*)?$", IO);
+
+        /// <summary>with (nolock): 该句读未提交的行 (SQL Server 的 READ UNCOMMITTED)</summary>
+        public static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", IO);
 
         // T-SQL 日期部分 -> MariaDB 单位, 及截到该单位的格式 (DATEDIFF 数的是跨过的边界)
         private static readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
@@ -64,7 +70,7 @@ namespace SqlServer
             (@"^(\s*insert\s+into\s+[^(]+\([^)]*\))\s*output\s+(.+?)\s+(values\s*\(.*\))\s*;?\s*$", "$1 $3 returning $2"),
             (@"(?<=\breturning\b.*)\binserted\.", ""),
             // update T set .. from T join .. where .. -> update T join .. set .. where ..
-            (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.+?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
+            (@"^(?!.*\soutput\s+inserted\.)(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.+?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
         }.Select(r => (new Regex(r.Item1, IO), (MatchEvaluator)(m => m.Result(r.Item2)))).ToArray();
 
         private static readonly Regex top = new Regex(@"\bselect\s+(distinct\s+)?top\s*\(?\s*(\d+)\s*\)?\s+", IO);
