@@ -1603,7 +1603,7 @@ CREATE TABLE [dbo].[db_money](
   [money_fapiao][smallint] NULL DEFAULT 0,
   [money_login][int] NULL DEFAULT 0,
   [money_logind][int] NULL DEFAULT 0,
-  [money_class][nvarchar] (100) NULL DEFAULT '',
+  [money_class][nvarchar] (20) NULL DEFAULT '',
   [money_classno][varchar] (100) NULL DEFAULT '',
   [money_point][decimal] (18, 2) NULL DEFAULT 0,
   [money_txtype][smallint] NULL DEFAULT 0,

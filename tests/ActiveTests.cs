@@ -67,13 +67,16 @@ namespace Tests
             Assert.Equal("操作成功", ActiveBLL.JuanUpdate(Db, new Dictionary<string, object> { { "juan_id", b }, { "juan_name", "满200减20" }, { "juan_moneyif", 200 } }, s).msg);
             Assert.Equal("满200减20", ActiveBLL.JuanSelect(Db, where, "order by juan_id", s).list[1]["juan_name"]);
 
-            // 券 a 发给会员 (14 天以上、3 天后到期), 券 b 放进活动
-            DBHelper.DBNList[Db].ExecuteNonQuery("update db_store set store_juantian=3,store_send=1 where store_id=1620");
+            // 券 a 发给会员 (14 天以上、3 天后到期), 券 b 放进活动; 门店: 券到期前 3 天短信提醒, 开了卡券模块 (8)
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_store set store_juantian=3,store_send=1,store_mokuai=8 where store_id=1620");
             SqlDao.StoreDao.StoreByID(Db, "1620", false);
             string m = MemberTests.Member(1620, "13800001620", "吴十", s);
             var stock = new Dictionary<string, object> { { "juanstock_company", 1620 }, { "juanstock_store", 1620 }, { "juanstock_member", m }, { "juanstock_juan", a }, { "juanstock_number", 1 },
                 { "juanstock_startdate", DateTime.Today.AddDays(-20).ToString("yyyy-MM-dd") }, { "juanstock_enddate", DateTime.Today.AddDays(3).ToString("yyyy-MM-dd") } };
             Assert.Equal("操作成功", OrderBLL.JuanStockInsert(Db, stock).msg);
+            // 查会员时带出其可用的券
+            var held = (List<Dictionary<string, object>>)MemberBLL.MemberOneByCode(Db, "1620", "1620", "13800001620", "getjuanstock").data["juanstockList"];
+            Assert.Equal("满100减10", Assert.Single(held)["juan_name"]);
             Active(1620, 6, "发券", s, Rule(1620, new[] { b }));
 
             // 到期提醒: 短信经服务商替身发出, 券记为已提醒

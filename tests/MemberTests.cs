@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BLL;
 using CyriFen;
 using Stubs;
@@ -64,11 +65,12 @@ namespace Tests
             Assert.Equal("手机号重复，操作失败", MemberBLL.MemberUpdate(Db, new Dictionary<string, object> { { "member_id", a }, { "member_code", "13800001601" } }, s).msg);
             var info = new Dictionary<string, object> { { "member_id", b }, { "member_name", "李四四" }, { "member_sex", "男" }, { "member_yinyang", "公历" }, { "member_lockcompany", "" }, { "member_pass", "654321" } };
             Assert.Equal("操作成功", MemberBLL.MemberInfoUpdate(Db, info, b).msg);
-            var row = DALHelp.SelectOne(Db, "select member_name,member_code,member_sex,member_pass,member_rizi from db_member where member_id=" + a);
+            var row = DALHelp.SelectOne(Db, "select member_name,member_code,member_rizi from db_member where member_id=" + a);
             Assert.Equal("张三丰", row["member_name"]);
             Assert.Equal("13800001602", row["member_code"]);
             Assert.Contains("姓名由(张三)更改为(张三丰)", row["member_rizi"].ToString());
             Assert.Equal("男", DALHelp.SelectOne(Db, "select member_sex from db_member where member_id=" + b)["member_sex"]);
+            Assert.Equal("登入成功", MemberBLL.MemberLogin(Db, "1600", "13800001601", "654321").msg);
 
             Assert.Equal("操作成功", MemberBLL.MemberDelete(Db, a, s).msg);
             Assert.Equal(1, MemberBLL.MemberPage(Db, 1, 10, new Dictionary<string, object> { { "member_company", 1600 } }, "order by member_id", s).count);
@@ -85,7 +87,7 @@ namespace Tests
             Assert.Equal("用户不存在", MemberBLL.MemberLogin(Db, "1601", "13800009999", "123456").msg);
             ReturnModel login = MemberBLL.MemberLogin(Db, "1601", "13800001611", "123456");
             Assert.Equal("登入成功", login.msg);
-            string session = login.data["member_sessionid"].ToString();
+            Assert.Equal(a, login.data["member_id"].ToString());
             Assert.Equal(0, MemberBLL.MemberCheckPass(Db, a, "123456", "1").code);
             Assert.NotEqual(0, MemberBLL.MemberCheckPass(Db, a, "1234567", "1").code);
 
@@ -107,11 +109,17 @@ namespace Tests
             {
                 Assert.Equal("短信发送成功", MemberBLL.SendPass(Db, "1601", "1601", a).msg);
                 string content = Assert.Single(server.Received).Content;
-                string pass = System.Text.RegularExpressions.Regex.Match(content, @"重置为 (\d{6})").Groups[1].Value;
+                string pass = Regex.Match(content, @"重置为 (\d{6})").Groups[1].Value;
                 Assert.Equal("登入成功", MemberBLL.MemberLogin(Db, "1601", "13800001611", pass).msg);
                 Assert.Equal("密码错误", MemberBLL.MemberLogin(Db, "1601", "13800001611", "123456").msg);
+                // 消费验证码
+                Assert.Equal("短信发送成功", MemberBLL.SendSellCode(Db, "1601", "1601", b).msg);
+                string code = Regex.Match(server.Received[1].Content, @"验证码是(\d{4})").Groups[1].Value;
+                Assert.NotEqual(0, MemberBLL.MemberCheckPass(Db, b, code + "0", "2").code);
+                Assert.Equal(0, MemberBLL.MemberCheckPass(Db, b, code, "2").code);
             }
         }
+
         [Fact]
         public void MemberCateAndClass_InsertPageOneUpdateDelete()
         {
@@ -194,7 +202,7 @@ namespace Tests
         }
 
         /// <summary>系统参数 (db_config 第 1 行): 没有则建 (支付方式 0: 会员充值从平台余额扣)</summary>
-        internal static void Config()
+        private static void Config()
         {
             DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_config(config_id,config_paymode) select 1,0 where not exists(select 1 from db_config where config_id=1)");
             SqlDao.ConfigDao.ConfigOne(Db, false);
@@ -251,6 +259,7 @@ namespace Tests
             Assert.Equal("36.00", outs.data["summoney"]);
             Assert.Equal(2, MoneyBLL.OutSelect(Db, owhere, "order by out_id", s).list.Count);
         }
+
         [Fact]
         public void MemberDao_LookupsByCodeCardOpenIdUnionIdSession_CacheById()
         {
