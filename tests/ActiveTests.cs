@@ -121,6 +121,13 @@ namespace Tests
             Assert.Equal(2, page.count);
             Assert.Equal(new object[] { "所有门店", "二号店" }, page.list.Select(r => r["active_storestr"]));
             Assert.Single(ActiveBLL.ActivePage(Db, 1, 10, new Dictionary<string, object> { { "active_company", 1621 }, { "active_statu", 2 } }, "order by active_id", s).list);
+            // 已结束的 (停用的, 或过了结束日的): 只本公司的
+            foreach ((int company, int statu) in new[] { (1621, 3), (1627, 2) })
+            {
+                var ended = new Dictionary<string, object> { { "active_company", company }, { "active_type", 8 }, { "active_name", "旧活动" }, { "active_statu", statu }, { "active_startdate", "2020-01-01" }, { "active_enddate", "2020-02-01" } };
+                Assert.Equal("操作成功", ActiveBLL.ActiveInsert(Db, ended, new List<Dictionary<string, object>>(), s).msg);
+            }
+            Assert.Single(ActiveBLL.ActivePage(Db, 1, 10, new Dictionary<string, object> { { "active_company", 1621 }, { "active_statu", 3 } }, "order by active_id", s).list);
             ReturnModel byType = ActiveBLL.ActiveOneByType(Db, new Dictionary<string, object> { { "active_company", 1621 }, { "active_type", 8 }, { "active_statu", 2 } });
             Assert.Equal("消费送券", byType.data["active_name"]);
             Assert.Equal(new object[] { "代金券5元", "代金券8元" }, byType.list.Select(r => r["juan_name"]).OrderBy(n => n));
@@ -152,7 +159,7 @@ namespace Tests
             Assert.Equal("操作成功", ActiveBLL.ActiveDelete(Db, first, s).msg);
             Assert.Equal(0, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select count(*) from db_rule where rule_active=" + first)));
             Assert.Equal(0, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select count(*) from db_acjuan where acjuan_active=" + first)));
-            Assert.Equal(1, ActiveBLL.ActivePage(Db, 1, 10, where, "order by active_id", s).count);
+            Assert.Equal(2, ActiveBLL.ActivePage(Db, 1, 10, where, "order by active_id", s).count);
         }
         [Fact]
         public void ActiveRules_OnMemberAndOrder_GiveCoupons()

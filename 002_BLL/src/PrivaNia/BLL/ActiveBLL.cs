@@ -486,7 +486,7 @@ namespace BLL
                 }
                 else if (whereObj["active_statu"].ToString() == "3")
                 {
-                    whereStr.Append(" and active_statu>2 or ((active_statu=2 and active_startdate<getdate() and active_enddate<getdate()))");
+                    whereStr.Append(" and (active_statu>2 or (active_statu=2 and active_startdate<getdate() and active_enddate<getdate()))");
                 }
             }
             if (whereObj.ContainsKey("active_issend") && whereObj["active_issend"].ToString() != "")
