@@ -97,6 +97,7 @@ namespace Tests
             Assert.Equal("操作成功", ActiveBLL.JuanDelete(Db, b, s).msg);
             Assert.Equal(1, ActiveBLL.JuanPage(Db, 1, 10, where, "order by juan_id", s).count);
         }
+
         [Fact]
         public void Active_InsertOneByTypePageUpdateDelete_CheckActive_Rule()
         {
@@ -161,6 +162,7 @@ namespace Tests
             Assert.Equal(0, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select count(*) from db_acjuan where acjuan_active=" + first)));
             Assert.Equal(2, ActiveBLL.ActivePage(Db, 1, 10, where, "order by active_id", s).count);
         }
+
         [Fact]
         public void ActiveRules_OnMemberAndOrder_GiveCoupons()
         {
@@ -249,6 +251,7 @@ namespace Tests
             Assert.Equal(new[] { revisit, group }, Coupons(b));
             Assert.Equal(2m, Convert.ToDecimal(DALHelp.SelectOne(Db, "select member_juannumber from db_member where member_id=" + b)["member_juannumber"]));
         }
+
         [Fact]
         public void Group_MembersAndSum_Gpitem_GameOrder()
         {
