@@ -137,14 +137,25 @@ namespace SqlServer
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             string sql = Tsql.Rewrite(CommandText);
+            if (inner.Transaction == null && Tsql.NoLock.IsMatch(CommandText))
+            {
+                // 事务外的 with (nolock) 读: 下一事务 (即这一句) 读未提交的行, 如另一连接的事务中刚插入的
+                using (var cmd = new MySqlCommand("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED", inner.Connection))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
             Match m = Tsql.UpdateOutput.Match(sql);
             if (m.Success)
             {
-                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值 (deleted.x 改前读出)
-                string table = m.Groups[2].Value, key = table + "." + PrimaryKey(table);
-                string from = table + Regex.Match(m.Groups[3].Value, @"^(.*?)\s+set\s", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
+                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值 (deleted.x 改前读出);
+                // from 派生表 (select .. from 表 ..) as T 时改的是其中的表
+                bool derived = m.Groups["f"].Success;
+                string table = derived ? Regex.Match(m.Groups["f"].Value, @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value : m.Groups[2].Value;
+                string key = PrimaryKey(table);
+                string from = derived ? m.Groups["f"].Value : table + Regex.Match(m.Groups[3].Value, @"^(.*?)\s+set\s", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
                 var keys = new List<string>();
-                inner.CommandText = "select " + key + " from " + from + m.Groups[5].Value;
+                inner.CommandText = "select " + m.Groups[2].Value + "." + key + " from " + from + m.Groups[5].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
                 {
                     while (reader.Read())
@@ -152,7 +163,8 @@ namespace SqlServer
                         keys.Add(Literal(reader.GetValue(0)));
                     }
                 }
-                string rows = " from " + from + (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
+                string inKeys = keys.Count == 0 ? " where 1=0" : " where " + table + "." + key + " in (" + string.Join(",", keys) + ")";
+                string rows = " from " + (derived ? table : from) + inKeys;
                 DataTable deleted = null;
                 if (Regex.IsMatch(m.Groups[4].Value, @"\bdeleted\.", RegexOptions.IgnoreCase))
                 {
@@ -163,7 +175,7 @@ namespace SqlServer
                         deleted.Load(reader);
                     }
                 }
-                inner.CommandText = m.Result("$1$2$3$5");
+                inner.CommandText = m.Result("$1") + table + m.Groups[3].Value + inKeys;
                 inner.ExecuteNonQuery();
                 if (deleted != null)
                 {

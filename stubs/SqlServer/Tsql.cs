@@ -13,8 +13,14 @@ namespace SqlServer
         private const string L = @"\x01\d+\x02"; // 占位的字符串常量
         private static readonly Regex literal = new Regex(@"'(?:[^']|'')*'");
 
-        /// <summary>update T [join ..] set .. output inserted.x/deleted.x,.. [where ..]: 组 2 表, 3 联接与 set, 4 输出列, 5 条件 (由命令分步执行)</summary>
-        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left\s+|inner\s+)?join\s+.+?\s+)?set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
+        /// <summary>
+        /// update T [join ..] set .. output inserted.x/deleted.x,.. [from (select .. from 表 ..) as T] [where ..]: 组 2 表, 3 联接与 set,
+        /// 4 输出列, 5 条件, f 派生表 (由命令分步执行)
+        /// </summary>
+        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left\s+|inner\s+)?join\s+.+?\s+)?set\s+.+?)\s+output\s+(.+?)(?:\s+from\s+(?<f>\(\s*select\b.+\)\s+(?:as\s+)?\2))?(\s+where\s+.*)?$", IO);
+
+        /// <summary>with (nolock): 该句读未提交的行 (SQL Server 的 READ UNCOMMITTED)</summary>
+        public static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", IO);
 
         // T-SQL 日期部分 -> MariaDB 单位, 及截到该单位的格式 (DATEDIFF 数的是跨过的边界)
         private static readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
@@ -55,9 +61,9 @@ namespace SqlServer
             // stuff((select ','+x from .. [order by ..] for xml path('')),1,1,'') -> group_concat
             (@"\bstuff\s*\(\s*\(\s*select\s+(" + L + @")\s*\+\s*(.+?)\s+from\s+(.+?)(?:\s+(order\s+by\s+.+?))?\s+for\s+xml\s+path\s*\(\s*" + L + @"\s*\)\s*\)\s*,\s*1\s*,\s*1\s*,\s*" + L + @"\s*\)",
                 "(select group_concat($2 $4 separator $1) from $3)"),
-            // 字符串的 + 连接 (一边是字符串常量或转成字符的 cast) -> ||
-            (@"(" + L + @"|\bcast\s*\([^()]*\bas\s+n?(?:var)?char\b[^()]*(?:\(\s*\d+\s*\))?\s*\))\s*\+", "$1 ||"),
-            (@"\+\s*(?=N?" + L + @"|cast\s*\([^()]*\bas\s+n?(?:var)?char\b)", "|| "),
+            // 字符串的 + 连接 (一边是字符串常量、char(n) 或转成字符的 cast; 其前连着的列/参数的 + 也是) -> ||
+            (@"(" + L + @"|\bchar\s*\(\s*\d+\s*\)|\bcast\s*\([^()]*\bas\s+n?(?:var)?char\b[^()]*(?:\(\s*\d+\s*\))?\s*\))\s*\+", "$1 ||"),
+            (@"\+\s*(?=(?:[@\w.]+\s*\+\s*)*(?:N?" + L + @"|char\s*\(\s*\d+\s*\)|cast\s*\([^()]*\bas\s+n?(?:var)?char\b))", "|| "),
             (@"(\brow_number\s*\(\s*\)\s*over\s*\((?:[^()]|\([^()]*\))*\)\s*\w+)\s*,\s*\*", "*,$1"),
             (@"\bdeclare\s+@\w+\s+\w+(?:\s*\(\s*\d+\s*\))?\s*;", ""),
             // 文本列与其续列相加 (mallitem_goodsitem+mallitem_goodsitem2: 规格名的两段) -> ||
