@@ -34,7 +34,8 @@ namespace SqlServer
             {
                 connectionString = value;
                 // 允许 @变量: DBHelper 对长时间段会发 "declare @startdate datetime;set @startdate=..."
-                Inner.ConnectionString = new MySqlConnectionStringBuilder(value ?? "") { AllowUserVariables = true }.ConnectionString;
+                // '' 写进 datetime 列: SQL Server 存为 1900-01-01, MariaDB 存为 0000-00-00, 读出时给 DateTime.MinValue (否则整张结果读不出)
+                Inner.ConnectionString = new MySqlConnectionStringBuilder(value ?? "") { AllowUserVariables = true, ConvertZeroDateTime = true }.ConnectionString;
             }
         }
 

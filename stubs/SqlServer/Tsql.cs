@@ -52,6 +52,10 @@ namespace SqlServer
             (@"(\bcast\s*\([^()]*\bas\s+)n?varchar\b(?!\s*\()", "$1char"),
             (@"\bobject_id\s*\(\s*N?(" + L + @")\s*(?:,\s*N?" + L + @"\s*)?\)", "(select 1 from information_schema.tables where table_schema=database() and table_name=$1)"),
             (@"([\w.@]+)\s+in\s*\(\s*select\s+cast\s*\(\s*value\s+as\s+int\s*\)\s+from\s+string_split\s*\(\s*([\w.@]+)\s*,\s*" + L + @"\s*\)\s*\)", "find_in_set($1,$2)"),
+            // stuff((select ','+x from (select x from A union all select x from B) as t for xml path('')),1,1,'') -> 两段 group_concat 相连
+            // (MariaDB 的派生表里不能引用外层的列)
+            (@"\bstuff\s*\(\s*\(\s*select\s+(" + L + @")\s*\+\s*(\w+)\s+from\s*\(\s*select\s+\2\s+from\s+(.+?)\s+union\s+all\s+select\s+\2\s+from\s+(.+?)\)\s*as\s+\w+\s+for\s+xml\s+path\s*\(\s*" + L + @"\s*\)\s*\)\s*,\s*1\s*,\s*1\s*,\s*(" + L + @")\s*\)",
+                "nullif(concat_ws($1,(select group_concat($2 separator $1) from $3),(select group_concat($2 separator $1) from $4)),$5)"),
             // stuff((select ','+x from .. [order by ..] for xml path('')),1,1,'') -> group_concat
             (@"\bstuff\s*\(\s*\(\s*select\s+(" + L + @")\s*\+\s*(.+?)\s+from\s+(.+?)(?:\s+(order\s+by\s+.+?))?\s+for\s+xml\s+path\s*\(\s*" + L + @"\s*\)\s*\)\s*,\s*1\s*,\s*1\s*,\s*" + L + @"\s*\)",
                 "(select group_concat($2 $4 separator $1) from $3)"),
