@@ -1979,7 +1979,7 @@ CREATE TABLE [dbo].[db_sms](
   [sms_member][int] NULL DEFAULT 0,
   [sms_statu][smallint] NULL DEFAULT 0,
   [sms_api][varchar] (50) NULL DEFAULT '',
-  [sms_msg][int] NULL DEFAULT 0,
+  [sms_msg][nvarchar] (1000) NULL DEFAULT '',
   [sms_tel][varchar] (50) NULL DEFAULT '',
   [sms_numbe][decimal] (18, 2) NULL DEFAULT 0,
   [sms_bizid][varchar] (100) NULL DEFAULT '',

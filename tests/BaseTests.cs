@@ -164,6 +164,129 @@ namespace Tests
             Assert.Equal(0, BaseBLL.GoodsDeletes2(Db, new List<object> { g9 }, s).code);
             Assert.Equal("0/0/0", Scalar("select concat((select count(*) from db_goods where goods_id in (@p0,@p1)),'/',(select count(*) from db_kdsgoods where kdsgoods_goods=@p0),'/',(select count(*) from db_acjuan where acjuan_goods=@p1))", g1, g9));
             Assert.Equal("请先登录2", BaseBLL.GoodsDelete(Db, g3, "no-such-session").msg);
+            // 删分类连同其档口归属
+            DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_kdsgoods(kdsgoods_company,kdsgoods_store,kdsgoods_kds,kdsgoods_goods,kdsgoods_type) values(@p0,@p0,@p1,@p2,2)",
+                DBHelper.CreateParameter("p0", c), DBHelper.CreateParameter("p1", kds), DBHelper.CreateParameter("p2", stir));
+            Assert.Equal(0, BaseBLL.GoodsCateDelete(Db, stir.ToString(), s).code);
+            Assert.Equal("0/0", Scalar("select concat((select count(*) from db_goodscate where goodscate_id=@p0),'/',(select count(*) from db_kdsgoods where kdsgoods_goods=@p0 and kdsgoods_type=2))", stir));
+        }
+    
+
+        [Fact]
+        public void Methods_Paytypes_Memos()
+        {
+            const int c = 1703;
+            string s = Login(c, c);
+            // 制作方法
+            foreach (var (name, order) in new[] { ("少辣", 1), ("加辣", 2) })
+            {
+                Assert.Equal("操作成功", BaseBLL.MethodInsert(Db, new Dictionary<string, object> { { "method_company", c }, { "method_store", c }, { "method_name", name }, { "method_order", order }, { "method_isok", 1 } }, s).msg);
+            }
+            PageModel methods = BaseBLL.MethodPage(Db, 1, 10, new Dictionary<string, object> { { "method_company", c } }, "order by method_order desc", s);
+            Assert.Equal(2, methods.count);
+            Assert.Equal(new[] { "加辣/测试门店", "少辣/测试门店" }, methods.list.Select(r => r["method_name"] + "/" + r["store_name"]));
+            int m1 = Convert.ToInt32(methods.list[1]["method_id"]), m2 = Convert.ToInt32(methods.list[0]["method_id"]);
+            Assert.Equal("加辣", BaseBLL.MethodOne(Db, m2, s).data["method_name"]);
+            Assert.Equal(0, BaseBLL.MethodUpdate(Db, new Dictionary<string, object> { { "method_id", m1 }, { "method_name", "微辣" } }, s).code);
+            Assert.Equal(0, BaseBLL.MethodUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "method_id", m1 }, { "method_order", 5 } } }, s).code);
+            Assert.Equal(0, BaseBLL.MethodDelete(Db, m2.ToString(), s).code);
+            Assert.Equal(new[] { "微辣/5" }, BaseBLL.MethodSelect(Db, new Dictionary<string, object> { { "method_company", c }, { "keyword", "辣" }, { "keyfield", "method_name" } }, "order by method_id", s).list.Select(r => r["method_name"] + "/" + r["method_order"]));
+
+            // 支付方式 (公司 -1 的为通用)
+            foreach (var (name, order) in new[] { ("现金", 1), ("挂账", 2) })
+            {
+                Assert.Equal(0, BaseBLL.PaytypeInsert(Db, new Dictionary<string, object> { { "paytype_company", c }, { "paytype_name", name }, { "paytype_order", order }, { "paytype_isok", 1 } }, s).code);
+            }
+            var pays = BaseBLL.PaytypePage(Db, 1, 10, new Dictionary<string, object> { { "paytype_company", c } }, "order by paytype_order desc", s).list.Where(r => r["paytype_company"].ToString() == c.ToString()).ToList();
+            Assert.Equal(new[] { "挂账/1", "现金/1" }, pays.Select(r => r["paytype_name"] + "/" + r["paytype_isactive"]));
+            int p1 = Convert.ToInt32(pays[1]["paytype_id"]), p2 = Convert.ToInt32(pays[0]["paytype_id"]);
+            Assert.Equal(0, BaseBLL.PaytypeUpdate(Db, new Dictionary<string, object> { { "paytype_id", p2 }, { "paytype_name", "签单" } }, s).code);
+            Assert.Equal(0, BaseBLL.PaytypeUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "paytype_id", p1 }, { "paytype_isok", 0 } } }, s).code);
+            Assert.Equal("签单", BaseBLL.PaytypeOne(Db, p2, s).data["paytype_name"]);
+            Assert.Equal(0, BaseBLL.PaytypeDelete(Db, p2.ToString(), s).code);
+            Assert.Equal(new[] { "现金/0" }, BaseBLL.PaytypeSelect(Db, new Dictionary<string, object> { { "paytype_company", c } }, "order by paytype_id", s).list
+                .Where(r => r["paytype_company"].ToString() == c.ToString()).Select(r => r["paytype_name"] + "/" + r["paytype_isok"]));
+
+            // 备注标签: 同类只一个默认; 未登录不能添加
+            Assert.Equal("请先登录1", BaseBLL.MemostrInsert(Db, new Dictionary<string, object> { { "memostr_company", c }, { "memostr_name", "免葱" }, { "memostr_type", 1 } }, "").msg);
+            foreach (string name in new[] { "不要葱", "少盐" })
+            {
+                Assert.Equal(0, BaseBLL.MemostrInsert(Db, new Dictionary<string, object> { { "memostr_company", c }, { "memostr_store", c }, { "memostr_name", name }, { "memostr_type", 1 }, { "memostr_moren", 1 } }, s).code);
+            }
+            PageModel memos = BaseBLL.MemostrPage(Db, 1, 10, new Dictionary<string, object> { { "memostr_company", c }, { "memostr_store", c }, { "memostr_type", 1 } }, "order by memostr_id", s);
+            Assert.Equal(new[] { "不要葱/0", "少盐/1" }, memos.list.Select(r => r["memostr_name"] + "/" + r["memostr_moren"]));
+            int n1 = Convert.ToInt32(memos.list[0]["memostr_id"]), n2 = Convert.ToInt32(memos.list[1]["memostr_id"]);
+            Assert.Equal(0, BaseBLL.MemostrUpdate(Db, new Dictionary<string, object> { { "memostr_id", n1 }, { "memostr_name", "不要香菜" }, { "memostr_moren", 1 } }, s).code);
+            Assert.Equal("不要香菜", BaseBLL.MemostrOne(Db, n1).data["memostr_name"]);
+            Assert.Equal(0, BaseBLL.MemostrDelete(Db, n2, s).code);
+            Assert.Equal(new[] { "不要香菜/1" }, BaseBLL.MemostrSelect(Db, new Dictionary<string, object> { { "memostr_company", c } }, "order by memostr_id").list.Select(r => r["memostr_name"] + "/" + r["memostr_moren"]));
+        }
+    
+
+        [Fact]
+        public void Staff_Departments_Types_Workflows()
+        {
+            const int c = 1704;
+            string s = Login(c, c);
+            // 部门
+            foreach (string name in new[] { "前厅", "后厨" })
+            {
+                Assert.Equal(0, BaseBLL.KeshiInsert(Db, new Dictionary<string, object> { { "keshi_company", c }, { "keshi_name", name } }, s).code);
+            }
+            PageModel keshis = BaseBLL.KeshiPage(Db, 1, 10, new Dictionary<string, object> { { "keshi_company", c } }, "order by keshi_id", s);
+            Assert.Equal(2, keshis.count);
+            int front = Convert.ToInt32(keshis.list[0]["keshi_id"]), kitchen = Convert.ToInt32(keshis.list[1]["keshi_id"]);
+            Assert.Equal(0, BaseBLL.KeshiUpdate(Db, new Dictionary<string, object> { { "keshi_id", kitchen }, { "keshi_name", "厨房" } }, s).code);
+            Assert.Equal("厨房", BaseBLL.KeshiOne(Db, kitchen, s).data["keshi_name"]);
+
+            // 员工: 同店同名被拒 (添加与改名)
+            Func<string, int, ReturnModel> person = (name, keshi) => BaseBLL.PersonInsert(Db, new Dictionary<string, object> { { "person_company", c }, { "person_store", c }, { "person_name", name }, { "person_code", "0" + keshi }, { "person_sex", "男" }, { "person_keshi", keshi }, { "person_type", 4 } }, s);
+            Assert.Equal(0, person("张三", kitchen).code);
+            Assert.Equal(0, person("李四", front).code);
+            Assert.Equal("姓名重复", person("张三", front).msg);
+            PageModel persons = BaseBLL.PersonPage(Db, 1, 10, new Dictionary<string, object> { { "person_company", c }, { "person_store", c } }, "order by person_id", s);
+            Assert.Equal(new[] { "张三/ZS/厨房/测试门店", "李四/LS/前厅/测试门店" }, persons.list.Select(r => r["person_name"] + "/" + r["person_pinyin"] + "/" + r["keshi_name"] + "/" + r["store_name"]));
+            int zhang = Convert.ToInt32(persons.list[0]["person_id"]), li = Convert.ToInt32(persons.list[1]["person_id"]);
+            Assert.Equal("姓名重复", BaseBLL.PersonUpdate(Db, new Dictionary<string, object> { { "person_id", li }, { "person_store", c }, { "person_name", "张三" } }, s).msg);
+            Assert.Equal(0, BaseBLL.PersonUpdate(Db, new Dictionary<string, object> { { "person_id", zhang }, { "person_store", c }, { "person_name", "张三丰" } }, s).code);
+            Assert.Equal("张三丰", BaseBLL.PersonOne(Db, zhang, s).data["person_name"]);
+            Assert.Equal(0, BaseBLL.PersonDelete(Db, li.ToString(), s).code);
+            Assert.Equal(0, BaseBLL.KeshiDelete(Db, front.ToString(), s).code);
+            Assert.Equal(new[] { "张三丰" }, BaseBLL.PersonSelect(Db, new Dictionary<string, object> { { "person_company", c }, { "person_keshi", kitchen } }, "order by person_id", s).list.Select(r => r["person_name"].ToString()));
+            Assert.Equal(new[] { "厨房" }, BaseBLL.KeshiSelect(Db, new Dictionary<string, object> { { "keshi_company", c } }, "order by keshi_id", s).list.Select(r => r["keshi_name"].ToString()));
+
+            // 用餐类型: 只一个默认
+            foreach (string name in new[] { "婚宴", "寿宴" })
+            {
+                Assert.Equal(0, BaseBLL.LeixinInsert(Db, new Dictionary<string, object> { { "leixin_company", c }, { "leixin_name", name }, { "leixin_moren", 1 }, { "leixin_isok", 1 } }, s).code);
+            }
+            var leixins = BaseBLL.LeixinSelect(Db, new Dictionary<string, object> { { "leixin_company", c } }, "order by leixin_id", s).list;
+            Assert.Equal(new[] { "婚宴/0", "寿宴/1" }, leixins.Select(r => r["leixin_name"] + "/" + r["leixin_moren"]));
+            int l1 = Convert.ToInt32(leixins[0]["leixin_id"]), l2 = Convert.ToInt32(leixins[1]["leixin_id"]);
+            Assert.Equal(0, BaseBLL.LeixinUpdate(Db, new Dictionary<string, object> { { "leixin_id", l1 }, { "leixin_name", "婚礼宴" }, { "leixin_moren", 1 } }, s).code);
+            Assert.Equal(0, BaseBLL.LeixinUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "leixin_id", l2 }, { "leixin_order", 9 } } }, s).code);
+            Assert.Equal("0/9", BaseBLL.LeixinOne(Db, l2, s).data["leixin_moren"] + "/" + BaseBLL.LeixinOne(Db, l2, s).data["leixin_order"]);
+
+            // 宴会流程: 一批新建 (两种用餐类型共用), 一条单建; 再一批改旧加新
+            string both = "," + l1 + "," + l2 + ",";
+            Func<int, string, string, Dictionary<string, object>> step = (id, name, leixin) => new Dictionary<string, object> { { "liucheng_id", id }, { "liucheng_company", c }, { "liucheng_name", name }, { "liucheng_leixin", leixin }, { "liucheng_isok", 1 } };
+            Assert.Equal("没有数据", BaseBLL.LiuchengInserts(Db, new List<Dictionary<string, object>>(), s).msg);
+            Assert.Equal(0, BaseBLL.LiuchengInserts(Db, new List<Dictionary<string, object>> { step(0, "迎宾", both), step(0, "开席", both) }, s).code);
+            var single = step(0, "敬酒", "," + l2 + ",");
+            single.Remove("liucheng_id");
+            single["liucheng_type"] = 2;
+            Assert.Equal(0, BaseBLL.LiuchengInsert(Db, single, s).code);
+            PageModel steps = BaseBLL.LiuchengPage(Db, 1, 10, new Dictionary<string, object> { { "liucheng_company", c }, { "liucheng_leixin", l2 } }, "order by liucheng_id", s);
+            Assert.Equal(new[] { "迎宾/1/婚礼宴,寿宴", "开席/1/婚礼宴,寿宴", "敬酒/2/寿宴" }, steps.list.Select(r => r["liucheng_name"] + "/" + r["liucheng_type"] + "/" + r["liucheng_leixinstr"]));
+            int welcome = Convert.ToInt32(steps.list[0]["liucheng_id"]), open = Convert.ToInt32(steps.list[1]["liucheng_id"]);
+            Assert.Equal(0, BaseBLL.LiuchengInserts(Db, new List<Dictionary<string, object>> { step(welcome, "迎宾入场", both), step(0, "送客", both) }, s).code);
+            Assert.Equal(0, BaseBLL.LiuchengUpdate(Db, new Dictionary<string, object> { { "liucheng_id", open }, { "liucheng_name", "开席致辞" } }, s).code);
+            Assert.Equal("开席致辞", BaseBLL.LiuchengOne(Db, open, s).data["liucheng_name"]);
+            Assert.Equal(0, BaseBLL.LiuchengDelete(Db, open.ToString(), s).code);
+            Assert.Equal(new[] { "迎宾入场", "送客" }, BaseBLL.LiuchengSelect(Db, new Dictionary<string, object> { { "liucheng_company", c }, { "liucheng_leixin", both } }, "order by liucheng_id", s).list.Select(r => r["liucheng_name"].ToString()));
+            Assert.Contains("修改宴会流程 婚礼宴,寿宴", Rows("select rizi_memo from db_rizi where rizi_company=@p0", c).Select(r => r["rizi_memo"].ToString()));
+            Assert.Equal(0, BaseBLL.LeixinDelete(Db, l1.ToString(), s).code);
+            Assert.Equal(new[] { "寿宴" }, BaseBLL.LeixinSelect(Db, new Dictionary<string, object> { { "leixin_company", c } }, "order by leixin_id", s).list.Select(r => r["leixin_name"].ToString()));
         }
     }
 }
