@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using BLL;
 using CyriFen;
@@ -28,7 +27,7 @@ namespace Tests
         private static List<Dictionary<string, object>> Rows(string sql, params object[] args) =>
             DALHelp.Selects(Db, sql, args.Select((a, i) => DBHelper.CreateParameter("p" + i, a)).ToArray());
 
-        private static string Scalar(string sql, params object[] args) =>
+        internal static string Scalar(string sql, params object[] args) =>
             DBHelper.DBNList[Db].ExecuteScalar(sql, args.Select((a, i) => DBHelper.CreateParameter("p" + i, a)).ToArray());
 
         private static int Id(string table, string key, string where, params object[] args) =>

@@ -14,8 +14,7 @@ namespace Tests
     {
         private static int Db => BllDb.Index;
 
-        private static string Scalar(string sql, params object[] args) =>
-            DBHelper.DBNList[Db].ExecuteScalar(sql, args.Select((a, i) => DBHelper.CreateParameter("p" + i, a)).ToArray());
+        private static string Scalar(string sql, params object[] args) => BaseTests.Scalar(sql, args);
 
         /// <summary>分类行 (prefix 为 wupincate / housecate): 名称, 上级 (0 为一级), 路径 ",上级,"</summary>
         private static Dictionary<string, object> Cate(string prefix, int c, string name, int parent) => new Dictionary<string, object> {
