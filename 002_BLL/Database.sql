@@ -1227,7 +1227,7 @@ CREATE TABLE [dbo].[db_juanstock](
   [juanstock_storemember][int] NULL DEFAULT 0,
   [juanstock_goods][int] NULL DEFAULT 0,
   [juanstock_loginsell][int] NULL DEFAULT 0,
-  [juanstock_order][smallint] NULL DEFAULT 0,
+  [juanstock_order][int] NULL DEFAULT 0,
   [juanstock_mallitem][int] NULL DEFAULT 0,
   [juanstock_active][int] NULL DEFAULT 0,
   [juanstock_issend][smallint] NULL DEFAULT 0,
