@@ -71,6 +71,7 @@ namespace BLL
                 dicRizi.Add("rizi_class", "短信群发");
                 dicRizi.Add("rizi_memo", "群发短信 " + SendCount + " 个号码");
                 dicRizi.Add("rizi_ip", rizi_ip);
+                dicRizi.Add("rizi_adddate", DateTime.Now);
                 CyriFen.DALHelp.Insert(datas_index, dicRizi, "db_rizi");
             }
 
