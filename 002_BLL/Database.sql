@@ -2141,7 +2141,7 @@ CREATE TABLE [dbo].[db_yqhmb](
   [yqhmb_isapp][smallint] NULL DEFAULT 0,
   [yqhmb_order][smallint] NULL DEFAULT 0,
   [yqhmb_pic1][varchar] (200) NULL DEFAULT '',
-  [yqhmb_set][varchar] (100) NULL DEFAULT '',
+  [yqhmb_set][varchar] (max) NULL DEFAULT '',
   [yqhmb_moren][smallint] NULL DEFAULT 0,
   [yqhmb_setold0][varchar] (100) NULL DEFAULT '',
   [yqhmb_set0][varchar] (100) NULL DEFAULT '',

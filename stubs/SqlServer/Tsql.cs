@@ -48,6 +48,7 @@ namespace SqlServer
             (@"\bidentity\s*\(\s*\d+\s*,\s*\d+\s*\)", "AUTO_INCREMENT"),
             (@"\bisnull\s*\(", "ifnull("),
             (@"\bgetdate\s*\(\s*\)", "now()"),
+            (@"\bnewid\s*\(\s*\)", "uuid()"),
             (@"\bcharindex\s*\(", "locate("),
             (@"(\bcast\s*\([^()]*\bas\s+)n?varchar\b(?!\s*\()", "$1char"),
             (@"\bobject_id\s*\(\s*N?(" + L + @")\s*(?:,\s*N?" + L + @"\s*)?\)", "(select 1 from information_schema.tables where table_schema=database() and table_name=$1)"),

@@ -568,7 +568,7 @@ namespace BLL
             }
             if (whereObj.ContainsKey("company_jt") && whereObj["company_jt"].ToString() != "")//集团
             {
-                backWhere.Append(" and login_jt=@company_jt");
+                backWhere.Append(" and company_jt=@company_jt");
                 back.para.Add(DBHelper.CreateParameter("company_jt", DbType.Int32, whereObj["company_jt"]));
             }
             if (whereObj.ContainsKey("sms_store") && whereObj["sms_store"].ToString() != "")//门店

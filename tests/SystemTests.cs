@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BLL;
+using CyriFen;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>业务层: 系统数据 (SystemBLL)、AI 提问、云端定时任务 (ServersBLL)、通用帮助 (BLLHelp)</summary>
+    public class SystemTests
+    {
+        static int Db => BllDb.Index;
+        static DBNHelper D => DBHelper.DBNList[Db];
+
+        [Fact]
+        public void Api_InsertPageOneUpdateDelete_DuplicateRefused()
+        {
+            string admin = LoginTests.Admin("sa1408");
+            LoginTests.Store(1408, 1408, "十四接口店");
+            Func<string, string, Dictionary<string, object>> api = (code, name) => new Dictionary<string, object>
+                { { "api_company", 1408 }, { "api_store", 1408 }, { "api_type", "收银接口" }, { "api_code", code }, { "api_name", name }, { "api_appid", "app14" }, { "api_secret", "s14" }, { "api_isok", 1 } };
+            Assert.Equal("操作成功", SystemBLL.APIInsert(Db, api("2dfire", "二维火14"), admin).msg);
+            Assert.Equal("操作成功", SystemBLL.APIInsert(Db, api("51pos", "五一14"), admin).msg);
+            Assert.Equal("接口重复，操作失败", SystemBLL.APIInsert(Db, api("51pos", "又一个"), admin).msg);
+
+            PageModel p = SystemBLL.APIPage(Db, 1, 10, new Dictionary<string, object> { { "api_store", 1408 } }, "order by api_id", admin);
+            Assert.Equal(new[] { "二维火14", "五一14" }, p.list.Select(r => r["api_name"].ToString()));
+            Assert.Equal("十四接口店", p.list[0]["store_name"]);
+            int id = Convert.ToInt32(p.list[0]["api_id"]);
+            Assert.Equal("接口重复，操作失败", SystemBLL.APIUpdate(Db, new Dictionary<string, object> { { "api_id", id }, { "api_code", "51pos" }, { "api_type", "收银接口" }, { "api_name", "x" } }, admin).msg);
+            Assert.Equal("操作成功", SystemBLL.APIUpdate(Db, new Dictionary<string, object> { { "api_id", id }, { "api_store", 1408 }, { "api_code", "2dfire" }, { "api_type", "收银接口" }, { "api_name", "二维火十四" } }, admin).msg);
+            Assert.Equal("二维火十四", ((Dictionary<string, object>)SystemBLL.APIOne(Db, id).data)["api_name"]);
+            Assert.Equal("操作成功", SystemBLL.APIDelete(Db, id, admin).msg);
+            Assert.Equal(new[] { "五一14" }, SystemBLL.APISelect(Db, new Dictionary<string, object> { { "api_store", 1408 } }, "order by api_id").list.Select(r => r["api_name"].ToString()));
+        }
+
+        [Fact]
+        public void Ad_UpdateSelectDelete_SmsLogPage_HeaderOrderOne()
+        {
+            string admin = LoginTests.Admin("sa1409");
+            GestTests.CompanyRow(1409, "十四广告");
+            D.ExecuteNonQuery("update db_company set company_appid='wx1409' where company_id=1409");
+            var ads = new List<Dictionary<string, object>>
+            {
+                new Dictionary<string, object> { { "ad_id", "" }, { "ad_company", 1409 }, { "ad_store", 0 }, { "ad_type", 1 }, { "ad_name", "十四轮播1" }, { "ad_pic", "a14.jpg" }, { "ad_link", "" }, { "ad_order", 1 }, { "ad_isok", 1 } },
+                new Dictionary<string, object> { { "ad_id", "" }, { "ad_company", 1409 }, { "ad_store", 0 }, { "ad_type", 1 }, { "ad_name", "十四轮播2" }, { "ad_pic", "b14.jpg" }, { "ad_link", "" }, { "ad_order", 2 }, { "ad_isok", 0 } }
+            };
+            Assert.Equal("操作成功", SystemBLL.AdUpdate(Db, "1409", "0", "1", ads, admin).msg);
+            var list = SystemBLL.AdSelect(Db, new Dictionary<string, object> { { "ad_company", 1409 }, { "ad_type", 1 } }, "order by ad_order", admin).list;
+            Assert.Equal(new[] { "十四轮播1", "十四轮播2" }, list.Select(r => r["ad_name"].ToString()));
+            Assert.Equal(2000, Convert.ToInt32(list[0]["ad_speed"]));
+            // 小程序端按 appid 只取开启的
+            Assert.Equal(new[] { "十四轮播1" }, SystemBLL.AdSelect(Db, new Dictionary<string, object> { { "appid", "wx1409" }, { "ad_type", 1 } }, "order by ad_order", "").list.Select(r => r["ad_name"].ToString()));
+            var second = new Dictionary<string, object> { { "ad_id", list[1]["ad_id"] }, { "ad_isok", 1 } };
+            Assert.Equal("操作成功", SystemBLL.AdUpdate(Db, "1409", "0", "1", new List<Dictionary<string, object>> { second }, admin).msg);
+            Assert.Equal("操作成功", SystemBLL.AdDelete(Db, Convert.ToInt32(list[0]["ad_id"]), admin).msg);
+            Assert.Equal(new[] { "十四轮播2" }, SystemBLL.AdSelect(Db, new Dictionary<string, object> { { "appid", "wx1409" }, { "ad_type", 1 } }, "order by ad_order", "").list.Select(r => r["ad_name"].ToString()));
+
+            // 短信记录: 按公司 (及集团) 分页, 合计条数
+            D.ExecuteNonQuery("update db_company set company_jt=1409 where company_id=1409");
+            foreach (var (tel, numbe) in new[] { ("13914090001", 1m), ("13914090002", 2m) })
+                D.ExecuteNonQuery("insert into db_sms(sms_company,sms_store,sms_tel,sms_msg,sms_statu,sms_api,sms_numbe,sms_adddate) values(1409,0,@t,N'【十四】您好',1,'zthy',@n,getdate())",
+                    DBHelper.CreateParameter("t", tel), DBHelper.CreateParameter("n", numbe));
+            PageModel p = SystemBLL.SmsPage(Db, 1, 10, new Dictionary<string, object> { { "sms_company", 1409 }, { "company_jt", 1409 } }, "order by sms_id", admin);
+            Assert.Equal(0, p.code);
+            Assert.Equal(new[] { "13914090001", "13914090002" }, p.list.Select(r => r["sms_tel"].ToString()));
+            Assert.Equal("十四广告", p.list[0]["company_pinpai"]);
+            Assert.Equal("3", ((Dictionary<string, object>)p.data)["sms_numbe"]);
+            Assert.Single(SystemBLL.SmsSelect(Db, new Dictionary<string, object> { { "sms_company", 1409 }, { "keyword", "13914090002" }, { "keyfield", "sms_tel" } }, "order by sms_id", admin).list);
+
+            // 页头: 随机一位会员
+            D.ExecuteNonQuery("insert into db_member(member_company,member_store,member_name,member_face) values(1409,0,N'十四会员','f14.jpg')");
+            var head = (Dictionary<string, object>)SystemBLL.HeaderOrderOne(Db).data;
+            Assert.Equal(new[] { "member_face", "member_name" }, head.Keys.OrderBy(k => k));
+        }
+
+        /// <summary>邀请函设置: '@' 分隔的 29 项, 第 0、10、28 项是图片</summary>
+        static string Set(string pic0) => string.Join("@", Enumerable.Range(0, 29).Select(i => i == 0 ? pic0 : i == 10 ? "yqh10_1410.png" : i == 28 ? "yqh28_1410.png" : "setting" + i));
+
+        [Fact]
+        public void Yqhmb_InsertSelectOneUpdateDelete_StoresFollowTemplatePicture()
+        {
+            string admin = LoginTests.Admin("sa1410");
+            LoginTests.Store(1410, 1410, "十四邀请店");
+            D.ExecuteNonQuery("update db_store set store_yaoqinghanset=@s where store_id=1410", DBHelper.CreateParameter("s", Set("bg_1410.jpg")));
+            Func<string, int, Dictionary<string, object>> mb = (name, moren) => new Dictionary<string, object>
+                { { "yqhmb_company", 1410 }, { "yqhmb_store", 1410 }, { "yqhmb_parent", 0 }, { "yqhmb_name", name }, { "yqhmb_isok", 1 }, { "yqhmb_isapp", 1 }, { "yqhmb_order", 0 }, { "yqhmb_pic1", "" }, { "yqhmb_set", Set("bg_1410.jpg") }, { "yqhmb_moren", moren } };
+            Assert.Equal("操作成功", SystemBLL.YqhmbInsert(Db, mb("十四婚宴", 1), admin).msg);
+            Assert.Equal("操作成功", SystemBLL.YqhmbInsert(Db, mb("十四寿宴", 1), admin).msg); // 新的默认模板取代旧的
+            var where = new Dictionary<string, object> { { "yqhmb_company", 1410 }, { "yqhmb_companyonly", 1 }, { "yqhmb_store", 1410 }, { "yqhmb_storeonly", 1 } };
+            var list = SystemBLL.YqhmbSelect(Db, where, "order by yqhmb_id", admin).list;
+            Assert.Equal(new[] { "十四婚宴:0", "十四寿宴:1" }, list.Select(r => r["yqhmb_name"] + ":" + r["yqhmb_moren"]));
+            int id = Convert.ToInt32(list[0]["yqhmb_id"]);
+            Assert.Equal(Set("bg_1410.jpg"), ((Dictionary<string, object>)SystemBLL.YqhmbOne(Db, id, admin).data)["yqhmb_set"]);
+
+            // 换背景图: 用它的门店的邀请函设置随之更换
+            var up = new Dictionary<string, object> { { "yqhmb_id", id }, { "yqhmb_name", "十四婚宴" }, { "yqhmb_set", Set("bg2_1410.jpg") }, { "yqhmb_moren", 1 } };
+            Assert.Equal("操作成功", SystemBLL.YqhmbUpdate(Db, up, admin).msg);
+            Assert.Equal(Set("bg2_1410.jpg"), ((Dictionary<string, object>)GestBLL.StoreOneByCache(Db, "1410").data)["store_yaoqinghanset"]);
+            Assert.Equal(Set("bg2_1410.jpg"), D.ExecuteScalar("select store_yaoqinghanset from db_store where store_id=1410"));
+            Assert.Equal(new[] { "十四婚宴:1", "十四寿宴:0" }, SystemBLL.YqhmbSelect(Db, where, "order by yqhmb_id", admin).list.Select(r => r["yqhmb_name"] + ":" + r["yqhmb_moren"]));
+
+            Assert.Equal("操作成功", SystemBLL.YqhmbDelete(Db, id.ToString(), admin).msg);
+            Assert.Equal(new[] { "十四寿宴" }, SystemBLL.YqhmbSelect(Db, where, "order by yqhmb_id", admin).list.Select(r => r["yqhmb_name"].ToString()));
+        }
+    }
+}
