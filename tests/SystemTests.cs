@@ -104,5 +104,60 @@ namespace Tests
             Assert.Equal("操作成功", SystemBLL.YqhmbDelete(Db, id.ToString(), admin).msg);
             Assert.Equal(new[] { "十四寿宴" }, SystemBLL.YqhmbSelect(Db, where, "order by yqhmb_id", admin).list.Select(r => r["yqhmb_name"].ToString()));
         }
+
+        [Fact]
+        public void AI_InsertPageOneUpdateDelete()
+        {
+            string admin = LoginTests.Admin("sa1411");
+            Assert.Equal("请先登录2", GestBLL.AIInsert(Db, new Dictionary<string, object> { { "ai_company", 1411 } }, "nosession").msg);
+            Assert.Equal("操作成功", GestBLL.AIInsert(Db, new Dictionary<string, object> { { "ai_company", 1411 }, { "ai_parent", 0 }, { "ai_name", "十四点餐" }, { "ai_isok", 1 } }, admin).msg);
+            int cate = Convert.ToInt32(D.ExecuteScalar("select ai_id from db_ai where ai_company=1411 and ai_parent=0"));
+            foreach (var (name, order) in new[] { ("十四怎么加菜", 1), ("十四怎么退菜", 2) })
+                Assert.Equal("操作成功", GestBLL.AIInsert(Db, new Dictionary<string, object> { { "ai_company", 1411 }, { "ai_parent", cate }, { "ai_name", name }, { "ai_content", "在" + name.Substring(3) + "页" }, { "ai_order", order }, { "ai_isok", 1 } }, admin).msg);
+
+            var where = new Dictionary<string, object> { { "ai_company", 1411 }, { "ai_parent", cate } };
+            PageModel p = GestBLL.AIPage(Db, 1, 10, where, "order by db_ai.ai_order", admin);
+            Assert.Equal(new[] { "十四怎么加菜", "十四怎么退菜" }, p.list.Select(r => r["ai_name"].ToString()));
+            Assert.Equal("十四点餐", p.list[0]["ai_namecate"]);
+            int id = Convert.ToInt32(p.list[0]["ai_id"]);
+            Assert.Equal("操作成功", GestBLL.AIUpdate(Db, new Dictionary<string, object> { { "ai_id", id }, { "ai_name", "十四如何加菜" } }, admin).msg);
+            Assert.Equal("十四如何加菜", ((Dictionary<string, object>)GestBLL.AIOne(Db, id, admin).data)["ai_name"]);
+            Assert.Equal("操作成功", GestBLL.AIUpdates(Db, new List<Dictionary<string, object>> { new Dictionary<string, object> { { "ai_id", id }, { "ai_isok", 0 } } }, admin).msg);
+            Assert.Equal(new[] { "十四怎么退菜" }, GestBLL.AISelect(Db, new Dictionary<string, object>(where) { { "ai_isok", 1 } }, "order by db_ai.ai_order", admin).list.Select(r => r["ai_name"].ToString()));
+            Assert.Equal("操作成功", GestBLL.AIDelete(Db, id.ToString(), admin).msg);
+            Assert.Single(GestBLL.AISelect(Db, where, "order by db_ai.ai_order", admin).list);
+        }
+
+        [Fact]
+        public void BLLHelp_GenericInsertSelectPageUpdateDelete_FieldAndPrintTemplates()
+        {
+            string admin = LoginTests.Admin("sa1412");
+            foreach (string t in new[] { "db_member", "db_order" })
+                Assert.Equal("操作成功", BLLHelp.Insert(Db, new Dictionary<string, object> { { "field_company", 1412 }, { "field_table", t }, { "field_content", t + "_name@1" } }, "db_field").msg);
+            var where = new Dictionary<string, object> { { "field_company", 1412 }, { "field_table", "" } }; // 空值不作条件
+            Assert.Equal(new[] { "db_member", "db_order" }, BLLHelp.SelectBy(Db, where, "db_field", "field_id,field_table", "order by field_id").Select(r => r["field_table"].ToString()));
+            PageModel p = BLLHelp.GetPage(Db, 2, 1, where, "db_field", "field_id,field_table", "order by field_id", new Dictionary<string, string>(), "field_id", "");
+            Assert.Equal(2, p.count);
+            Assert.Equal("db_order", Assert.Single(p.list)["field_table"]);
+            int id = Convert.ToInt32(p.list[0]["field_id"]);
+            Assert.Equal("db_order_name@1", BLLHelp.SelectKey(Db, "field_id", id, "db_field")["field_content"]);
+            Assert.Equal("操作成功", BLLHelp.FieldUpdate(Db, new Dictionary<string, object> { { "field_id", id }, { "field_content", "db_order_name@0" } }, admin).msg);
+            Assert.Equal("db_order_name@0", ((Dictionary<string, object>)BLLHelp.SelectField(Db, "1412", "db_order").data)["field_content"]);
+            Assert.Equal("操作成功", BLLHelp.Update(Db, new Dictionary<string, object> { { "field_id", id }, { "field_table", "db_yuding" } }, "db_field", "field_id").msg);
+            Assert.Equal("操作成功", BLLHelp.Delete(Db, "field_id", id, "db_field").msg);
+            Assert.Single(BLLHelp.SelectBy(Db, where, "db_field", "field_id", "order by field_id"));
+
+            // 打印模板: 复制、修改、删除 (最后一个不能删)
+            Assert.Equal("操作成功", BLLHelp.Insert(Db, new Dictionary<string, object> { { "print_company", 1412 }, { "print_table", "db_yuding" }, { "print_headtext", "十四预订单" }, { "print_pagesize", 80 } }, "db_print").msg);
+            int first = Convert.ToInt32(Assert.Single(BLLHelp.SelectPrint(Db, "1412", "db_yuding").list)["print_id"]);
+            Assert.Equal("操作成功", BLLHelp.PrintCopy(Db, first.ToString(), admin).msg);
+            var prints = BLLHelp.SelectPrint(Db, "1412", "db_yuding").list;
+            Assert.Equal(new[] { "十四预订单", "十四预订单" }, prints.Select(r => r["print_headtext"].ToString()));
+            int copy = Convert.ToInt32(prints[1]["print_id"]);
+            Assert.Equal("操作成功", BLLHelp.PrintUpdate(Db, new Dictionary<string, object> { { "print_id", copy }, { "print_headtext", "十四预订单(副)" } }, admin).msg);
+            Assert.Equal("十四预订单(副)", ((Dictionary<string, object>)BLLHelp.SelectPrintByID(Db, copy.ToString()).data)["print_headtext"]);
+            Assert.Equal("删除成功", BLLHelp.PrintDelete(Db, first.ToString(), admin).msg);
+            Assert.Equal("最后一个不能删除！", BLLHelp.PrintDelete(Db, copy.ToString(), admin).msg);
+        }
     }
 }
