@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using BLL;
 using CyriFen;
 using Xunit;
@@ -158,6 +159,79 @@ namespace Tests
             Assert.Equal("十四预订单(副)", ((Dictionary<string, object>)BLLHelp.SelectPrintByID(Db, copy.ToString()).data)["print_headtext"]);
             Assert.Equal("删除成功", BLLHelp.PrintDelete(Db, first.ToString(), admin).msg);
             Assert.Equal("最后一个不能删除！", BLLHelp.PrintDelete(Db, copy.ToString(), admin).msg);
+        }
+
+        /// <summary>
+        /// 云端定时任务在自己的应用域里跑, 如云端所配: DBNList[0] 是为它新建的业务层库 (db_config 的 config_lockip 含本机), 总库 (DBHelper.DBNH)
+        /// 只列这一个库. 任务改全库的行、清进程缓存, 在这里不碰同时在跑的别的测试. 调用方先在返回的库里写数据, 再 RunJobs
+        /// </summary>
+        static DBNHelper JobsDb(string suffix)
+        {
+            DBNHelper db = BllDb.Create(suffix);
+            db.ExecuteNonQuery("insert into db_config(config_website,config_lockip,config_version2) values('http://127.0.0.1/','127.0.0.1','1.4')");
+            return db;
+        }
+
+        static void RunJobs(DBNHelper db, params CrossAppDomainDelegate[] jobs)
+        {
+            string name = System.Text.RegularExpressions.Regex.Match(db.Connstring, "database=([^;]*)").Groups[1].Value;
+            DBNHelper z = BllDb.Create(name.Substring(name.LastIndexOf('_')) + "z");
+            z.ExecuteNonQuery("insert into db_data(data_name,data_index,data_connstr) values(N'定时任务库',0,@c)", DBHelper.CreateParameter("c", db.Connstring));
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            AppDomain domain = AppDomain.CreateDomain("jobs14", null, new AppDomainSetup { ApplicationBase = setup.ApplicationBase, ConfigurationFile = setup.ConfigurationFile });
+            try
+            {
+                domain.SetData("db", db.Connstring);
+                domain.SetData("dbz", z.Connstring);
+                domain.DoCallBack(UseJobsDb);
+                foreach (CrossAppDomainDelegate job in jobs)
+                    domain.DoCallBack(job);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void UseJobsDb()
+        {
+            DBHelper.DBNList[0] = new DBNHelper(DBHelper.Provider, (string)AppDomain.CurrentDomain.GetData("db"));
+            DBHelper.DBNH = new DBNHelper(DBHelper.Provider, (string)AppDomain.CurrentDomain.GetData("dbz"));
+        }
+
+        /// <summary>查询结果: 列以 '|'、行以 ';' 相连</summary>
+        static string Rows(DBNHelper db, string sql) => string.Join(";", db.ExecuteReader(sql).Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
+
+        static string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+
+        [Fact]
+        public void ServersRunZero_ResetsDay_ExpiresActivitiesAndCoupons_BirthdayAndSleepMessages_CountsReservations()
+        {
+            DBNHelper j = JobsDb("_jobs0");
+            // 门店开客户关怀 (store_mokuai 32), 30 天未消费即沉睡, 90 天流失
+            j.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_enddate,store_mokuai,store_huoyuedu4,store_huoyuedu3,store_zerodate) values(1413,1413,N'十四定时店',1,'2099-01-01',32,30,90,'2020-01-01')");
+            j.ExecuteNonQuery("insert into db_login(login_id,login_company,login_code,login_name,login_store1) values(1,1413,'yx1413',N'营销14',1413)");
+            j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_moneydaynumbe,member_juannumber,member_sdate) values(1,1413,1413,N'十四甲',N'先生',1,1,3,2,@s)",
+                DBHelper.CreateParameter("s", DateTime.Today.AddDays(7).AddYears(-30)));
+            j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_huoyuedu,member_selldate) values(2,1413,1413,N'十四乙',N'女士',1,1,5,@d)", DBHelper.CreateParameter("d", Day(-40)));
+            j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_huoyuedu) values(3,1413,1413,N'十四丙',N'先生',1,1,1)");
+            j.ExecuteNonQuery("insert into db_active(active_company,active_type,active_statu,active_startdate,active_enddate,active_issend) values(1413,1,2,@a,@b,1)", DBHelper.CreateParameter("a", Day(-10)), DBHelper.CreateParameter("b", Day(-1)));
+            j.ExecuteNonQuery("insert into db_juanstock(juanstock_member,juanstock_statu,juanstock_enddate) values(1,0,@e),(1,0,@f)", DBHelper.CreateParameter("e", Day(-3)), DBHelper.CreateParameter("f", Day(30)));
+            j.ExecuteNonQuery("insert into db_yuding(yuding_store,yuding_member,yuding_login1,yuding_date,yuding_date2,yuding_statu,yuding_isok,yuding_leixintype,yuding_money) values(1413,3,1,@d,@d,3,0,1,0)", DBHelper.CreateParameter("d", Day(-1)));
+
+            RunJobs(j, ServersBLL.RunStart, ServersBLL.RunZero);
+
+            Assert.Equal(0m, Convert.ToDecimal(j.ExecuteScalar("select member_moneydaynumbe from db_member where member_id=1")));
+            Assert.Equal("3", j.ExecuteScalar("select active_statu from db_active"));
+            Assert.Equal("3;0", Rows(j, "select juanstock_statu from db_juanstock order by juanstock_id"));
+            Assert.Equal(1m, Convert.ToDecimal(j.ExecuteScalar("select member_juannumber from db_member where member_id=1")));
+            Assert.Equal("1|6|1|" + DateTime.Today.AddDays(7).ToString("yyyy年MM月dd") + "是 十四甲先生的【生日】;2|4|1|十四乙女士已沉睡", Rows(j, "select msg_member,msg_type,msg_login,msg_content from db_msg order by msg_member"));
+            Assert.Equal("4", j.ExecuteScalar("select member_huoyuedu from db_member where member_id=2"));
+            Assert.Equal("2|4|5", Rows(j, "select hyddes_member,hyddes_huoyuedu,hyddes_huoyueduold from db_hyddes where hyddes_member=2"));
+            // 昨天的预订: 计入会员的预订次数, 活跃度由 1 升为 2
+            Assert.Equal("1|2", Rows(j, "select member_yudingnumber,member_huoyuedu from db_member where member_id=3"));
+            Assert.Equal("1", j.ExecuteScalar("select yuding_isok from db_yuding"));
+            Assert.Equal(DateTime.Today, Convert.ToDateTime(j.ExecuteScalar("select store_zerodate from db_store")));
         }
     }
 }

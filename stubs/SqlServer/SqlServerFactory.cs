@@ -106,7 +106,7 @@ namespace SqlServer
             {
                 if (batch.Trim() != "")
                 {
-                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$5");
+                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$4$6");
                     rows += inner.ExecuteNonQuery();
                 }
             }
@@ -141,9 +141,9 @@ namespace SqlServer
             if (m.Success)
             {
                 // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值
-                string table = m.Groups[2].Value, key = PrimaryKey(table);
+                string table = m.Groups[2].Value + m.Groups[3].Value, key = m.Groups[2].Value + "." + PrimaryKey(m.Groups[2].Value);
                 var keys = new List<string>();
-                inner.CommandText = "select " + key + " from " + table + m.Groups[5].Value;
+                inner.CommandText = "select " + key + " from " + table + m.Groups[6].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
                 {
                     while (reader.Read())
@@ -151,9 +151,9 @@ namespace SqlServer
                         keys.Add(Literal(reader.GetValue(0)));
                     }
                 }
-                inner.CommandText = m.Result("$1$2$3$5");
+                inner.CommandText = m.Result("$1$2$3$4$6");
                 inner.ExecuteNonQuery();
-                sql = "select " + Regex.Replace(m.Groups[4].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + table +
+                sql = "select " + Regex.Replace(m.Groups[5].Value, @"\binserted\.", "", RegexOptions.IgnoreCase) + " from " + table +
                       (keys.Count == 0 ? " where 1=0" : " where " + key + " in (" + string.Join(",", keys) + ")");
             }
             inner.CommandText = sql;

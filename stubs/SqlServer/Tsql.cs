@@ -13,8 +13,8 @@ namespace SqlServer
         private const string L = @"\x01\d+\x02"; // 占位的字符串常量
         private static readonly Regex literal = new Regex(@"'(?:[^']|'')*'");
 
-        /// <summary>update T set .. output inserted.x,.. [where ..]: 组 2 表, 4 输出列, 5 条件 (由命令分步执行)</summary>
-        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
+        /// <summary>update T [join ..] set .. output inserted.x,.. [where ..]: 组 2 表, 3 连接, 5 输出列, 6 条件 (由命令分步执行)</summary>
+        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left|inner)\s+)?join\s+.+?)?(\s+set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
 
         // T-SQL 日期部分 -> MariaDB 单位, 及截到该单位的格式 (DATEDIFF 数的是跨过的边界)
         private static readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
@@ -68,6 +68,9 @@ namespace SqlServer
             (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.+?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
         }.Select(r => (new Regex(r.Item1, IO), (MatchEvaluator)(m => m.Result(r.Item2)))).ToArray();
 
+        /// <summary>update a set .. from (select 列,.. from T [where ..]) as a [where ..]: 组 1 update, 2 别名, 3 set (及 output), 4 列, 5 表, 6 内条件, 7 外条件</summary>
+        private static readonly Regex updateDerived = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\(\s*select\s+(.+?)\s+from\s+(\w+)(?:\s+where\s+(.+?))?\s*\)\s*as\s+\2\b(?:\s+where\s+(.*))?$", IO);
+
         private static readonly Regex top = new Regex(@"\bselect\s+(distinct\s+)?top\s*\(?\s*(\d+)\s*\)?\s+", IO);
 
         /// <summary>T-SQL 改写成 MariaDB 的语句</summary>
@@ -95,6 +98,29 @@ namespace SqlServer
                 }
                 string s = "date_format(" + a[1] + "," + hold("'" + f + "'") + ")";
                 return n.Groups[1].Success ? "left(" + s + "," + n.Groups[1].Value + ")" : s;
+            });
+
+            // 经派生表的 update (MariaDB 不能更新派生表) -> 直接 update 其表, 条件合并, 派生列名换回其式
+            sql = updateDerived.Replace(sql, m =>
+            {
+                var alias = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                for (int i = 0, depth = 0, start = 0; i <= m.Groups[4].Value.Length; i++)
+                {
+                    char c = i < m.Groups[4].Value.Length ? m.Groups[4].Value[i] : ',';
+                    depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+                    if (c == ',' && depth == 0)
+                    {
+                        Match a = Regex.Match(m.Groups[4].Value.Substring(start, i - start), @"^\s*(.+?)\s+as\s+(\w+)\s*$", IO);
+                        if (a.Success)
+                        {
+                            alias[a.Groups[2].Value] = "(" + a.Groups[1].Value + ")";
+                        }
+                        start = i + 1;
+                    }
+                }
+                string where = string.Join(" and ", new[] { m.Groups[6], m.Groups[7] }.Where(g => g.Success).Select(g => "(" + g.Value + ")"));
+                string result = m.Groups[1].Value + m.Groups[5].Value + m.Groups[3].Value + (where == "" ? "" : " where " + where);
+                return alias.Count == 0 ? result : Regex.Replace(result, @"\b(?:" + string.Join("|", alias.Keys) + @")\b", x => alias[x.Value], IO);
             });
 
             foreach ((Regex re, MatchEvaluator ev) in rules)
