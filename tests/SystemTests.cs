@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>业务层: 系统数据 (SystemBLL)、AI 提问、云端定时任务 (ServersBLL)、通用帮助 (BLLHelp)</summary>
+    [Collection("短信服务商替身")]
     public class SystemTests
     {
         static int Db => BllDb.Index;
@@ -232,6 +233,35 @@ namespace Tests
             Assert.Equal("1|2", Rows(j, "select member_yudingnumber,member_huoyuedu from db_member where member_id=3"));
             Assert.Equal("1", j.ExecuteScalar("select yuding_isok from db_yuding"));
             Assert.Equal(DateTime.Today, Convert.ToDateTime(j.ExecuteScalar("select store_zerodate from db_store")));
+        }
+
+        [Fact]
+        public void ServersRunNineFifteen_ReservationMoneyToMembers_StorageReminderSms()
+        {
+            DBNHelper j = JobsDb("_jobs9");
+            // 门店开物品寄存提醒 (store_send 1024): 寄存满 3 天发短信
+            j.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_enddate,store_send,store_wupintian,store_wupinmsg3,store_smsnumbe,store_sign) values(1414,1414,N'十四寄存店',1,'2099-01-01',1024,3,N'您寄存的物品已满三天',10,N'十四')");
+            j.ExecuteNonQuery("insert into db_company(company_id,company_pinpai,company_sign,company_isok) values(1414,N'十四寄存',N'十四寄存',1)");
+            j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_code,member_isok) values(1,1414,1414,N'十四甲','13914140001',1),(2,1414,1414,N'十四乙','13914140002',1)");
+            j.ExecuteNonQuery("insert into db_memberclass(memberclass_id,memberclass_company,memberclass_name,memberclass_type,memberclass_money,memberclass_numbe) values(1,1414,N'十四银卡',1,300,0)");
+            j.ExecuteNonQuery("insert into db_yuding(yuding_store,yuding_member,yuding_date,yuding_statu,yuding_money,yuding_renshu,yuding_zuoshu,yuding_isokmoney) values(1414,1,@d,3,500,10,2,0),(1414,2,@d,2,800,6,1,0)", DBHelper.CreateParameter("d", Day(-3)));
+            j.ExecuteNonQuery("insert into db_wupinorder(wupinorder_company,wupinorder_store,wupinorder_member,wupinorder_numberinto,wupinorder_numberback,wupinorder_adddate,wupinorder_issend) values(1414,1414,2,2,0,@d,0)", DBHelper.CreateParameter("d", DateTime.Now.AddDays(-3)));
+
+            using (var sms = GestTests.Sms())
+            {
+                RunJobs(j, ServersBLL.RunNine);
+                var m = Assert.Single(sms.Received);
+                Assert.Equal("13914140002", m.Mobile);
+                Assert.Equal("【十四】您寄存的物品已满三天", m.Content);
+            }
+            Assert.Equal("1", j.ExecuteScalar("select wupinorder_issend from db_wupinorder"));
+            // 已到店的预订 (yuding_statu 3) 的金额、人数、桌数记到会员, 够银卡的升级; 未到店的不记
+            Assert.Equal("500.00|10|2|1;0.00|0|0|0", Rows(j, "select member_yudingmoney,member_yudingren,member_yudingzuo,member_class from db_member order by member_id"));
+            Assert.Equal("1;0", Rows(j, "select yuding_isokmoney from db_yuding order by yuding_id"));
+
+            j.ExecuteNonQuery("update db_yuding set yuding_statu=3 where yuding_member=2");
+            RunJobs(j, ServersBLL.RunFifteen);
+            Assert.Equal("800.00|6|1|1", Rows(j, "select member_yudingmoney,member_yudingren,member_yudingzuo,member_class from db_member where member_id=2"));
         }
     }
 }
