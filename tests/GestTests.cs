@@ -34,26 +34,26 @@ namespace Tests
         public void Company_InsertOnePageByAppIdUpdateDelete_DuplicateBrandRefused()
         {
             string admin = LoginTests.Admin("sa1402");
-            CompanyRow(1400, "总部14"); // 新公司的编号排在其后 (库序号大于 0 时编号 1 另有所指, 见 GestDao.CompanyById)
-            var a = Company("十四甲");
+            CompanyRow(1420, "总部14"); // 新公司的编号排在其后, 不与本组直接写的 1400-1419 相撞 (库序号大于 0 时编号 1 另有所指, 见 GestDao.CompanyById)
+            var a = Company("K14甲");
             Assert.Equal("操作成功", GestBLL.CompanyInsert(Db, a, admin).msg);
-            Assert.Equal("操作成功", GestBLL.CompanyInsert(Db, Company("十四乙"), admin).msg);
-            Assert.Equal("公司品牌重复，操作失败", GestBLL.CompanyInsert(Db, Company("十四甲"), admin).msg);
-            Assert.Equal("请先登录2", GestBLL.CompanyInsert(Db, Company("十四丙"), "nosession").msg);
+            Assert.Equal("操作成功", GestBLL.CompanyInsert(Db, Company("K14乙"), admin).msg);
+            Assert.Equal("公司品牌重复，操作失败", GestBLL.CompanyInsert(Db, Company("K14甲"), admin).msg);
+            Assert.Equal("请先登录2", GestBLL.CompanyInsert(Db, Company("K14丙"), "nosession").msg);
             string id = a["company_id"].ToString();
 
             var one = (Dictionary<string, object>)GestBLL.CompanyOne(Db, Convert.ToInt32(id), admin).data;
-            Assert.Equal("十四甲餐饮", one["company_name"]);
+            Assert.Equal("K14甲餐饮", one["company_name"]);
             Assert.Equal(id, one["company_appid"]); // 没有 appid 时以编号为 appid
             Assert.Equal(Db, Convert.ToInt32(Z.ExecuteScalar("select company_index from db_company where company_id2=@i", DBHelper.CreateParameter("i", id))));
-            Assert.Equal("十四甲", ((Dictionary<string, object>)GestBLL.CompanyOneByAppID(Db, id).data)["company_pinpai"]);
+            Assert.Equal("K14甲", ((Dictionary<string, object>)GestBLL.CompanyOneByAppID(Db, id).data)["company_pinpai"]);
 
-            PageModel p = GestBLL.CompanyPage(Db, 1, 10, new Dictionary<string, object> { { "keyword", "十四" }, { "keyfield", "company_pinpai" } }, "order by company_id", admin);
+            PageModel p = GestBLL.CompanyPage(Db, 1, 10, new Dictionary<string, object> { { "keyword", "K14" }, { "keyfield", "company_pinpai" } }, "order by company_id", admin);
             Assert.Equal(0, p.code);
-            Assert.Equal(new[] { "十四甲", "十四乙" }, p.list.Select(r => r["company_pinpai"].ToString()));
+            Assert.Equal(new[] { "K14甲", "K14乙" }, p.list.Select(r => r["company_pinpai"].ToString()));
 
-            Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_pinpai", "十四丁" }, { "company_isok", 0 } }, admin).msg);
-            Assert.Equal("十四丁", Z.ExecuteScalar("select company_pinpai from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)));
+            Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_pinpai", "K14丁" }, { "company_isok", 0 } }, admin).msg);
+            Assert.Equal("K14丁", Z.ExecuteScalar("select company_pinpai from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)));
             Assert.Equal("程序已锁定", GestBLL.CompanyOneByAppID(Db, id).msg);
 
             Assert.Equal("操作成功", GestBLL.CompanyDelete(Db, Convert.ToInt32(id), admin).msg);

@@ -22,7 +22,8 @@ namespace Tests
 
             // 调用方: 登录会话 (db_login.login_sessionid) 下开通门店, 再按新键读回
             DBHelper.DBNList[db].ExecuteNonQuery("insert into db_login(login_company,login_code,login_name,login_isok,login_sessionid) values(1,'admin',N'管理员',1,'S13')");
-            var info = new Dictionary<string, object> { { "store_company", 1 }, { "store_name", "一号店" }, { "monthnumbe", 0 } };
+            var info = new Dictionary<string, object> { { "store_company", 1 }, { "store_name", "一号店" }, { "monthnumbe", 0 },
+                { "store_appid", "" }, { "store_appid2", "" }, { "store_appid3", "" } }; // 有总库 (BllDb 设的 DBHelper.DBNH) 时 StoreInsert 把这三项登记过去
             Assert.Equal(0, GestBLL.StoreInsert(db, info, "S13").code);
             int id = Convert.ToInt32(info["store_id"]);
             Assert.True(id > 0);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using CyriFen;
 using Sms;
@@ -8,14 +9,15 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("短信服务商替身")] // 替身占配置的端口, 用它的测试类不并行
     public class SmsTests
     {
         [Fact]
         public void SmsZthy_ReservationText_ReachesProvider_ErrorAnswerIsFailure()
         {
-            // 账号与 SmsZthy 中预订短信所用的一致; 服务商地址由 App.config 的 SmsZthyHost 指向本机
+            // 账号与 SmsZthy 中预订短信所用的一致; 服务商地址由 App.config 的 SmsZthyHost 指向本机, 替身就开在那里
             var accounts = new Dictionary<string, string> { { "YOUR_USERNAME_2", "YOUR_PASSWORD_2" } };
-            using (var server = new SmsServer("http://127.0.0.1:18650/", accounts))
+            using (var server = new SmsServer(ConfigurationManager.AppSettings["SmsZthyHost"] + "/", accounts))
             {
                 string msgId = SmsZthy.SmsYuDingSend("13800138000", "示例餐厅", "您已预订 10月1日 18:00 A08 包厢");
                 Assert.NotEqual("", msgId);
@@ -42,7 +44,7 @@ namespace Tests
             db.ExecuteNonQuery("insert into db_store(store_id,store_smsnumbe) values(@store,10)", store);
 
             var accounts = new Dictionary<string, string> { { "YOUR_USERNAME_2", "YOUR_PASSWORD_2" } };
-            using (var server = new SmsServer("http://127.0.0.1:18650/", accounts))
+            using (var server = new SmsServer(ConfigurationManager.AppSettings["SmsZthyHost"] + "/", accounts))
             {
                 Assert.True(SmsSend.SmsYuDingSend(0, "1", "990001", "7", "13800138000", "示例餐厅", "您的验证码为 1234", 1));
                 Assert.False(SmsSend.SmsYuDingSend(0, "1", "990001", "7", "12345", "示例餐厅", "您的验证码为 1234", 1));

@@ -263,5 +263,48 @@ namespace Tests
             RunJobs(j, ServersBLL.RunFifteen);
             Assert.Equal("800.00|6|1|1", Rows(j, "select member_yudingmoney,member_yudingren,member_yudingzuo,member_class from db_member where member_id=2"));
         }
+
+        static void RunRefresh30() => ServersBLL.RunRefresh(30);
+
+        static void RunRefreshBeishu24() => ServersBLL.RunRefreshBeishu(24);
+
+        [Fact]
+        public void ServersRunRefresh_CancelsUnpaidCompletesPaid_AssignsReservationsInDaytime_HuoyueduDes()
+        {
+            DBNHelper j = JobsDb("_jobsr");
+            // 商城订单: 10 分钟前未付 (取消), 2 分钟前未付 (还等), 80 小时前已付 (完成)
+            j.ExecuteNonQuery("insert into db_mall(mall_id,mall_company,mall_bianhao,mall_statu,mall_ispay,mall_iscancel,mall_isok,mall_adddate) values(1,1415,'M14a',1,0,0,0,@a),(2,1415,'M14b',1,0,0,0,@b),(3,1415,'M14c',3,1,0,0,@c)",
+                DBHelper.CreateParameter("a", DateTime.Now.AddMinutes(-10)), DBHelper.CreateParameter("b", DateTime.Now.AddMinutes(-2)), DBHelper.CreateParameter("c", DateTime.Now.AddHours(-80)));
+            // 餐前自动分配 (store_autofenpei 3 小时内的预订, 开客户关怀 32 与分配 128): 分给手上预订少的营销
+            j.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_enddate,store_mokuai,store_autofenpei) values(1415,1415,N'十四分配店',1,'2099-01-01',160,3)");
+            j.ExecuteNonQuery("insert into db_login(login_id,login_company,login_code,login_name,login_store1,login_isok,login_type,login_class,login_ismubiao) values(1,1415,'qt1415',N'前台14',1415,1,1,1,0),(2,1415,'yx1415a',N'营销14甲',1415,1,1,2,1),(3,1415,'yx1415b',N'营销14乙',1415,1,1,2,1)");
+            j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok) values(1,1415,1415,N'十四丁',N'先生',1,1)");
+            j.ExecuteNonQuery("insert into db_yuding(yuding_id,yuding_store,yuding_member,yuding_login1,yuding_login2,yuding_date,yuding_date2,yuding_shiduan,yuding_statu,yuding_isfenpei) values(1,1415,0,1,2,@d,@t,N'晚市',2,1),(2,1415,1,1,0,@d,@t,N'晚市',2,0)",
+                DBHelper.CreateParameter("d", DateTime.Today), DBHelper.CreateParameter("t", DateTime.Now.AddHours(1)));
+
+            int hour = DateTime.Now.Hour;
+            RunJobs(j, RunRefresh30, RunRefreshBeishu24);
+
+            Assert.Equal("1|0|1;2|1|0;3|7|0", Rows(j, "select mall_id,mall_statu,mall_iscancel from db_mall order by mall_id"));
+            Assert.Equal("1", j.ExecuteScalar("select mall_isok from db_mall where mall_id=3"));
+            if (hour >= 9 && hour < 21 && hour == DateTime.Now.Hour) // 分配只在 9 点到 21 点之间
+            {
+                Assert.Equal("1|3", Rows(j, "select yuding_isfenpei,yuding_login2 from db_yuding where yuding_id=2"));
+                Assert.Equal("3", j.ExecuteScalar("select member_login from db_member where member_id=1"));
+                Assert.Equal("3|2|十四丁先生已分配给你进行维护", Rows(j, "select msg_login,msg_type,msg_content from db_msg"));
+            }
+            else if (hour == DateTime.Now.Hour)
+            {
+                Assert.Equal("0|0", Rows(j, "select yuding_isfenpei,yuding_login2 from db_yuding where yuding_id=2"));
+            }
+
+            // 活跃度变化的记录: 有维护人时给他发消息
+            LoginTests.Store(1416, 1416, "十四活跃店");
+            var member = new Dictionary<string, object> { { "member_id", 14160 }, { "member_company", 1416 }, { "member_store", 1416 }, { "member_huoyuedu", 3 }, { "member_huoyueduold", 4 },
+                { "member_login", 14161 }, { "member_name", "十四戊" }, { "member_sex", "女士" }, { "memberclass_name", "金卡" }, { "login_company", 1416 }, { "login_store1", 1416 } };
+            ServersBLL.HuoyueduDes(Db, member, "0", "0", 5);
+            Assert.Equal("3|4|14161", Rows(D, "select hyddes_huoyuedu,hyddes_huoyueduold,hyddes_login1 from db_hyddes where hyddes_member=14160"));
+            Assert.Equal("5|14161|十四戊女士【金卡】已流失", Rows(D, "select msg_type,msg_login,msg_content from db_msg where msg_member=14160"));
+        }
     }
 }

@@ -66,6 +66,8 @@ namespace SqlServer
             (@"(?<=\breturning\b.*)\binserted\.", ""),
             // update T set .. from T [join ..] where .. -> update T [join ..] set .. where ..
             (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.*?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
+            // update top (n) T set .. -> update T set .. limit n
+            (@"^(\s*update\s+)top\s*\(\s*(\d+)\s*\)\s+(.*?)\s*;?\s*$", "$1$3 limit $2"),
         }.Select(r => (new Regex(r.Item1, IO), (MatchEvaluator)(m => m.Result(r.Item2)))).ToArray();
 
         /// <summary>update a set .. from (select 列,.. from T [where ..]) as a [where ..]: 组 1 update, 2 别名, 3 set (及 output), 4 列, 5 表, 6 内条件, 7 外条件</summary>
