@@ -106,6 +106,14 @@ namespace Tests
             Assert.Null(Z.ExecuteScalar("select store_id2 from db_store where store_appid='wxs1403b'"));
         }
 
+        /// <summary>平台的系统配置 (db_config 第 1 行), 没有时补上并重读缓存</summary>
+        static void ConfigRow()
+        {
+            if (Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select count(*) from db_config where config_id=1")) == 0)
+                DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_config(config_id,config_website) values(1,'http://127.0.0.1/')");
+            SqlDao.ConfigDao.ConfigOne(Db, false);
+        }
+
         /// <summary>短信服务商替身 (地址取自配置 SmsZthyHost), 账号同 SmsZthy</summary>
         internal static SmsServer Sms() => new SmsServer(ConfigurationManager.AppSettings["SmsZthyHost"] + "/",
             new Dictionary<string, string> { { "YOUR_USERNAME", "YOUR_PASSWORD" }, { "YOUR_USERNAME_2", "YOUR_PASSWORD_2" } });
@@ -114,8 +122,7 @@ namespace Tests
         public void Settings_ConfigUpdate_Xianzhi_ConfigCZXF_LimitsAndWarningSms()
         {
             string admin = LoginTests.Admin("sa1404");
-            if (Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select count(*) from db_config where config_id=1")) == 0)
-                DBHelper.DBNList[Db].ExecuteNonQuery("insert into db_config(config_id,config_website) values(1,'')");
+            ConfigRow();
             Assert.Equal("操作成功", GestBLL.ConfigUpdate(Db, new Dictionary<string, object> { { "config_id", 1 }, { "config_version5", "14.5" } }, admin).msg);
             Assert.Equal("14.5", ((Dictionary<string, object>)GestBLL.ConfigOne(Db, admin).data)["config_version5"]);
             LoginTests.Store(1404, 1404, "十四设置店");
@@ -204,6 +211,46 @@ namespace Tests
             Assert.Equal(8, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select company_smsnumbe from db_company where company_id=1405")));
             var rizi = LoginBLL.RiziPage(Db, 1, 10, new Dictionary<string, object> { { "startdate", DateTime.Today }, { "enddate", DateTime.Today.ToString("yyyy-MM-dd") }, { "rizi_company", 1405 } }, "", admin);
             Assert.Equal("群发短信 2 个号码", Assert.Single(rizi.list)["rizi_memo"]);
+        }
+
+        [Fact]
+        public void WeixinCalls_AnswerTheStandInsFailure()
+        {
+            string admin = LoginTests.Admin("sa1406w");
+            ConfigRow();
+            CompanyRow(1406, "十四微信");
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_company set company_appid='wx1406',company_jointype=1 where company_id=1406");
+            var apps = new List<string> { "wx1406" };
+            var answers = new Dictionary<string, ReturnModel>
+            {
+                { "GetOpenAuthPath", GestBLL.GetOpenAuthPath(Db, "wx1406", admin) },
+                { "UploadTemplate", GestBLL.UploadTemplate(Db, apps, admin) },
+                { "AuditTemplate", GestBLL.AuditTemplate(Db, apps, admin) },
+                { "SearchTemplate", GestBLL.SearchTemplate(Db, apps, admin) },
+                { "FabuTemplate", GestBLL.FabuTemplate(Db, apps, admin) },
+                { "BackTemplate", GestBLL.BackTemplate(Db, apps, admin) },
+                { "AuditBack", GestBLL.AuditBack(Db, apps, admin) },
+                { "SetPrivacy", GestBLL.SetPrivacy(Db, apps, admin) },
+                { "GetPrivacy", GestBLL.GetPrivacy(Db, "wx1406", admin) },
+                { "AuditLimit", GestBLL.AuditLimit(Db, "wx1406", admin) },
+                { "RegMini", GestBLL.RegMini(Db, new Dictionary<string, object> { { "name", "十四小程序" }, { "code", "91140000MA14" }, { "code_type", 1 }, { "legal_persona_wechat", "wx14" }, { "legal_persona_name", "十四" }, { "component_phone", "13914000000" } }, admin) },
+                { "PersonList", GestBLL.PersonList(Db, "wx1406", admin) },
+                { "PersonAdd", GestBLL.PersonAdd(Db, "wx1406", "wxid14", admin) },
+                { "PersonDel", GestBLL.PersonDel(Db, "wx1406", "wxid14", admin) },
+                { "PluginList", GestBLL.PluginList(Db, "wx1406", admin) },
+                { "PluginAdd", GestBLL.PluginAdd(Db, "wx1406", "wxplugin14", admin) },
+                { "DomainList", GestBLL.DomainList(Db, "wx1406", admin) },
+                { "DomainSet", GestBLL.DomainSet(Db, "wx1406", "https://a14", "wss://a14", "https://a14", "https://a14", admin) },
+                { "WebviewList", GestBLL.WebviewList(Db, "wx1406", admin) },
+                { "WebviewSet", GestBLL.WebviewSet(Db, "wx1406", "https://a14", admin) },
+            };
+            // 替身无令牌: 授权地址缺预授权码, 无模板可传, 各小程序授权失败, 其余答微信平台不可用; 都不抛
+            Assert.Contains("pre_auth_code=&", answers["GetOpenAuthPath"].attr);
+            Assert.Equal("没有可调用模板", answers["UploadTemplate"].msg);
+            foreach (string k in new[] { "AuditTemplate", "SearchTemplate", "FabuTemplate", "BackTemplate", "AuditBack", "SetPrivacy" })
+                Assert.Equal(k + ":十四微信调用授权失败，请重新授权<br />", k + ":" + answers[k].msg);
+            Assert.All(answers.Skip(8), a => Assert.Equal(a.Key + ":-1:微信平台不可用", a.Key + ":" + a.Value.code + ":" + a.Value.msg.Replace("-1|", "")));
+            Assert.Equal("0", DBHelper.DBNList[Db].ExecuteScalar("select company_checkstatu from db_company where company_id=1406"));
         }
     }
 }
