@@ -36,9 +36,11 @@ namespace Tests
             string admin = LoginTests.Admin("sa1402");
             CompanyRow(1420, "总部14"); // 新公司的编号排在其后, 不与本组直接写的 1400-1419 相撞 (库序号大于 0 时编号 1 另有所指, 见 GestDao.CompanyById)
             var a = Company("K14甲");
+            a["company_appid3"] = "gh_k14a";
             Assert.Equal("操作成功", GestBLL.CompanyInsert(Db, a, admin).msg);
             Assert.Equal("操作成功", GestBLL.CompanyInsert(Db, Company("K14乙"), admin).msg);
             Assert.Equal("公司品牌重复，操作失败", GestBLL.CompanyInsert(Db, Company("K14甲"), admin).msg);
+            Assert.Equal("小程序原始ID重复，操作失败", GestBLL.CompanyInsert(Db, new Dictionary<string, object>(Company("K14丙")) { ["company_appid3"] = "gh_k14a" }, admin).msg);
             Assert.Equal("请先登录2", GestBLL.CompanyInsert(Db, Company("K14丙"), "nosession").msg);
             string id = a["company_id"].ToString();
 
@@ -52,8 +54,8 @@ namespace Tests
             Assert.Equal(0, p.code);
             Assert.Equal(new[] { "K14甲", "K14乙" }, p.list.Select(r => r["company_pinpai"].ToString()));
 
-            Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_pinpai", "K14丁" }, { "company_isok", 0 } }, admin).msg);
-            Assert.Equal("K14丁", Z.ExecuteScalar("select company_pinpai from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)));
+            Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_pinpai", "K14丁" }, { "company_appid3", "gh_k14b" }, { "company_isok", 0 } }, admin).msg);
+            Assert.Equal("K14丁|gh_k14b", string.Join("|", Z.ExecuteReader("select company_pinpai,company_appid3 from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)).Rows[0].ItemArray));
             Assert.Equal("程序已锁定", GestBLL.CompanyOneByAppID(Db, id).msg);
 
             Assert.Equal("操作成功", GestBLL.CompanyDelete(Db, Convert.ToInt32(id), admin).msg);

@@ -98,6 +98,13 @@ namespace Tests
             Assert.Equal(9, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select store_smsnumbe from db_store where store_id=1401")));
             session = ((Dictionary<string, object>)Login("13914010001", "pw14x").data)["login_sessionid"].ToString();
 
+            // 平台管理员 (login_type 2): 登录时把会话同步到其它库里同名的账号 (各库都有 db_login; 测试的 DBNList[0] 是程序的本地库)
+            KdsServer.SQL.CreateDatabase();
+            DBHelper.DBNList[Db].ExecuteNonQuery("update db_login set login_pass=@p where login_code='sa1401'", DBHelper.CreateParameter("p", BLLHelp.DESEncrypt("pw14")));
+            DBHelper.DBNH.ExecuteNonQuery("insert into db_login(login_index,login_code) values(@i,'sa1401')", DBHelper.CreateParameter("i", Db));
+            r = LoginBLL.Login(Db.ToString(), "sa1401", "pw14", "", "", "", "", "", "", "", 2);
+            Assert.Equal("登入成功", r.msg);
+            Assert.Equal(0, new BLLBase(Db).CheckUserAuthorization(((Dictionary<string, object>)r.data)["login_sessionid"].ToString()).code);
             Assert.True(LoginBLL.LoginOut(Db, session));
             Assert.NotEqual(0, new BLLBase(Db).CheckUserAuthorization(session).code);
         }

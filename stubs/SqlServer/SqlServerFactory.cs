@@ -142,6 +142,19 @@ namespace SqlServer
             {
                 // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值
                 string table = m.Groups[2].Value + m.Groups[3].Value, key = m.Groups[2].Value + "." + PrimaryKey(m.Groups[2].Value);
+                if (Regex.IsMatch(m.Groups[5].Value, @"\bdeleted\.", RegexOptions.IgnoreCase))
+                {
+                    // output deleted.x: 改前的值, 先读出再改
+                    var before = new DataTable();
+                    inner.CommandText = "select " + Regex.Replace(m.Groups[5].Value, @"\bdeleted\.", "", RegexOptions.IgnoreCase) + " from " + table + m.Groups[6].Value;
+                    using (MySqlDataReader reader = inner.ExecuteReader())
+                    {
+                        before.Load(reader);
+                    }
+                    inner.CommandText = m.Result("$1$2$3$4$6");
+                    inner.ExecuteNonQuery();
+                    return before.CreateDataReader();
+                }
                 var keys = new List<string>();
                 inner.CommandText = "select " + key + " from " + table + m.Groups[6].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
