@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO;
+using System.Text.RegularExpressions;
 using BLL;
 using CyriFen;
 using Xunit;
@@ -175,7 +175,7 @@ namespace Tests
 
         static void RunJobs(DBNHelper db, params CrossAppDomainDelegate[] jobs)
         {
-            string name = System.Text.RegularExpressions.Regex.Match(db.Connstring, "database=([^;]*)").Groups[1].Value;
+            string name = Regex.Match(db.Connstring, "database=([^;]*)").Groups[1].Value;
             DBNHelper z = BllDb.Create(name.Substring(name.LastIndexOf('_')) + "z");
             z.ExecuteNonQuery("insert into db_data(data_name,data_index,data_connstr) values(N'定时任务库',0,@c)", DBHelper.CreateParameter("c", db.Connstring));
             AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
@@ -213,7 +213,7 @@ namespace Tests
             j.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_enddate,store_mokuai,store_huoyuedu4,store_huoyuedu3,store_zerodate) values(1413,1413,N'十四定时店',1,'2099-01-01',32,30,90,'2020-01-01')");
             j.ExecuteNonQuery("insert into db_login(login_id,login_company,login_code,login_name,login_store1) values(1,1413,'yx1413',N'营销14',1413)");
             j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_moneydaynumbe,member_juannumber,member_sdate) values(1,1413,1413,N'十四甲',N'先生',1,1,3,2,@s)",
-                DBHelper.CreateParameter("s", DateTime.Today.AddDays(7).AddYears(-30)));
+                DBHelper.CreateParameter("s", DateTime.Today.AddDays(7).AddYears(-28)));
             j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_huoyuedu,member_selldate) values(2,1413,1413,N'十四乙',N'女士',1,1,5,@d)", DBHelper.CreateParameter("d", Day(-40)));
             j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok,member_huoyuedu) values(3,1413,1413,N'十四丙',N'先生',1,1,1)");
             j.ExecuteNonQuery("insert into db_active(active_company,active_type,active_statu,active_startdate,active_enddate,active_issend) values(1413,1,2,@a,@b,1)", DBHelper.CreateParameter("a", Day(-10)), DBHelper.CreateParameter("b", Day(-1)));
