@@ -97,6 +97,7 @@ namespace Tests
             Assert.Equal(0, p.code);
             Assert.Equal(3, p.count);
             Assert.Equal(new[] { "十四近店", "十四远店" }, p.list.Select(r => r["store_name"].ToString()));
+            Assert.Equal("十四远店", GestBLL.StoreSelectForDistance(Db, new Dictionary<string, object> { { "store_company", 1403 } }, 39.9m, 116.4m).list[0]["store_name"]);
 
             Assert.Equal("操作成功", GestBLL.StoreUpdate(Db, new Dictionary<string, object> { { "store_id", id }, { "store_name", "十四新店" }, { "store_appid", "wxs1403b" } }, admin).msg);
             Assert.Equal("十四新店", ((Dictionary<string, object>)GestBLL.StoreOneByCache(Db, id.ToString()).data)["store_name"]);

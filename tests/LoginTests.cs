@@ -107,6 +107,10 @@ namespace Tests
             Assert.Equal(0, new BLLBase(Db).CheckUserAuthorization(((Dictionary<string, object>)r.data)["login_sessionid"].ToString()).code);
             Assert.True(LoginBLL.LoginOut(Db, session));
             Assert.NotEqual(0, new BLLBase(Db).CheckUserAuthorization(session).code);
+
+            // 门店到期: 不能再登录
+            Assert.Equal("操作成功", GestBLL.StoreUpdate(Db, new Dictionary<string, object> { { "store_id", 1401 }, { "store_name", "十四店" }, { "store_enddate", DateTime.Today.AddDays(-1) } }, admin).msg);
+            Assert.Equal("门店已到期，请续费后继续", Login("13914010001", "pw14x").msg);
         }
 
         static Dictionary<string, object> Group(string name, long quanxian5)
