@@ -269,7 +269,7 @@ namespace Tests
         static void RunRefreshBeishu24() => ServersBLL.RunRefreshBeishu(24);
 
         [Fact]
-        public void ServersRunRefresh_CancelsUnpaidCompletesPaid_AssignsReservationsInDaytime_HuoyueduDes()
+        public void ServersRunRefresh_CancelsUnpaidCompletesPaid_AssignsReservationsAndSendsActivitiesInDaytime_HuoyueduDes()
         {
             DBNHelper j = JobsDb("_jobsr");
             // 商城订单: 10 分钟前未付 (取消), 2 分钟前未付 (还等), 80 小时前已付 (完成)
@@ -281,6 +281,9 @@ namespace Tests
             j.ExecuteNonQuery("insert into db_member(member_id,member_company,member_store,member_name,member_sex,member_login,member_isok) values(1,1415,1415,N'十四丁',N'先生',1,1)");
             j.ExecuteNonQuery("insert into db_yuding(yuding_id,yuding_store,yuding_member,yuding_login1,yuding_login2,yuding_date,yuding_date2,yuding_shiduan,yuding_statu,yuding_isfenpei) values(1,1415,0,1,2,@d,@t,N'晚市',2,1),(2,1415,1,1,0,@d,@t,N'晚市',2,0)",
                 DBHelper.CreateParameter("d", DateTime.Today), DBHelper.CreateParameter("t", DateTime.Now.AddHours(1)));
+            // 进行中的推送活动 (群发 6、推送 4): 白天各取一批发出
+            j.ExecuteNonQuery("insert into db_active(active_id,active_company,active_type,active_statu,active_startdate,active_enddate,active_issend) values(1,1415,6,2,@a,@b,0),(2,1415,4,2,@a,@b,0)",
+                DBHelper.CreateParameter("a", Day(-1)), DBHelper.CreateParameter("b", Day(1)));
 
             int hour = DateTime.Now.Hour;
             RunJobs(j, RunRefresh30, RunRefreshBeishu24);
@@ -292,10 +295,12 @@ namespace Tests
                 Assert.Equal("1|3", Rows(j, "select yuding_isfenpei,yuding_login2 from db_yuding where yuding_id=2"));
                 Assert.Equal("3", j.ExecuteScalar("select member_login from db_member where member_id=1"));
                 Assert.Equal("3|2|十四丁先生已分配给你进行维护", Rows(j, "select msg_login,msg_type,msg_content from db_msg"));
+                Assert.Equal("1|1", Rows(j, "select active_issend from db_active order by active_id").Replace(";", "|"));
             }
             else if (hour == DateTime.Now.Hour)
             {
                 Assert.Equal("0|0", Rows(j, "select yuding_isfenpei,yuding_login2 from db_yuding where yuding_id=2"));
+                Assert.Equal("0|0", Rows(j, "select active_issend from db_active order by active_id").Replace(";", "|"));
             }
 
             // 活跃度变化的记录: 有维护人时给他发消息
