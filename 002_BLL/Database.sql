@@ -1982,7 +1982,7 @@ CREATE TABLE [dbo].[db_sms](
   [sms_statu][smallint] NULL DEFAULT 0,
   [sms_api][varchar] (50) NULL DEFAULT '',
   [sms_msg][nvarchar] (1000) NULL DEFAULT '',
-  [sms_tel][varchar] (50) NULL DEFAULT '',
+  [sms_tel][varchar] (max) NULL DEFAULT '',
   [sms_numbe][decimal] (18, 2) NULL DEFAULT 0,
   [sms_bizid][varchar] (100) NULL DEFAULT '',
   CONSTRAINT[PK_db_sms] PRIMARY KEY CLUSTERED([sms_id] ASC))
@@ -2143,7 +2143,7 @@ CREATE TABLE [dbo].[db_yqhmb](
   [yqhmb_isapp][smallint] NULL DEFAULT 0,
   [yqhmb_order][smallint] NULL DEFAULT 0,
   [yqhmb_pic1][varchar] (200) NULL DEFAULT '',
-  [yqhmb_set][varchar] (100) NULL DEFAULT '',
+  [yqhmb_set][varchar] (max) NULL DEFAULT '',
   [yqhmb_moren][smallint] NULL DEFAULT 0,
   [yqhmb_setold0][varchar] (100) NULL DEFAULT '',
   [yqhmb_set0][varchar] (100) NULL DEFAULT '',

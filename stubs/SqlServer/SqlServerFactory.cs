@@ -107,7 +107,7 @@ namespace SqlServer
             {
                 if (batch.Trim() != "")
                 {
-                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$5");
+                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$4$6");
                     rows += inner.ExecuteNonQuery();
                 }
             }
@@ -149,14 +149,11 @@ namespace SqlServer
             Match m = Tsql.UpdateOutput.Match(sql);
             if (m.Success)
             {
-                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值 (deleted.x 改前读出);
-                // from 派生表 (select .. from 表 ..) as T 时改的是其中的表
-                bool derived = m.Groups["f"].Success;
-                string table = derived ? Regex.Match(m.Groups["f"].Value, @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value : m.Groups[2].Value;
-                string key = PrimaryKey(table);
-                string from = derived ? m.Groups["f"].Value : table + Regex.Match(m.Groups[3].Value, @"^(.*?)\s+set\s", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
+                // update .. output inserted.x where ..: MariaDB 的 update 不能返回行, 先记下命中行的主键, 改后按主键读出新值 (deleted.x 改前读出)
+                string table = m.Groups[2].Value, key = PrimaryKey(table);
+                string from = table + Regex.Match(m.Groups[3].Value, @"^(.*?)\s+set\s", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
                 var keys = new List<string>();
-                inner.CommandText = "select " + m.Groups[2].Value + "." + key + " from " + from + m.Groups[5].Value;
+                inner.CommandText = "select " + table + "." + key + " from " + from + m.Groups[5].Value;
                 using (MySqlDataReader reader = inner.ExecuteReader())
                 {
                     while (reader.Read())
@@ -165,7 +162,7 @@ namespace SqlServer
                     }
                 }
                 string inKeys = keys.Count == 0 ? " where 1=0" : " where " + table + "." + key + " in (" + string.Join(",", keys) + ")";
-                string rows = " from " + (derived ? table : from) + inKeys;
+                string rows = " from " + from + inKeys;
                 DataTable deleted = null;
                 if (Regex.IsMatch(m.Groups[4].Value, @"\bdeleted\.", RegexOptions.IgnoreCase))
                 {

@@ -13,11 +13,8 @@ namespace SqlServer
         private const string L = @"\x01\d+\x02"; // 占位的字符串常量
         private static readonly Regex literal = new Regex(@"'(?:[^']|'')*'");
 
-        /// <summary>
-        /// update T [join ..] set .. output inserted.x/deleted.x,.. [from (select .. from 表 ..) as T] [where ..]: 组 2 表, 3 联接与 set,
-        /// 4 输出列, 5 条件, f 派生表 (由命令分步执行)
-        /// </summary>
-        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left\s+|inner\s+)?join\s+.+?\s+)?set\s+.+?)\s+output\s+(.+?)(?:\s+from\s+(?<f>\(\s*select\b.+\)\s+(?:as\s+)?\2))?(\s+where\s+.*)?$", IO);
+        /// <summary>update T [join ..] set .. output inserted.x/deleted.x,.. [where ..]: 组 2 表, 3 联接与 set, 4 输出列, 5 条件 (由命令分步执行)</summary>
+        public static readonly Regex UpdateOutput = new Regex(@"^(\s*update\s+)(\w+)(\s+(?:(?:left\s+|inner\s+)?join\s+.+?\s+)?set\s+.+?)\s+output\s+(.+?)(\s+where\s+.*)?$", IO);
 
         /// <summary>with (nolock): 该句读未提交的行 (SQL Server 的 READ UNCOMMITTED)</summary>
         public static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", IO);
@@ -54,6 +51,7 @@ namespace SqlServer
             (@"\bidentity\s*\(\s*\d+\s*,\s*\d+\s*\)", "AUTO_INCREMENT"),
             (@"\bisnull\s*\(", "ifnull("),
             (@"\bgetdate\s*\(\s*\)", "now()"),
+            (@"\bnewid\s*\(\s*\)", "uuid()"),
             (@"\bcharindex\s*\(", "locate("),
             (@"(\bcast\s*\([^()]*\bas\s+)n?varchar\b(?!\s*\()", "$1char"),
             (@"\bobject_id\s*\(\s*N?(" + L + @")\s*(?:,\s*N?" + L + @"\s*)?\)", "(select 1 from information_schema.tables where table_schema=database() and table_name=$1)"),
@@ -75,12 +73,17 @@ namespace SqlServer
             // insert .. output inserted.k values(..) -> insert .. values(..) returning k
             (@"^(\s*insert\s+into\s+[^(]+\([^)]*\))\s*output\s+(.+?)\s+(values\s*\(.*\))\s*;?\s*$", "$1 $3 returning $2"),
             (@"(?<=\breturning\b.*)\binserted\.", ""),
-            // update T set .. from T join .. where .. -> update T join .. set .. where ..
-            (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.+?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
+            // update T set .. from T [join ..] where .. -> update T [join ..] set .. where ..
+            (@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\2\b(.*?)(\s+where\s+.*)?$", "$1$2$4$3$5"),
+            // update top (n) T set .. -> update T set .. limit n
+            (@"^(\s*update\s+)top\s*\(\s*(\d+)\s*\)\s+(.*?)\s*;?\s*$", "$1$3 limit $2"),
             // cross apply STRING_SPLIT(x, ',') -> 每段一行的 json_table (列 value)
             (@"\bcross\s+apply\s+string_split\s*\(\s*([\w.@]+)\s*,\s*N?(" + L + @")\s*\)",
                 "join json_table(concat('[\"',replace($1,$2,'\",\"'),'\"]'),'$$[*]' columns(value varchar(1000) path '$$')) as string_split"),
         }.Select(r => (new Regex(r.Item1, IO), (MatchEvaluator)(m => m.Result(r.Item2)))).ToArray();
+
+        /// <summary>update a set .. from (select 列,.. from T [where ..]) as a [where ..]: 组 1 update, 2 别名, 3 set (及 output), 4 列, 5 表, 6 内条件, 7 外条件</summary>
+        private static readonly Regex updateDerived = new Regex(@"^(\s*update\s+)(\w+)(\s+set\s+.+?)\s+from\s+\(\s*select\s+(.+?)\s+from\s+(\w+)(?:\s+where\s+(.+?))?\s*\)\s*as\s+\2\b(?:\s+where\s+(.*))?$", IO);
 
         private static readonly Regex top = new Regex(@"\bselect\s+(distinct\s+)?top\s*\(?\s*(\d+)\s*\)?\s+", IO);
 
@@ -110,6 +113,30 @@ namespace SqlServer
                 }
                 string s = "date_format(" + a[1] + "," + hold("'" + f + "'") + ")";
                 return n.Groups[1].Success ? "left(" + s + "," + n.Groups[1].Value + ")" : s;
+            });
+
+            // 经派生表的 update (MariaDB 不能更新派生表) -> 直接 update 其表, 条件合并, 派生列名换回其式
+            sql = updateDerived.Replace(sql, m =>
+            {
+                var alias = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                for (int i = 0, depth = 0, start = 0; i <= m.Groups[4].Value.Length; i++)
+                {
+                    char c = i < m.Groups[4].Value.Length ? m.Groups[4].Value[i] : ',';
+                    depth += c == '(' ? 1 : c == ')' ? -1 : 0;
+                    if (c == ',' && depth == 0)
+                    {
+                        Match a = Regex.Match(m.Groups[4].Value.Substring(start, i - start), @"^\s*(.+?)\s+as\s+(\w+)\s*$", IO);
+                        if (a.Success)
+                        {
+                            alias[a.Groups[2].Value] = "(" + a.Groups[1].Value + ")";
+                        }
+                        start = i + 1;
+                    }
+                }
+                string where = string.Join(" and ", new[] { m.Groups[6], m.Groups[7] }.Where(g => g.Success).Select(g => "(" + g.Value + ")"));
+                string result = m.Groups[1].Value + m.Groups[5].Value + m.Groups[3].Value + (where == "" ? "" : " where " + where);
+                result = Regex.Replace(result, @"\b" + m.Groups[2].Value + @"\.", "", IO); // b.列 -> 列
+                return alias.Count == 0 ? result : Regex.Replace(result, @"\b(?:" + string.Join("|", alias.Keys) + @")\b", x => alias[x.Value], IO);
             });
 
             foreach ((Regex re, MatchEvaluator ev) in rules)
