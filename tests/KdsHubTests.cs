@@ -102,9 +102,9 @@ namespace Tests
             {
                 var s = await Screen.Open(url, "41", "1");
                 string id = s.Conn.ConnectionId;
-                Assert.Contains(KdsHub.db.Users, u => u.ConnectionId == id);
+                Assert.Contains(KdsHub.db.Users.ToArray(), u => u.ConnectionId == id);
                 s.Dispose();
-                Assert.DoesNotContain(KdsHub.db.Users, u => u.ConnectionId == id);
+                Assert.DoesNotContain(KdsHub.db.Users.ToArray(), u => u.ConnectionId == id);
             }
         }
 
