@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using CyriFen;
 using SqlServer;
@@ -24,6 +26,9 @@ namespace Tests
                     if (index < 0)
                     {
                         DBNHelper db = Create("_bll");
+                        // 自增号从 10000 起: 各测试类自己写入的号 (公司、门店、会员 1400-1899) 不会与 XxxInsert 新得的号相撞
+                        TsqlCommand.Run(db.Connstring, string.Join(";", db.ExecuteReader("select table_name as t from information_schema.tables where table_schema=database()")
+                            .Rows.Cast<DataRow>().Select(t => "alter table " + t["t"] + " auto_increment=10000")));
                         DBHelper.DBNList.Add(db);
                         index = DBHelper.DBNList.Count - 1;
                         DBHelper.DBNH = Create("_bllz");
