@@ -107,7 +107,7 @@ namespace SqlServer
             {
                 if (batch.Trim() != "")
                 {
-                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$4$6");
+                    inner.CommandText = Tsql.UpdateOutput.Replace(Tsql.Rewrite(batch), "$1$2$3$5");
                     rows += inner.ExecuteNonQuery();
                 }
             }
