@@ -96,7 +96,7 @@ namespace Tests
             string s = BaseTests.Login(c, c);
             DBHelper.DBNList[Db].ExecuteNonQuery("update db_store set store_sign=N'酒窖',store_smsnumbe=10,store_tel='0571-1234',store_wupinmsg1=@m1,store_wupinmsg2=@m2 where store_id=@c;" +
                 "insert into db_member(member_company,member_store,member_name,member_code,member_sex) values(@c,@c,N'张三','13800138000',N'先生')",
-                DBHelper.CreateParameter("c", c), DBHelper.CreateParameter("m1", "#某先生/女士#您好，您在#门店名称#存入#酒品名称##存入数量#瓶，剩余#库存剩余#瓶"), DBHelper.CreateParameter("m2", "#姓名#您好，您取出#酒品名称##取出数量#瓶，经手人#操作员#"));
+                DBHelper.CreateParameter("c", c), DBHelper.CreateParameter("m1", "#某先生/女士#您好，您在#门店名称#存入#酒品名称##存入数量#瓶，剩余#库存剩余#瓶"), DBHelper.CreateParameter("m2", "#姓名#您好，您取出#酒品名称##取出数量#瓶，经手人#操作员#,剩#库存剩余#"));
             string member = Scalar("select member_id from db_member where member_company=@p0", c), login = Scalar("select login_id from db_login where login_sessionid=@p0", s);
             string wine = WupinBLL.WupinInsert(Db, new Dictionary<string, object> { { "wupin_company", c }, { "wupin_store", c }, { "wupin_name", "茅台" } }, none, s).attr;
             string house = WupinBLL.HouseInsert(Db, new Dictionary<string, object> { { "house_company", c }, { "house_store", c }, { "house_name", "一号酒柜" } }, none, s).attr;
@@ -120,7 +120,7 @@ namespace Tests
                 ReturnModel out1 = WupinBLL.WupinOrderOut(Db, new List<Dictionary<string, object>> { take }, 1, s);
                 Assert.Equal("茅台/6", out1.list[0]["wupin_name"] + "/" + Convert.ToDecimal(out1.list[0]["wupinorder_numberjie"]).ToString("G0"));
                 Assert.Equal("4", Convert.ToDecimal(Scalar("select wupinorder_numberback from db_wupinorder where wupinorder_id=@p0", in1)).ToString("G0"));
-                Assert.Equal("【酒窖】张三您好，您取出茅台4瓶，经手人管理员", server.Received[1].Content);
+                Assert.Equal("【酒窖】张三您好，您取出茅台4瓶，经手人管理员,剩6", server.Received[1].Content);
                 var tooMany = order("2", 7);
                 tooMany["wupinorder_idinto"] = in1;
                 Assert.Equal("库存不足", WupinBLL.WupinOrderOut(Db, new List<Dictionary<string, object>> { tooMany }, 1, s).msg);
