@@ -1,5 +1,5 @@
 -- 业务层 (002_BLL) 与缓存查询 (006_SqlDao) 的库: 每表一个 CREATE TABLE, 写法照 SQL.CreateDatabase (001_KdsServer/src/___/SQL.cs).
--- 那 25 张表列同 SQL.cs, 主键改为 IDENTITY, 另加业务层用到而 SQL.cs 没有的列; 其余各表含代码读、写、筛选、排序的列.
+-- 那 25 张表列同 SQL.cs (Tongbu 把云端整行写入本地表), 主键改为 IDENTITY; 其余各表含代码读、写、筛选、排序的列.
 -- 代码不写的列可空; 文本默认 '', 数值默认 0 (代码常直接 .ToString() / Convert 读取), 日期可空.
 -- 各批以 GO 分隔. 在 MariaDB 上经 SQL Server 替身载入: mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe "<连接串>" 002_BLL/Database.sql
 
@@ -578,10 +578,6 @@ CREATE TABLE [dbo].[db_print](
   [print_port][varchar] (10) NULL DEFAULT '',
   [print_printd][varchar] (500) NULL DEFAULT '',
   [print_type][smallint] NULL DEFAULT 0,
-  [print_times][smallint] NULL DEFAULT 0,
-  [print_iscode][smallint] NULL DEFAULT 0,
-  [print_ishead][smallint] NULL DEFAULT 0,
-  [print_isfoot][smallint] NULL DEFAULT 0,
   [print_table][varchar] (50) NULL DEFAULT '',
   [print_content][varchar] (max) NULL DEFAULT '',
   [print_headtext][varchar] (100) NULL DEFAULT '',
@@ -776,8 +772,6 @@ CREATE TABLE [dbo].[db_store](
   [store_database2][varchar] (20) NULL DEFAULT '',
   [store_datauser2][varchar] (20) NULL DEFAULT '',
   [store_datapass2][varchar] (20) NULL DEFAULT '',
-  [store_apinumbe][int] NULL DEFAULT 0,
-  [store_apitime][datetime] NULL,
   [store_index][smallint] NULL DEFAULT 0,
   [store_id2][int] NULL DEFAULT 0,
   CONSTRAINT[PK_db_store] PRIMARY KEY CLUSTERED([store_id] ASC))

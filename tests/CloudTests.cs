@@ -19,13 +19,21 @@ namespace Tests
 
         static string Areas() => string.Join(",", DALHelp.Selects(Form1.datas_indexlocal, "select area_id,area_name from db_area order by area_id").Select(a => a["area_id"] + ":" + a["area_name"]));
 
+        /// <summary>云端库由 Database.sql 新建: 门店行整行 (各列) 下发到本地表</summary>
         [Fact]
-        public void TongbuArea_AddsNewRow_UpdatesChanged_DeletesGoneFromCloud()
+        public void TongbuAreaStore_AddsNewRow_UpdatesChanged_DeletesGoneFromCloud()
         {
             KdsProgram.Start();
+            SqlServer.TsqlCommand.Run(Local.Connstring, "drop database if exists kds_cloud");
             using (var cloud = new Cloud(Form1.wklurl))
             {
                 var c = DBHelper.DBNList[cloud.Db];
+                c.ExecuteNonQuery("insert into db_store(store_id,store_company,store_name,store_isok,store_enddate,store_mokuai,store_kdstype,store_cyordertime) values(1,1,N'云端门店',1,'2099-01-01',16,1,30)");
+                Local.ExecuteNonQuery("delete from db_store where store_id=1");
+                ReturnModel s = Tongbu.TongbuStore();
+                Assert.Equal("数据下发成功", s.msg);
+                Assert.Equal("云端门店", Local.ExecuteScalar("select store_name from db_store where store_id=1"));
+
                 c.ExecuteNonQuery("delete from db_area");
                 c.ExecuteNonQuery("insert into db_area(area_id,area_company,area_store,area_name) values(990101,1,1,N'大厅1'),(990102,1,1,N'包间2')");
                 Local.ExecuteNonQuery("delete from db_area");

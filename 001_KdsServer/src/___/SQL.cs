@@ -155,6 +155,17 @@ namespace KdsServer {
                 sql += "[company_mokuai][bigint] NULL,";
                 sql += "[company_yudingmsg5][nvarchar] (200) NULL,";
 
+                sql += "[company_commcount][decimal](18, 2) NULL,";
+                sql += "[company_commok][decimal](18, 2) NULL,";
+                sql += "[company_commgoto][smallint] NULL,";
+                sql += "[company_index][smallint] NULL,";
+                sql += "[company_id2][int] NULL,";
+                sql += "[company_bankname][nvarchar] (100) NULL,";
+                sql += "[company_bankcode][varchar] (100) NULL,";
+                sql += "[company_banktype][smallint] NULL,";
+                sql += "[company_bankno][varchar] (100) NULL,";
+                sql += "[company_tihuostr][varchar] (1000) NULL,";
+                sql += "[company_printstr][varchar] (1000) NULL,";
                 sql += "CONSTRAINT[PK_db_company] PRIMARY KEY CLUSTERED([company_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
@@ -203,6 +214,17 @@ namespace KdsServer {
                 sql += "[config_version_ios][varchar] (10) NULL,";
                 sql += "[config_downloadurl_ios][varchar] (200) NULL,";
 
+                sql += "[config_paymode][smallint] NULL,";
+                sql += "[config_moneytx][decimal](18, 2) NULL,";
+                sql += "[config_moneytx2][decimal](18, 2) NULL,";
+                sql += "[config_moneytx3][decimal](18, 2) NULL,";
+                sql += "[config_moneytx4][decimal](18, 2) NULL,";
+                sql += "[config_joinpay_mchid][varchar] (100) NULL,";
+                sql += "[config_joinpay_mchkey][varchar] (100) NULL,";
+                sql += "[config_commstrs][varchar] (1000) NULL,";
+                sql += "[config_commissiontype][smallint] NULL,";
+                sql += "[config_commissionaccount][varchar] (100) NULL,";
+                sql += "[config_commissionname][nvarchar] (100) NULL,";
                 sql += "CONSTRAINT[PK_db_config] PRIMARY KEY CLUSTERED([config_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
@@ -491,6 +513,9 @@ namespace KdsServer {
 
 
 
+                sql += "[goods_unitnum][decimal](18, 2) NULL,";
+                sql += "[goods_cate][int] NULL,";
+                sql += "[goods_bianhao][varchar] (50) NULL,";
                 sql += "CONSTRAINT[PK_db_goods] PRIMARY KEY CLUSTERED([goods_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
@@ -672,6 +697,7 @@ namespace KdsServer {
                 sql += "[login_printset][bigint] NULL,";
                 sql += "[login_fenpeiclass][varchar] (200) NULL,";
                 sql += "[login_moren][smallint] NULL,";
+                sql += "[login_index][smallint] NULL,";
                 sql += "CONSTRAINT[PK_db_login] PRIMARY KEY CLUSTERED([login_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
@@ -783,6 +809,44 @@ namespace KdsServer {
                 sql += "[print_port][varchar] (10) NULL,";
                 sql += "[print_printd][varchar] (500) NULL,";
                 sql += "[print_type][smallint] NULL,";
+                sql += "[print_table][varchar] (50) NULL,";
+                if (sqlversion == "2000") {
+                    sql += "[print_content][text] NULL,";
+                } else {
+                    sql += "[print_content][varchar] (max)NULL,";
+                }
+                sql += "[print_headtext][varchar] (100) NULL,";
+                sql += "[print_headstyle][varchar] (100) NULL,";
+                sql += "[print_head2style][varchar] (100) NULL,";
+                sql += "[print_head3style][varchar] (100) NULL,";
+                sql += "[print_head4style][varchar] (100) NULL,";
+                sql += "[print_foottext][varchar] (100) NULL,";
+                sql += "[print_footstyle][varchar] (100) NULL,";
+                sql += "[print_pagesize][smallint] NULL,";
+                sql += "[print_titlestyle][nvarchar] (100) NULL,";
+                sql += "[print_bodystyle][varchar] (100) NULL,";
+                sql += "[print_tableheadstyle][varchar] (100) NULL,";
+                sql += "[print_tablehead1][varchar] (100) NULL,";
+                sql += "[print_tablehead2][varchar] (100) NULL,";
+                sql += "[print_tablehead3][varchar] (100) NULL,";
+                sql += "[print_tablehead4][varchar] (100) NULL,";
+                sql += "[print_tablehead5][varchar] (100) NULL,";
+                sql += "[print_tablehead6][varchar] (100) NULL,";
+                sql += "[print_tablehead7][varchar] (100) NULL,";
+                sql += "[print_tablehead8][varchar] (100) NULL,";
+                sql += "[print_tablehead9][varchar] (100) NULL,";
+                sql += "[print_tablehead10][varchar] (100) NULL,";
+                sql += "[print_tablefootstyle][varchar] (100) NULL,";
+                sql += "[print_tablefoot1][varchar] (100) NULL,";
+                sql += "[print_tablefoot2][varchar] (100) NULL,";
+                sql += "[print_tablefoot3][varchar] (100) NULL,";
+                sql += "[print_tablefoot4][varchar] (100) NULL,";
+                sql += "[print_tablefoot5][varchar] (100) NULL,";
+                sql += "[print_tablefoot6][varchar] (100) NULL,";
+                sql += "[print_tablefoot7][varchar] (100) NULL,";
+                sql += "[print_tablefoot8][varchar] (100) NULL,";
+                sql += "[print_tablefoot9][varchar] (100) NULL,";
+                sql += "[print_tablefoot10][varchar] (100) NULL,";
                 sql += "CONSTRAINT[PK_db_print] PRIMARY KEY CLUSTERED([print_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
@@ -989,6 +1053,8 @@ namespace KdsServer {
                 sql += "[store_datauser2][varchar] (20) NULL,";
                 sql += "[store_datapass2][varchar] (20) NULL,";
 
+                sql += "[store_index][smallint] NULL,";
+                sql += "[store_id2][int] NULL,";
                 sql += "CONSTRAINT[PK_db_store] PRIMARY KEY CLUSTERED([store_id] ASC))";
 
                 DBHelper.DBNList[Form1.datas_indexlocal].ExecuteNonQuery(sql);
