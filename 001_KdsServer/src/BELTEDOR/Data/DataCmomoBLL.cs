@@ -21,6 +21,11 @@ namespace KdsServer
                 KdsTime3.Change(-1, 0);
                 lock (bsList2)
                 {
+                    if (bsList2.Count == 0)
+                    {
+                        KdsTime3.Change(10000, 10000);
+                        return;
+                    }
                     var bianhao = bsList2[0]["bianhao"].ToString();
                     var datetime = bsList2[0]["datetime"].ToString();
                     var ordertype = bsList2[0]["ordertype"].ToString();
