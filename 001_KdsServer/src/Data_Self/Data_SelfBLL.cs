@@ -155,6 +155,10 @@ namespace KdsServer
                 Log.WriteSysLog("Temp\\debug", e.ToString());
                 Form1.lstAddItem(e.ToString(), true);
 
+                if (results == null)
+                {
+                    results = new Dictionary<string, object>();
+                }
                 results["code"] = "42005";
                 results["message"] = "API网关调用接口失败";
             }
