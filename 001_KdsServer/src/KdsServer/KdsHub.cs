@@ -12,22 +12,29 @@ namespace KdsServer
     public class KdsHub : Hub
     {
         public static UserContext db = new UserContext();
+        private static readonly object usersLock = new object();
         public void UserConnected(string storeID, string userID, string posID, string KdsMode)//Kdspc连接
         {
-            var user = db.Users.SingleOrDefault(u => u.ConnectionId == this.Context.ConnectionId);
-            if(user==null)
+            lock (usersLock)
             {
-                user = new User() { ConnectionId = Context.ConnectionId, UserID = userID, StoreID = storeID,PosID= posID, KdsMode = KdsMode };
-                db.Users.Add(user);
+                var user = db.Users.SingleOrDefault(u => u.ConnectionId == this.Context.ConnectionId);
+                if(user==null)
+                {
+                    user = new User() { ConnectionId = Context.ConnectionId, UserID = userID, StoreID = storeID,PosID= posID, KdsMode = KdsMode };
+                    db.Users = new List<User>(db.Users) { user };
+                }
             }
             Clients.Client(this.Context.ConnectionId).startIM(this.Context.ConnectionId);
         }
         public override System.Threading.Tasks.Task OnDisconnected(bool stopCalled)
         {
-            var user = db.Users.Where(u => u.ConnectionId == this.Context.ConnectionId).FirstOrDefault();
-            if (user != null)
+            lock (usersLock)
             {
-                db.Users.Remove(user);
+                var user = db.Users.Where(u => u.ConnectionId == this.Context.ConnectionId).FirstOrDefault();
+                if (user != null)
+                {
+                    db.Users = db.Users.FindAll(u => u != user);
+                }
             }
             return base.OnDisconnected(stopCalled);
         }
