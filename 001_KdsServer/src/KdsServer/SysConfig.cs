@@ -81,6 +81,7 @@ namespace KdsServer
             }
 
             doc.Save(fName);
+            ConfigurationManager.RefreshSection("appSettings");
         }
         public void update()
         {
