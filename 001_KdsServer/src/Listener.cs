@@ -806,12 +806,14 @@ namespace KdsServer {
                         renshu = GetStringStrByteStr(Utils.GetValue(str_zi, ",35,114,", ",35,114,") + ",");
                         datetime = GetStringStrByteStr(Utils.GetValue(str_zi, ",35,112,", ",35,112,") + ",");
                         string time = GetStringStrByteStr(Utils.GetValue(str_zi, ",35,100,", ",35,100,") + ",");
-                        DateTime dt1 = Convert.ToDateTime(datetime);
-                        DateTime dt2 = Convert.ToDateTime(dt1.ToString("yyyy-MM-dd") + " " + time);
-                        if (dt2 > dt1) {
-                            dt2 = dt2.AddDays(-1);
+                        if (datetime != "") {
+                            DateTime dt1 = Convert.ToDateTime(datetime);
+                            DateTime dt2 = Convert.ToDateTime(dt1.ToString("yyyy-MM-dd") + " " + time);
+                            if (dt2 > dt1) {
+                                dt2 = dt2.AddDays(-1);
+                            }
+                            datetime = dt2.ToString("yyyy-MM-dd HH:mm:ss");
                         }
-                        datetime = dt2.ToString("yyyy-MM-dd HH:mm:ss");
                         if (bianhao == "") {
                             Log.WriteSysLog("Temp\\debug", str);
                             Log.WriteSysLog("Temp\\debug", str_zi);
