@@ -139,11 +139,15 @@ namespace KdsServer
                 }
                 else
                 {
-                    net.Method = NetHelper.RequestMethod.POST;
-                    net.Url = (Form1.wklurl + "Api/Kds/" + goodslist[0]["postype"] + ".aspx");
-                    net.Timeout = 300000;
-                    net.PostData = JsonConvert.SerializeObject(data);
-                    string res = net.SendRequest();
+                    string res;
+                    lock (net)
+                    {
+                        net.Method = NetHelper.RequestMethod.POST;
+                        net.Url = (Form1.wklurl + "Api/Kds/" + goodslist[0]["postype"] + ".aspx");
+                        net.Timeout = 300000;
+                        net.PostData = JsonConvert.SerializeObject(data);
+                        res = net.SendRequest();
+                    }
                     if (res.StartsWith("-1"))
                     {
                         Log.WriteSysLog("Temp\\debug", res);
