@@ -752,14 +752,14 @@ namespace BLL
                             string cygoods_id = "0";
                             List<ReturnModel> kds3List = new List<ReturnModel>();
                             List<Dictionary<string, object>> isokpersonList = new List<Dictionary<string, object>>();
-                            loginList = loginList.FindAll(a => (a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ",")));
+                            List<Dictionary<string, object>> saleloginList = loginList.FindAll(a => (a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ",")));
                             if (cyorder_area != "0")
                             {
                                 Log.WriteSysLog(cyorder_area);
-                                loginList = loginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
+                                saleloginList = saleloginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
                             }
-                            personInfoList = personInfoList.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
-                            kds3List = KdsFBLL.PersonFindByKds3(kdsList, kdsgoods1List, kdsgoods2List, kdsgoods3List, goodsid, goodscateid, cygoods_method.ToString(), loginList, personInfoList, kdspersonList, 0, item["saletype"].ToString());
+                            List<Dictionary<string, object>> salepersonList = personInfoList.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
+                            kds3List = KdsFBLL.PersonFindByKds3(kdsList, kdsgoods1List, kdsgoods2List, kdsgoods3List, goodsid, goodscateid, cygoods_method.ToString(), saleloginList, salepersonList, kdspersonList, 0, item["saletype"].ToString());
                             if (kds3List.Count == 0)
                             {
                                 continue;
@@ -873,7 +873,10 @@ namespace BLL
                                     ["cygoods_numbetrue"] = dataInfo["cygoods_numbetrue"],
                                     ["cygoods_area"] = dataInfo["cygoods_area"],
                                     ["cygoods_saletype"] = dataInfo["cygoods_saletype"],
-                                    ["cygoods_kds"] = dataInfo["cygoods_kds"]
+                                    ["cygoods_kds"] = dataInfo["cygoods_kds"],
+                                    ["cygoods_goodsbianhao"] = dataInfo["cygoods_goodsbianhao"],
+                                    ["cygoods_goodsflg"] = dataInfo["cygoods_goodsflg"],
+                                    ["cygoods_areaname"] = dataInfo["cygoods_areaname"]
                                 }
                                 );
                                 bool noperson = false;
@@ -888,7 +891,7 @@ namespace BLL
                                         while (true)
                                         {
                                             excludenum = excludenum + 1;
-                                            ReturnModel kds2Result = KdsFBLL.PersonFindByKds2(kds3Info.attr, loginList, personInfoList, kdspersonList, 0, excludeindex, item["saletype"].ToString());
+                                            ReturnModel kds2Result = KdsFBLL.PersonFindByKds2(kds3Info.attr, saleloginList, salepersonList, kdspersonList, 0, excludeindex, item["saletype"].ToString());
                                             isokpersonList = kds2Result.list;
                                             if (kds2Result.code != 999)
                                             {
@@ -1152,7 +1155,7 @@ namespace BLL
                 }
                 TSDAL2.TSCommit();
                 double timespan = (DateTime.Now - timer).TotalMilliseconds;
-                int gnum = list3.Count > 0 ? list3.Count : list.Count();
+                int gnum = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
                 timestr = timestr + DateTime.Now.ToString("mm:ss.fff") + "完成" + timespan.ToString("F0") + " | " + ordertype + ":" + gnum.ToString() + " | orderky:" + storeInfo["store_name"].ToString();
                 if (timespan > 2000)
                 {
@@ -1162,7 +1165,7 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(timestr);
-                int gnum = list3.Count > 0 ? list3.Count : list.Count();
+                int gnum = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
                 Log.WriteSysLog("42005	" + ex.ToString() + "|" + storeInfo["store_name"].ToString() + " | " + ordertype + ":" + gnum.ToString());
                 TSDAL2.TSRollback();
                 result["code"] = "42005";
