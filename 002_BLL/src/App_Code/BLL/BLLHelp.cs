@@ -68,7 +68,9 @@ namespace BLL
 
             WebClient client = new WebClient();
             string name = Guid.NewGuid().ToString("N");
-            string n = downloadPath.Substring(downloadPath.LastIndexOf('.'));
+            int dot = downloadPath.LastIndexOf('.');
+            string n = dot >= 0 ? downloadPath.Substring(dot) : "";
+            if (!Regex.IsMatch(n, "^\\.[A-Za-z0-9]+$")) n = "";
             try
             {
                 client.DownloadFile(downloadPath, abUploadPath + name + n);
