@@ -75,7 +75,7 @@ namespace BLL
                 returnModel.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0&&jinianritypeinfo.Count>0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, jinianritypeinfo["jinianritype_company"].ToString(), loginInfo["login_id"].ToString(), "修改纪念日类型 " + info["jinianritype_name"].ToString(), "纪念日类型", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, jinianritypeinfo["jinianritype_company"].ToString(), loginInfo["login_id"].ToString(), "修改纪念日类型 " + (info.ContainsKey("jinianritype_name") ? info["jinianritype_name"] : jinianritypeinfo["jinianritype_name"]).ToString(), "纪念日类型", loginInfo["login_store1"].ToString());
                 }
                 return returnModel;
             }
@@ -397,7 +397,7 @@ namespace BLL
                 returnModel.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && liuchengInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, liuchengInfo["liucheng_company"].ToString(), loginInfo["login_id"].ToString(), "修改宴会流程 " + info["liucheng_name"].ToString(), "宴会流程", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, liuchengInfo["liucheng_company"].ToString(), loginInfo["login_id"].ToString(), "修改宴会流程 " + (info.ContainsKey("liucheng_name") ? info["liucheng_name"] : liuchengInfo["liucheng_name"]).ToString(), "宴会流程", loginInfo["login_store1"].ToString());
                 }
                 return returnModel;
             }
