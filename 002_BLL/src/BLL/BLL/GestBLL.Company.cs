@@ -306,6 +306,12 @@ namespace BLL
                 loginInfo = b.loginInfo;
                 if (rem.code != 0)
                     return rem;
+                if ((Convert.ToInt64(loginInfo["login_quanxian4"]) & (long)Math.Pow(2, 3)) != (long)Math.Pow(2, 3) && Convert.ToInt16(loginInfo["login_adminsuper"]) == 0)
+                {
+                    rem.code = -1;
+                    rem.msg = "没有权限";
+                    return rem;
+                }
             }
             Dictionary<string, object> oldInfo = DALHelp.SelectKey(datas_index, "company_id", info["company_id"].ToString(), "db_company", "company_pinpai,company_appid,company_appid2,company_appid3");
             if (DBHelper.DBNH != null)
