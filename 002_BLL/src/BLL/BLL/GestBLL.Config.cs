@@ -68,6 +68,11 @@ namespace BLL
                 if (loginInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改系统配置", "系统配置", "0");
             }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
+            }
             return rem;
         }
         /// <summary>
