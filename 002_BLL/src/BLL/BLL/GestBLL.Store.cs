@@ -506,11 +506,11 @@ namespace BLL
                     {
                         BLLHelp.PicDelete("", "yqhmb", str2[0], "", "", "", "");
                     }
-                    if (str1[10] != str2[10] && str2[10].IndexOf("http") == -1)
+                    if (str1.Length > 10 && str2.Length > 10 && str1[10] != str2[10] && str2[10].IndexOf("http") == -1)
                     {
                         BLLHelp.PicDelete("", "yqhmb", str2[10], "", "", "", "");
                     }
-                    if (str2.Length > 28 && str1[28] != str2[28] && str2[28].IndexOf("http") == -1)
+                    if (str1.Length > 28 && str2.Length > 28 && str1[28] != str2[28] && str2[28].IndexOf("http") == -1)
                     {
                         BLLHelp.PicDelete("", "yqhmb", str2[28], "", "", "", "");
                     }
@@ -520,7 +520,7 @@ namespace BLL
                 rem.code = 0;
                 rem.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0)
-                    LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改门店 " + info["store_name"].ToString(), "门店", "0");
+                    LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改门店 " + (info.ContainsKey("store_name") ? info["store_name"].ToString() : info["store_id"].ToString()), "门店", "0");
                 if (DBHelper.DBNH != null)
                 {
                     string commSql = "";
