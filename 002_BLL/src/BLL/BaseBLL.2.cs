@@ -877,7 +877,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && oldinfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["person_company"].ToString(), loginInfo["login_id"].ToString(), "修改员工 " + info["person_name"].ToString(), "员工", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["person_company"].ToString(), loginInfo["login_id"].ToString(), "修改员工 " + (info.ContainsKey("person_name") ? info["person_name"] : oldinfo["person_name"]).ToString(), "员工", loginInfo["login_store1"].ToString());
 
                 }
                 return rm;
