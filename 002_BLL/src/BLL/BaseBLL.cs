@@ -292,7 +292,7 @@ namespace BLL
                 outModel.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && updaInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, updaInfo["goodscate_company"].ToString(), loginInfo["login_id"].ToString(), "修改商品分类 " + info["goodscate_name"].ToString(), "商品分类", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, updaInfo["goodscate_company"].ToString(), loginInfo["login_id"].ToString(), "修改商品分类 " + (info.ContainsKey("goodscate_name") ? info["goodscate_name"] : updaInfo["goodscate_name"]).ToString(), "商品分类", loginInfo["login_store1"].ToString());
                 }
                 return outModel;
             }
