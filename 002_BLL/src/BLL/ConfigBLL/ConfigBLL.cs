@@ -224,8 +224,9 @@ namespace BLL
                 string store_id = storeInfo["store_id"].ToString();
                 string member_id = memberInfo["member_id"].ToString();
                 string member_code = memberInfo["member_code"].ToString();
-                var xianzhi1 = DALHelp.SelectOne(datas_index,"select top 1 xianzhi_moneysmoney1_1,xianzhi_moneysmoney1_2,xianzhi_moneysnumbe1_1,xianzhi_moneysnumbe1_2,xianzhi_moneysnumbe1_3,xianzhi_moneysmoney2_1,xianzhi_moneysmoney2_2,xianzhi_moneysnumbe2_1,xianzhi_moneysnumbe2_2,xianzhi_moneysnumbe2_3 from db_xianzhi With (nolock) where xianzhi_company=@company_id order by xianzhi_store desc",
-                    DBHelper.CreateParameter("company_id",company_id)
+                var xianzhi1 = DALHelp.SelectOne(datas_index,"select top 1 xianzhi_moneysmoney1_1,xianzhi_moneysmoney1_2,xianzhi_moneysnumbe1_1,xianzhi_moneysnumbe1_2,xianzhi_moneysnumbe1_3,xianzhi_moneysmoney2_1,xianzhi_moneysmoney2_2,xianzhi_moneysnumbe2_1,xianzhi_moneysnumbe2_2,xianzhi_moneysnumbe2_3 from db_xianzhi With (nolock) where xianzhi_company=@company_id and (xianzhi_store=@store_id or xianzhi_store=0) order by xianzhi_store desc",
+                    DBHelper.CreateParameter("company_id",company_id),
+                    DBHelper.CreateParameter("store_id",store_id)
                     );
                 if (xianzhi1.Count == 0)
                 {
@@ -446,8 +447,9 @@ namespace BLL
                 string store_id = storeInfo["store_id"].ToString();
                 string member_id = memberInfo["member_id"].ToString();
                 string member_code = memberInfo["member_code"].ToString();
-                var xianzhi1 = DALHelp.SelectOne(datas_index, "select top 1 xianzhi_xjfmoney1_1,xianzhi_xjfmoney1_2,xianzhi_moneyfmoney1_1,xianzhi_moneyfmoney1_2,xianzhi_moneyflv,xianzhi_pointfmoney1_1,xianzhi_pointfmoney1_2,xianzhi_xjfnumbe1_1,xianzhi_xjfnumbe1_2,xianzhi_xjfnumbe1_3,xianzhi_moneyfnumbe1_1,xianzhi_moneyfnumbe1_2,xianzhi_moneyfnumbe1_3,xianzhi_pointfnumbe1_1,xianzhi_pointfnumbe1_2,xianzhi_pointfnumbe1_3,xianzhi_xjfmoney2_1,xianzhi_xjfmoney2_2,xianzhi_moneyfmoney2_1,xianzhi_moneyfmoney2_2,xianzhi_pointfmoney2_1,xianzhi_pointfmoney2_2,xianzhi_xjfnumbe2_1,xianzhi_xjfnumbe2_2,xianzhi_xjfnumbe2_3,xianzhi_moneyfnumbe2_1,xianzhi_moneyfnumbe2_2,xianzhi_moneyfnumbe2_3,xianzhi_pointfnumbe2_1,xianzhi_pointfnumbe2_2,xianzhi_pointfnumbe2_3 from db_xianzhi With (nolock) where xianzhi_company=@company_id order by xianzhi_store desc",
-                    DBHelper.CreateParameter("company_id", company_id)
+                var xianzhi1 = DALHelp.SelectOne(datas_index, "select top 1 xianzhi_xjfmoney1_1,xianzhi_xjfmoney1_2,xianzhi_moneyfmoney1_1,xianzhi_moneyfmoney1_2,xianzhi_moneyflv,xianzhi_pointfmoney1_1,xianzhi_pointfmoney1_2,xianzhi_xjfnumbe1_1,xianzhi_xjfnumbe1_2,xianzhi_xjfnumbe1_3,xianzhi_moneyfnumbe1_1,xianzhi_moneyfnumbe1_2,xianzhi_moneyfnumbe1_3,xianzhi_pointfnumbe1_1,xianzhi_pointfnumbe1_2,xianzhi_pointfnumbe1_3,xianzhi_xjfmoney2_1,xianzhi_xjfmoney2_2,xianzhi_moneyfmoney2_1,xianzhi_moneyfmoney2_2,xianzhi_pointfmoney2_1,xianzhi_pointfmoney2_2,xianzhi_xjfnumbe2_1,xianzhi_xjfnumbe2_2,xianzhi_xjfnumbe2_3,xianzhi_moneyfnumbe2_1,xianzhi_moneyfnumbe2_2,xianzhi_moneyfnumbe2_3,xianzhi_pointfnumbe2_1,xianzhi_pointfnumbe2_2,xianzhi_pointfnumbe2_3 from db_xianzhi With (nolock) where xianzhi_company=@company_id and (xianzhi_store=@store_id or xianzhi_store=0) order by xianzhi_store desc",
+                    DBHelper.CreateParameter("company_id", company_id),
+                    DBHelper.CreateParameter("store_id", store_id)
                     );
                 if (xianzhi1.Count == 0)
                 {
