@@ -465,7 +465,7 @@ namespace BLL
                                 {
                                     foreach (var loginInfo in kdslogin)  //匹配固定通知区域
                                     {
-                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorderList[0]["cyorder_saletype"].ToString() + ",")))
+                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorder_saletype + ",")))
                                         {
                                             if ((loginInfo["login_areas"].ToString() == "" || table.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + table.Rows[0]["cygoods_area"] + ","))
                                             {
@@ -1278,16 +1278,16 @@ namespace BLL
                         else if(cygoods_type == 2)
                         {
                             //查找退菜源参数
-                            var cygoodsInfoIndex2 = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["sc_id_back"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"])==1);
+                            var cygoodsInfoIndex2 = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["sc_id_back"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"])==1);
                             if (cygoodsInfoIndex2>-1)
                             {
                                 var cygoods_goodsbianhao = cygoodsList[cygoodsInfoIndex2]["cygoods_goodsbianhao"].ToString();
-                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a=>a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a=>a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                                 
                                 for (int j = 0; j < cygoodsList2.Count; j++)
                                 {
                                     var cygoods_id = cygoodsList2[j]["cygoods_id"].ToString();
-                                    cygoodsList2[j]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList2[j]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbeback"]);
+                                    cygoodsList2[j]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList2[j]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbeback"]);
                                     var numberadd = call.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback,cygoods_unitnumbe=@cygoods_unitnumbe where cygoods_id=@cygoods_id",
                                         DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id),
                                         DBHelper.CreateParameter("cygoods_numbeback", DbType.Decimal, item["goods_numbeback"]),
