@@ -618,7 +618,7 @@ namespace BLL
             try
             {
                 var companyInfo = GestDao.CompanyById(datas_index, company, true);
-                if (Convert.ToInt16(companyInfo["company_jointype"]) == 0) { companyInfo = GestDao.CompanyById(datas_index, companyInfo["company_yt"].ToString(), true); }
+                if (Convert.ToInt16(companyInfo["company_jointype"]) == 0) { company = companyInfo["company_yt"].ToString(); companyInfo = GestDao.CompanyById(datas_index, companyInfo["company_yt"].ToString(), true); }
                 string appid = companyInfo["company_appid"].ToString();
                 string secret = companyInfo["company_secret"].ToString();
                 string gettoken = WeixinBLL.GetCacheToken(appid, secret);
@@ -1040,7 +1040,7 @@ namespace BLL
             info.Add("shopgoods_price", shopgoods_moban["shopgoods_price"]);
             info.Add("shopgoods_price2", shopgoods_moban["shopgoods_price2"]);
             info.Add("shopgoods_pic", shopgoods_moban["shopgoods_pic"]);
-            info.Add("shopgoods_url", shopgoods_moban["shopgoods_url"].ToString() + "&member_member = " + memberinfo["member_id"].ToString() + "&store = " + memberinfo["member_store"].ToString());
+            info.Add("shopgoods_url", shopgoods_moban["shopgoods_url"].ToString() + "&member_member=" + memberinfo["member_id"].ToString() + "&store=" + memberinfo["member_store"].ToString());
             info.Add("shopgoods_cate1", shopgoods_moban["shopgoods_cate1"]);
             info.Add("shopgoods_cate2", shopgoods_moban["shopgoods_cate2"]);
             info.Add("shopgoods_cate3", shopgoods_moban["shopgoods_cate3"]);
@@ -1076,6 +1076,13 @@ namespace BLL
                 {
                     rm.code = -1;
                     rm.msg = "请先登陆";
+                    return rm;
+                }
+                var ownerinfo = DALHelp.SelectKey(datas_index, "shopgoods_id", shopgoods_id, "db_shopgoods with (nolock)", "shopgoods_member");
+                if (ownerinfo.Count == 0 || ownerinfo["shopgoods_member"].ToString() != memberinfo["member_id"].ToString())
+                {
+                    rm.code = -1;
+                    rm.msg = "没有权限";
                     return rm;
                 }
             }
