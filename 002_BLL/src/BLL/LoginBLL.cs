@@ -1034,6 +1034,7 @@ namespace BLL
             {
                 return ret;
             }
+            info["login_id"] = loginobj["login_id"];
             Dictionary<string, object> loginobj2 = DALHelp.SelectKey(datas_index, "login_id", info["login_id"].ToString(), "db_login with (nolock)", "login_type,login_code");
             string newsessionid = Guid.NewGuid().ToString("N");
             if (info.ContainsKey("login_pass"))
