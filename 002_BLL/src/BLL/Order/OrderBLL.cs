@@ -374,6 +374,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, info["rijie_company"].ToString(), loginInfo["login_id"].ToString(), "添加门店日结 " + info["rijie_date"].ToString(), "门店日结", info["rijie_store"].ToString());
                 }
             }
+            else
+            {
+                rt.code = -1;
+                rt.msg = "操作失败";
+            }
             return rt;
         }
         
@@ -437,6 +442,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, info["rijie_company"].ToString(), loginInfo["login_id"].ToString(), "修改门店日结 " + info["rijie_date"].ToString(), "门店日结", info["rijie_store"].ToString());
                 }
+            }
+            else
+            {
+                rt.code = -1;
+                rt.msg = "操作失败";
             }
             return rt;
         }
