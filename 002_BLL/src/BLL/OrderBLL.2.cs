@@ -286,11 +286,19 @@ namespace BLL
 
             try
             {
-                Dictionary<string, object> dicORider = new Dictionary<string, object>();
-                dicORider["order_id"] = order_id;
-                dicORider["order_statu"] = 3;
-
-                ts.Update(dicORider, "db_order", "order_id");
+                int uporder = ts.ExecuteNonQuery("update db_order set order_statu=3 where order_id=@order_id and order_statu=2"
+                    , new IDbDataParameter[] { DBHelper.CreateParameter("order_id", DbType.Int32, order_id) });
+                if (uporder == 0)
+                {
+                    if (tspara == null)
+                    {
+                        ts.TSRollback();
+                    }
+                    Utils.SetCache("member_" + datas_index + "_" + dicMember["member_id"].ToString(), null);
+                    retMod.code = -1;
+                    retMod.msg = "当前订单状态不允许撤销，操作失败";
+                    return retMod;
+                }
 
                 dicdatas["order_id"] = ts.Insert(dicdatas, "db_order", "order_id");
                 if (dicOrder["order_xjflg"].ToString() == "1")
@@ -344,7 +352,7 @@ namespace BLL
                 }
                 int upmemberjuannumber = 0;
                 //删除已出售券
-                int deljuanstock= DBHelper.DBNList[datas_index].ExecuteNonQuery("delete from db_juanstock where juanstock_orderfrom=@juanstock_orderfrom and juanstock_statu=0"
+                int deljuanstock= ts.ExecuteNonQuery("delete from db_juanstock where juanstock_orderfrom=@juanstock_orderfrom and juanstock_statu=0"
                     , new IDbDataParameter[] { DBHelper.CreateParameter("juanstock_orderfrom", DbType.Int32, order_id) });//删除已出售未核销密码券
                 upmemberjuannumber -= deljuanstock;
                 if (dicOrder["order_juanfid"].ToString().Trim()!= "")//修改券状态
