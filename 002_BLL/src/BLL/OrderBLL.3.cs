@@ -230,7 +230,7 @@ namespace BLL
                                     break;
                                 }
                             }
-                            decimal czmoneysum = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2", DBHelper.CreateParameter("startdate", DbType.DateTime, startdate), DBHelper.CreateParameter("order_member", DbType.Int32, memberinfo["member_id"])));
+                            decimal czmoneysum = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2 and order_xjflg<>-1", DBHelper.CreateParameter("startdate", DbType.DateTime, startdate), DBHelper.CreateParameter("order_member", DbType.Int32, memberinfo["member_id"])));
                             sumcanxian = czmoneysum + order_moneys;
                             if (store_xjsj == 0)
                             {
@@ -393,7 +393,8 @@ namespace BLL
                     Dictionary<string, object> membersong = new Dictionary<string, object>();
                     membersong["member_id"] = dir["member_id"];
                     membersong["member_moneysong"] = dir["member_moneysong"];
-                    tsHelper.Update(membersong, "db_member", "member_id");
+                    tsHelper.ExecuteNonQuery("update db_member set member_moneysong=member_moneysong+@money where member_id=@member_id",
+                        DBHelper.CreateParameter("member_id", DbType.Int32, dir["member_id"]), DBHelper.CreateParameter("money", DbType.Decimal, Convert.ToDecimal(dir["money"])));
                     Dictionary<string, object> dirorder = new Dictionary<string, object>();
                     foreach (string name in orderInfo.Keys)
                     {
