@@ -293,6 +293,11 @@ namespace BLL
                 rm.code = 0;
                 rm.msg = "操作成功";
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
 
             return rm;
         }
@@ -312,6 +317,11 @@ namespace BLL
             {
                 rm.code = 0;
                 rm.msg = "操作成功";
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
 
             return rm;
