@@ -682,23 +682,28 @@ namespace BLL
                 if (((List<Dictionary<string, object>>)(rmjuan_tjr.list)).Count > 0)//推荐人活动券
                 {
                     string rule_memo = ((Dictionary<string, object>)(rmjuan_tjr.data))["rule_memo"].ToString();
-                    if ((Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendauto"]) == 1 && ((member_models & 32) == 32 || member_openid2 != "")) || Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendwx"]) == 1)//微信提示
+                    string tjr_openid = memberInfoTjr["member_openid"].ToString();
+                    string tjr_openid2 = memberInfoTjr["member_openid2"].ToString();
+                    long tjr_models = Convert.ToInt64(memberInfoTjr["member_models"]);
+                    string tjr_code = memberInfoTjr["member_code"].ToString();
+                    string tjr_id = memberInfoTjr["member_id"].ToString();
+                    if ((Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendauto"]) == 1 && ((tjr_models & 32) == 32 || tjr_openid2 != "")) || Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendwx"]) == 1)//微信提示
                     {
-                        if (member_openid2 != "" && store_model5 != "" && store_appid2 != "" && store_secret2 != "")
+                        if (tjr_openid2 != "" && store_model5 != "" && store_appid2 != "" && store_secret2 != "")
                         {
-                            WXMessageBLL.sendActive(member_company, store_id, member_openid2, "优惠券领取", ((Dictionary<string, object>)(rmjuan_tjr.data))["keyword1"].ToString()
+                            WXMessageBLL.sendActive(member_company, store_id, tjr_openid2, "优惠券领取", ((Dictionary<string, object>)(rmjuan_tjr.data))["keyword1"].ToString()
                                         , store_name, store_address, store_appid2, store_secret2, store_model5);
                         }
-                        else if ((member_models & 32) == 32)
+                        else if ((tjr_models & 32) == 32)
                         {
-                            WXMessageBLL.sendJuanWX(member_company, store_id, member_openid, ((Dictionary<string, object>)(rmjuan_tjr.data))["keyword1"].ToString()
+                            WXMessageBLL.sendJuanWX(member_company, store_id, tjr_openid, ((Dictionary<string, object>)(rmjuan_tjr.data))["keyword1"].ToString()
                                         , ((Dictionary<string, object>)(rmjuan_tjr.data))["keyword2"].ToString(), store_name);
                         }
                     }
-                    if ((Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendauto"]) == 1 && (member_models & 32) != 32 && member_openid2 == "" ||
-                        Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendsms"]) == 1) && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && rule_memo != "")
+                    if ((Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendauto"]) == 1 && (tjr_models & 32) != 32 && tjr_openid2 == "" ||
+                        Convert.ToInt16(((Dictionary<string, object>)(rmjuan_tjr.data))["rule_sendsms"]) == 1) && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && tjr_code.Substring(0, 1) == "1" && tjr_code.Length == 11 && rule_memo != "")
                     {
-                        bool jsq = Sms.SmsSend.SmsJuanSend(datas_index, member_company, store_id, member_id, member_code, yjfrom, rule_memo, 1);
+                        bool jsq = Sms.SmsSend.SmsJuanSend(datas_index, member_company, store_id, tjr_id, tjr_code, yjfrom, rule_memo, 1);
                     }
                 }
                 if (((List<Dictionary<string, object>>)(rmjuan_tjr.list2)).Count > 0)//升级券
