@@ -166,7 +166,7 @@ namespace Tests
             Assert.Equal(new object[] { 98, "桌台已预订，不能操作", yd, "销售甲" }, new object[] { booked.code, booked.msg,
                 Convert.ToInt32(((Dictionary<string, object>)booked.data)["yuding_id"]), ((Dictionary<string, object>)booked.data)["login_name1"] });
             var locks = (List<Dictionary<string, object>>)YudingBLL.LLockSelect(Db, new Dictionary<string, object> { { "llock_store", 1501 }, { "llock_dangwei", "" } }, "order by llock_area", "S1501").list;
-            Assert.Equal(new object[] { a1, 1, "销售乙", a2, 0, "销售乙" }, locks.SelectMany(r => new[] { Convert.ToInt32(r["llock_area"]), Convert.ToInt32(r["llock_lock"]), r["login_name"] }));
+            Assert.Equal(new object[] { a1, 0, "销售甲", a2, 0, "销售乙" }, locks.SelectMany(r => new[] { Convert.ToInt32(r["llock_area"]), Convert.ToInt32(r["llock_lock"]), r["login_name"] }));
         }
 
         [Fact]

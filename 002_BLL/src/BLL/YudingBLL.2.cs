@@ -536,13 +536,14 @@ namespace BLL
 
 
             Dictionary<string, object> retD = new Dictionary<string, object> { };
+            TSHelper ts = new TSHelper(datas_index);
             try
             {
                 foreach (string areastr in arealist)
                 {
                     Dictionary<string, object> info = new Dictionary<string, object> { };
 
-                    Dictionary<string, object> llockInfo = DALHelp.SelectOne(datas_index, "select top 1 llock_id,llock_lock,llock_login from db_llock where llock_store=@llock_store and llock_area=@llock_area and llock_date=@llock_date and llock_shiduan=@llock_shiduan and llock_dangwei=@llock_dangwei order by llock_date desc",
+                    Dictionary<string, object> llockInfo = DALHelp.SelectOne(datas_index, "select top 1 llock_id,llock_lock,llock_login from db_llock with (nolock) where llock_store=@llock_store and llock_area=@llock_area and llock_date=@llock_date and llock_shiduan=@llock_shiduan and llock_dangwei=@llock_dangwei order by llock_date desc",
                                 DBHelper.CreateParameter("llock_store", DbType.Int32, store),
                                 DBHelper.CreateParameter("llock_area", DbType.Int32, areastr),
                                 DBHelper.CreateParameter("llock_date", DbType.DateTime, date),
@@ -560,7 +561,7 @@ namespace BLL
                         info["llock_login"] = login["login_id"];
                         info["llock_lock"] = islock;
 
-                        DALHelp.Insert(datas_index, info, "db_llock");
+                        ts.Insert(info, "db_llock");
                     }
                     else
                     {
@@ -572,6 +573,7 @@ namespace BLL
                             rm.data = retD;
                             rm.code = 99;
                             rm.msg = "桌台占用中，不能操作";
+                            ts.TSRollback();
 
                             return rm;
                         }
@@ -603,6 +605,7 @@ namespace BLL
                                 rm.data = ydInfo;
                                 rm.code = 98;
                                 rm.msg = "桌台已预订，不能操作";
+                                ts.TSRollback();
                                 return rm;
                             }
                         }
@@ -611,9 +614,11 @@ namespace BLL
                         info["llock_login"] = login["login_id"];
                         info["llock_lock"] = islock;
 
-                        DALHelp.Update(datas_index, info, "db_llock", "llock_id");
+                        ts.Update(info, "db_llock", "llock_id");
                     }
                 }
+
+                ts.TSCommit();
 
                 retD["login_id"] = login["login_id"];
                 retD["login_name"] = login["login_name"];
@@ -625,6 +630,7 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(ex.ToString());
+                ts.TSRollback();
                 rm.code = -1;
                 rm.msg = "系统错误";
                 return rm;
