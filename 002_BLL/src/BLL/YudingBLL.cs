@@ -491,7 +491,7 @@ namespace BLL
             WhereModel wm = CallWhere(whereObj);
             if(whereObj.ContainsKey("noyuding") && whereObj["noyuding"].ToString()=="1")
             {
-                wm.where += " and call_yuding=0 and member_isneibu=0 and member_yudingnumber=0";
+                wm.where += (wm.where == "" ? "where" : " and") + " call_yuding=0 and member_isneibu=0 and member_yudingnumber=0";
             }
             string whereStr = wm.where;
             string tableStr = "db_call with (nolock) left join db_member with (nolock) on member_id=call_member left join db_memberclass with (nolock) on memberclass_id=member_class left join db_membercate with (nolock) on membercate_id=member_cate left join db_store with (nolock) on store_id=call_store";
@@ -541,7 +541,7 @@ namespace BLL
             WhereModel wm = CallWhere(whereObj); 
             if (whereObj.ContainsKey("noyuding") && whereObj["noyuding"].ToString() == "1")
             {
-                wm.where += " and call_yuding=0 and member_isneibu=0 and member_yudingnumber=0";
+                wm.where += (wm.where == "" ? "where" : " and") + " call_yuding=0 and member_isneibu=0 and member_yudingnumber=0";
             }
             string whereStr = wm.where;
             string tableStr = "db_call with (nolock) left join db_member with (nolock) on member_id=call_member left join db_memberclass with (nolock) on memberclass_id=member_class left join db_membercate with (nolock) on membercate_id=member_cate left join db_store with (nolock) on store_id=call_store";
@@ -638,6 +638,11 @@ namespace BLL
                     {
                        
                     }
+                }
+                else
+                {
+                    rm.code = -1;
+                    rm.msg = "操作失败";
                 }
                 return rm;
             }
