@@ -142,7 +142,7 @@ namespace BLL
                 res.data =DALHelp.SelectOne(datas_index, "select count(shuadan_id) as numbe,"+
                     "isnull(sum(case when shuadan_islook=1 then 1 else 0 end),0) as numbe1,"+
                     "isnull(sum(case when shuadan_islook=0 then 1 else 0 end),0) as numbe0" +
-                    " from db_shuadan with (nolock)" + where.where, where.para.ToArray());
+                    " from " + table + " " + where.where, where.para.ToArray());
             }
             return res;
         }
