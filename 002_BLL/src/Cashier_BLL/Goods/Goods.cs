@@ -340,7 +340,7 @@ namespace BLL
                     string catename = info["catename"].ToString();
                     info.Remove("catename");
                     var goodscateList = DALHelp.Selects(datas_index, "select * from db_goodscate with (nolock) where goodscate_company=@goodscate_company and goodscate_store=@goodscate_store order by goodscate_id", new IDbDataParameter[] { DBHelper.CreateParameter("goodscate_company", DbType.Int32, info["goods_company"]), DBHelper.CreateParameter("goodscate_store", DbType.Int32, info["goods_store"]) });
-                    int thisindex = goodscateList.FindIndex(a => a["goodscate_name"].ToString() == catename);
+                    int thisindex = goodscateList.FindIndex(a => a["goodscate_name"].ToString() == catename && a["goodscate_parent"].ToString() == "0" && goodscateList.Exists(b => b["goodscate_name"].ToString() == catename && b["goodscate_parent"].ToString() == a["goodscate_id"].ToString()));
 
                     if (thisindex == -1)
                     {
