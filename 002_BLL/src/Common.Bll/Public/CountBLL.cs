@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using CyriFen;
 using SqlDao;
 using Newtonsoft.Json;
@@ -27,6 +28,13 @@ namespace BLL
             {
                 returnModel.code = -1;
                 returnModel.msg = "查询日期不正确";
+                return returnModel;
+            }
+
+            if (!IsSafeOrder(orderStr))
+            {
+                returnModel.code = -1;
+                returnModel.msg = "排序参数不正确";
                 return returnModel;
             }
 
@@ -296,6 +304,11 @@ namespace BLL
                 returnModel.msg = "系统错误";
                 return returnModel;
             }
+        }
+
+        private static bool IsSafeOrder(string orderStr)
+        {
+            return Regex.IsMatch(orderStr ?? "", @"^[\w\s,\.]*$");
         }
 
         /// <summary>
