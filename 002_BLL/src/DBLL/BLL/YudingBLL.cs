@@ -304,6 +304,7 @@ namespace BLL
                 }
             }
             TSHelper tsHelper = new TSHelper(datas_index);
+            bool committed = false;
             try
             {
                 info["yuding_bianhao"] = CyriFen.Utils.CreateID;
@@ -459,6 +460,8 @@ namespace BLL
                     }
                 }
                 tsHelper.TSCommit();
+                committed = true;
+                rm.attr = yuding_id;
                 Dictionary<string, object> aheadd = new Dictionary<string, object> { };
                 if (sessionid != "" && sessionid != "upload")
                 {
@@ -605,6 +608,12 @@ namespace BLL
             catch (Exception err)
             {
                 CyriFen.Log.WriteSysLog(err.ToString());
+                if (committed)
+                {
+                    rm.code = 0;
+                    rm.msg = "操作成功";
+                    return rm;
+                }
                 tsHelper.TSRollback();
                 rm.code = -1;
                 rm.msg = "系统错误";
