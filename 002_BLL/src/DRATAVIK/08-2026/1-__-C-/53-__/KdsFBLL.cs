@@ -102,7 +102,7 @@ namespace BLL
                     }
                     if (kdsperson_person.Length > 0)
                     {
-                        persons = personList.FindAll(a => a["person_login"].ToString() != "0" && a["person_gongxu"].ToString().Contains("," + kdsperson_gongxu + ",") && kdsperson_person.Contains("," + a["person_id"].ToString() + ","));
+                        persons = (kdsPersons[index]["kdsperson_login"].ToString().Length > 0 ? persons : personList).FindAll(a => a["person_login"].ToString() != "0" && a["person_gongxu"].ToString().Contains("," + kdsperson_gongxu + ",") && kdsperson_person.Contains("," + a["person_id"].ToString() + ","));
                     }
                     model.code = 0;
                     model.list = persons;
