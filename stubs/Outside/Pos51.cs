@@ -2,7 +2,7 @@
 //  - GET /api/User/userLogin?IsJump=false&TAccount=账号&OldPass=..&UserID=..: 用户 (UserID) 须是所存的, OldPass = MD5(账号 + UserID
 //    + 密钥); 成功时发 token, 答 {"Code":200,"Data":{"token":{"TokenStr":..}}}, 否则答 {"Code":401,"Message":..} (无 Data);
 //  - POST /api/POSSaleReportDetail/Get_PR_scRpt_posSaleDtl (Authorization: Bearer 发出的 token, 否则 HTTP 401): 答所存的门店
-//    (columns.YSWarehouseNo) 在 columns.begin 至 columns.end (yyyy-MM-dd) 间的销售 {"Code":200,"Data":[{operDate, operDeskDate, payAmt, deskName}]}。
+//    (columns.YSWarehouseNo) 在 columns.begin 至 columns.end (yyyy-MM-dd) 间的销售, 按 page/perPage 分页 {"Code":200,"Total":..,"Data":[{operDate, operDeskDate, payAmt, deskName}]}。
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,14 +63,17 @@ namespace Stubs
                         return "{\"Code\":401,\"Message\":\"未授权\"}";
                     }
                 }
-                JObject columns = (JObject)JObject.Parse(body)["columns"];
+                JObject query = JObject.Parse(body), columns = (JObject)query["columns"];
+                int page = (int?)query["page"] ?? 1, perPage = (int?)query["perPage"] ?? int.MaxValue;
                 DateTime begin = DateTime.Parse((string)columns["begin"]), end = DateTime.Parse((string)columns["end"]).AddDays(1);
                 List<Sale> rows;
                 lock (Sales)
                     rows = Sales.Where(s => s.WarehouseNo == (string)columns["YSWarehouseNo"] && s.OperDate >= begin && s.OperDate < end).OrderBy(s => s.OperDate).ToList();
+                int total = rows.Count;
+                rows = rows.Skip((page - 1) * perPage).Take(perPage).ToList();
                 return JsonConvert.SerializeObject(new
                 {
-                    Code = 200, Message = "", Total = rows.Count,
+                    Code = 200, Message = "", Total = total,
                     Data = rows.Select(s => new { operDate = s.OperDate.ToString("yyyy-MM-dd HH:mm:ss"), operDeskDate = s.OperDeskDate.ToString("yyyy-MM-dd HH:mm:ss"), payAmt = s.PayAmt, deskName = s.DeskName })
                 });
             }

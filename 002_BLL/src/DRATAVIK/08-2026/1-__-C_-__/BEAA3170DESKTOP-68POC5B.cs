@@ -70,7 +70,11 @@ namespace BLL
                     net.Method = NetHelper.RequestMethod.POST;
                     net.ContentType = "application/json";
                     net.Url = url + "/POSSaleReportDetail/Get_PR_scRpt_posSaleDtl";
-                    net.PostData = "{\"page\":1,\"perPage\":20,\"orderby\":\"\",\"columns\":{\"YSWarehouseNo\":\"" + warehouseNo + "\",\"begin\":\"" + currDate + "\",\"end\":\"" + currDate + "\",\"TimeType\":\"N\",\"bTime\":\"00:00\",\"eTime\":\"23:59\",\"checkedTime\":\"N\",\"active\":\"first\"}}";
+                    int page = 1;
+                    int rowCount = 20;
+                    while (rowCount >= 20)
+                    {
+                    net.PostData = "{\"page\":" + page + ",\"perPage\":20,\"orderby\":\"\",\"columns\":{\"YSWarehouseNo\":\"" + warehouseNo + "\",\"begin\":\"" + currDate + "\",\"end\":\"" + currDate + "\",\"TimeType\":\"N\",\"bTime\":\"00:00\",\"eTime\":\"23:59\",\"checkedTime\":\"N\",\"active\":\"first\"}}";
                     net.Authorization = "Bearer " + token;
                     responseText = net.SendRequest();
                     if (responseText.StartsWith("-1"))
@@ -81,9 +85,11 @@ namespace BLL
                     }
 
                     response = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseText);
+                    rowCount = 0;
                     if (response.ContainsKey("Data"))
                     {
                         List<Dictionary<string, object>> rows = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response["Data"].ToString());
+                        rowCount = rows.Count;
                         foreach (Dictionary<string, object> row in rows)
                         {
                             string sellTime = Convert.ToDateTime(row["operDate"]).ToString("yyyy-MM-dd HH:mm:ss");
@@ -109,6 +115,8 @@ namespace BLL
                             item["yuding_selltime"] = sellTime;
                             list.Add(item);
                         }
+                    }
+                    page++;
                     }
                 }
 
