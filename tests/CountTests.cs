@@ -280,7 +280,7 @@ namespace Tests
             Assert.Equal(3m, D(cooks["numbe2"]));
             Assert.Equal(1, Convert.ToInt32(cooks["numbetrue1"]));
             Assert.Equal(1, Convert.ToInt32(cooks["chaotime"]));
-            Assert.Equal(7.5m, D(cooks["avgtime"])); // 完成的一道 15 分钟, 未完的计 0
+            Assert.Equal(15m, D(cooks["avgtime"])); // 完成的一道 15 分钟, 未完的不计
             Assert.Equal(80m, D(cooks["money"]));
             Assert.Equal(3m, D(cooks["point"]));
             steps["count_group"] = "cygongxu_gongxu";

@@ -64,7 +64,7 @@ namespace BLL
                 sqlcount_lie += ",isnull(sum(case when cygongxu_statu=1 and cygongxu_numbetrue>0 then 1 else 0 end),0) as numbetrue1";
                 //平均用时  =  送达  开始 当天 大于服务开始或小于要求 ，其中 历史
                 sqlcount_lie += ",isnull(avg(case when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)>=0 then CEILING(CAST(DATEDIFF(ss,cygongxu_adddate,cygongxu_fdatetrue) as float) / 60) " +
-                                    "when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)<0 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue) as float) / 60) else 0 end),0) as avgtime"; //分钟
+                                    "when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)<0 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue) as float) / 60) end),0) as avgtime"; //分钟
                 //超时数量 送达时间-需求时间>0
                 sqlcount_lie += ",isnull(sum(case when DATEDIFF(ss,cygongxu_fdate,cygongxu_fdatetrue)>0 then 1 else 0 end),0) as chaotime";
 
@@ -208,7 +208,7 @@ namespace BLL
                 sqlcount_lie += ",isnull(sum(case when cygongxu_statu=1 and cygongxu_numbetrue>0 then 1 else 0 end),0) as numbetrue1";
                 //平均用时  =  送达  开始 当天 大于服务开始或小于要求 ，其中 历史
                 sqlcount_lie += ",isnull(avg(case when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)>=0 then CEILING(CAST(DATEDIFF(ss,cygongxu_adddate,cygongxu_fdatetrue) as float) / 60) " +
-                                    "when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)<0 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue) as float) / 60) else 0 end),0) as avgtime"; //分钟
+                                    "when cygongxu_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_adddate)<0 and DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygongxu_fdatetrue) as float) / 60) end),0) as avgtime"; //分钟
                 //超时数量 送达时间-需求时间>0
                 sqlcount_lie += ",isnull(sum(case when DATEDIFF(ss,cygongxu_fdate,cygongxu_fdatetrue)>0 then 1 else 0 end),0) as chaotime";
 
@@ -333,7 +333,7 @@ namespace BLL
                 sqlcount_lie += ",isnull(sum(case when cygoods_numbetrue>0 and cygoods_statu=0 then 1 else 0 end),0) as numbetrue0";
                 sqlcount_lie += ",isnull(sum(case when cygoods_numbetrue>0 and cygoods_statu=1 then 1 else 0 end),0) as numbetrue1";
                 //平均用时  job上 普通任务完成
-                sqlcount_lie += ",isnull(avg(case when cygoods_numbetrue>0 and cygoods_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60) else 0 end),0) as avgtime"; //分钟
+                sqlcount_lie += ",isnull(avg(case when cygoods_numbetrue>0 and cygoods_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60) end),0) as avgtime"; //分钟
                 //创建时间，超时要求，任务完成时间，超时要求。超时任务完成（按即时需求时间）
                 //超时数量 送达时间-需求时间>0
                 sqlcount_lie += ",isnull(sum(case when DATEDIFF(ss,cygoods_fdate,cygoods_fdatetrue)>0 then 1 else 0 end),0) as chaotime";
@@ -470,7 +470,7 @@ namespace BLL
                 sqlcount_lie += ",isnull(sum(case when cygoods_numbetrue>0 and cygoods_statu=0 then 1 else 0 end),0) as numbetrue0";
                 sqlcount_lie += ",isnull(sum(case when cygoods_numbetrue>0 and cygoods_statu=1 then 1 else 0 end),0) as numbetrue1";
                 //平均用时  job上 普通任务完成
-                sqlcount_lie += ",isnull(avg(case when cygoods_numbetrue>0 and cygoods_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60) else 0 end),0) as avgtime"; //分钟
+                sqlcount_lie += ",isnull(avg(case when cygoods_numbetrue>0 and cygoods_statu=1 and DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue)>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60) end),0) as avgtime"; //分钟
                 //创建时间，超时要求，任务完成时间，超时要求。超时任务完成（按即时需求时间）
                 //超时数量 送达时间-需求时间>0
                 sqlcount_lie += ",isnull(sum(case when DATEDIFF(ss,cygoods_fdate,cygoods_fdatetrue)>0 then 1 else 0 end),0) as chaotime";
@@ -585,7 +585,7 @@ namespace BLL
                 sqlcount_lie += "count(cyorder_id) as numbe";
                 //性能 完成工序的时效性
                 sqlcount_lie += ",isnull(avg(case when cyorder_statu=1 then CEILING(CAST(DATEDIFF(ss,cyorder_servewaydate,cyorder_fdatetrue) as float) / 60) " + //job 完成时间
-                                       "else 0 end),0) as avgtime";
+                                       "end),0) as avgtime";
 
                
                 //超时任务 完成时间-需求时间
