@@ -409,7 +409,7 @@ namespace BLL
 
                 if (loginInfo.Count > 0 && info2.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, info2["juan_company"].ToString(), loginInfo["login_id"].ToString(), "修改优惠券 " + info["juan_name"].ToString(), "营销", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, info2["juan_company"].ToString(), loginInfo["login_id"].ToString(), "修改优惠券 " + (info.ContainsKey("juan_name") ? info["juan_name"] : info2["juan_name"]).ToString(), "营销", loginInfo["login_store1"].ToString());
                 }
 
                 rm.code = 0;
@@ -2822,7 +2822,7 @@ namespace BLL
 
                     if ((Convert.ToInt16(ruleinfo["rule_sendauto"]) == 1 && ((member_models & 32) != 32 && member_openid2 == "")) || Convert.ToInt16(ruleinfo["rule_sendsms"]) == 1)
                     {
-                        if (Convert.ToInt32(StoreInfo["store_smsnumbe"]) > 0 && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && sign != "")
+                        if (StoreInfo.Count > 0 && Convert.ToInt32(StoreInfo["store_smsnumbe"]) > 0 && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && sign != "")
                         {
                             SmsSend.SmsJuanSend(datas_index, company_id, storeid, member_id, member_code, company_sign, sign, 1);
                         }
@@ -3014,7 +3014,7 @@ namespace BLL
 
                         if ((Convert.ToInt16(dic3["rule_sendauto"]) == 1 && ((member_models & 32) != 32 && member_openid2 == "")) || Convert.ToInt16(dic3["rule_sendsms"]) == 1)
                         {
-                            if (Convert.ToInt32(StoreInfo["store_smsnumbe"]) > 0 && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && sign != "")
+                            if (StoreInfo.Count > 0 && Convert.ToInt32(StoreInfo["store_smsnumbe"]) > 0 && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && sign != "")
                             {
                                 SmsSend.SmsJuanSend(datas_index, company_id, storeid, member_id, member_code, company_sign, sign, 1);
                             }
