@@ -276,10 +276,14 @@ namespace BLL
             try
             {
                 //写支出记录
-                Dictionary<string, object> neworder = new Dictionary<string, object>();
-                neworder["order_id"] = order_id;
-                neworder["order_statu"] = 3;
-                TS.Update(neworder, "db_order", "order_id");
+                if (TS.ExecuteNonQuery("update db_order set order_statu=3 where order_id=@order_id and order_statu=2", DBHelper.CreateParameter("order_id", DbType.Int32, order_id)) == 0)
+                {
+                    TS.TSRollback();
+                    Utils.SetCache("member_" + datas_index + "_" + memberinfo["member_id"].ToString(), null);
+                    Retur.code = -1;
+                    Retur.msg = "当前订单状态不允许撤销，操作失败";
+                    return Retur;
+                }
 
                 Newinfo["order_id"] = TS.Insert(Newinfo, "db_order", "order_id");
 
@@ -337,7 +341,7 @@ namespace BLL
 
 
                 int num = 0;
-                int num2 = DBHelper.DBNList[datas_index].ExecuteNonQuery("delete from db_juanstock where juanstock_orderfrom=@juanstock_orderfrom and juanstock_statu=0", DBHelper.CreateParameter("juanstock_orderfrom", DbType.Int32, order_id));
+                int num2 = TS.ExecuteNonQuery("delete from db_juanstock where juanstock_orderfrom=@juanstock_orderfrom and juanstock_statu=0", DBHelper.CreateParameter("juanstock_orderfrom", DbType.Int32, order_id));
                 num = num - num2;
                 if (num != 0)
                 {
