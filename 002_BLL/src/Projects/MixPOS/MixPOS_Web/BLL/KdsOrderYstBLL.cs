@@ -846,15 +846,15 @@ namespace BLL
 
                                 List<Dictionary<string, Object>> isokpersonList = new List<Dictionary<string, object>>();
 
-                                loginList = loginList.FindAll(a => a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
+                                List<Dictionary<string, Object>> itemLoginList = loginList.FindAll(a => a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
                                 if (cyorder_area != "0")
                                 {
-                                    loginList = loginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
+                                    itemLoginList = itemLoginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
                                 }
 
-                                personList22 = personList22.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
+                                List<Dictionary<string, Object>> itemPersonList22 = personList22.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
 
-                                returnList = KdsFBLL.PersonFindByKds3(kdsList, goods1List, goods2List, goods3List, goods_idgoods, goods_cate2, goods_method.ToString(), loginList, personList22, personList, 0, item["saletype"].ToString());
+                                returnList = KdsFBLL.PersonFindByKds3(kdsList, goods1List, goods2List, goods3List, goods_idgoods, goods_cate2, goods_method.ToString(), itemLoginList, itemPersonList22, personList, 0, item["saletype"].ToString());
                                 if (returnList.Count == 0)
                                 {
                                     continue;
@@ -864,6 +864,9 @@ namespace BLL
                                 foreach (ReturnModel returnInfo in returnList)
                                 {
                                     num2++;
+                                    cygongxu_gongxu = "0";
+                                    cygongxu_login = "0";
+                                    cygongxu_person = "0";
                                     kdsaddnum++;
 
                                     Dictionary<string, Object> cygoodsData = new Dictionary<string, Object>();
@@ -974,7 +977,7 @@ namespace BLL
                                             while (true)
                                             {
                                                 ii++;
-                                                ReturnModel returnInfo2 = KdsFBLL.PersonFindByKds2(returnInfo.attr, loginList, personList22, personList, 0, index, item["saletype"].ToString());
+                                                ReturnModel returnInfo2 = KdsFBLL.PersonFindByKds2(returnInfo.attr, itemLoginList, itemPersonList22, personList, 0, index, item["saletype"].ToString());
                                                 isokpersonList = returnInfo2.list;
                                                 if (returnInfo2.code != 999)
                                                 {
