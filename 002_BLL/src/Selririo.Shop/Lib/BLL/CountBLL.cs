@@ -44,7 +44,7 @@ namespace BLL
                 }
                 rows = "numbe,avgtime,chaotime";
                 tablestr += "count(cyorder_id) as numbe";
-                tablestr += ",isnull(avg(case when cyorder_statu=1 then CEILING(CAST(DATEDIFF(ss,cyorder_servewaydate,cyorder_fdatetrue) as float) / 60) else 0 end),0) as avgtime";
+                tablestr += ",isnull(avg(case when cyorder_statu=1 then CEILING(CAST(DATEDIFF(ss,cyorder_servewaydate,cyorder_fdatetrue) as float) / 60) end),0) as avgtime";
                 tablestr += ",isnull(sum(case when CEILING(CAST(DATEDIFF(ss,cyorder_fdate,cyorder_fdatetrue) as float) / 60)>0 then 1 else 0 end),0) as chaotime";
                 if (count_group == "hh" || count_group == "dd" || count_group == "MM")
                 {
