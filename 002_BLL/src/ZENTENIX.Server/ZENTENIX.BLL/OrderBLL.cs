@@ -606,19 +606,19 @@ namespace BLL
             Dictionary<string, object> juanstockInfo = DALHelp.SelectKey(datas_index, "juanstock_id", juanstock_id, "db_juanstock", "juanstock_member,juanstock_statu,juanstock_memberfrom,juanstock_store,juanstock_company");
             if (juanstockInfo.Count == 0)
             {
-                rm.code = 0;
+                rm.code = -1;
                 rm.msg = "领取失败，优惠券不存在" + juanstock_id.ToString();
                 return rm;
             }
             if (Convert.ToInt16(juanstockInfo["juanstock_statu"]) != 0)
             {
-                rm.code = 0;
+                rm.code = -1;
                 rm.msg = "领取失败，优惠券已经使用";
                 return rm;
             }
             if (Convert.ToInt32(juanstockInfo["juanstock_memberfrom"]) > 0)
             {
-                rm.code = 0;
+                rm.code = -1;
                 rm.msg = "领取失败，优惠券已被领取";
                 return rm;
             }
@@ -627,7 +627,7 @@ namespace BLL
             Dictionary<string, object> oldmemberInfo = MemberDao.MemberLoginById(datas_index, juanstockInfo["juanstock_member"].ToString(), true);
             if (juanstockInfo["juanstock_member"].ToString() == juanstock_member)
             {
-                rm.code = 0;
+                rm.code = -1;
                 rm.msg = "领取失败，您是优惠券发出者";
                 return rm;
             }
@@ -670,7 +670,7 @@ namespace BLL
             {
                 Log.WriteSysLog(ex.ToString());
                 helper.TSRollback();
-                rm.code = 0;
+                rm.code = -1;
                 rm.msg = "系统错误";
                 return rm;
             }
