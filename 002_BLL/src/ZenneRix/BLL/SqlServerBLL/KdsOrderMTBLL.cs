@@ -828,19 +828,23 @@ namespace BLL
                                     {
                                         newgoods["goods_id"] = resultDic["attr"];
                                         BaseBLL.GoodsInsert(datas_index, newgoods, new List<Dictionary<string, object>>(), "");
-                                        KdsDao.SelectgoodsList(datas_index, store, false);
+                                        goodsList = KdsDao.SelectgoodsList(datas_index, store, false);
                                     }
                                 }
                             }
                             else
                             {
                                 BaseBLL.GoodsInsert(datas_index, newgoods, new List<Dictionary<string, object>>(), "");
-                                KdsDao.SelectgoodsList(datas_index, store, false);
+                                goodsList = KdsDao.SelectgoodsList(datas_index, store, false);
                             }
                             goodsAddList.Add(new Dictionary<string, object>() { { "goods_name", newgoods["goods_name"] } });
                         }
+                        goodsindex = goodsList.FindIndex(delegate (Dictionary<string, object> a)
+                        {
+                            return a["goods_name"].ToString() == item["goodsname"].ToString();
+                        });
                     }
-                    else
+                    if (goodsindex > -1)
                     {
                         goods_id = goodsList[goodsindex]["goods_id"].ToString();
                         goods_cate2 = goodsList[goodsindex]["goods_cate2"].ToString();
@@ -870,22 +874,22 @@ namespace BLL
                                 string cygoods_id = "0";
                                 List<ReturnModel> kdsList = new List<ReturnModel>();
                                 List<Dictionary<string, object>> isokpersonList = new List<Dictionary<string, object>>();
-                                loginList = loginList.FindAll(delegate (Dictionary<string, object> a)
+                                List<Dictionary<string, object>> saleloginList = loginList.FindAll(delegate (Dictionary<string, object> a)
                                 {
                                     return a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ",");
                                 });
                                 if (cyorder_area != "0")
                                 {
-                                    loginList = loginList.FindAll(delegate (Dictionary<string, object> a)
+                                    saleloginList = saleloginList.FindAll(delegate (Dictionary<string, object> a)
                                     {
                                         return a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ",");
                                     });
                                 }
-                                personList2 = personList2.FindAll(delegate (Dictionary<string, object> a)
+                                List<Dictionary<string, object>> salepersonList = personList2.FindAll(delegate (Dictionary<string, object> a)
                                 {
                                     return a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ",");
                                 });
-                                kdsList = KdsFBLL.PersonFindByKds3(kdslistOne, goodslistOne, goodslistOne2, goodslistOne3, goods_id, goods_cate2, method.ToString(), loginList, personList2, kdspersonlistOne, 0, item["saletype"].ToString());
+                                kdsList = KdsFBLL.PersonFindByKds3(kdslistOne, goodslistOne, goodslistOne2, goodslistOne3, goods_id, goods_cate2, method.ToString(), saleloginList, salepersonList, kdspersonlistOne, 0, item["saletype"].ToString());
                                 if (kdsList.Count == 0)
                                 {
                                     continue;
@@ -986,7 +990,8 @@ namespace BLL
                                         cygoodsListAll.Add(new Dictionary<string, object>() { { "cygoods_id", cygoods_id }, { "cygoods_type", cygoods_type }, { "cygoods_goodsname", cygoods["cygoods_goodsname"] },
                                             { "cygoods_shunxu", cygoods["cygoods_shunxu"] }, { "cygoods_serveway", cygoods["cygoods_serveway"] }, { "cygoods_servewaydate", cygoods["cygoods_servewaydate"] },
                                             { "cygoods_adddate", cygoods["cygoods_adddate"] }, { "goods_timestr", goods_timestr }, { "goods_pointstr", goods_pointstr },
-                                            { "cygoods_numbetrue", cygoods["cygoods_numbetrue"] }, { "cygoods_area", cygoods["cygoods_area"] }, { "cygoods_saletype", cygoods["cygoods_saletype"] }, { "cygoods_kds", cygoods["cygoods_kds"] }
+                                            { "cygoods_numbetrue", cygoods["cygoods_numbetrue"] }, { "cygoods_area", cygoods["cygoods_area"] }, { "cygoods_saletype", cygoods["cygoods_saletype"] }, { "cygoods_kds", cygoods["cygoods_kds"] },
+                                            { "cygoods_goodsflg", cygoods["cygoods_goodsflg"] }, { "cygoods_goodsbianhao", cygoods["cygoods_goodsbianhao"] }, { "cygoods_areaname", cygoods["cygoods_areaname"] }
                                         });
                                         bool isfinish = false;
                                         isokpersonList = kdsInfo.list;
@@ -1001,7 +1006,7 @@ namespace BLL
                                                 while (true)
                                                 {
                                                     times++;
-                                                    ReturnModel nextInfo = KdsFBLL.PersonFindByKds2(kdsInfo.attr, loginList, personList2, kdspersonlistOne, 0, step, item["saletype"].ToString());
+                                                    ReturnModel nextInfo = KdsFBLL.PersonFindByKds2(kdsInfo.attr, saleloginList, salepersonList, kdspersonlistOne, 0, step, item["saletype"].ToString());
                                                     isokpersonList = nextInfo.list;
                                                     if (nextInfo.code == 999)
                                                     {
