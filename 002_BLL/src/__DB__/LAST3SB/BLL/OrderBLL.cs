@@ -580,11 +580,14 @@ namespace BLL
             TSHelper tsHelper = new TSHelper(datas_index);
             try
             {
-                Dictionary<string, object> orderinfo3 = new Dictionary<string, object>();
-                orderinfo3["order_id"] = order_id;
-                orderinfo3["order_statu"] = 3;
-
-                tsHelper.Update(orderinfo3, "db_order", "order_id");
+                if (tsHelper.ExecuteNonQuery("update db_order set order_statu=3 where order_id=@order_id and order_statu=2", DBHelper.CreateParameter("order_id", DbType.Int32, order_id)) == 0)
+                {
+                    tsHelper.TSRollback();
+                    Utils.SetCache("member_" + datas_index.ToString() + "_" + member["member_id"].ToString(), null);
+                    model.code = -1;
+                    model.msg = "当前订单状态不允许撤销，操作失败";
+                    return model;
+                }
                 tsHelper.Insert(orderinfo2, "db_order");
 
 
