@@ -127,7 +127,7 @@ namespace BLL
                     dictionary2 = GestDao.CompanyById(datas_index, dictionary2["company_yt"].ToString());
                     if (Convert.ToInt16(dictionary2["company_jointype"]) == 0)
                     {
-                        dictionary2 = DALHelp.SelectOne(datas_index, "select top 1 company_appid,company_secret from db_company with (nolock) where company_iszjt=1");
+                        dictionary2 = DALHelp.SelectOne(datas_index, "select top 1 company_appid,company_secret,company_appid2,company_secret2 from db_company with (nolock) where company_iszjt=1");
                     }
                 }
                 Dictionary<string, object> dictionary3 = StoreDao.StoreByID(datas_index, text7);
@@ -326,7 +326,7 @@ namespace BLL
                         return returnModel;
                     }
                     string sendMsg = "";
-                    text = ((num != 0) ? WeixinPay.Refund.SendWxRefundRequest(appid2, secret2, text5, key, value6, text5, mall_id, mall_money, money, mall_refundid, appid, text2, ref sendMsg) : WeixinPay.Refund.SendWxRefundRequest(appid, secret, text2, key, value6, text2, mall_id, mall_money, money, mall_refundid, "", "", ref sendMsg));
+                    text = ((num != 0) ? WeixinPay.Refund.SendWxRefundRequest(appid2, secret2, text5, data["config_mchkey"].ToString(), value6, text5, mall_id, mall_money, money, mall_refundid, appid, text2, ref sendMsg) : WeixinPay.Refund.SendWxRefundRequest(appid, secret, text2, key, value6, text2, mall_id, mall_money, money, mall_refundid, "", "", ref sendMsg));
                     if (text != "")
                     {
                         returnModel.msg = text;
@@ -377,7 +377,7 @@ namespace BLL
             }
             string sendMsg = "";
             string errMsg = "";
-            errMsg = ((num == 0) ? Commission.SendWxCommissionRequest(company_appid, text, text2, key, value, text2, mall_bianhao, mall_wxid, commissionList, "", "", ref sendMsg) : Commission.SendWxCommissionRequest(text4, text6, text5, key, value, text5, mall_bianhao, mall_wxid, commissionList, company_appid, text2, ref sendMsg));
+            errMsg = ((num == 0) ? Commission.SendWxCommissionRequest(company_appid, text, text2, key, value, text2, mall_bianhao, mall_wxid, commissionList, "", "", ref sendMsg) : Commission.SendWxCommissionRequest(text4, text6, text5, data["config_mchkey"].ToString(), value, text5, mall_bianhao, mall_wxid, commissionList, company_appid, text2, ref sendMsg));
             if (errMsg != "")
             {
                 returnModel.msg = errMsg;
