@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace BLL
 {
@@ -22,12 +23,12 @@ namespace BLL
             StringBuilder strWhere = new StringBuilder();
             if (whereObj.ContainsKey("startdate") && whereObj["startdate"].ToString() != "")
             {
-                strWhere.Append(" and " + whereObj["datefield"].ToString() + ">=@startdate");
+                strWhere.Append(" and " + SafeField(whereObj["datefield"]) + ">=@startdate");
                 result.para.Add(DBHelper.CreateParameter("startdate", DbType.DateTime, whereObj["startdate"]));
             }
             if (whereObj.ContainsKey("enddate") && whereObj["enddate"].ToString() != "")
             {
-                strWhere.Append(" and " + whereObj["datefield"].ToString() + "<=@enddate");
+                strWhere.Append(" and " + SafeField(whereObj["datefield"]) + "<=@enddate");
                 result.para.Add(DBHelper.CreateParameter("enddate", DbType.DateTime, whereObj["enddate"]));
             }
             if (whereObj.ContainsKey("commission_company") && whereObj["commission_company"].ToString() != "")
@@ -77,7 +78,7 @@ namespace BLL
             }
             if (whereObj.ContainsKey("keyword") && whereObj["keyword"].ToString() != "")
             {
-                strWhere.Append(" and " + whereObj["keyfield"].ToString() + "=@keyword");
+                strWhere.Append(" and " + SafeField(whereObj["keyfield"]) + "=@keyword");
                 result.para.Add(DBHelper.CreateParameter("keyword", DbType.String, whereObj["keyword"]));
             }
             if (strWhere.Length > 5)
@@ -87,6 +88,16 @@ namespace BLL
             }
             result.where = strWhere.ToString();
             return result;
+        }
+
+        private static string SafeField(object field)
+        {
+            string name = field.ToString();
+            if (!Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_\.]*$"))
+            {
+                throw new ArgumentException("field");
+            }
+            return name;
         }
 
         /// <summary>
@@ -1429,6 +1440,8 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(ex.ToString());
+                result.code = -1;
+                result.msg = "系统错误";
             }
             return result;
         }
