@@ -577,6 +577,8 @@ namespace BLL
             {
                 Log.WriteSysLog(e.ToString());
                 ts.TSRollback();
+                Utils.SetCache("member_" + datas_index.ToString() + "_" + memberInfo["member_id"].ToString(), null);
+                Utils.SetCache("member_" + datas_index.ToString() + "_" + memberHebingInfo["member_id"].ToString(), null);
                 rm.code = -1;
                 rm.msg = "系统错误";
                 return rm;
