@@ -397,7 +397,8 @@ namespace BLL {
                 }
                 if (bres == true) {
                     List<Dictionary<string, object>> printoklist = printlist.FindAll(a => a["print_printd"].ToString().Contains("," + printdInfo["printd_id"].ToString() + ","));
-                    foreach (Dictionary<string, object> print in printoklist) {
+                    foreach (Dictionary<string, object> printrow in printoklist) {
+                        Dictionary<string, object> print = new Dictionary<string, object>(printrow);
                         print["print_times"] = printdInfo["printd_times"];
                         print["print_type"] = printdInfo["printd_type"];
                         print["print_iscode"] = printdInfo["printd_iscode"];
