@@ -640,7 +640,7 @@ namespace BLL
                         if (loginModel2.Count > 0) vv2 = loginModel2["login_name"].ToString();
                         if (loginModel.Count > 0) vv3 = loginModel["login_name"].ToString();
                         rizi += "内部代订人由(" + vv2 + ")更改为(" + vv3 + ")";
-                        if (loginModel["login_class"].ToString() == "2" && loginModel2["login_class"].ToString() == "1")
+                        if (loginModel.Count > 0 && loginModel2.Count > 0 && loginModel["login_class"].ToString() == "2" && loginModel2["login_class"].ToString() == "1")
                         {
                             //添加刷单记录
                             if ((Convert.ToInt64(storeModel["store_shuadan"]) & 0x04) == 0x04)
@@ -777,7 +777,7 @@ namespace BLL
                                             }
                                         }
                                     }
-                                    WXMessageBLL.sendJianStatu(wxappid, wxappsecret, dr["login_openid2"].ToString(), "撤单：<" + storeModel["store_name"].ToString() + ">客户取消预订", shiduanstr2, yudingaddress + "(" + (Convert.ToInt32(model0["yuding_zuoshu"]) > 1 ? model0["yuding_zuoshu"].ToString() + "桌/" : "") + model0["yuding_renshu"].ToString() + "人)", model0["yuding_username"].ToString() + model0["yuding_sex"].ToString() + " " + membertel, loginInfo2["login_name"].ToString(), loginInfo["login_name"].ToString() + msg4, info["yuding_backyy"].ToString() + (info["yuding_backmemo"].ToString().Length > 0 ? "。" + info["yuding_backmemo"].ToString().Replace("\n", "\\r").Replace("\r", "\\r") : ""), "YOUR_TEMPLATE_ID");
+                                    WXMessageBLL.sendJianStatu(wxappid, wxappsecret, dr["login_openid2"].ToString(), "撤单：<" + storeModel["store_name"].ToString() + ">客户取消预订", shiduanstr2, yudingaddress + "(" + (Convert.ToInt32(model0["yuding_zuoshu"]) > 1 ? model0["yuding_zuoshu"].ToString() + "桌/" : "") + model0["yuding_renshu"].ToString() + "人)", model0["yuding_username"].ToString() + model0["yuding_sex"].ToString() + " " + membertel, (loginInfo2.Count > 0 ? loginInfo2["login_name"].ToString() : ""), loginInfo["login_name"].ToString() + msg4, (info.ContainsKey("yuding_backyy") ? info["yuding_backyy"].ToString() : "") + (info.ContainsKey("yuding_backmemo") && info["yuding_backmemo"].ToString().Length > 0 ? "。" + info["yuding_backmemo"].ToString().Replace("\n", "\\r").Replace("\r", "\\r") : ""), "YOUR_TEMPLATE_ID");
                                 }
                             }
                         }
