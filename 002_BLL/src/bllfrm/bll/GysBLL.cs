@@ -564,7 +564,13 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index, levelliushui, ts);
-                ts.ExecuteNonQuery("update db_gys set gys_money=gys_money-@money_money,gys_bankname=@gys_bankname,gys_bankcode=@gys_bankcode,gys_banktype=@gys_banktype,gys_bankno=@gys_bankno where gys_id=@gys_id", new IDbDataParameter[] { DBHelper.CreateParameter("gys_id", DbType.Int32, gys["gys_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("gys_bankname", DbType.String, gys_bankname), DBHelper.CreateParameter("gys_bankcode", DbType.String, gys_bankcode), DBHelper.CreateParameter("gys_banktype", DbType.Int16, gys_banktype), DBHelper.CreateParameter("gys_bankno", DbType.String, gys_bankno) });
+                if (ts.ExecuteNonQuery("update db_gys set gys_money=gys_money-@money_money,gys_bankname=@gys_bankname,gys_bankcode=@gys_bankcode,gys_banktype=@gys_banktype,gys_bankno=@gys_bankno where gys_id=@gys_id and gys_money>=@money_money", new IDbDataParameter[] { DBHelper.CreateParameter("gys_id", DbType.Int32, gys["gys_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("gys_bankname", DbType.String, gys_bankname), DBHelper.CreateParameter("gys_bankcode", DbType.String, gys_bankcode), DBHelper.CreateParameter("gys_banktype", DbType.Int16, gys_banktype), DBHelper.CreateParameter("gys_bankno", DbType.String, gys_bankno) }) == 0)
+                {
+                    ts.TSRollback();
+                    rm.code = -1;
+                    rm.msg = "余额不足！";
+                    return rm;
+                }
                 ts.TSCommit();
                 rm.code = 0;
                 rm.msg = "提交成功";
