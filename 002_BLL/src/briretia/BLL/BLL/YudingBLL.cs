@@ -135,6 +135,7 @@ namespace BLL
             }
             catch (Exception e)
             {
+                result.code = -1;
                 result.msg = "发送失败";
                 Log.WriteSysLog(e.ToString());
             }
