@@ -438,6 +438,10 @@ namespace BLL
                         }
                     }
                     rm = MemberBLL.MemberInsert(datas_index, member, "");
+                    if (rm.code != 0)
+                    {
+                        return rm;
+                    }
                     if (yuding_login != null && yuding_login != "0")
                     {
                         Dictionary<string, object> msg = new Dictionary<string, object>();
@@ -447,7 +451,11 @@ namespace BLL
                         msg["msg_login"] = yuding_login;
                         msg["msg_member"] = rm.attr;
                         msg["msg_content"] = "邀请函添加随客 " + member_code;
-                        rm = LoginBLL.MsgInsert(datas_index, msg, "", null);
+                        ReturnModel msgrm = LoginBLL.MsgInsert(datas_index, msg, "", null);
+                        if (msgrm.code != 0)
+                        {
+                            return msgrm;
+                        }
                     }
                 }
                 else
@@ -1724,7 +1732,7 @@ namespace BLL
                     return rm;
                 }
             }
-            if (info.ContainsKey("member_code") && MemberDao.SelectMemberNumbeByUpdate(datas_index, Convert.ToInt32(info["member_id"]), info["member_code"].ToString(), op["member_company"].ToString()) > 0)
+            if (info.ContainsKey("member_code") && sessionid != "upload" && MemberDao.SelectMemberNumbeByUpdate(datas_index, Convert.ToInt32(info["member_id"]), info["member_code"].ToString(), op["member_company"].ToString()) > 0)
             {
                 rm.code = -1;
                 rm.msg = "手机号重复，操作失败";
@@ -1748,7 +1756,7 @@ namespace BLL
             {
                 info["member_login"] = 0;
             }
-            if (info.ContainsKey("member_code") && info["member_code"].ToString() != op["member_code"].ToString())
+            if (info.ContainsKey("member_code") && sessionid != "upload" && info["member_code"].ToString() != op["member_code"].ToString())
             {
                 info["member_sessionid"] = "";
             }
