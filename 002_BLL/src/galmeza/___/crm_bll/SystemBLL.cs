@@ -543,6 +543,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, apiInfo["api_company"].ToString(), loginInfo["login_id"].ToString(), "修改" + info["api_type"].ToString() + " " + info["api_name"].ToString(), info["api_type"].ToString(), info["api_store"].ToString());
                 }
             }
+            else
+            {
+                back.code = -1;
+                back.msg = "操作失败";
+            }
             return back;
         }
         #endregion
@@ -963,6 +968,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set0", DbType.String, setNewList[0]) });
                         foreach(DataRow item in dtNP.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString()== item["store_id"].ToString())==-1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -976,6 +982,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set10", DbType.String, setNewList[10]) });
                         foreach (DataRow item in dtCYX.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -989,6 +996,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set28", DbType.String, setNewList[28]) });
                         foreach (DataRow item in dtYXD.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -1044,6 +1052,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 2, yqhmbInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改邀请函模板 " + yqhmbInfo["yqhmb_name"].ToString() + "等" + list.Count.ToString() + "个", "邀请函模板", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                back.code = -1;
+                back.msg = "操作失败";
             }
             return back;
         }
