@@ -448,7 +448,7 @@ namespace BLL
                                 {
                                     foreach (Dictionary<string, object> loginInfo in tvloginList)
                                     {
-                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorderList[0]["cyorder_saletype"].ToString() + ",")) && ((loginInfo["login_areas"].ToString() == "" || dataTable.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + dataTable.Rows[0]["cygoods_area"]?.ToString() + ",")) && (loginInfo["login_kds"].ToString() == "" || loginInfo["login_kds"].ToString().Contains("," + dataTable.Rows[0]["cygoods_kds"].ToString() + ",")))
+                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorder_saletype + ",")) && ((loginInfo["login_areas"].ToString() == "" || dataTable.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + dataTable.Rows[0]["cygoods_area"]?.ToString() + ",")) && (loginInfo["login_kds"].ToString() == "" || loginInfo["login_kds"].ToString().Contains("," + dataTable.Rows[0]["cygoods_kds"].ToString() + ",")))
                                         {
                                             if (tvloginAdd.FindIndex(a => a == loginInfo["login_id"].ToString()) == -1)
                                             {
