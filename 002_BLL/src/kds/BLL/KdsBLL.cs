@@ -29,6 +29,7 @@ namespace BLL
                 });
                 if (list.Count == 0)
                 {
+                    tSHelper.TSRollback();
                     returnModel.code = -1;
                     returnModel.msg = "工序不存在";
                     return returnModel;
