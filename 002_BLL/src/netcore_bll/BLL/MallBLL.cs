@@ -834,6 +834,7 @@ namespace BLL
 		{
 			ReturnModel reObj = new ReturnModel();
 			Dictionary<string, object> login = new Dictionary<string, object>();
+			Dictionary<string, object> member = new Dictionary<string, object>();
 			if (sessionid != "")
 			{
 				BLLBase bll = new BLLBase(datas_index);
@@ -852,7 +853,7 @@ namespace BLL
 					reObj.msg = "请先登陆";
 					return reObj;
 				}
-				Dictionary<string, object> member = MemberDao.MemberLoginBySessionId(datas_index, member_sessionid);
+				member = MemberDao.MemberLoginBySessionId(datas_index, member_sessionid);
 				if (member.Count == 0)
 				{
 					reObj.code = -1;
@@ -860,8 +861,8 @@ namespace BLL
 					return reObj;
 				}
 			}
-			Dictionary<string, object> mallRow = DALHelp.SelectKey(datas_index, "mall_id", mall_id, "db_mall with (nolock)", "mall_company,mall_bianhao,mall_iscancel");
-			if (mallRow.Count == 0 || Convert.ToInt16(mallRow["mall_iscancel"]) == 0)
+			Dictionary<string, object> mallRow = DALHelp.SelectKey(datas_index, "mall_id", mall_id, "db_mall with (nolock)", "mall_company,mall_bianhao,mall_iscancel,mall_member");
+			if (mallRow.Count == 0 || Convert.ToInt16(mallRow["mall_iscancel"]) == 0 || (member.Count > 0 && mallRow["mall_member"].ToString() != member["member_id"].ToString()))
 			{
 				reObj.code = -1;
 				reObj.msg = "订单状态发生改变，请刷新数据！";
@@ -937,7 +938,7 @@ namespace BLL
 				}
 			}
 			Dictionary<string, object> mallRow = DALHelp.SelectKey(datas_index, "mall_id", mall_id, "db_mall with (nolock)", "mall_company,mall_bianhao,mall_statu,mall_member,mall_prepayid");
-			if (mallRow.Count == 0 || Convert.ToInt16(mallRow["mall_statu"]) != 1)
+			if (mallRow.Count == 0 || Convert.ToInt16(mallRow["mall_statu"]) != 1 || (memberRow.Count > 0 && mallRow["mall_member"].ToString() != memberRow["member_id"].ToString()))
 			{
 				reObj.code = -1;
 				reObj.msg = "订单状态发生改变，请刷新数据！";
@@ -1065,6 +1066,7 @@ namespace BLL
 								Convert.ToInt16(mallRow["mall_paytype"]), 1);
 							if (reObj1.code != 0)
 							{
+								reObj.code = -1;
 								reObj.msg = reObj1.msg + "\n\n建议使用线下退款处理";
 								tsh.TSRollback();
 								return reObj;
@@ -1443,6 +1445,7 @@ namespace BLL
 								Convert.ToInt16(orderRow["order_paymode"]));
 							if (reObj1.code != 0)
 							{
+								reObj.code = -1;
 								reObj.msg = reObj1.msg + "\n\n建议使用线下退款处理";
 								ts.TSRollback();
 								return reObj;
@@ -1493,7 +1496,7 @@ namespace BLL
 				else
 				{ 
 					ts.ExecuteNonQuery("update db_orderitem set orderitem_statu=7 where orderitem_id=@orderitem_id", DBHelper.CreateParameter("orderitem_id", DbType.Int32, orderitem_id)); 
-					if (itemorderitemList.FindIndex(delegate (Dictionary<string, object> item) { return Convert.ToInt16(item["orderitem_statu"]) != 7; }) == -1)
+					if (itemorderitemList.FindIndex(delegate (Dictionary<string, object> item) { return Convert.ToInt16(item["orderitem_statu"]) != 7 && item["orderitem_id"].ToString() != orderitem_id; }) == -1)
 					{
 						ts.ExecuteNonQuery("update db_order set order_statu=7 where order_id=@order_id", DBHelper.CreateParameter("order_id", DbType.Int32, orderitem_order)); 
 					}
