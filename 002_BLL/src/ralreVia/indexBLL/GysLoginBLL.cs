@@ -225,6 +225,9 @@ namespace BLL
 				}
 			}
 			result.data = oneMember;
+			info["member_id"] = oneMember["member_id"];
+			info.Remove("member_isok");
+			info.Remove("member_company");
 			bool flag = CyriFen.DALHelp.Update(datas_index, info, "db_member", "member_id");
 			if (flag)
 			{
