@@ -1430,10 +1430,17 @@ namespace BLL
 				foreach(Dictionary<string, object> info in list)
 				{
 					string wupinorder_idinto = info["wupinorder_idinto"].ToString();
-					DataRow g = ts.ExecuteReader("update db_wupinorder set wupinorder_numberback=wupinorder_numberback+@wupinorder_numberback output inserted.wupinorder_numberinto-inserted.wupinorder_numberback as wupinorder_numberjie where wupinorder_id=@wupinorder_id",true,DBHelper.CreateParameter("wupinorder_id", DbType.Int32, wupinorder_idinto),DBHelper.CreateParameter("wupinorder_numberback", DbType.Decimal, info["wupinorder_numberout"]));
+					DataRow g = ts.ExecuteReader("update db_wupinorder set wupinorder_numberback=wupinorder_numberback+@wupinorder_numberback output inserted.wupinorder_numberinto-inserted.wupinorder_numberback as wupinorder_numberjie where wupinorder_id=@wupinorder_id and wupinorder_numberinto-wupinorder_numberback>=@wupinorder_numberback",true,DBHelper.CreateParameter("wupinorder_id", DbType.Int32, wupinorder_idinto),DBHelper.CreateParameter("wupinorder_numberback", DbType.Decimal, info["wupinorder_numberout"]));
 					if(g != null)
 					{
 						info["wupinorder_numberjie"] = g["wupinorder_numberjie"];
+					}
+					else
+					{
+						ts.TSRollback();
+						rem.code = -1;
+						rem.msg = "库存不足";
+						return rem;
 					}
 					string wupinorder_id = ts.Insert(info, "db_wupinorder", "wupinorder_id");
 					info["wupinorder_id"] = wupinorder_id;
