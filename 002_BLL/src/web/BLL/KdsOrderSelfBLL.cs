@@ -977,13 +977,13 @@ namespace BLL
                                     cygoodsInfo["cygoods_method"] = cygoods_method;
                                     cygoodsInfo["cygoods_unitname"] = cygoods_unitname;
                                     cygoodsInfo["cygoods_unitname2"] = cygoods_unitname2;
-                                    cygoodsInfo["cygoods_sizename"] = menuItem.ContainsValue("bianhao") ? menuItem["sizename"] : "";
+                                    cygoodsInfo["cygoods_sizename"] = menuItem.ContainsKey("sizename") ? menuItem["sizename"] : "";
                                     cygoodsInfo["cygoods_addtype"] = cygoods_addtype;
-                                    cygoodsInfo["cygoods_addbianhao"] = menuItem.ContainsValue("bianhao") ? menuItem["bianhao"] : "";
+                                    cygoodsInfo["cygoods_addbianhao"] = menuItem.ContainsKey("bianhao") ? menuItem["bianhao"] : "";
                                     cygoodsInfo["cygoods_pkgflg"] = menuItem["ispkg"];
                                     cygoodsInfo["cygoods_pkgparent"] = cygoods_pkgparent;
                                     cygoodsInfo["cygoods_pkgname"] = cygoods_pkgname;
-                                    cygoodsInfo["cygoods_order"] = menuItem.ContainsValue("orderdes_sort") ? menuItem["orderdes_sort"] : 0;
+                                    cygoodsInfo["cygoods_order"] = menuItem.ContainsKey("orderdes_sort") ? menuItem["orderdes_sort"] : 0;
                                     cygoodsInfo["cygoods_haston_numbe"] = 0;
                                     cygoodsInfo["cygoods_serveway"] = orderdes_ServeWay;
                                     cygoodsInfo["cygoods_servewaydate"] = DBNull.Value;
