@@ -323,7 +323,7 @@ namespace BLL
             headerStr += ",cygoods_areacatetime*cygoods_shunxutrue as cygoods_time2";
             headerStr += ",case when CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60)-cygoods_areacatetime*cygoods_shunxutrue>0 then CEILING(CAST(DATEDIFF(ss,cygoods_servewaydate,cygoods_fdatetrue) as float) / 60)-cygoods_areacatetime*cygoods_shunxutrue else 0 end as cygoods_chaotime2";
 
-            string fromString11 = "(select " + headerStr + " from db_cygoods with (nolock) left join db_store with (nolock) on store_id=cygoods_store left join db_kds with (nolock) on kds_id=cygoods_kds " + where.where + ") as tmp2";
+            string fromString11 = "(select " + headerStr + " from db_cygoods with (nolock) left join db_store with (nolock) on store_id=cygoods_store left join db_kds with (nolock) on kds_id=cygoods_kds left join db_goods with (nolock) on goods_id=cygoods_goods " + where.where + ") as tmp2";
             re.list = DALHelp.SelectBy(datas_index, where2, fromString11, "*", orderStr, where.para.ToArray());
             re.code = 0;
             re.msg = "";
@@ -394,7 +394,7 @@ namespace BLL
             }
             var where = CygoodsWhere(whereObj);
 
-            string headerStr = "db_cygoods with (nolock) left join db_gongxu with (nolock) on gongxu_id=cygoods_gongxu";
+            string headerStr = "db_cygoods with (nolock) left join db_gongxu with (nolock) on gongxu_id=cygoods_gongxu left join db_goods with (nolock) on goods_id=cygoods_goods";
             string fromString11 = "cygoods_id,cygoods_cyorder,cygoods_numbe,cygoods_numbetrue,cygoods_unitnumbe,cygoods_unitname2,cygoods_statu,cygoods_adddate,cygoods_servewaydate,cygoods_sizename,cygoods_unitname,cygoods_goodsname,cygoods_method,cygoods_memo,cygoods_addtype,cygoods_pkgname,cygoods_haston_numbe,cygoods_serveway,cygoods_fdate,cygoods_fdatetrue,cygoods_area,cygoods_areaname,cygoods_areaname2,cygoods_areaparent,cygoods_renshu,cygoods_saletype,cygoods_barcode,cygoods_goodstype,cygoods_hanton_adddate,cygoods_hanton_modidate,cygoods_numbe-cygoods_numbetrue as cygoods_numbeback,cygoods_shunxutrue,cygoods_shunxu,cygoods_time,cygoods_areacatetime,cygoods_kds,cygoods_idapi,gongxu_name";
             re.list = DALHelp.SelectBy(datas_index, where.where, headerStr, fromString11, orderStr, where.para.ToArray());
             re.code = 0;
