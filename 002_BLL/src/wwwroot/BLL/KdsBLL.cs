@@ -143,6 +143,8 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(ex.ToString());
+                rm.code = -1;
+                rm.msg = "系统错误";
             }
             return rm;
         }
