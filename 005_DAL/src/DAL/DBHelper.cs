@@ -338,7 +338,10 @@ namespace CyriFen
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null)
+                {
+                    trans.Rollback();
+                }
                 Err.ErrString = e.ToString();
                 affectRows = -1;
                 throw new Exception(e.ToString());
@@ -761,11 +764,12 @@ namespace CyriFen
         /// <returns>返回判断是否存储过程类型</returns>
         private static bool IsStoredProcedure(string SqlCommandText)
         {
-            string[] sqlStart = new string[] { "select ", "insert ", "delete ", "update ", "create ", "alter ", "backup ", "exec ", "declare ", "vacuum ", "truncate " };
-            string sqlCommand = SqlCommandText.ToLower();
+            string[] sqlStart = new string[] { "select ", "insert ", "delete ", "update ", "create ", "alter ", "backup ", "exec ", "declare ", "vacuum ", "truncate ", "with " };
+            string sqlCommand = SqlCommandText.TrimStart().ToLower();
             foreach (string item in sqlStart)
             {
-                if (sqlCommand.StartsWith(item, StringComparison.CurrentCultureIgnoreCase))
+                string keyword = item.Trim();
+                if (sqlCommand.StartsWith(keyword, StringComparison.CurrentCultureIgnoreCase) && sqlCommand.Length > keyword.Length && char.IsWhiteSpace(sqlCommand[keyword.Length]))
                 {
                     return false;
                 }
