@@ -63,11 +63,19 @@ namespace CyriFen.Net
                 ctx.Response.StatusCode = 500;
                 result = ex.Message;
             }
-            byte[] data = Encoding.UTF8.GetBytes(result ?? "");
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = data.Length;
-            ctx.Response.OutputStream.Write(data, 0, data.Length);
-            ctx.Response.Close();
+            try
+            {
+                byte[] data = Encoding.UTF8.GetBytes(result ?? "");
+                ctx.Response.ContentType = "application/json; charset=utf-8";
+                ctx.Response.ContentLength64 = data.Length;
+                ctx.Response.OutputStream.Write(data, 0, data.Length);
+                ctx.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                Log.WriteSysLog(ex.ToString());
+                ctx.Response.Abort();
+            }
         }
 
         public void Dispose()
