@@ -168,7 +168,7 @@ namespace CyriFen
                 sum.Append("isnull(sum(" + item.Value + "),0) as " + item.Key + ",");
             }
             sum.Remove(sum.Length - 1, 1);
-            string sql_temp_table = string.Format("select {0} from {1} {2} {3}", selectStr, tableName, where, groupStr);
+            string sql_temp_table = string.Format("select {0} from {1} {2} {3}", selectStr == "" ? "*" : selectStr, tableName, where, groupStr);
             string sql2 = string.Format("select {0} from ({1}) as tmp", sum, sql_temp_table);
             SumInfo = DALHelp.SelectOne(datas2_index,sql2, para);
             RecordCount = int.Parse(SumInfo["recordcount"].ToString());
