@@ -510,7 +510,7 @@ namespace CyriFen {
                 arr = new Dictionary<string, string>();
                 foreach (XmlNode _node in nodes)
                 {
-                    arr.Add(_node.Name, _node.InnerText);
+                    arr[_node.Name] = _node.InnerText;
                 }
 
             }
