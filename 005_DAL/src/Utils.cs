@@ -298,9 +298,11 @@ namespace CyriFen
                         }
                         if (dt.Columns.Count == 0)
                         {
-                            foreach (var cell in cells.OrderBy(k => k.Key))
+                            int last = cells.Count == 0 ? -1 : cells.Keys.Max();
+                            for (int i = 0; i <= last; i++)
                             {
-                                dt.Columns.Add(cell.Value);
+                                cells.TryGetValue(i, out string name);
+                                dt.Columns.Add(string.IsNullOrEmpty(name) || dt.Columns.Contains(name) ? (string)null : name);
                             }
                             continue;
                         }
