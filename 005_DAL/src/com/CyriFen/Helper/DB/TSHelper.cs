@@ -164,7 +164,7 @@ namespace CyriFen
                 {
                     if (p.Direction == ParameterDirection.Output)
                     {
-                        ReturnVal = newcmd.Parameters[p.ParameterName].Value;
+                        ReturnVal = p.Value;
                         return reval;
                     }
                 }
@@ -188,7 +188,7 @@ namespace CyriFen
             {
                 DBHelper.PrepareCommand(conn, cmd, SqlCommandText, trans, SQLParameters);
 
-                reval = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                reval = cmd.ExecuteReader();
                 cmd.Parameters.Clear();
             }
             catch (Exception ex)
