@@ -38,6 +38,11 @@ namespace KdsServer
                 KdsTime3.Change(Timeout.Infinite, 0);
                 lock (bsList2)
                 {
+                    if (bsList2.Count == 0)
+                    {
+                        KdsTime3.Change(10000, 10000);
+                        return;
+                    }
                     string bs_code = bsList2[0]["bs_code"].ToString();
                     string datetime = bsList2[0]["datetime"].ToString();
                     string ordertype = bsList2[0]["ordertype"].ToString();

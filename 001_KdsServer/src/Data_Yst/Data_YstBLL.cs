@@ -30,6 +30,11 @@ namespace KdsServer
 
                 lock (bsList2)
                 {
+                    if (bsList2.Count == 0)
+                    {
+                        DataYstBLL.KdsTime3.Change(10000, 10000);
+                        return;
+                    }
                     string bianhao = bsList2[0]["bianhao"].ToString();
                     string datetime = bsList2[0]["datetime"].ToString();
                     string ordertype = bsList2[0]["ordertype"].ToString();

@@ -31,6 +31,11 @@ namespace KdsServer
                     KdsTime.Change(-1, 0);
                     lock (cygoodsList)
                     {
+                        if (cygoodsList.Count == 0)
+                        {
+                            KdsTime.Change(0, 200);
+                            return;
+                        }
                         var bianhao = cygoodsList[0]["bianhao"].ToString();
                         var ordertype = cygoodsList[0]["ordertype"].ToString();
                         var goodslist = cygoodsList.FindAll(
@@ -56,6 +61,11 @@ namespace KdsServer
                 KdsTime2.Change(-1, 0);
                 lock (cygoodsList2)
                 {
+                    if (cygoodsList2.Count == 0)
+                    {
+                        KdsTime2.Change(10000, 10000);
+                        return;
+                    }
                     var bianhao = cygoodsList2[0]["bianhao"].ToString();
                     var ordertype = cygoodsList2[0]["ordertype"].ToString();
                     var goodslist = cygoodsList2.FindAll(

@@ -24,6 +24,11 @@ namespace KdsServer
                 KdsTime3.Change(-1, 0);
                 lock (bsList2)
                 {
+                    if (bsList2.Count == 0)
+                    {
+                        KdsTime3.Change(10000, 10000);
+                        return;
+                    }
                     string bianhao = bsList2[0]["bianhao"].ToString();
                     string pici = bsList2[0]["pici"].ToString();
                     string ordertype = bsList2[0]["ordertype"].ToString();
