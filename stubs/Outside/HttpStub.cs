@@ -41,10 +41,17 @@ namespace Stubs
                 ctx.Response.StatusCode = 500;
                 answer = ex.Message;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(answer);
-            ctx.Response.ContentType = ctx.Response.ContentType ?? "application/json;charset=utf-8";
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            try
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                ctx.Response.ContentType = ctx.Response.ContentType ?? "application/json;charset=utf-8";
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+            catch (Exception)
+            {
+                ctx.Response.Abort(); // 客户端已断开
+            }
         }
 
         /// <summary>a=1&amp;b=2 -> 字典; plus: "+" 为空格 (表单编码)</summary>
