@@ -251,6 +251,10 @@ namespace Tests
             Assert.Equal(Col(mine, "cygongxu_id"), Col(screen("-1", "K21753"), "cygongxu_id"));
             Dictionary<string, object> ticket = (Dictionary<string, object>)KdsBLL.CygongxuPrint(Db, "1753", "1753", mine[0]["cygongxu_id"].ToString()).data;
             Assert.Equal("宫保鸡丁 切配 张厨", ticket["cygoods_goodsname"] + " " + ticket["gongxu_name"] + " " + ticket["person_name"]);
+
+            // 菜品库里还没有的菜先入库, 也出到厨房
+            Assert.Equal(k.L1.ToString(), (string)Order(1753, "麻婆豆腐")["loginlist"].Single());
+            Assert.Single(KdsBLL.CygoodsSelect(Db, D("cygoods_store", 1753, "keyword", "麻婆", "keyfield", "cygoods_goodsname"), D("cygongxu_store", 1753), "order by cygoods_id", "").list);
         }
 
         [Fact]

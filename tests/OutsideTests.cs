@@ -160,6 +160,11 @@ namespace Tests
                 r = DfireBLL.Send(index, dfireRows.Rows[0], day.ToString("yyyyMMdd"), website);
                 Assert.Equal(new object[] { -1, "签名错误" }, new object[] { r.code, r.msg });
                 Assert.Equal(2, cloud.Yuding.Count);
+
+                // 一天超过一页 (20 条) 的销售全部上传
+                for (int i = 0; i < 21; i++)
+                    pos51.Sales.Add(new Pos51.Sale { WarehouseNo = "wh1806", DeskName = "大厅", OperDeskDate = day.AddDays(-1).AddHours(12), OperDate = day.AddDays(-1).AddHours(12).AddMinutes(i), PayAmt = 10 });
+                Assert.Equal(21, Pos51BLL.Send(index, pos51Rows.Rows[0], day.AddDays(-1).ToString("yyyy-MM-dd"), website).list.Count);
             }
         }
 

@@ -120,10 +120,11 @@ namespace Tests
                     ordertype = "点单",
                     orderInfo = new { order_id = "S9201", renshu = 2, adddate = now, saletype = "堂食", area_name = "A08", area_parent = "大厅", area_id = "1" },
                     menuList = new[] { new { orderdes_id = "S9201-1", menu_id = "501", menu_type = "1", menu_parent = "0", menu_name = "宫保鸡丁", method_name = "", pkgparent = "0",
-                        numbe = 1, numbetrue = 1, unit_name = "份", serveway = "0", ispkg = "0", adddate = now } }
+                        numbe = 1, numbetrue = 1, unit_name = "份", serveway = "0", ispkg = "0", adddate = now, sizename = "大份" } }
                 });
                 Assert.Contains("\"code\":\"0\"", ret);
                 AssertReached(got, printer, "宫保鸡丁");
+                Assert.Equal("大份", DBHelper.DBNList[Form1.datas_indexlocal].ExecuteScalar("select cygoods_sizename from db_cygoods where cygoods_store=1"));
             }
         }
 
@@ -142,6 +143,9 @@ namespace Tests
                 byte[] ticket = gbk.GetBytes("\x1b@#t总单#t\n#aA08#a\n#c大厅#c\n#b0012#b\n#r2#r\n#p" + now.ToString("yyyy-MM-dd HH:mm:ss") + "#p\n#d"
                     + now.AddSeconds(-5).ToString("HH:mm:ss") + "#d\n#loop|热菜|宫保鸡丁|1|份|||#loop\n");
                 Assert.Equal(1, TicketTests.Send(ticket));
+                AssertReached(got, printer, "宫保鸡丁");
+                // 没有打印时间 (#p) 的单以收到的时间下单
+                Assert.Equal(1, TicketTests.Send(gbk.GetBytes("\x1b@#t总单#t\n#aA09#a\n#c大厅#c\n#b0013#b\n#r2#r\n#loop|热菜|宫保鸡丁|1|份|||#loop\n")));
                 AssertReached(got, printer, "宫保鸡丁");
             }
         }
