@@ -1457,7 +1457,7 @@ namespace BLL
 
 
                 var timespan = (DateTime.Now - time1).TotalMilliseconds;
-                var count1= list3.Count > 0?list3.Count:list.Count();
+                var count1= list3 != null && list3.Count > 0?list3.Count:list.Count();
                 logTime = logTime + DateTime.Now.ToString("mm:ss.fff") + "完成"+ timespan.ToString("F0") + " | " + ordertype + ":" + count1 + " | ordertc:"+storeInfo["store_name"].ToString();
                 if (timespan > 2000)
                 {
@@ -1467,7 +1467,7 @@ namespace BLL
             catch (Exception ex)
             {
                 CyriFen.Log.WriteSysLog(logTime);
-                int count1 = list3.Count > 0 ? list3.Count : list.Count();
+                int count1 = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
                 CyriFen.Log.WriteSysLog("42005\t" + ex.ToString() + "|" + storeInfo["store_name"].ToString() + " | " + ordertype + ":" + count1);
                 call.TSRollback();
                 responseData["code"] = "42005";

@@ -1249,7 +1249,7 @@ namespace BLL
 
                 TimeSpan ts64 = (DateTime.Now - time22);
 				double i64 = ts64.TotalMilliseconds;
-				var tmpi = list3.Count > 0 ? list3.Count : list.Count();
+				var tmpi = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
 				debugstr += DateTime.Now.ToString("mm:ss.fff") + "完成" + i64.ToString("F0") + " | " + ordertype + ":" + tmpi + " | ordertc:" + storeInfo["store_name"].ToString();
 				if (i64 > 2000)
 				{
@@ -1259,7 +1259,7 @@ namespace BLL
 			catch (Exception ex)
             {
 				Log.WriteSysLog(debugstr);
-				int allcount = list3.Count > 0 ? list3.Count : list.Count();
+				int allcount = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
 				Log.WriteSysLog("42005\t" + ex.ToString() + "|" + storeInfo["store_name"].ToString() + " | " + ordertype + ":" + allcount);
 				ts2.TSRollback();
 				returnDic["code"] = "42005";

@@ -1307,7 +1307,7 @@ namespace BLL
                 tshelper.TSCommit();
 
                 double totaltime = (DateTime.Now - datetimeKs).TotalMilliseconds;
-                int ordercount = list3.Count > 0 ? list3.Count : list.Count;
+                int ordercount = list3 != null && list3.Count > 0 ? list3.Count : list.Count;
                 timeks = timeks + DateTime.Now.ToString("mm:ss.fff") + "完成" + totaltime.ToString("F0") + " | " + ordertype + ":" + ordercount.ToString() + " | ordermt:" + storeInfo["store_name"].ToString();
                 if (totaltime > 2000)
                 {

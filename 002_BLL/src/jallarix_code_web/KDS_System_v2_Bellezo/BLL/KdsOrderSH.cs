@@ -1474,7 +1474,7 @@ namespace BLL
 
                 tshelper.TSCommit();
                 var duration = (DateTime.Now - logtime).TotalMilliseconds;
-                int ordercount = (list3.Count > 0) ? list3.Count : list.Count();
+                int ordercount = (list3 != null && list3.Count > 0) ? list3.Count : list.Count();
                 logText += DateTime.Now.ToString("mm:ss.fff") + "完成" + duration.ToString("F0") + " | " + ordertype + ":" + ordercount.ToString() + " | ordersh:" + store_info["store_name"].ToString();
                 if (duration > 2000)
                 {
@@ -1485,7 +1485,7 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(logText);
-                int ordercount = (list3.Count > 0) ? list3.Count : list.Count();
+                int ordercount = (list3 != null && list3.Count > 0) ? list3.Count : list.Count();
                 Log.WriteSysLog("42005\t" + ex.ToString() + "|" + store_info["store_name"].ToString() + " | " + ordertype + ":" + ordercount.ToString());
                 tshelper.TSRollback();
 

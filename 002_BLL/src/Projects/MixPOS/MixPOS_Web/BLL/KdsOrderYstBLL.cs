@@ -1227,7 +1227,7 @@ namespace BLL
                 }
                 ts2.TSCommit();
                 double datetimestr2 = (DateTime.Now - date1).TotalMilliseconds;
-                int num21 = list3.Count > 0 ? list3.Count : list.Count;
+                int num21 = list3 != null && list3.Count > 0 ? list3.Count : list.Count;
                 datetimestr = datetimestr + "" + DateTime.Now.ToString("mm:ss.fff") + "完成" + datetimestr2.ToString("F0") + " | " + ordertype + ":" + num21 + " | ordermt:" + stores["store_name"].ToString();
                 if (datetimestr2 > 2000)
                 {
@@ -1238,7 +1238,7 @@ namespace BLL
             {
                 Log.WriteSysLog(datetimestr);
 
-                int num21 = list3.Count > 0 ? list3.Count : list.Count;
+                int num21 = list3 != null && list3.Count > 0 ? list3.Count : list.Count;
                 Log.WriteSysLog("42005\t" + ex.ToString() + "|" + stores["store_name"].ToString() + " | " + ordertype + ":" + list.Count);
                 ts2.TSRollback();
                 resultMap["code"] = "42005";
