@@ -992,15 +992,15 @@ namespace BLL
                         }
                         else if (cygoods_type == 2)
                         {
-                            index = cygoodsList.FindIndex(a => a["cygoods_goodsname"].ToString() == item["goodsname"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1 && Convert.ToInt16(a["cygoods_goodsflg"]) == 1);
+                            index = cygoodsList.FindIndex(a => a["cygoods_goodsname"].ToString() == item["goodsname"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1 && Convert.ToInt16(a["cygoods_goodsflg"]) == 1);
                             if (index > -1 && cygoods_againprint == "0")
                             {
                                 var goodsbianhao = cygoodsList[index]["cygoods_goodsbianhao"].ToString();
-                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                                 for (int i = 0; i < cygoodsList2.Count; i++)
                                 {
                                     string cygoods_id = cygoodsList2[i]["cygoods_id"].ToString();
-                                    cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToInt16(item["numbe"]);
+                                    cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToDecimal(item["numbe"]);
                                     TSDAL2.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback where cygoods_id=@cygoods_id"
                                         , DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id)
                                         , DBHelper.CreateParameter("cygoods_numbeback", DbType.Decimal, item["numbe"]));

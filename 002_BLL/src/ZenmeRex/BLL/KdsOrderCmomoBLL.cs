@@ -1087,18 +1087,18 @@ namespace BLL
 						{
 							continue;
 						}
-						int backIndex = cygoodsResult.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+						int backIndex = cygoodsResult.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
 						if (backIndex > -1)
 						{
-							int backnumbe = Convert.ToInt16(cygoodsResult[backIndex]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbe"]);
+							decimal backnumbe = Convert.ToDecimal(cygoodsResult[backIndex]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbe"]);
 							if (backnumbe > 0)
 							{
 								string cygoods_goodsbianhao = cygoodsResult[backIndex]["cygoods_goodsbianhao"].ToString();
-								var backList = cygoodsResult.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+								var backList = cygoodsResult.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
 								for (int n = 0; n < backList.Count; n++)
 								{
 									string cygoods_id = backList[n]["cygoods_id"].ToString();
-									backList[n]["cygoods_numbetrue"] = Convert.ToInt16(item["goods_numbe"]);
+									backList[n]["cygoods_numbetrue"] = Convert.ToDecimal(item["goods_numbe"]);
 									ts2.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=@cygoods_numbetrue where cygoods_id=@cygoods_id", DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id), DBHelper.CreateParameter("cygoods_numbetrue", DbType.Decimal, item["goods_numbe"]));
 									DataTable gongxuTable = ts2.ExecuteReader("update db_cygongxu set cygongxu_numbetrue=@cygongxu_numbetrue output inserted.cygongxu_id,inserted.cygongxu_person,inserted.cygongxu_login,inserted.cygongxu_gongxu,inserted.cygongxu_step,inserted.cygongxu_statu where cygongxu_cygoods=@cygongxu_cygoods", DBHelper.CreateParameter("cygongxu_cygoods", DbType.Int32, cygoods_id), DBHelper.CreateParameter("cygongxu_numbetrue", DbType.Decimal, item["goods_numbe"]));
 									foreach (DataRow row in gongxuTable.Rows)

@@ -703,15 +703,15 @@ namespace BLL
                 {
                     foreach (Dictionary<string, object> menuInfo in menubackList)
                     {
-                        int cygoodsIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == menuInfo["orderdes_id"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0);
+                        int cygoodsIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == menuInfo["orderdes_id"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0);
                         if (cygoodsIndex > -1)
                         {
                             string cygoods_goodsbianhao = cygoodsList[cygoodsIndex]["cygoods_goodsbianhao"].ToString();
-                            List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0);
+                            List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0);
                             for (int i = 0; i < cygoodsList2.Count; i++)
                             {
                                 string cygoods_id = cygoodsList2[i]["cygoods_id"].ToString();
-                                cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToInt16(menuInfo["numbeback"]);
+                                cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToDecimal(menuInfo["numbeback"]);
                                 ts2.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback,cygoods_unitnumbe=cygoods_unitnumbe-@cygoods_unitnumbe where cygoods_id=@cygoods_id"
                                     , DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id)
                                     , DBHelper.CreateParameter("cygoods_numbeback", DbType.Decimal, menuInfo["numbeback"])

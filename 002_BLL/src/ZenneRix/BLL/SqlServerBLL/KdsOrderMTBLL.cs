@@ -1119,19 +1119,19 @@ namespace BLL
                                 //退菜
                                 int backindex = cygoodsListAll.FindIndex(delegate (Dictionary<string, object> a)
                                 {
-                                    return a["cygoods_goodsname"].ToString() == item["goodsname"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1 && Convert.ToInt16(a["cygoods_goodsflg"]) == 1; //判断bool值
+                                    return a["cygoods_goodsname"].ToString() == item["goodsname"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1 && Convert.ToInt16(a["cygoods_goodsflg"]) == 1; //判断bool值
                                 });
                                 if (backindex > -1 && againprint == "0")
                                 {
                                     string cygoods_goodsbianhao = cygoodsListAll[backindex]["cygoods_goodsbianhao"].ToString();
                                     List<Dictionary<string, object>> cygoodsList = cygoodsListAll.FindAll(delegate (Dictionary<string, object> a)
                                     {
-                                        return a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1; //判断bool值
+                                        return a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1; //判断bool值
                                     });
                                     for (int k = 0; k < cygoodsList.Count; k++)
                                     {
                                         string cygoods_id = cygoodsList[k]["cygoods_id"].ToString();
-                                        cygoodsList[k]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList[k]["cygoods_numbetrue"]) - Convert.ToInt16(item["numbe"]);
+                                        cygoodsList[k]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList[k]["cygoods_numbetrue"]) - Convert.ToDecimal(item["numbe"]);
 
                                         tshelper.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback where cygoods_id=@cygoods_id",
                                               DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id),

@@ -1259,19 +1259,19 @@ namespace BLL
                         }
                         else if (cygoods_type == 2)
                         {
-                            int cygoodsListIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                            int cygoodsListIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                             if (cygoodsListIndex > -1)
                             {
-                                int cygoods_numberback = Convert.ToInt16(cygoodsList[cygoodsListIndex]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbe"]);
+                                decimal cygoods_numberback = Convert.ToDecimal(cygoodsList[cygoodsListIndex]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbe"]);
                                 if (cygoods_numberback > 0)
                                 {
                                     string cygoods_goodsbianhao = cygoodsList[cygoodsListIndex]["cygoods_goodsbianhao"].ToString();
-                                    List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                                    List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                                     for (int cygoodsListIndex2 = 0; cygoodsListIndex2 < cygoodsList2.Count; cygoodsListIndex2++)
                                     {
                                         string cygoods_id = cygoodsList2[cygoodsListIndex2]["cygoods_id"].ToString();
 
-                                        cygoodsList2[cygoodsListIndex2]["cygoods_numbetrue"] = Convert.ToInt16(item["goods_numbe"]);
+                                        cygoodsList2[cygoodsListIndex2]["cygoods_numbetrue"] = Convert.ToDecimal(item["goods_numbe"]);
 
                                         tshelper.ExecuteNonQuery(
                                             "update db_cygoods set cygoods_numbetrue=@cygoods_numbetrue where cygoods_id=@cygoods_id",
