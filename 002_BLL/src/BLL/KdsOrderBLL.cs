@@ -1049,6 +1049,9 @@ namespace BLL
                             {
                                 cygoodsIndex3 = cygoodsIndex3 + 1;
                                 num++;
+                                cygongxu_login = "0";
+                                cygongxu_person = "0";
+                                cygongxu_gongxu = "0";
                                 //批次号
                                 var cygoods = new Dictionary<string, object>();
                                 cygoods["cygoods_company"] = company;

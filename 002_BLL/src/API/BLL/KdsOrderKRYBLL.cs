@@ -770,6 +770,9 @@ namespace BLL
                             {
                                 kds3index = kds3index + 1;
                                 num = num+1;
+                                kds_person = "0";
+                                login = "0";
+                                gongxu = "0";
                                 Dictionary<string, object> dataInfo = new Dictionary<string, object>();
                                 dataInfo["cygoods_company"] = company;
                                 dataInfo["cygoods_store"] = store;

@@ -861,6 +861,9 @@ namespace BLL
 								{
 									kdsIndex++;
 									dcnum++;
+									cygongxu_person = "0";
+									cygongxu_login = "0";
+									cygongxu_gongxu = "0";
 									Dictionary<string, object> cygoodsInfo = new Dictionary<string, object>();
 									cygoodsInfo["cygoods_company"] = store_company;
 									cygoodsInfo["cygoods_store"] = store_id;

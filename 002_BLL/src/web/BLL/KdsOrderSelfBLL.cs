@@ -956,6 +956,9 @@ namespace BLL
                                 {
                                     index++;
                                     num++;
+                                    cygongxu_numbetrue2 = "0";
+                                    cygongxu_login = "0";
+                                    cygongxu_gongxu2 = "0";
                                     Dictionary<string, object> cygoodsInfo = new Dictionary<string, object>();
                                     cygoodsInfo["cygoods_company"] = company;
                                     cygoodsInfo["cygoods_store"] = store;

@@ -900,6 +900,9 @@ namespace BLL
                                 {
                                     kdsnum++;
                                     num2++;
+                                    person_id = "0";
+                                    cygongxu_login = "0";
+                                    gongxu_id = "0";
                                     Dictionary<string, object> cygoods = new Dictionary<string, object>();
                                     cygoods["cygoods_company"] = company;
                                     cygoods["cygoods_store"] = store;

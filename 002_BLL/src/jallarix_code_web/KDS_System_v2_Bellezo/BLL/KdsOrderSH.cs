@@ -994,6 +994,9 @@ namespace BLL
                             {
                                 cygoodsAdd++;
                                 num++;
+                                cygongxu_person = "0";
+                                cygongxu_login = "0";
+                                cygoods_gongxu = "0";
 
                                 Dictionary<string, object> cyorderAdd = new Dictionary<string, object>();
 
