@@ -1160,7 +1160,8 @@ namespace BLL
                                     {"cygoods_area",cygoods["cygoods_area"]},
                                     {"cygoods_saletype",cygoods["cygoods_saletype"]},
                                     {"cygoods_kds",cygoods["cygoods_kds"]},
-                                    {"cygoods_cyorder",ts}
+                                    {"cygoods_cyorder",ts},
+                                    {"cygoods_areaname",cygoods["cygoods_areaname"]}
                                 });
                                 var personListNotFinish = false;
                                 var isokpersonList = personInfo.list;

@@ -966,7 +966,8 @@ namespace BLL
 											{ "cygoods_area", cygoodsInfo["cygoods_area"] },
 											{ "cygoods_saletype", cygoodsInfo["cygoods_saletype"] },
 											{ "cygoods_kds", cygoodsInfo["cygoods_kds"] },
-											{ "cygoods_cyorder", cyorder_id }
+											{ "cygoods_cyorder", cyorder_id },
+											{ "cygoods_areaname", cygoodsInfo["cygoods_areaname"] }
 										});
 										bool isfinish = false;
 										isokpersonList = kdsInfo.list;

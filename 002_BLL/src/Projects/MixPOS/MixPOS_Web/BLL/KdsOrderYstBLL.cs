@@ -808,11 +808,13 @@ namespace BLL
                                 {
                                     BaseBLL.GoodsInsert(datas_index, goodsData, new List<Dictionary<string, Object>>(), "");
                                 }
+                                goodsList2 = SqlDao.KdsDao.SelectgoodsList(datas_index, store, false);
                                 plist.Add(new Dictionary<string, object>() { { "goods_name", goodsData["goods_name"] } });
                             }
                         }
+                        last = goodsList2.FindIndex(a => a["goods_name"].ToString() == item["goodsname"].ToString());
                     }
-                    else
+                    if (last > -1)
                     {
                         goods_idgoods = goodsList2[last]["goods_id"].ToString();
                         goods_cate2 = goodsList2[last]["goods_cate2"].ToString();
@@ -962,7 +964,7 @@ namespace BLL
                                         continue;
                                     }
                                     cygoodsData["cygoods_id"] = cygoods_id;
-                                    cygoodsList.Add(new Dictionary<string, Object>() { { "cygoods_id", cygoods_id }, { "cygoods_type", server_mode }, { "cygoods_goodsname", cygoodsData["cygoods_goodsname"] }, { "cygoods_shunxu", cygoodsData["cygoods_shunxu"] }, { "cygoods_serveway", cygoodsData["cygoods_serveway"] }, { "cygoods_servewaydate", cygoodsData["cygoods_servewaydate"] }, { "cygoods_adddate", cygoodsData["cygoods_adddate"] }, { "goods_timestr", goods_time }, { "goods_pointstr", goods_point }, { "cygoods_numbetrue", cygoodsData["cygoods_numbetrue"] }, { "cygoods_area", cygoodsData["cygoods_area"] }, { "cygoods_saletype", cygoodsData["cygoods_saletype"] }, { "cygoods_kds", cygoodsData["cygoods_kds"] } });
+                                    cygoodsList.Add(new Dictionary<string, Object>() { { "cygoods_id", cygoods_id }, { "cygoods_type", server_mode }, { "cygoods_goodsname", cygoodsData["cygoods_goodsname"] }, { "cygoods_shunxu", cygoodsData["cygoods_shunxu"] }, { "cygoods_serveway", cygoodsData["cygoods_serveway"] }, { "cygoods_servewaydate", cygoodsData["cygoods_servewaydate"] }, { "cygoods_adddate", cygoodsData["cygoods_adddate"] }, { "goods_timestr", goods_time }, { "goods_pointstr", goods_point }, { "cygoods_numbetrue", cygoodsData["cygoods_numbetrue"] }, { "cygoods_area", cygoodsData["cygoods_area"] }, { "cygoods_saletype", cygoodsData["cygoods_saletype"] }, { "cygoods_kds", cygoodsData["cygoods_kds"] }, { "cygoods_goodsflg", cygoodsData["cygoods_goodsflg"] }, { "cygoods_goodsbianhao", cygoodsData["cygoods_goodsbianhao"] }, { "cygoods_areaname", cygoodsData["cygoods_areaname"] } });
 
 
                                     bool isLock = false;
