@@ -445,7 +445,7 @@ namespace BLL
                                     }
                                     if (torDateSta.AddDays(torDateDay) == torDateStart2)
                                     {
-                                        string workMoney = "(select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=member_id and order_adddate>@startdate and order_type=2 and order_statu=2)";
+                                        string workMoney = "(select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=member_id and order_adddate>@startdate and order_type=2 and order_statu=2 and order_xjflg<>-1)";
                                         if (Convert.ToInt16(storeDr["store_xjsj"]) == 0)
                                         {
                                             workMoney += "+(select isnull(sum(order_xjf),0) from db_order with (nolock) where order_member=member_id and order_adddate>@startdate and order_type=1 and order_statu=2)";

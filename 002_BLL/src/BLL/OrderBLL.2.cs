@@ -231,7 +231,7 @@ namespace BLL
                                 }
                             }
                             decimal membermoneys = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from "
-                                + "db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2", new IDbDataParameter[] { DBHelper.CreateParameter("startdate", DbType.DateTime, startdate)
+                                + "db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2 and order_xjflg<>-1", new IDbDataParameter[] { DBHelper.CreateParameter("startdate", DbType.DateTime, startdate)
                                 ,DBHelper.CreateParameter("order_member", DbType.Int32, dicMember["member_id"]) }));
                             totalConsume = membermoneys- order_xjf;
                             if (store_xjsj==0)

@@ -395,7 +395,7 @@ namespace BLL
                                         break;
                                     }
                                 }
-                                decimal dhj = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2"
+                                decimal dhj = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2 and order_xjflg<>-1"
                                                     , DBHelper.CreateParameter("startdate", DbType.DateTime, startdate), DBHelper.CreateParameter("order_member", DbType.Int32, memberInfo["member_id"])));
                                 moneycount = dhj + order_xjf;
                                 if (store_xjsj == 0)

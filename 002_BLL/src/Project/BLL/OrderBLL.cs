@@ -216,7 +216,7 @@ namespace BLL
                                     break;
                                 }
                             }
-                            decimal money3 = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2", DBHelper.CreateParameter("startdate", DbType.DateTime, zhouqi), DBHelper.CreateParameter("order_member", DbType.Int32, memberinfo["member_id"])));
+                            decimal money3 = Convert.ToDecimal(DBHelper.DBNList[datas_index].ExecuteScalar("select isnull(sum(order_moneys),0) from db_order with (nolock) where order_member=@order_member and order_adddate>@startdate and order_type=2 and order_statu=2 and order_xjflg<>-1", DBHelper.CreateParameter("startdate", DbType.DateTime, zhouqi), DBHelper.CreateParameter("order_member", DbType.Int32, memberinfo["member_id"])));
                             money2 = money3 - order_moneys;
                             if (store_xjsj == 0)
                             {
