@@ -512,22 +512,27 @@ namespace BLL
                 if (((List<Dictionary<string, object>>)chuanPhone.list).Count > 0)
                 {
                     string tuisong = ((Dictionary<string, object>)chuanPhone.data)["rule_memo"].ToString();
-                    if (!(Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendauto"]) != 1 || ((storeempower & 32) != 32 && openid2 == "")) || Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendwx"]) == 1)
+                    string tjr_openid = memberinfo2["member_openid"].ToString();
+                    string tjr_openid2 = memberinfo2["member_openid2"].ToString();
+                    long tjr_models = Convert.ToInt64(memberinfo2["member_models"]);
+                    string tjr_code = memberinfo2["member_code"].ToString();
+                    string tjr_id = memberinfo2["member_id"].ToString();
+                    if (!(Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendauto"]) != 1 || ((tjr_models & 32) != 32 && tjr_openid2 == "")) || Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendwx"]) == 1)
                     {
-                        if (openid2 != "" && wxTemplateId2 != "" && appId2 != "" && appsecret2 != "")
+                        if (tjr_openid2 != "" && wxTemplateId2 != "" && appId2 != "" && appsecret2 != "")
                         {
-                            WXMessageBLL.sendActive(company, store, openid2, "优惠券领取", ((Dictionary<string, object>)chuanPhone.data)["keyword1"].ToString(), storename, storeaddress, appId2, appsecret2, wxTemplateId2);
+                            WXMessageBLL.sendActive(company, store, tjr_openid2, "优惠券领取", ((Dictionary<string, object>)chuanPhone.data)["keyword1"].ToString(), storename, storeaddress, appId2, appsecret2, wxTemplateId2);
                         }
-                        else if ((storeempower & 32) == 32)
+                        else if ((tjr_models & 32) == 32)
                         {
-                            WXMessageBLL.sendJuanWX(company, store, openid, ((Dictionary<string, object>)chuanPhone.data)["keyword1"].ToString(), ((Dictionary<string, object>)chuanPhone.data)["keyword2"].ToString(), storename);
+                            WXMessageBLL.sendJuanWX(company, store, tjr_openid, ((Dictionary<string, object>)chuanPhone.data)["keyword1"].ToString(), ((Dictionary<string, object>)chuanPhone.data)["keyword2"].ToString(), storename);
                         }
                     }
-                    if (((Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendauto"]) == 1 && ((storeempower & 32) != 32 && openid2 == "")) || Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendsms"]) == 1) && (Convert.ToInt32(storeinfo["store_smsnumbe"]) > 0 && membercode.Substring(0, 1) == "1" && membercode.Length == 11))
+                    if (((Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendauto"]) == 1 && ((tjr_models & 32) != 32 && tjr_openid2 == "")) || Convert.ToInt16(((Dictionary<string, object>)chuanPhone.data)["rule_sendsms"]) == 1) && (Convert.ToInt32(storeinfo["store_smsnumbe"]) > 0 && tjr_code.Substring(0, 1) == "1" && tjr_code.Length == 11))
                     {
                         if (tuisong != "")
                         {
-                            bool result = SmsSend.SmsJuanSend(datas_index, company, store, memberid, membercode, storesign, tuisong, 1);
+                            bool result = SmsSend.SmsJuanSend(datas_index, company, store, tjr_id, tjr_code, storesign, tuisong, 1);
                         }
                     }
                 }
