@@ -315,6 +315,12 @@ namespace BLL
                     return result;
                 }
             }
+            if (!IsSafeOrder(orderStr))
+            {
+                result.code = -1;
+                result.msg = "排序参数不正确";
+                return result;
+            }
             try
             {
                 //获取返回数据集的字段数组
