@@ -358,6 +358,7 @@ namespace BLL
             if (info.ContainsKey("yuding_usersf3")) info.Remove("yuding_usersf3");
 
             TSHelper ts = new TSHelper(datas_index);
+            bool committed = false;
             try
             {
                 int opType = 2;
@@ -531,6 +532,7 @@ namespace BLL
                 }
                 #endregion
                 ts.TSCommit();
+                committed = true;
                 if ((info.ContainsKey("yuding_moneyd") && Convert.ToDecimal(info["yuding_moneyd"]) != Convert.ToDecimal(model0["yuding_moneyd"]))
                     || (info.ContainsKey("yuding_moneydback") && Convert.ToDecimal(info["yuding_moneydback"]) > 0))
                 {
@@ -792,6 +794,12 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(ex.ToString());
+                if (committed)
+                {
+                    model.code = 0;
+                    model.msg = "操作成功";
+                    return model;
+                }
                 ts.TSRollback();
                 model.code = -1;
                 model.msg = "系统错误";
