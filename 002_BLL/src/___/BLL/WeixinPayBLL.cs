@@ -419,7 +419,7 @@ namespace BLL
             }
             string sendMsg = "";
             string errMsg = "";
-            errMsg = ((num == 0) ? Commission.SendWxCommissionFinishRequest(company_appid, text, text2, key, value, text2, mall_bianhao, mall_wxid, description, "", ref sendMsg) : Commission.SendWxCommissionFinishRequest(text4, text6, text5, key, value, text5, mall_bianhao, mall_wxid, description, text2, ref sendMsg));
+            errMsg = ((num == 0) ? Commission.SendWxCommissionFinishRequest(company_appid, text, text2, key, value, text2, mall_bianhao, mall_wxid, description, "", ref sendMsg) : Commission.SendWxCommissionFinishRequest(text4, text6, text5, data["config_mchkey"].ToString(), value, text5, mall_bianhao, mall_wxid, description, text2, ref sendMsg));
             if (errMsg != "")
             {
                 returnModel.msg = errMsg;
@@ -447,7 +447,7 @@ namespace BLL
             string appid = data["config_appid2"].ToString();
             string text2 = data["config_mchid"].ToString();
             string secret2 = data["config_secret2"].ToString();
-            string errMsg = ((num != 0) ? Commission.SendWxReceiverRequest(appid, secret2, text2, key, receiver, company_appid, text) : Commission.SendWxReceiverRequest(company_appid, secret, text, key, receiver));
+            string errMsg = ((num != 0) ? Commission.SendWxReceiverRequest(appid, secret2, text2, data["config_mchkey"].ToString(), receiver, company_appid, text) : Commission.SendWxReceiverRequest(company_appid, secret, text, key, receiver));
             if (errMsg != "")
             {
                 returnModel.msg = errMsg;
