@@ -1088,7 +1088,7 @@ namespace BLL
 						{
 							if (Convert.ToInt16(malliteminList.Rows[i]["mallitem_statu"]) == 5 && Convert.ToDecimal(malliteminList.Rows[i]["mallitem_afternumber"]) > 0)
 							{
-								int delj = DBHelper.DBNList[datas_index].ExecuteNonQuery("delete from db_juanstock where juanstock_mallitem=@juanstock_mallitem and juanstock_statu=0", DBHelper.CreateParameter("juanstock_mallitem", DbType.Int32, malliteminList.Rows[i]["mallitem_id"]));
+								int delj = tsh.ExecuteNonQuery("delete from db_juanstock where juanstock_mallitem=@juanstock_mallitem and juanstock_statu=0", DBHelper.CreateParameter("juanstock_mallitem", DbType.Int32, malliteminList.Rows[i]["mallitem_id"]));
 								juanAllBuyNum -= delj;
 							}
 						}

@@ -122,10 +122,14 @@ namespace BLL
             TSHelper ts = new TSHelper(datas_index);
             try
             {
-                Dictionary<string, object> info2 = new Dictionary<string, object>();
-                info2["order_id"] = order_id;
-                info2["order_statu"] = 3;
-                ts.Update(info2, "db_order", "order_id");
+                if (ts.ExecuteNonQuery("update db_order set order_statu=3 where order_id=@order_id and order_statu=2", DBHelper.CreateParameter("order_id", DbType.Int32, order_id)) == 0)
+                {
+                    ts.TSRollback();
+                    Utils.SetCache("member_" + datas_index.ToString() + "_" + memberInfo["member_id"].ToString(), null);
+                    rm.code = -1;
+                    rm.msg = "当前订单状态不允许撤销，操作失败";
+                    return rm;
+                }
 
                 ts.Insert(newinfo, "db_order");
 
