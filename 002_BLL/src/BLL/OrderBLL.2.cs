@@ -392,6 +392,7 @@ namespace BLL
                 {
                     ts.TSRollback();
                 }
+                Utils.SetCache("member_" + datas_index + "_" + dicMember["member_id"].ToString(), null);
                 retMod.code = -1;
                 retMod.msg = "系统错误";
                 return retMod;

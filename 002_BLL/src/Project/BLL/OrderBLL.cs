@@ -364,6 +364,7 @@ namespace BLL
             {
                 Log.WriteSysLog(ex.ToString());
                 TS.TSRollback();
+                Utils.SetCache("member_" + datas_index + "_" + memberinfo["member_id"].ToString(), null);
                 Retur.code = -1;
                 Retur.msg = "系统错误";
                 return Retur;

@@ -1119,6 +1119,10 @@ namespace BLL
 			catch (Exception ex)
 			{
 				tsh.TSRollback();
+				if (member.Count > 0)
+				{
+					MemberDao.MemberLoginById(datas_index, member["member_id"].ToString(), false);
+				}
 				Log.WriteSysLog(ex.ToString());
 				reObj.code = -1;
 				reObj.msg = "系统错误";

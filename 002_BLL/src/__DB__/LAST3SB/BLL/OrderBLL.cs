@@ -604,6 +604,7 @@ namespace BLL
             {
                 Log.WriteSysLog(ex.ToString());
                 tsHelper.TSRollback();
+                Utils.SetCache("member_" + datas_index.ToString() + "_" + member["member_id"].ToString(), null);
                 model.code = -1;
                 model.msg = "系统错误";
                 return model;

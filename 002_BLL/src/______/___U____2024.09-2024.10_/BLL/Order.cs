@@ -146,6 +146,7 @@ namespace BLL
             {
                 Log.WriteSysLog(e.ToString());
                 ts.TSRollback();
+                Utils.SetCache("member_" + datas_index.ToString() + "_" + memberInfo["member_id"].ToString(), null);
                 rm.code = -1;
                 rm.msg = "系统错误";
                 return rm;
