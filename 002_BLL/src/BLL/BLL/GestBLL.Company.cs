@@ -603,7 +603,14 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index, info, th);
-                th.ExecuteNonQuery("update db_company set company_money=company_money-@money_money,company_bankname=@company_bankname,company_bankcode=@company_bankcode,company_banktype=@company_banktype,company_bankno=@company_bankno where company_id=@company_id", DBHelper.CreateParameter("company_id", DbType.Int32, company_id), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("company_bankname", DbType.String, company_bankname), DBHelper.CreateParameter("company_bankcode", DbType.String, company_bankcode), DBHelper.CreateParameter("company_banktype", DbType.Int16, company_banktype), DBHelper.CreateParameter("company_bankno", DbType.String, company_bankno));
+                if (th.ExecuteNonQuery("update db_company set company_money=company_money-@money_money,company_bankname=@company_bankname,company_bankcode=@company_bankcode,company_banktype=@company_banktype,company_bankno=@company_bankno where company_id=@company_id and company_money>=@money_money", DBHelper.CreateParameter("company_id", DbType.Int32, company_id), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("company_bankname", DbType.String, company_bankname), DBHelper.CreateParameter("company_bankcode", DbType.String, company_bankcode), DBHelper.CreateParameter("company_banktype", DbType.Int16, company_banktype), DBHelper.CreateParameter("company_bankno", DbType.String, company_bankno)) == 0)
+                {
+                    th.TSRollback();
+                    GestDao.CompanyById(datas_index, company_id, false);
+                    rem.code = -1;
+                    rem.msg = "余额不足！";
+                    return rem;
+                }
                 th.TSCommit();
                 rem.code = 0;
                 rem.msg = "操作成功";

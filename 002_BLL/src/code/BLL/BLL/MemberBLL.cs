@@ -3145,7 +3145,14 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index,money, ts);
-                ts.ExecuteNonQuery("update db_member set member_money=member_money-@money_money,member_bankname=@member_bankname,member_bankcode=@member_bankcode,member_banktype=@member_banktype,member_bankno=@member_bankno,member_skmwx=@member_skmwx where member_id=@member_id", DBHelper.CreateParameter("member_id", DbType.Int32, op["member_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("member_bankname", DbType.String, member_bankname), DBHelper.CreateParameter("member_bankcode", DbType.String, member_bankcode), DBHelper.CreateParameter("member_banktype", DbType.Int16, member_banktype), DBHelper.CreateParameter("member_bankno", DbType.String, member_bankno), DBHelper.CreateParameter("member_skmwx", DbType.String, member_skmwx));
+                if (ts.ExecuteNonQuery("update db_member set member_money=member_money-@money_money,member_bankname=@member_bankname,member_bankcode=@member_bankcode,member_banktype=@member_banktype,member_bankno=@member_bankno,member_skmwx=@member_skmwx where member_id=@member_id and member_money>=@money_money", DBHelper.CreateParameter("member_id", DbType.Int32, op["member_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("member_bankname", DbType.String, member_bankname), DBHelper.CreateParameter("member_bankcode", DbType.String, member_bankcode), DBHelper.CreateParameter("member_banktype", DbType.Int16, member_banktype), DBHelper.CreateParameter("member_bankno", DbType.String, member_bankno), DBHelper.CreateParameter("member_skmwx", DbType.String, member_skmwx)) == 0)
+                {
+                    ts.TSRollback();
+                    Utils.SetCache("member_" + datas_index.ToString() + "_" + op["member_id"].ToString(), null);
+                    rm.code = -1;
+                    rm.msg = "余额不足！";
+                    return rm;
+                }
                 ts.TSCommit();
                 rm.code = 0;
                 rm.msg = "提交成功";
