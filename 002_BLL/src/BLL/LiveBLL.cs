@@ -252,6 +252,11 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveInfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveInfo["live_company"].ToString(), loginInfo["login_id"].ToString(), "修改直播间 " + liveInfo["live_name"].ToString(), "直播间", "0"); }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
 
@@ -350,6 +355,11 @@ namespace BLL
             {
                 rm.code = 0;
                 rm.msg = "操作成功";
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
 
             return rm;
@@ -598,6 +608,11 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveinfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveinfo["livegoods_company"].ToString(), loginInfo["login_id"].ToString(), "修改直播商品 " + liveinfo["livegoods_name"].ToString(), "直播商品", "0"); }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
 
@@ -728,6 +743,11 @@ namespace BLL
             {
                 rm.code = 0;
                 rm.msg = "操作成功";
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
 
             return rm;
@@ -1167,6 +1187,11 @@ namespace BLL
                 rm.code = 0;
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveinfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveinfo["shopgoods_company"].ToString(), loginInfo["login_id"].ToString(), "修改小商店商品 " + liveinfo["shopgoods_name"].ToString(), "小商店商品", "0"); }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }

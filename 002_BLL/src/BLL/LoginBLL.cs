@@ -994,6 +994,11 @@ namespace BLL
                     RiziInsert(datas_index, type, loginobj2["login_company"].ToString(), loginobj["login_id"].ToString(), "修改操作员 " + info["login_name"].ToString(), "操作员", loginobj["login_store1"].ToString());
                 }
             }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
+            }
             return ret;
         }
         public static ReturnModel LoginUpdates(int datas_index, List<Dictionary<string, object>> list, string sessionid)
@@ -1022,6 +1027,11 @@ namespace BLL
                 }
                 ret.code = 0;
                 ret.msg = "操作成功";
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1097,6 +1107,11 @@ namespace BLL
                 Utils.SetCache("login_" + datas_index.ToString() + "_" +  sessionid, null);
                 ret.code = 0;
                 ret.msg = "操作成功";
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1511,6 +1526,11 @@ namespace BLL
                 {
                     RiziInsert(datas_index, type, quanxianobj2["quanxianzu_company"].ToString(), loginobj["login_id"].ToString(), "修改权限组 " + info["quanxianzu_name"].ToString(), "权限组", loginobj["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1927,6 +1947,11 @@ namespace BLL
             {
                 ret.code = 0;
                 ret.msg = "操作成功";
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }

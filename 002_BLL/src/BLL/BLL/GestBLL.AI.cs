@@ -264,6 +264,11 @@ namespace BLL
                 if (loginInfo.Count > 0 && curseInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, curseInfo["ai_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改AI提问 " + curseInfo["ai_name"].ToString() + "等" + list.Count.ToString() + "个", "AI提问", loginInfo["login_store1"].ToString());
             }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
+            }
             return rem;
         }
         // AI 接口地址: 配置 AIHost 可指向他处, 默认方舟的地址

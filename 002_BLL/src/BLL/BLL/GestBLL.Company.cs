@@ -399,6 +399,11 @@ namespace BLL
                 if (loginInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改商户 " + oldInfo["company_pinpai"].ToString(), "商户", "0");
             }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
+            }
             return rem;
         }
         /// <summary>
@@ -430,6 +435,11 @@ namespace BLL
                 }
                 if (loginInfo.Count > 0 && oldInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "批量修改商户 " + oldInfo["company_pinpai"].ToString() + "等" + list.Count.ToString() + "个", "商户", "0");
+            }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
             }
             return rem;
         }

@@ -207,6 +207,10 @@ namespace BLL
                 }
                 r.code = 0; r.msg = "操作成功";
             }
+            else
+            {
+                r.code = -1; r.msg = "操作失败";
+            }
             return r;
         }
         #endregion

@@ -2060,6 +2060,11 @@ namespace BLL
                     rm.code = 0;
                     rm.msg = "操作成功";
                 }
+                else
+                {
+                    rm.code = -1;
+                    rm.msg = "操作失败";
+                }
                 return rm;
             }
             catch (Exception ex)
@@ -2344,6 +2349,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, memberClassInfo["memberclass_company"].ToString(), loginInfo["login_id"].ToString(), "修改会员等级 " + info["memberclass_name"].ToString(), "会员等级", loginInfo["login_store1"].ToString());
                 }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
         #endregion
@@ -2620,6 +2630,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改服务等级 " + memberCateInfo["membercate_name"].ToString()+"等"+list.Count.ToString()+"个", "服务等级", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }
@@ -3431,6 +3446,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, jinianriInfo["jinianri_company"].ToString(), loginInfo["login_id"].ToString(), "修改纪念日 客户ID：" + jinianriInfo["jinianri_member"].ToString(), "纪念日", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }

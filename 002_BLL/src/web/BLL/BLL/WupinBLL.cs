@@ -225,6 +225,11 @@ namespace BLL
 					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改酒品分类 " + dic["wupincate_name"].ToString() + "等" + list.Count + "个", "酒品分类", loginInfo["login_store1"].ToString());
 				}
 			}	
+			else
+			{
+				rem.code = -1;
+				rem.msg = "操作失败";
+			}
 			return rem;
 		}
 		
@@ -772,6 +777,11 @@ namespace BLL
 					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改仓库分类 " + dic["housecate_name"].ToString() + "等" + list.Count + "个", "仓库分类", loginInfo["login_store1"].ToString());
 				}
 			}	
+			else
+			{
+				rem.code = -1;
+				rem.msg = "操作失败";
+			}
 			return rem;
 		}
 		
