@@ -991,7 +991,7 @@ namespace BLL
                 ret.msg = "操作成功";
                 if (loginobj.Count > 0 && loginobj2.Count > 0)
                 {
-                    RiziInsert(datas_index, type, loginobj2["login_company"].ToString(), loginobj["login_id"].ToString(), "修改操作员 " + info["login_name"].ToString(), "操作员", loginobj["login_store1"].ToString());
+                    RiziInsert(datas_index, type, loginobj2["login_company"].ToString(), loginobj["login_id"].ToString(), "修改操作员 " + (info.ContainsKey("login_name") ? info["login_name"] : loginobj2["login_name"]).ToString(), "操作员", loginobj["login_store1"].ToString());
                 }
             }
             else
@@ -1524,7 +1524,7 @@ namespace BLL
                 ret.msg = "操作成功";
                 if (loginobj.Count > 0 && quanxianobj2.Count > 0)
                 {
-                    RiziInsert(datas_index, type, quanxianobj2["quanxianzu_company"].ToString(), loginobj["login_id"].ToString(), "修改权限组 " + info["quanxianzu_name"].ToString(), "权限组", loginobj["login_store1"].ToString());
+                    RiziInsert(datas_index, type, quanxianobj2["quanxianzu_company"].ToString(), loginobj["login_id"].ToString(), "修改权限组 " + (info.ContainsKey("quanxianzu_name") ? info["quanxianzu_name"] : quanxianobj2["quanxianzu_name"]).ToString(), "权限组", loginobj["login_store1"].ToString());
                 }
             }
             else

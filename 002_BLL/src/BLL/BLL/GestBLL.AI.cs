@@ -234,7 +234,7 @@ namespace BLL
                 rem.code = 0;
                 rem.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && curseInfo.Count > 0)
-                    LoginBLL.RiziInsert(datas_index, 2, curseInfo["ai_company"].ToString(), loginInfo["login_id"].ToString(), "修改AI提问 " + info["ai_name"].ToString(), "AI提问", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 2, curseInfo["ai_company"].ToString(), loginInfo["login_id"].ToString(), "修改AI提问 " + (info.ContainsKey("ai_name") ? info["ai_name"] : curseInfo["ai_name"]).ToString(), "AI提问", loginInfo["login_store1"].ToString());
                 return rem;
             }
             catch (Exception ex)

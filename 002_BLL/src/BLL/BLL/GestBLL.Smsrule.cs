@@ -202,7 +202,7 @@ namespace BLL
                 th.Update(info, "db_smsrule", "smsrule_id");
                 th.TSCommit();
                 if (loginInfo.Count > 0 && nodeInfo.Count > 0)
-                    LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改充值规则 " + info["smsrule_name"].ToString(), "充值规则", "0");
+                    LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改充值规则 " + (info.ContainsKey("smsrule_name") ? info["smsrule_name"] : nodeInfo["smsrule_name"]).ToString(), "充值规则", "0");
                 rem.code = 0;
                 rem.msg = "操作成功";
                 return rem;

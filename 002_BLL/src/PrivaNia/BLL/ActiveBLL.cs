@@ -1054,7 +1054,7 @@ namespace BLL
                 return rm;
             }
 
-            Dictionary<string, object> oldInfo = DALHelp.SelectKey(datas_index, "active_id", info["active_id"].ToString(), "db_active with (nolock)", "active_company");
+            Dictionary<string, object> oldInfo = DALHelp.SelectKey(datas_index, "active_id", info["active_id"].ToString(), "db_active with (nolock)", "active_company,active_name");
 
             TSHelper tsh = new TSHelper(datas_index);
             try
@@ -1126,7 +1126,7 @@ namespace BLL
 
                 if (loginInfo.Count > 0 && oldInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["active_company"].ToString(), loginInfo["login_id"].ToString(), "修改营销活动 " + info["active_name"].ToString(), "营销", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["active_company"].ToString(), loginInfo["login_id"].ToString(), "修改营销活动 " + (info.ContainsKey("active_name") ? info["active_name"] : oldInfo["active_name"]).ToString(), "营销", loginInfo["login_store1"].ToString());
                 }
 
                 rm.code = 0;
@@ -1555,7 +1555,7 @@ namespace BLL
 
                 if (loginInfo.Count > 0 && info2.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, info2["group_company"].ToString(), loginInfo["login_id"].ToString(), "修改自定义群体 " + info["group_name"].ToString(), "营销", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, info2["group_company"].ToString(), loginInfo["login_id"].ToString(), "修改自定义群体 " + (info.ContainsKey("group_name") ? info["group_name"] : info2["group_name"]).ToString(), "营销", loginInfo["login_store1"].ToString());
                 }
 
                 rm.code = 0;

@@ -2346,7 +2346,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && memberClassInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, memberClassInfo["memberclass_company"].ToString(), loginInfo["login_id"].ToString(), "修改会员等级 " + info["memberclass_name"].ToString(), "会员等级", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, memberClassInfo["memberclass_company"].ToString(), loginInfo["login_id"].ToString(), "修改会员等级 " + (info.ContainsKey("memberclass_name") ? info["memberclass_name"] : memberClassInfo["memberclass_name"]).ToString(), "会员等级", loginInfo["login_store1"].ToString());
                 }
             }
             else
@@ -2593,7 +2593,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && memberCateInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "修改服务等级 " + info["membercate_name"].ToString(), "服务等级", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "修改服务等级 " + (info.ContainsKey("membercate_name") ? info["membercate_name"] : memberCateInfo["membercate_name"]).ToString(), "服务等级", loginInfo["login_store1"].ToString());
                 }
                 return rm;
             }

@@ -526,7 +526,7 @@ namespace BLL
             {
                 return back;
             }
-            Dictionary<string, object> apiInfo = DALHelp.SelectKey(datas_index, "api_id", info["api_id"].ToString(), "db_api with (nolock)", "api_company,api_store");
+            Dictionary<string, object> apiInfo = DALHelp.SelectKey(datas_index, "api_id", info["api_id"].ToString(), "db_api with (nolock)", "api_company,api_store,api_name");
             //判断接口唯一
             if (SystemDao.SelectAPINumbeByUpdate(datas_index,Convert.ToInt32(info["api_id"]), info["api_code"].ToString(), apiInfo["api_company"].ToString(), apiInfo["api_store"].ToString(), info["api_type"].ToString()) > 0)
             {
@@ -540,7 +540,7 @@ namespace BLL
                 back.msg = "操作成功";
                 if (loginInfo.Count > 0 && apiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, apiInfo["api_company"].ToString(), loginInfo["login_id"].ToString(), "修改" + info["api_type"].ToString() + " " + info["api_name"].ToString(), info["api_type"].ToString(), info["api_store"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, apiInfo["api_company"].ToString(), loginInfo["login_id"].ToString(), "修改" + info["api_type"].ToString() + " " + (info.ContainsKey("api_name") ? info["api_name"] : apiInfo["api_name"]).ToString(), info["api_type"].ToString(), info["api_store"].ToString());
                 }
             }
             else
@@ -1015,7 +1015,7 @@ namespace BLL
                 back.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && yqhInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 2, yqhInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "修改邀请函模板 " + info["yqhmb_name"].ToString(), "邀请函模板", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 2, yqhInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "修改邀请函模板 " + (info.ContainsKey("yqhmb_name") ? info["yqhmb_name"] : yqhInfo["yqhmb_name"]).ToString(), "邀请函模板", loginInfo["login_store1"].ToString());
                 }
             }
             catch (Exception e)

@@ -195,7 +195,7 @@ namespace BLL
 				
 				if(sessionid != "" && loginInfo.Count > 0 && dic.Count > 0)
 				{
-					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "修改酒品分类 " + info["wupincate_name"].ToString(), "酒品分类", loginInfo["login_store1"].ToString());
+					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "修改酒品分类 " + (info.ContainsKey("wupincate_name") ? info["wupincate_name"] : dic["wupincate_name"]).ToString(), "酒品分类", loginInfo["login_store1"].ToString());
 				}
 				
 				return rem;
@@ -747,7 +747,7 @@ namespace BLL
 				
 				if(sessionid != "" && loginInfo.Count > 0 && dic.Count > 0)
 				{
-					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "修改仓库分类 " + info["housecate_name"].ToString(), "仓库分类", loginInfo["login_store1"].ToString());
+					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "修改仓库分类 " + (info.ContainsKey("housecate_name") ? info["housecate_name"] : dic["housecate_name"]).ToString(), "仓库分类", loginInfo["login_store1"].ToString());
 				}
 				
 				return rem;
