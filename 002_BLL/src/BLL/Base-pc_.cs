@@ -148,6 +148,11 @@ namespace BLL
                 }
 
             }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
+            }
             return return_model;
         }
         #region 用餐类型
@@ -375,6 +380,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改用餐类型 " + yuanlaiInfo["leixin_name"].ToString()+"等"+list.Count.ToString()+"个", "用餐类型", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
             }
             return return_model;
         }
@@ -632,6 +642,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(),loginInfo["login_id"].ToString(), "批量修改支付方式 " + yuanlaiInfo["paytype_name"].ToString() + "等" + list.Count.ToString() + "个", "支付方式", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
             }
             return return_model;
         }

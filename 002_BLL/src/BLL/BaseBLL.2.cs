@@ -498,6 +498,11 @@ namespace BLL
 
                 }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
         #endregion

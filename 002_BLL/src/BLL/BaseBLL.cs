@@ -334,6 +334,11 @@ namespace BLL
                 }
 
             }
+            else
+            {
+                outModel.code = -1;
+                outModel.msg = "操作失败";
+            }
             return outModel;
         }
 

@@ -256,6 +256,11 @@ namespace BLL
                 retStu.code = 0;
                 retStu.msg = "操作成功";
             }
+            else
+            {
+                retStu.code = -1;
+                retStu.msg = "操作失败";
+            }
             return retStu;
         }
 
@@ -587,6 +592,11 @@ namespace BLL
             {
                 retStu.code = 0;
                 retStu.msg = "操作成功";
+            }
+            else
+            {
+                retStu.code = -1;
+                retStu.msg = "操作失败";
             }
             return retStu;
         }

@@ -108,6 +108,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, jinianritypeinfo["jinianritype_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改纪念日类型 " + jinianritypeinfo["jinianritype_name"].ToString()+"等"+list.Count.ToString()+"个", "纪念日类型", loginInfo["login_store1"].ToString());
                 }
             }
+            else
+            {
+                returnModel.code = -1;
+                returnModel.msg = "操作失败";
+            }
             return returnModel;
         }
 

@@ -686,6 +686,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改制作方法 " + backup["method_name"] + "等" + list.Count + "个", "制作方法", loginInfo["login_store1"].ToString());
                 }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
     }

@@ -333,6 +333,11 @@ namespace BLL
                 rmodel.code = 0;
                 rmodel.msg = "操作成功";
             }
+            else
+            {
+                rmodel.code = -1;
+                rmodel.msg = "操作失败";
+            }
 
             return rmodel;
         }

@@ -334,6 +334,11 @@ namespace BLL
                 bm.code = 0;
                 bm.msg = "操作成功";
             }
+            else
+            {
+                bm.code = -1;
+                bm.msg = "操作失败";
+            }
 
             return bm;
         }
