@@ -197,7 +197,7 @@ namespace BLL
                 //系统日志
                 if (sessionid != "" && loginInfo.Count > 0 && personinfo.Count > 0)
                 {
-                    BLL.LoginBLL.RiziInsert(datas_index, 1, personinfo["person_company"].ToString(), loginInfo["login_id"].ToString(), "修改厨师 " + info["person_name"].ToString(), "厨师", loginInfo["login_store1"].ToString());
+                    BLL.LoginBLL.RiziInsert(datas_index, 1, personinfo["person_company"].ToString(), loginInfo["login_id"].ToString(), "修改厨师 " + (info.ContainsKey("person_name") ? info["person_name"] : personinfo["person_name"]).ToString(), "厨师", loginInfo["login_store1"].ToString());
                 }
 
                 return retMod;

@@ -107,7 +107,7 @@ namespace BLL
 
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["area_company"].ToString(), loginInfo["login_id"].ToString(), "修改桌台 " + info["area_name"].ToString(), "桌台", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["area_company"].ToString(), loginInfo["login_id"].ToString(), "修改桌台 " + (info.ContainsKey("area_name") ? info["area_name"] : yuanlaiInfo["area_name"]).ToString(), "桌台", loginInfo["login_store1"].ToString());
                 }
                 return return_model;
             }
@@ -349,7 +349,7 @@ namespace BLL
                 return_model.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "修改用餐类型 " + info["leixin_name"].ToString(), "用餐类型", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "修改用餐类型 " + (info.ContainsKey("leixin_name") ? info["leixin_name"] : yuanlaiInfo["leixin_name"]).ToString(), "用餐类型", loginInfo["login_store1"].ToString());
                 }
                 return return_model;
             }
@@ -609,7 +609,7 @@ namespace BLL
                 
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(), loginInfo["login_id"].ToString(), "修改支付方式 " + info["paytype_name"].ToString(), "支付方式", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(), loginInfo["login_id"].ToString(), "修改支付方式 " + (info.ContainsKey("paytype_name") ? info["paytype_name"] : yuanlaiInfo["paytype_name"]).ToString(), "支付方式", loginInfo["login_store1"].ToString());
                 }
 
                 return return_model;

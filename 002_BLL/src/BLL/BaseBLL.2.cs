@@ -251,7 +251,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && oldinfo.Count >0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["keshi_company"].ToString(), loginInfo["login_id"].ToString(), "修改部门 " + info["keshi_name"].ToString(), "部门", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["keshi_company"].ToString(), loginInfo["login_id"].ToString(), "修改部门 " + (info.ContainsKey("keshi_name") ? info["keshi_name"] : oldinfo["keshi_name"]).ToString(), "部门", loginInfo["login_store1"].ToString());
 
                 }
                 return rm;
@@ -479,7 +479,7 @@ namespace BLL
             {
                 return rm;
             }
-            Dictionary<string, object> oldinfo = DALHelp.SelectKey(datas_index, "memostr_id", info["memostr_id"].ToString(), "db_memostr with (nolock)", "memostr_company,memostr_type");
+            Dictionary<string, object> oldinfo = DALHelp.SelectKey(datas_index, "memostr_id", info["memostr_id"].ToString(), "db_memostr with (nolock)", "memostr_name,memostr_company,memostr_type");
             if (info.ContainsKey("memostr_moren") && Convert.ToInt16(info["memostr_moren"]) == 1)
             {//多个取消一个
                 DBHelper.DBNList[datas_index].ExecuteNonQuery(@"update db_memostr set memostr_moren=0 where memostr_company=@memostr_company and
@@ -494,7 +494,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && oldinfo.Count>0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["memostr_company"].ToString(), loginInfo["login_id"].ToString(), "修改备注标签 " + info["memostr_name"].ToString(), "备注标签", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["memostr_company"].ToString(), loginInfo["login_id"].ToString(), "修改备注标签 " + (info.ContainsKey("memostr_name") ? info["memostr_name"] : oldinfo["memostr_name"]).ToString(), "备注标签", loginInfo["login_store1"].ToString());
 
                 }
             }

@@ -253,7 +253,7 @@ namespace BLL
                 tsHelp.TSCommit();
                 if (loginInfo.Count > 0 && oldInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["printd_company"].ToString(), loginInfo["login_id"].ToString(), "修改打印方案 " + info["printd_name"].ToString(),"打印方案", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["printd_company"].ToString(), loginInfo["login_id"].ToString(), "修改打印方案 " + (info.ContainsKey("printd_name") ? info["printd_name"] : oldInfo["printd_name"]).ToString(),"打印方案", loginInfo["login_store1"].ToString());
                 }
                 backinfo.code = 0; backinfo.msg = "操作成功";
                 return backinfo;
@@ -541,7 +541,7 @@ namespace BLL
                 backinfo.code = 0; backinfo.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && oldInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["print_company"].ToString(), loginInfo["login_id"].ToString(), "修改打印机 " + info["print_name"].ToString(), "打印机", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldInfo["print_company"].ToString(), loginInfo["login_id"].ToString(), "修改打印机 " + (info.ContainsKey("print_name") ? info["print_name"] : oldInfo["print_name"]).ToString(), "打印机", loginInfo["login_store1"].ToString());
                 }
                 return backinfo;
             }

@@ -566,7 +566,7 @@ namespace BLL
                 RM.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count>0 && kdsInfo.Count>0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, kdsInfo["kds_company"].ToString(), loginInfo["login_id"].ToString(), "修改KDS方案 " + info["kds_name"].ToString(), "KDS方案", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, kdsInfo["kds_company"].ToString(), loginInfo["login_id"].ToString(), "修改KDS方案 " + (info.ContainsKey("kds_name") ? info["kds_name"] : kdsInfo["kds_name"]).ToString(), "KDS方案", loginInfo["login_store1"].ToString());
                 }
                 return RM;
             } catch (Exception ex) {

@@ -646,7 +646,7 @@ namespace BLL
                 {
                     if (loginInfo.Count > 0 && backup.Count > 0)
                     {
-                        LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作方法 " + info["method_name"].ToString(), "制作方法", loginInfo["login_store1"].ToString());
+                        LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作方法 " + (info.ContainsKey("method_name") ? info["method_name"] : backup["method_name"]).ToString(), "制作方法", loginInfo["login_store1"].ToString());
                     }
                 }
                 return rm;

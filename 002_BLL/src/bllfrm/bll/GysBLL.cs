@@ -368,7 +368,7 @@ namespace BLL
                     return rm;
                 }
             }
-            Dictionary<string, object> dbinfo = DALHelp.SelectKey(datas_index, "gys_id", info["gys_id"].ToString(), "db_gys with (nolock)", "gys_company,gys_admin");
+            Dictionary<string, object> dbinfo = DALHelp.SelectKey(datas_index, "gys_id", info["gys_id"].ToString(), "db_gys with (nolock)", "gys_name,gys_company,gys_admin");
             string old_admin = dbinfo["gys_admin"].ToString();
             string adminid = info["gys_admin"].ToString();
             Dictionary<string, object> old_member = new Dictionary<string, object>();
@@ -406,7 +406,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && dbinfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, dbinfo["gys_company"].ToString(), loginInfo["login_id"].ToString(), "修改供应商 " + info["gys_name"].ToString(), "供应商", "0");
+                    LoginBLL.RiziInsert(datas_index, 1, dbinfo["gys_company"].ToString(), loginInfo["login_id"].ToString(), "修改供应商 " + (info.ContainsKey("gys_name") ? info["gys_name"] : dbinfo["gys_name"]).ToString(), "供应商", "0");
                 }
                 return rm;
             }

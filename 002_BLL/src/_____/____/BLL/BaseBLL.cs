@@ -297,7 +297,7 @@ namespace BLL
                 bm.msg = "操作成功";
                 if (sessionid != "" && logininfo.Count > 0 && oldinfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["areacate_company"].ToString(), logininfo["login_id"].ToString(), "修改桌台区域 " + info["areacate_name"].ToString(), "桌台区域", logininfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, oldinfo["areacate_company"].ToString(), logininfo["login_id"].ToString(), "修改桌台区域 " + (info.ContainsKey("areacate_name") ? info["areacate_name"] : oldinfo["areacate_name"]).ToString(), "桌台区域", logininfo["login_store1"].ToString());
                 }
                 return bm;
             }

@@ -35,7 +35,7 @@ namespace BLL
                 returnModel.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && posinit.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, posinit["pos_company"].ToString(), loginInfo["login_id"].ToString(), "修改POS " + info["pos_name"].ToString(), "POS", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, posinit["pos_company"].ToString(), loginInfo["login_id"].ToString(), "修改POS " + (info.ContainsKey("pos_name") ? info["pos_name"] : posinit["pos_name"]).ToString(), "POS", loginInfo["login_store1"].ToString());
                 }
 
                 return returnModel;
@@ -394,7 +394,7 @@ namespace BLL
                 returnModel.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && gongxuinit.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, gongxuinit["gongxu_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作工序 " + info["gongxu_name"].ToString(), "制作工序", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, gongxuinit["gongxu_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作工序 " + (info.ContainsKey("gongxu_name") ? info["gongxu_name"] : gongxuinit["gongxu_name"]).ToString(), "制作工序", loginInfo["login_store1"].ToString());
                 }
 
                 return returnModel;
