@@ -358,6 +358,7 @@ namespace BLL
             if (info.ContainsKey("yuding_usersf3")) info.Remove("yuding_usersf3");
 
             TSHelper ts = new TSHelper(datas_index);
+            bool committed = false;
             try
             {
                 int opType = 2;
@@ -531,6 +532,7 @@ namespace BLL
                 }
                 #endregion
                 ts.TSCommit();
+                committed = true;
                 if ((info.ContainsKey("yuding_moneyd") && Convert.ToDecimal(info["yuding_moneyd"]) != Convert.ToDecimal(model0["yuding_moneyd"]))
                     || (info.ContainsKey("yuding_moneydback") && Convert.ToDecimal(info["yuding_moneydback"]) > 0))
                 {
@@ -640,7 +642,7 @@ namespace BLL
                         if (loginModel2.Count > 0) vv2 = loginModel2["login_name"].ToString();
                         if (loginModel.Count > 0) vv3 = loginModel["login_name"].ToString();
                         rizi += "内部代订人由(" + vv2 + ")更改为(" + vv3 + ")";
-                        if (loginModel["login_class"].ToString() == "2" && loginModel2["login_class"].ToString() == "1")
+                        if (loginModel.Count > 0 && loginModel2.Count > 0 && loginModel["login_class"].ToString() == "2" && loginModel2["login_class"].ToString() == "1")
                         {
                             //添加刷单记录
                             if ((Convert.ToInt64(storeModel["store_shuadan"]) & 0x04) == 0x04)
@@ -777,7 +779,7 @@ namespace BLL
                                             }
                                         }
                                     }
-                                    WXMessageBLL.sendJianStatu(wxappid, wxappsecret, dr["login_openid2"].ToString(), "撤单：<" + storeModel["store_name"].ToString() + ">客户取消预订", shiduanstr2, yudingaddress + "(" + (Convert.ToInt32(model0["yuding_zuoshu"]) > 1 ? model0["yuding_zuoshu"].ToString() + "桌/" : "") + model0["yuding_renshu"].ToString() + "人)", model0["yuding_username"].ToString() + model0["yuding_sex"].ToString() + " " + membertel, loginInfo2["login_name"].ToString(), loginInfo["login_name"].ToString() + msg4, info["yuding_backyy"].ToString() + (info["yuding_backmemo"].ToString().Length > 0 ? "。" + info["yuding_backmemo"].ToString().Replace("\n", "\\r").Replace("\r", "\\r") : ""), "YOUR_TEMPLATE_ID");
+                                    WXMessageBLL.sendJianStatu(wxappid, wxappsecret, dr["login_openid2"].ToString(), "撤单：<" + storeModel["store_name"].ToString() + ">客户取消预订", shiduanstr2, yudingaddress + "(" + (Convert.ToInt32(model0["yuding_zuoshu"]) > 1 ? model0["yuding_zuoshu"].ToString() + "桌/" : "") + model0["yuding_renshu"].ToString() + "人)", model0["yuding_username"].ToString() + model0["yuding_sex"].ToString() + " " + membertel, (loginInfo2.Count > 0 ? loginInfo2["login_name"].ToString() : ""), loginInfo["login_name"].ToString() + msg4, (info.ContainsKey("yuding_backyy") ? info["yuding_backyy"].ToString() : "") + (info.ContainsKey("yuding_backmemo") && info["yuding_backmemo"].ToString().Length > 0 ? "。" + info["yuding_backmemo"].ToString().Replace("\n", "\\r").Replace("\r", "\\r") : ""), "YOUR_TEMPLATE_ID");
                                 }
                             }
                         }
@@ -792,6 +794,12 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(ex.ToString());
+                if (committed)
+                {
+                    model.code = 0;
+                    model.msg = "操作成功";
+                    return model;
+                }
                 ts.TSRollback();
                 model.code = -1;
                 model.msg = "系统错误";

@@ -107,7 +107,7 @@ namespace BLL
 
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["area_company"].ToString(), loginInfo["login_id"].ToString(), "修改桌台 " + info["area_name"].ToString(), "桌台", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["area_company"].ToString(), loginInfo["login_id"].ToString(), "修改桌台 " + (info.ContainsKey("area_name") ? info["area_name"] : yuanlaiInfo["area_name"]).ToString(), "桌台", loginInfo["login_store1"].ToString());
                 }
                 return return_model;
             }
@@ -147,6 +147,11 @@ namespace BLL
                     LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["area_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改桌台 " + yuanlaiInfo["area_name"].ToString()+"等", "桌台", loginInfo["login_store1"].ToString());
                 }
 
+            }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
             }
             return return_model;
         }
@@ -344,7 +349,7 @@ namespace BLL
                 return_model.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "修改用餐类型 " + info["leixin_name"].ToString(), "用餐类型", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "修改用餐类型 " + (info.ContainsKey("leixin_name") ? info["leixin_name"] : yuanlaiInfo["leixin_name"]).ToString(), "用餐类型", loginInfo["login_store1"].ToString());
                 }
                 return return_model;
             }
@@ -375,6 +380,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["leixin_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改用餐类型 " + yuanlaiInfo["leixin_name"].ToString()+"等"+list.Count.ToString()+"个", "用餐类型", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
             }
             return return_model;
         }
@@ -599,7 +609,7 @@ namespace BLL
                 
                 if (sessionid != "" && loginInfo.Count > 0 && yuanlaiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(), loginInfo["login_id"].ToString(), "修改支付方式 " + info["paytype_name"].ToString(), "支付方式", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(), loginInfo["login_id"].ToString(), "修改支付方式 " + (info.ContainsKey("paytype_name") ? info["paytype_name"] : yuanlaiInfo["paytype_name"]).ToString(), "支付方式", loginInfo["login_store1"].ToString());
                 }
 
                 return return_model;
@@ -632,6 +642,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, yuanlaiInfo["paytype_company"].ToString(),loginInfo["login_id"].ToString(), "批量修改支付方式 " + yuanlaiInfo["paytype_name"].ToString() + "等" + list.Count.ToString() + "个", "支付方式", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                return_model.code = -1;
+                return_model.msg = "操作失败";
             }
             return return_model;
         }

@@ -465,7 +465,7 @@ namespace BLL
                                 {
                                     foreach (var loginInfo in kdslogin)  //匹配固定通知区域
                                     {
-                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorderList[0]["cyorder_saletype"].ToString() + ",")))
+                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorder_saletype + ",")))
                                         {
                                             if ((loginInfo["login_areas"].ToString() == "" || table.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + table.Rows[0]["cygoods_area"] + ","))
                                             {
@@ -1049,6 +1049,9 @@ namespace BLL
                             {
                                 cygoodsIndex3 = cygoodsIndex3 + 1;
                                 num++;
+                                cygongxu_login = "0";
+                                cygongxu_person = "0";
+                                cygongxu_gongxu = "0";
                                 //批次号
                                 var cygoods = new Dictionary<string, object>();
                                 cygoods["cygoods_company"] = company;
@@ -1157,7 +1160,8 @@ namespace BLL
                                     {"cygoods_area",cygoods["cygoods_area"]},
                                     {"cygoods_saletype",cygoods["cygoods_saletype"]},
                                     {"cygoods_kds",cygoods["cygoods_kds"]},
-                                    {"cygoods_cyorder",ts}
+                                    {"cygoods_cyorder",ts},
+                                    {"cygoods_areaname",cygoods["cygoods_areaname"]}
                                 });
                                 var personListNotFinish = false;
                                 var isokpersonList = personInfo.list;
@@ -1278,16 +1282,16 @@ namespace BLL
                         else if(cygoods_type == 2)
                         {
                             //查找退菜源参数
-                            var cygoodsInfoIndex2 = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["sc_id_back"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"])==1);
+                            var cygoodsInfoIndex2 = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["sc_id_back"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"])==1);
                             if (cygoodsInfoIndex2>-1)
                             {
                                 var cygoods_goodsbianhao = cygoodsList[cygoodsInfoIndex2]["cygoods_goodsbianhao"].ToString();
-                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a=>a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                                List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a=>a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"])>0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                                 
                                 for (int j = 0; j < cygoodsList2.Count; j++)
                                 {
                                     var cygoods_id = cygoodsList2[j]["cygoods_id"].ToString();
-                                    cygoodsList2[j]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList2[j]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbeback"]);
+                                    cygoodsList2[j]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList2[j]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbeback"]);
                                     var numberadd = call.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback,cygoods_unitnumbe=@cygoods_unitnumbe where cygoods_id=@cygoods_id",
                                         DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id),
                                         DBHelper.CreateParameter("cygoods_numbeback", DbType.Decimal, item["goods_numbeback"]),
@@ -1457,7 +1461,7 @@ namespace BLL
 
 
                 var timespan = (DateTime.Now - time1).TotalMilliseconds;
-                var count1= list3.Count > 0?list3.Count:list.Count();
+                var count1= list3 != null && list3.Count > 0?list3.Count:list.Count();
                 logTime = logTime + DateTime.Now.ToString("mm:ss.fff") + "完成"+ timespan.ToString("F0") + " | " + ordertype + ":" + count1 + " | ordertc:"+storeInfo["store_name"].ToString();
                 if (timespan > 2000)
                 {
@@ -1467,7 +1471,7 @@ namespace BLL
             catch (Exception ex)
             {
                 CyriFen.Log.WriteSysLog(logTime);
-                int count1 = list3.Count > 0 ? list3.Count : list.Count();
+                int count1 = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
                 CyriFen.Log.WriteSysLog("42005\t" + ex.ToString() + "|" + storeInfo["store_name"].ToString() + " | " + ordertype + ":" + count1);
                 call.TSRollback();
                 responseData["code"] = "42005";

@@ -252,6 +252,11 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveInfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveInfo["live_company"].ToString(), loginInfo["login_id"].ToString(), "修改直播间 " + liveInfo["live_name"].ToString(), "直播间", "0"); }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
 
@@ -350,6 +355,11 @@ namespace BLL
             {
                 rm.code = 0;
                 rm.msg = "操作成功";
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
 
             return rm;
@@ -598,6 +608,11 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveinfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveinfo["livegoods_company"].ToString(), loginInfo["login_id"].ToString(), "修改直播商品 " + liveinfo["livegoods_name"].ToString(), "直播商品", "0"); }
             }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
+            }
             return rm;
         }
 
@@ -618,7 +633,7 @@ namespace BLL
             try
             {
                 var companyInfo = GestDao.CompanyById(datas_index, company, true);
-                if (Convert.ToInt16(companyInfo["company_jointype"]) == 0) { companyInfo = GestDao.CompanyById(datas_index, companyInfo["company_yt"].ToString(), true); }
+                if (Convert.ToInt16(companyInfo["company_jointype"]) == 0) { company = companyInfo["company_yt"].ToString(); companyInfo = GestDao.CompanyById(datas_index, companyInfo["company_yt"].ToString(), true); }
                 string appid = companyInfo["company_appid"].ToString();
                 string secret = companyInfo["company_secret"].ToString();
                 string gettoken = WeixinBLL.GetCacheToken(appid, secret);
@@ -728,6 +743,11 @@ namespace BLL
             {
                 rm.code = 0;
                 rm.msg = "操作成功";
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
 
             return rm;
@@ -1040,7 +1060,7 @@ namespace BLL
             info.Add("shopgoods_price", shopgoods_moban["shopgoods_price"]);
             info.Add("shopgoods_price2", shopgoods_moban["shopgoods_price2"]);
             info.Add("shopgoods_pic", shopgoods_moban["shopgoods_pic"]);
-            info.Add("shopgoods_url", shopgoods_moban["shopgoods_url"].ToString() + "&member_member = " + memberinfo["member_id"].ToString() + "&store = " + memberinfo["member_store"].ToString());
+            info.Add("shopgoods_url", shopgoods_moban["shopgoods_url"].ToString() + "&member_member=" + memberinfo["member_id"].ToString() + "&store=" + memberinfo["member_store"].ToString());
             info.Add("shopgoods_cate1", shopgoods_moban["shopgoods_cate1"]);
             info.Add("shopgoods_cate2", shopgoods_moban["shopgoods_cate2"]);
             info.Add("shopgoods_cate3", shopgoods_moban["shopgoods_cate3"]);
@@ -1076,6 +1096,13 @@ namespace BLL
                 {
                     rm.code = -1;
                     rm.msg = "请先登陆";
+                    return rm;
+                }
+                var ownerinfo = DALHelp.SelectKey(datas_index, "shopgoods_id", shopgoods_id, "db_shopgoods with (nolock)", "shopgoods_member");
+                if (ownerinfo.Count == 0 || ownerinfo["shopgoods_member"].ToString() != memberinfo["member_id"].ToString())
+                {
+                    rm.code = -1;
+                    rm.msg = "没有权限";
                     return rm;
                 }
             }
@@ -1160,6 +1187,11 @@ namespace BLL
                 rm.code = 0;
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && liveinfo.Count > 0) { LoginBLL.RiziInsert(datas_index, 1, liveinfo["shopgoods_company"].ToString(), loginInfo["login_id"].ToString(), "修改小商店商品 " + liveinfo["shopgoods_name"].ToString(), "小商店商品", "0"); }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }

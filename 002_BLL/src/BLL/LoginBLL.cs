@@ -991,8 +991,13 @@ namespace BLL
                 ret.msg = "操作成功";
                 if (loginobj.Count > 0 && loginobj2.Count > 0)
                 {
-                    RiziInsert(datas_index, type, loginobj2["login_company"].ToString(), loginobj["login_id"].ToString(), "修改操作员 " + info["login_name"].ToString(), "操作员", loginobj["login_store1"].ToString());
+                    RiziInsert(datas_index, type, loginobj2["login_company"].ToString(), loginobj["login_id"].ToString(), "修改操作员 " + (info.ContainsKey("login_name") ? info["login_name"] : loginobj2["login_name"]).ToString(), "操作员", loginobj["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1023,6 +1028,11 @@ namespace BLL
                 ret.code = 0;
                 ret.msg = "操作成功";
             }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
+            }
             return ret;
         }
         public static ReturnModel MyInfoUpdate(int datas_index, Dictionary<string, object> info, string sessionid)
@@ -1034,6 +1044,7 @@ namespace BLL
             {
                 return ret;
             }
+            info["login_id"] = loginobj["login_id"];
             Dictionary<string, object> loginobj2 = DALHelp.SelectKey(datas_index, "login_id", info["login_id"].ToString(), "db_login with (nolock)", "login_type,login_code");
             string newsessionid = Guid.NewGuid().ToString("N");
             if (info.ContainsKey("login_pass"))
@@ -1096,6 +1107,11 @@ namespace BLL
                 Utils.SetCache("login_" + datas_index.ToString() + "_" +  sessionid, null);
                 ret.code = 0;
                 ret.msg = "操作成功";
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1508,8 +1524,13 @@ namespace BLL
                 ret.msg = "操作成功";
                 if (loginobj.Count > 0 && quanxianobj2.Count > 0)
                 {
-                    RiziInsert(datas_index, type, quanxianobj2["quanxianzu_company"].ToString(), loginobj["login_id"].ToString(), "修改权限组 " + info["quanxianzu_name"].ToString(), "权限组", loginobj["login_store1"].ToString());
+                    RiziInsert(datas_index, type, quanxianobj2["quanxianzu_company"].ToString(), loginobj["login_id"].ToString(), "修改权限组 " + (info.ContainsKey("quanxianzu_name") ? info["quanxianzu_name"] : quanxianobj2["quanxianzu_name"]).ToString(), "权限组", loginobj["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }
@@ -1926,6 +1947,11 @@ namespace BLL
             {
                 ret.code = 0;
                 ret.msg = "操作成功";
+            }
+            else
+            {
+                ret.code = -1;
+                ret.msg = "操作失败";
             }
             return ret;
         }

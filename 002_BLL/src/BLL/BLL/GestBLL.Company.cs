@@ -306,6 +306,12 @@ namespace BLL
                 loginInfo = b.loginInfo;
                 if (rem.code != 0)
                     return rem;
+                if ((Convert.ToInt64(loginInfo["login_quanxian4"]) & (long)Math.Pow(2, 3)) != (long)Math.Pow(2, 3) && Convert.ToInt16(loginInfo["login_adminsuper"]) == 0)
+                {
+                    rem.code = -1;
+                    rem.msg = "没有权限";
+                    return rem;
+                }
             }
             Dictionary<string, object> oldInfo = DALHelp.SelectKey(datas_index, "company_id", info["company_id"].ToString(), "db_company", "company_pinpai,company_appid,company_appid2,company_appid3");
             if (DBHelper.DBNH != null)
@@ -393,6 +399,11 @@ namespace BLL
                 if (loginInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "修改商户 " + oldInfo["company_pinpai"].ToString(), "商户", "0");
             }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
+            }
             return rem;
         }
         /// <summary>
@@ -424,6 +435,11 @@ namespace BLL
                 }
                 if (loginInfo.Count > 0 && oldInfo.Count > 0)
                     LoginBLL.RiziInsert(datas_index, 2, "0", loginInfo["login_id"].ToString(), "批量修改商户 " + oldInfo["company_pinpai"].ToString() + "等" + list.Count.ToString() + "个", "商户", "0");
+            }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "操作失败";
             }
             return rem;
         }
@@ -597,7 +613,14 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index, info, th);
-                th.ExecuteNonQuery("update db_company set company_money=company_money-@money_money,company_bankname=@company_bankname,company_bankcode=@company_bankcode,company_banktype=@company_banktype,company_bankno=@company_bankno where company_id=@company_id", DBHelper.CreateParameter("company_id", DbType.Int32, company_id), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("company_bankname", DbType.String, company_bankname), DBHelper.CreateParameter("company_bankcode", DbType.String, company_bankcode), DBHelper.CreateParameter("company_banktype", DbType.Int16, company_banktype), DBHelper.CreateParameter("company_bankno", DbType.String, company_bankno));
+                if (th.ExecuteNonQuery("update db_company set company_money=company_money-@money_money,company_bankname=@company_bankname,company_bankcode=@company_bankcode,company_banktype=@company_banktype,company_bankno=@company_bankno where company_id=@company_id and company_money>=@money_money", DBHelper.CreateParameter("company_id", DbType.Int32, company_id), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("company_bankname", DbType.String, company_bankname), DBHelper.CreateParameter("company_bankcode", DbType.String, company_bankcode), DBHelper.CreateParameter("company_banktype", DbType.Int16, company_banktype), DBHelper.CreateParameter("company_bankno", DbType.String, company_bankno)) == 0)
+                {
+                    th.TSRollback();
+                    GestDao.CompanyById(datas_index, company_id, false);
+                    rem.code = -1;
+                    rem.msg = "余额不足！";
+                    return rem;
+                }
                 th.TSCommit();
                 rem.code = 0;
                 rem.msg = "操作成功";

@@ -646,7 +646,7 @@ namespace BLL
                 {
                     if (loginInfo.Count > 0 && backup.Count > 0)
                     {
-                        LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作方法 " + info["method_name"].ToString(), "制作方法", loginInfo["login_store1"].ToString());
+                        LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "修改制作方法 " + (info.ContainsKey("method_name") ? info["method_name"] : backup["method_name"]).ToString(), "制作方法", loginInfo["login_store1"].ToString());
                     }
                 }
                 return rm;
@@ -685,6 +685,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, backup["method_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改制作方法 " + backup["method_name"] + "等" + list.Count + "个", "制作方法", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }

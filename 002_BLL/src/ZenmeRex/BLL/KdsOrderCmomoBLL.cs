@@ -861,6 +861,9 @@ namespace BLL
 								{
 									kdsIndex++;
 									dcnum++;
+									cygongxu_person = "0";
+									cygongxu_login = "0";
+									cygongxu_gongxu = "0";
 									Dictionary<string, object> cygoodsInfo = new Dictionary<string, object>();
 									cygoodsInfo["cygoods_company"] = store_company;
 									cygoodsInfo["cygoods_store"] = store_id;
@@ -963,7 +966,8 @@ namespace BLL
 											{ "cygoods_area", cygoodsInfo["cygoods_area"] },
 											{ "cygoods_saletype", cygoodsInfo["cygoods_saletype"] },
 											{ "cygoods_kds", cygoodsInfo["cygoods_kds"] },
-											{ "cygoods_cyorder", cyorder_id }
+											{ "cygoods_cyorder", cyorder_id },
+											{ "cygoods_areaname", cygoodsInfo["cygoods_areaname"] }
 										});
 										bool isfinish = false;
 										isokpersonList = kdsInfo.list;
@@ -1087,18 +1091,18 @@ namespace BLL
 						{
 							continue;
 						}
-						int backIndex = cygoodsResult.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+						int backIndex = cygoodsResult.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
 						if (backIndex > -1)
 						{
-							int backnumbe = Convert.ToInt16(cygoodsResult[backIndex]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbe"]);
+							decimal backnumbe = Convert.ToDecimal(cygoodsResult[backIndex]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbe"]);
 							if (backnumbe > 0)
 							{
 								string cygoods_goodsbianhao = cygoodsResult[backIndex]["cygoods_goodsbianhao"].ToString();
-								var backList = cygoodsResult.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+								var backList = cygoodsResult.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
 								for (int n = 0; n < backList.Count; n++)
 								{
 									string cygoods_id = backList[n]["cygoods_id"].ToString();
-									backList[n]["cygoods_numbetrue"] = Convert.ToInt16(item["goods_numbe"]);
+									backList[n]["cygoods_numbetrue"] = Convert.ToDecimal(item["goods_numbe"]);
 									ts2.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=@cygoods_numbetrue where cygoods_id=@cygoods_id", DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id), DBHelper.CreateParameter("cygoods_numbetrue", DbType.Decimal, item["goods_numbe"]));
 									DataTable gongxuTable = ts2.ExecuteReader("update db_cygongxu set cygongxu_numbetrue=@cygongxu_numbetrue output inserted.cygongxu_id,inserted.cygongxu_person,inserted.cygongxu_login,inserted.cygongxu_gongxu,inserted.cygongxu_step,inserted.cygongxu_statu where cygongxu_cygoods=@cygongxu_cygoods", DBHelper.CreateParameter("cygongxu_cygoods", DbType.Int32, cygoods_id), DBHelper.CreateParameter("cygongxu_numbetrue", DbType.Decimal, item["goods_numbe"]));
 									foreach (DataRow row in gongxuTable.Rows)
@@ -1249,7 +1253,7 @@ namespace BLL
 
                 TimeSpan ts64 = (DateTime.Now - time22);
 				double i64 = ts64.TotalMilliseconds;
-				var tmpi = list3.Count > 0 ? list3.Count : list.Count();
+				var tmpi = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
 				debugstr += DateTime.Now.ToString("mm:ss.fff") + "完成" + i64.ToString("F0") + " | " + ordertype + ":" + tmpi + " | ordertc:" + storeInfo["store_name"].ToString();
 				if (i64 > 2000)
 				{
@@ -1259,7 +1263,7 @@ namespace BLL
 			catch (Exception ex)
             {
 				Log.WriteSysLog(debugstr);
-				int allcount = list3.Count > 0 ? list3.Count : list.Count();
+				int allcount = list3 != null && list3.Count > 0 ? list3.Count : list.Count();
 				Log.WriteSysLog("42005\t" + ex.ToString() + "|" + storeInfo["store_name"].ToString() + " | " + ordertype + ":" + allcount);
 				ts2.TSRollback();
 				returnDic["code"] = "42005";

@@ -368,7 +368,7 @@ namespace BLL
                     return rm;
                 }
             }
-            Dictionary<string, object> dbinfo = DALHelp.SelectKey(datas_index, "gys_id", info["gys_id"].ToString(), "db_gys with (nolock)", "gys_company,gys_admin");
+            Dictionary<string, object> dbinfo = DALHelp.SelectKey(datas_index, "gys_id", info["gys_id"].ToString(), "db_gys with (nolock)", "gys_name,gys_company,gys_admin");
             string old_admin = dbinfo["gys_admin"].ToString();
             string adminid = info["gys_admin"].ToString();
             Dictionary<string, object> old_member = new Dictionary<string, object>();
@@ -406,7 +406,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && dbinfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, dbinfo["gys_company"].ToString(), loginInfo["login_id"].ToString(), "修改供应商 " + info["gys_name"].ToString(), "供应商", "0");
+                    LoginBLL.RiziInsert(datas_index, 1, dbinfo["gys_company"].ToString(), loginInfo["login_id"].ToString(), "修改供应商 " + (info.ContainsKey("gys_name") ? info["gys_name"] : dbinfo["gys_name"]).ToString(), "供应商", "0");
                 }
                 return rm;
             }
@@ -564,7 +564,13 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index, levelliushui, ts);
-                ts.ExecuteNonQuery("update db_gys set gys_money=gys_money-@money_money,gys_bankname=@gys_bankname,gys_bankcode=@gys_bankcode,gys_banktype=@gys_banktype,gys_bankno=@gys_bankno where gys_id=@gys_id", new IDbDataParameter[] { DBHelper.CreateParameter("gys_id", DbType.Int32, gys["gys_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("gys_bankname", DbType.String, gys_bankname), DBHelper.CreateParameter("gys_bankcode", DbType.String, gys_bankcode), DBHelper.CreateParameter("gys_banktype", DbType.Int16, gys_banktype), DBHelper.CreateParameter("gys_bankno", DbType.String, gys_bankno) });
+                if (ts.ExecuteNonQuery("update db_gys set gys_money=gys_money-@money_money,gys_bankname=@gys_bankname,gys_bankcode=@gys_bankcode,gys_banktype=@gys_banktype,gys_bankno=@gys_bankno where gys_id=@gys_id and gys_money>=@money_money", new IDbDataParameter[] { DBHelper.CreateParameter("gys_id", DbType.Int32, gys["gys_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("gys_bankname", DbType.String, gys_bankname), DBHelper.CreateParameter("gys_bankcode", DbType.String, gys_bankcode), DBHelper.CreateParameter("gys_banktype", DbType.Int16, gys_banktype), DBHelper.CreateParameter("gys_bankno", DbType.String, gys_bankno) }) == 0)
+                {
+                    ts.TSRollback();
+                    rm.code = -1;
+                    rm.msg = "余额不足！";
+                    return rm;
+                }
                 ts.TSCommit();
                 rm.code = 0;
                 rm.msg = "提交成功";

@@ -703,15 +703,15 @@ namespace BLL
                 {
                     foreach (Dictionary<string, object> menuInfo in menubackList)
                     {
-                        int cygoodsIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == menuInfo["orderdes_id"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0);
+                        int cygoodsIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == menuInfo["orderdes_id"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0);
                         if (cygoodsIndex > -1)
                         {
                             string cygoods_goodsbianhao = cygoodsList[cygoodsIndex]["cygoods_goodsbianhao"].ToString();
-                            List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0);
+                            List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0);
                             for (int i = 0; i < cygoodsList2.Count; i++)
                             {
                                 string cygoods_id = cygoodsList2[i]["cygoods_id"].ToString();
-                                cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToInt16(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToInt16(menuInfo["numbeback"]);
+                                cygoodsList2[i]["cygoods_numbetrue"] = Convert.ToDecimal(cygoodsList2[i]["cygoods_numbetrue"]) - Convert.ToDecimal(menuInfo["numbeback"]);
                                 ts2.ExecuteNonQuery("update db_cygoods set cygoods_numbetrue=cygoods_numbetrue-@cygoods_numbeback,cygoods_unitnumbe=cygoods_unitnumbe-@cygoods_unitnumbe where cygoods_id=@cygoods_id"
                                     , DBHelper.CreateParameter("cygoods_id", DbType.Int32, cygoods_id)
                                     , DBHelper.CreateParameter("cygoods_numbeback", DbType.Decimal, menuInfo["numbeback"])
@@ -956,6 +956,9 @@ namespace BLL
                                 {
                                     index++;
                                     num++;
+                                    cygongxu_numbetrue2 = "0";
+                                    cygongxu_login = "0";
+                                    cygongxu_gongxu2 = "0";
                                     Dictionary<string, object> cygoodsInfo = new Dictionary<string, object>();
                                     cygoodsInfo["cygoods_company"] = company;
                                     cygoodsInfo["cygoods_store"] = store;
@@ -977,13 +980,13 @@ namespace BLL
                                     cygoodsInfo["cygoods_method"] = cygoods_method;
                                     cygoodsInfo["cygoods_unitname"] = cygoods_unitname;
                                     cygoodsInfo["cygoods_unitname2"] = cygoods_unitname2;
-                                    cygoodsInfo["cygoods_sizename"] = menuItem.ContainsValue("bianhao") ? menuItem["sizename"] : "";
+                                    cygoodsInfo["cygoods_sizename"] = menuItem.ContainsKey("sizename") ? menuItem["sizename"] : "";
                                     cygoodsInfo["cygoods_addtype"] = cygoods_addtype;
-                                    cygoodsInfo["cygoods_addbianhao"] = menuItem.ContainsValue("bianhao") ? menuItem["bianhao"] : "";
+                                    cygoodsInfo["cygoods_addbianhao"] = menuItem.ContainsKey("bianhao") ? menuItem["bianhao"] : "";
                                     cygoodsInfo["cygoods_pkgflg"] = menuItem["ispkg"];
                                     cygoodsInfo["cygoods_pkgparent"] = cygoods_pkgparent;
                                     cygoodsInfo["cygoods_pkgname"] = cygoods_pkgname;
-                                    cygoodsInfo["cygoods_order"] = menuItem.ContainsValue("orderdes_sort") ? menuItem["orderdes_sort"] : 0;
+                                    cygoodsInfo["cygoods_order"] = menuItem.ContainsKey("orderdes_sort") ? menuItem["orderdes_sort"] : 0;
                                     cygoodsInfo["cygoods_haston_numbe"] = 0;
                                     cygoodsInfo["cygoods_serveway"] = orderdes_ServeWay;
                                     cygoodsInfo["cygoods_servewaydate"] = DBNull.Value;

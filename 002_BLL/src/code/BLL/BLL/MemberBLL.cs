@@ -438,6 +438,10 @@ namespace BLL
                         }
                     }
                     rm = MemberBLL.MemberInsert(datas_index, member, "");
+                    if (rm.code != 0)
+                    {
+                        return rm;
+                    }
                     if (yuding_login != null && yuding_login != "0")
                     {
                         Dictionary<string, object> msg = new Dictionary<string, object>();
@@ -447,7 +451,11 @@ namespace BLL
                         msg["msg_login"] = yuding_login;
                         msg["msg_member"] = rm.attr;
                         msg["msg_content"] = "邀请函添加随客 " + member_code;
-                        rm = LoginBLL.MsgInsert(datas_index, msg, "", null);
+                        ReturnModel msgrm = LoginBLL.MsgInsert(datas_index, msg, "", null);
+                        if (msgrm.code != 0)
+                        {
+                            return msgrm;
+                        }
                     }
                 }
                 else
@@ -1724,7 +1732,7 @@ namespace BLL
                     return rm;
                 }
             }
-            if (info.ContainsKey("member_code") && MemberDao.SelectMemberNumbeByUpdate(datas_index, Convert.ToInt32(info["member_id"]), info["member_code"].ToString(), op["member_company"].ToString()) > 0)
+            if (info.ContainsKey("member_code") && sessionid != "upload" && MemberDao.SelectMemberNumbeByUpdate(datas_index, Convert.ToInt32(info["member_id"]), info["member_code"].ToString(), op["member_company"].ToString()) > 0)
             {
                 rm.code = -1;
                 rm.msg = "手机号重复，操作失败";
@@ -1748,7 +1756,7 @@ namespace BLL
             {
                 info["member_login"] = 0;
             }
-            if (info.ContainsKey("member_code") && info["member_code"].ToString() != op["member_code"].ToString())
+            if (info.ContainsKey("member_code") && sessionid != "upload" && info["member_code"].ToString() != op["member_code"].ToString())
             {
                 info["member_sessionid"] = "";
             }
@@ -2052,6 +2060,11 @@ namespace BLL
                     rm.code = 0;
                     rm.msg = "操作成功";
                 }
+                else
+                {
+                    rm.code = -1;
+                    rm.msg = "操作失败";
+                }
                 return rm;
             }
             catch (Exception ex)
@@ -2333,8 +2346,13 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (loginInfo.Count > 0 && memberClassInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, memberClassInfo["memberclass_company"].ToString(), loginInfo["login_id"].ToString(), "修改会员等级 " + info["memberclass_name"].ToString(), "会员等级", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, memberClassInfo["memberclass_company"].ToString(), loginInfo["login_id"].ToString(), "修改会员等级 " + (info.ContainsKey("memberclass_name") ? info["memberclass_name"] : memberClassInfo["memberclass_name"]).ToString(), "会员等级", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }
@@ -2575,7 +2593,7 @@ namespace BLL
                 rm.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && memberCateInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "修改服务等级 " + info["membercate_name"].ToString(), "服务等级", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "修改服务等级 " + (info.ContainsKey("membercate_name") ? info["membercate_name"] : memberCateInfo["membercate_name"]).ToString(), "服务等级", loginInfo["login_store1"].ToString());
                 }
                 return rm;
             }
@@ -2612,6 +2630,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, memberCateInfo["membercate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改服务等级 " + memberCateInfo["membercate_name"].ToString()+"等"+list.Count.ToString()+"个", "服务等级", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }
@@ -3137,7 +3160,14 @@ namespace BLL
             try
             {
                 MoneyBLL.MoneyInsert(datas_index,money, ts);
-                ts.ExecuteNonQuery("update db_member set member_money=member_money-@money_money,member_bankname=@member_bankname,member_bankcode=@member_bankcode,member_banktype=@member_banktype,member_bankno=@member_bankno,member_skmwx=@member_skmwx where member_id=@member_id", DBHelper.CreateParameter("member_id", DbType.Int32, op["member_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("member_bankname", DbType.String, member_bankname), DBHelper.CreateParameter("member_bankcode", DbType.String, member_bankcode), DBHelper.CreateParameter("member_banktype", DbType.Int16, member_banktype), DBHelper.CreateParameter("member_bankno", DbType.String, member_bankno), DBHelper.CreateParameter("member_skmwx", DbType.String, member_skmwx));
+                if (ts.ExecuteNonQuery("update db_member set member_money=member_money-@money_money,member_bankname=@member_bankname,member_bankcode=@member_bankcode,member_banktype=@member_banktype,member_bankno=@member_bankno,member_skmwx=@member_skmwx where member_id=@member_id and member_money>=@money_money", DBHelper.CreateParameter("member_id", DbType.Int32, op["member_id"]), DBHelper.CreateParameter("money_money", DbType.Decimal, money_money), DBHelper.CreateParameter("member_bankname", DbType.String, member_bankname), DBHelper.CreateParameter("member_bankcode", DbType.String, member_bankcode), DBHelper.CreateParameter("member_banktype", DbType.Int16, member_banktype), DBHelper.CreateParameter("member_bankno", DbType.String, member_bankno), DBHelper.CreateParameter("member_skmwx", DbType.String, member_skmwx)) == 0)
+                {
+                    ts.TSRollback();
+                    Utils.SetCache("member_" + datas_index.ToString() + "_" + op["member_id"].ToString(), null);
+                    rm.code = -1;
+                    rm.msg = "余额不足！";
+                    return rm;
+                }
                 ts.TSCommit();
                 rm.code = 0;
                 rm.msg = "提交成功";
@@ -3416,6 +3446,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 1, jinianriInfo["jinianri_company"].ToString(), loginInfo["login_id"].ToString(), "修改纪念日 客户ID：" + jinianriInfo["jinianri_member"].ToString(), "纪念日", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                rm.code = -1;
+                rm.msg = "操作失败";
             }
             return rm;
         }

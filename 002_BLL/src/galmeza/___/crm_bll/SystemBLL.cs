@@ -526,7 +526,7 @@ namespace BLL
             {
                 return back;
             }
-            Dictionary<string, object> apiInfo = DALHelp.SelectKey(datas_index, "api_id", info["api_id"].ToString(), "db_api with (nolock)", "api_company,api_store");
+            Dictionary<string, object> apiInfo = DALHelp.SelectKey(datas_index, "api_id", info["api_id"].ToString(), "db_api with (nolock)", "api_company,api_store,api_name");
             //判断接口唯一
             if (SystemDao.SelectAPINumbeByUpdate(datas_index,Convert.ToInt32(info["api_id"]), info["api_code"].ToString(), apiInfo["api_company"].ToString(), apiInfo["api_store"].ToString(), info["api_type"].ToString()) > 0)
             {
@@ -540,8 +540,13 @@ namespace BLL
                 back.msg = "操作成功";
                 if (loginInfo.Count > 0 && apiInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 1, apiInfo["api_company"].ToString(), loginInfo["login_id"].ToString(), "修改" + info["api_type"].ToString() + " " + info["api_name"].ToString(), info["api_type"].ToString(), info["api_store"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 1, apiInfo["api_company"].ToString(), loginInfo["login_id"].ToString(), "修改" + info["api_type"].ToString() + " " + (info.ContainsKey("api_name") ? info["api_name"] : apiInfo["api_name"]).ToString(), info["api_type"].ToString(), info["api_store"].ToString());
                 }
+            }
+            else
+            {
+                back.code = -1;
+                back.msg = "操作失败";
             }
             return back;
         }
@@ -963,6 +968,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set0", DbType.String, setNewList[0]) });
                         foreach(DataRow item in dtNP.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString()== item["store_id"].ToString())==-1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -976,6 +982,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set10", DbType.String, setNewList[10]) });
                         foreach (DataRow item in dtCYX.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -989,6 +996,7 @@ namespace BLL
                     DBHelper.CreateParameter("yqhmb_set28", DbType.String, setNewList[28]) });
                         foreach (DataRow item in dtYXD.Rows)
                         {
+                            yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
                             if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
                             {
                                 yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
@@ -1007,7 +1015,7 @@ namespace BLL
                 back.msg = "操作成功";
                 if (sessionid != "" && loginInfo.Count > 0 && yqhInfo.Count > 0)
                 {
-                    LoginBLL.RiziInsert(datas_index, 2, yqhInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "修改邀请函模板 " + info["yqhmb_name"].ToString(), "邀请函模板", loginInfo["login_store1"].ToString());
+                    LoginBLL.RiziInsert(datas_index, 2, yqhInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "修改邀请函模板 " + (info.ContainsKey("yqhmb_name") ? info["yqhmb_name"] : yqhInfo["yqhmb_name"]).ToString(), "邀请函模板", loginInfo["login_store1"].ToString());
                 }
             }
             catch (Exception e)
@@ -1044,6 +1052,11 @@ namespace BLL
                 {
                     LoginBLL.RiziInsert(datas_index, 2, yqhmbInfo["yqhmb_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改邀请函模板 " + yqhmbInfo["yqhmb_name"].ToString() + "等" + list.Count.ToString() + "个", "邀请函模板", loginInfo["login_store1"].ToString());
                 }
+            }
+            else
+            {
+                back.code = -1;
+                back.msg = "操作失败";
             }
             return back;
         }

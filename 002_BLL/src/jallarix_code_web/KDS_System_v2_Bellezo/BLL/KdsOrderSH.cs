@@ -448,7 +448,7 @@ namespace BLL
                                 {
                                     foreach (Dictionary<string, object> loginInfo in tvloginList)
                                     {
-                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorderList[0]["cyorder_saletype"].ToString() + ",")) && ((loginInfo["login_areas"].ToString() == "" || dataTable.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + dataTable.Rows[0]["cygoods_area"]?.ToString() + ",")) && (loginInfo["login_kds"].ToString() == "" || loginInfo["login_kds"].ToString().Contains("," + dataTable.Rows[0]["cygoods_kds"].ToString() + ",")))
+                                        if ((loginInfo["login_saletype"].ToString() == "" || loginInfo["login_saletype"].ToString().Contains("," + cyorder_saletype + ",")) && ((loginInfo["login_areas"].ToString() == "" || dataTable.Rows[0]["cygoods_area"].ToString() == "0") || loginInfo["login_areas"].ToString().Contains("," + dataTable.Rows[0]["cygoods_area"]?.ToString() + ",")) && (loginInfo["login_kds"].ToString() == "" || loginInfo["login_kds"].ToString().Contains("," + dataTable.Rows[0]["cygoods_kds"].ToString() + ",")))
                                         {
                                             if (tvloginAdd.FindIndex(a => a == loginInfo["login_id"].ToString()) == -1)
                                             {
@@ -994,6 +994,9 @@ namespace BLL
                             {
                                 cygoodsAdd++;
                                 num++;
+                                cygongxu_person = "0";
+                                cygongxu_login = "0";
+                                cygoods_gongxu = "0";
 
                                 Dictionary<string, object> cyorderAdd = new Dictionary<string, object>();
 
@@ -1259,19 +1262,19 @@ namespace BLL
                         }
                         else if (cygoods_type == 2)
                         {
-                            int cygoodsListIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                            int cygoodsListIndex = cygoodsList.FindIndex(a => a["cygoods_idapi"].ToString() == item["idapi"].ToString() && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                             if (cygoodsListIndex > -1)
                             {
-                                int cygoods_numberback = Convert.ToInt16(cygoodsList[cygoodsListIndex]["cygoods_numbetrue"]) - Convert.ToInt16(item["goods_numbe"]);
+                                decimal cygoods_numberback = Convert.ToDecimal(cygoodsList[cygoodsListIndex]["cygoods_numbetrue"]) - Convert.ToDecimal(item["goods_numbe"]);
                                 if (cygoods_numberback > 0)
                                 {
                                     string cygoods_goodsbianhao = cygoodsList[cygoodsListIndex]["cygoods_goodsbianhao"].ToString();
-                                    List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToInt16(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
+                                    List<Dictionary<string, object>> cygoodsList2 = cygoodsList.FindAll(a => a["cygoods_goodsbianhao"].ToString() == cygoods_goodsbianhao && Convert.ToDecimal(a["cygoods_numbetrue"]) > 0 && Convert.ToInt16(a["cygoods_type"]) == 1);
                                     for (int cygoodsListIndex2 = 0; cygoodsListIndex2 < cygoodsList2.Count; cygoodsListIndex2++)
                                     {
                                         string cygoods_id = cygoodsList2[cygoodsListIndex2]["cygoods_id"].ToString();
 
-                                        cygoodsList2[cygoodsListIndex2]["cygoods_numbetrue"] = Convert.ToInt16(item["goods_numbe"]);
+                                        cygoodsList2[cygoodsListIndex2]["cygoods_numbetrue"] = Convert.ToDecimal(item["goods_numbe"]);
 
                                         tshelper.ExecuteNonQuery(
                                             "update db_cygoods set cygoods_numbetrue=@cygoods_numbetrue where cygoods_id=@cygoods_id",
@@ -1474,7 +1477,7 @@ namespace BLL
 
                 tshelper.TSCommit();
                 var duration = (DateTime.Now - logtime).TotalMilliseconds;
-                int ordercount = (list3.Count > 0) ? list3.Count : list.Count();
+                int ordercount = (list3 != null && list3.Count > 0) ? list3.Count : list.Count();
                 logText += DateTime.Now.ToString("mm:ss.fff") + "完成" + duration.ToString("F0") + " | " + ordertype + ":" + ordercount.ToString() + " | ordersh:" + store_info["store_name"].ToString();
                 if (duration > 2000)
                 {
@@ -1485,7 +1488,7 @@ namespace BLL
             catch (Exception ex)
             {
                 Log.WriteSysLog(logText);
-                int ordercount = (list3.Count > 0) ? list3.Count : list.Count();
+                int ordercount = (list3 != null && list3.Count > 0) ? list3.Count : list.Count();
                 Log.WriteSysLog("42005\t" + ex.ToString() + "|" + store_info["store_name"].ToString() + " | " + ordertype + ":" + ordercount.ToString());
                 tshelper.TSRollback();
 

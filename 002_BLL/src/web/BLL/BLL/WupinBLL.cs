@@ -195,7 +195,7 @@ namespace BLL
 				
 				if(sessionid != "" && loginInfo.Count > 0 && dic.Count > 0)
 				{
-					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "修改酒品分类 " + info["wupincate_name"].ToString(), "酒品分类", loginInfo["login_store1"].ToString());
+					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "修改酒品分类 " + (info.ContainsKey("wupincate_name") ? info["wupincate_name"] : dic["wupincate_name"]).ToString(), "酒品分类", loginInfo["login_store1"].ToString());
 				}
 				
 				return rem;
@@ -225,6 +225,11 @@ namespace BLL
 					LoginBLL.RiziInsert(datas_index, 1, dic["wupincate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改酒品分类 " + dic["wupincate_name"].ToString() + "等" + list.Count + "个", "酒品分类", loginInfo["login_store1"].ToString());
 				}
 			}	
+			else
+			{
+				rem.code = -1;
+				rem.msg = "操作失败";
+			}
 			return rem;
 		}
 		
@@ -742,7 +747,7 @@ namespace BLL
 				
 				if(sessionid != "" && loginInfo.Count > 0 && dic.Count > 0)
 				{
-					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "修改仓库分类 " + info["housecate_name"].ToString(), "仓库分类", loginInfo["login_store1"].ToString());
+					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "修改仓库分类 " + (info.ContainsKey("housecate_name") ? info["housecate_name"] : dic["housecate_name"]).ToString(), "仓库分类", loginInfo["login_store1"].ToString());
 				}
 				
 				return rem;
@@ -772,6 +777,11 @@ namespace BLL
 					LoginBLL.RiziInsert(datas_index, 1, dic["housecate_company"].ToString(), loginInfo["login_id"].ToString(), "批量修改仓库分类 " + dic["housecate_name"].ToString() + "等" + list.Count + "个", "仓库分类", loginInfo["login_store1"].ToString());
 				}
 			}	
+			else
+			{
+				rem.code = -1;
+				rem.msg = "操作失败";
+			}
 			return rem;
 		}
 		
@@ -1430,10 +1440,17 @@ namespace BLL
 				foreach(Dictionary<string, object> info in list)
 				{
 					string wupinorder_idinto = info["wupinorder_idinto"].ToString();
-					DataRow g = ts.ExecuteReader("update db_wupinorder set wupinorder_numberback=wupinorder_numberback+@wupinorder_numberback output inserted.wupinorder_numberinto-inserted.wupinorder_numberback as wupinorder_numberjie where wupinorder_id=@wupinorder_id",true,DBHelper.CreateParameter("wupinorder_id", DbType.Int32, wupinorder_idinto),DBHelper.CreateParameter("wupinorder_numberback", DbType.Decimal, info["wupinorder_numberout"]));
+					DataRow g = ts.ExecuteReader("update db_wupinorder set wupinorder_numberback=wupinorder_numberback+@wupinorder_numberback output inserted.wupinorder_numberinto-inserted.wupinorder_numberback as wupinorder_numberjie where wupinorder_id=@wupinorder_id and wupinorder_numberinto-wupinorder_numberback>=@wupinorder_numberback",true,DBHelper.CreateParameter("wupinorder_id", DbType.Int32, wupinorder_idinto),DBHelper.CreateParameter("wupinorder_numberback", DbType.Decimal, info["wupinorder_numberout"]));
 					if(g != null)
 					{
 						info["wupinorder_numberjie"] = g["wupinorder_numberjie"];
+					}
+					else
+					{
+						ts.TSRollback();
+						rem.code = -1;
+						rem.msg = "库存不足";
+						return rem;
 					}
 					string wupinorder_id = ts.Insert(info, "db_wupinorder", "wupinorder_id");
 					info["wupinorder_id"] = wupinorder_id;

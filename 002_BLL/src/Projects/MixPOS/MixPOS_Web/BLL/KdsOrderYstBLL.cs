@@ -808,11 +808,13 @@ namespace BLL
                                 {
                                     BaseBLL.GoodsInsert(datas_index, goodsData, new List<Dictionary<string, Object>>(), "");
                                 }
+                                goodsList2 = SqlDao.KdsDao.SelectgoodsList(datas_index, store, false);
                                 plist.Add(new Dictionary<string, object>() { { "goods_name", goodsData["goods_name"] } });
                             }
                         }
+                        last = goodsList2.FindIndex(a => a["goods_name"].ToString() == item["goodsname"].ToString());
                     }
-                    else
+                    if (last > -1)
                     {
                         goods_idgoods = goodsList2[last]["goods_id"].ToString();
                         goods_cate2 = goodsList2[last]["goods_cate2"].ToString();
@@ -846,15 +848,15 @@ namespace BLL
 
                                 List<Dictionary<string, Object>> isokpersonList = new List<Dictionary<string, object>>();
 
-                                loginList = loginList.FindAll(a => a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
+                                List<Dictionary<string, Object>> itemLoginList = loginList.FindAll(a => a["login_saletype"].ToString() == "" || a["login_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
                                 if (cyorder_area != "0")
                                 {
-                                    loginList = loginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
+                                    itemLoginList = itemLoginList.FindAll(a => a["login_areas"].ToString() == "" || a["login_areas"].ToString().Contains("," + cyorder_area + ","));
                                 }
 
-                                personList22 = personList22.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
+                                List<Dictionary<string, Object>> itemPersonList22 = personList22.FindAll(a => a["person_saletype"].ToString() == "" || a["person_saletype"].ToString().Contains("," + item["saletype"].ToString() + ","));
 
-                                returnList = KdsFBLL.PersonFindByKds3(kdsList, goods1List, goods2List, goods3List, goods_idgoods, goods_cate2, goods_method.ToString(), loginList, personList22, personList, 0, item["saletype"].ToString());
+                                returnList = KdsFBLL.PersonFindByKds3(kdsList, goods1List, goods2List, goods3List, goods_idgoods, goods_cate2, goods_method.ToString(), itemLoginList, itemPersonList22, personList, 0, item["saletype"].ToString());
                                 if (returnList.Count == 0)
                                 {
                                     continue;
@@ -864,6 +866,9 @@ namespace BLL
                                 foreach (ReturnModel returnInfo in returnList)
                                 {
                                     num2++;
+                                    cygongxu_gongxu = "0";
+                                    cygongxu_login = "0";
+                                    cygongxu_person = "0";
                                     kdsaddnum++;
 
                                     Dictionary<string, Object> cygoodsData = new Dictionary<string, Object>();
@@ -959,7 +964,7 @@ namespace BLL
                                         continue;
                                     }
                                     cygoodsData["cygoods_id"] = cygoods_id;
-                                    cygoodsList.Add(new Dictionary<string, Object>() { { "cygoods_id", cygoods_id }, { "cygoods_type", server_mode }, { "cygoods_goodsname", cygoodsData["cygoods_goodsname"] }, { "cygoods_shunxu", cygoodsData["cygoods_shunxu"] }, { "cygoods_serveway", cygoodsData["cygoods_serveway"] }, { "cygoods_servewaydate", cygoodsData["cygoods_servewaydate"] }, { "cygoods_adddate", cygoodsData["cygoods_adddate"] }, { "goods_timestr", goods_time }, { "goods_pointstr", goods_point }, { "cygoods_numbetrue", cygoodsData["cygoods_numbetrue"] }, { "cygoods_area", cygoodsData["cygoods_area"] }, { "cygoods_saletype", cygoodsData["cygoods_saletype"] }, { "cygoods_kds", cygoodsData["cygoods_kds"] } });
+                                    cygoodsList.Add(new Dictionary<string, Object>() { { "cygoods_id", cygoods_id }, { "cygoods_type", server_mode }, { "cygoods_goodsname", cygoodsData["cygoods_goodsname"] }, { "cygoods_shunxu", cygoodsData["cygoods_shunxu"] }, { "cygoods_serveway", cygoodsData["cygoods_serveway"] }, { "cygoods_servewaydate", cygoodsData["cygoods_servewaydate"] }, { "cygoods_adddate", cygoodsData["cygoods_adddate"] }, { "goods_timestr", goods_time }, { "goods_pointstr", goods_point }, { "cygoods_numbetrue", cygoodsData["cygoods_numbetrue"] }, { "cygoods_area", cygoodsData["cygoods_area"] }, { "cygoods_saletype", cygoodsData["cygoods_saletype"] }, { "cygoods_kds", cygoodsData["cygoods_kds"] }, { "cygoods_goodsflg", cygoodsData["cygoods_goodsflg"] }, { "cygoods_goodsbianhao", cygoodsData["cygoods_goodsbianhao"] }, { "cygoods_areaname", cygoodsData["cygoods_areaname"] } });
 
 
                                     bool isLock = false;
@@ -974,7 +979,7 @@ namespace BLL
                                             while (true)
                                             {
                                                 ii++;
-                                                ReturnModel returnInfo2 = KdsFBLL.PersonFindByKds2(returnInfo.attr, loginList, personList22, personList, 0, index, item["saletype"].ToString());
+                                                ReturnModel returnInfo2 = KdsFBLL.PersonFindByKds2(returnInfo.attr, itemLoginList, itemPersonList22, personList, 0, index, item["saletype"].ToString());
                                                 isokpersonList = returnInfo2.list;
                                                 if (returnInfo2.code != 999)
                                                 {
@@ -1224,7 +1229,7 @@ namespace BLL
                 }
                 ts2.TSCommit();
                 double datetimestr2 = (DateTime.Now - date1).TotalMilliseconds;
-                int num21 = list3.Count > 0 ? list3.Count : list.Count;
+                int num21 = list3 != null && list3.Count > 0 ? list3.Count : list.Count;
                 datetimestr = datetimestr + "" + DateTime.Now.ToString("mm:ss.fff") + "完成" + datetimestr2.ToString("F0") + " | " + ordertype + ":" + num21 + " | ordermt:" + stores["store_name"].ToString();
                 if (datetimestr2 > 2000)
                 {
@@ -1235,7 +1240,7 @@ namespace BLL
             {
                 Log.WriteSysLog(datetimestr);
 
-                int num21 = list3.Count > 0 ? list3.Count : list.Count;
+                int num21 = list3 != null && list3.Count > 0 ? list3.Count : list.Count;
                 Log.WriteSysLog("42005\t" + ex.ToString() + "|" + stores["store_name"].ToString() + " | " + ordertype + ":" + list.Count);
                 ts2.TSRollback();
                 resultMap["code"] = "42005";
