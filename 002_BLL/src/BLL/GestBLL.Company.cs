@@ -923,7 +923,7 @@ namespace BLL
                             {
                                 //延后审核
                                 DBHelper.DBNList[datas_index].ExecuteNonQuery("update db_company set company_checkstatu=1,company_checking=0,company_checkmemo=@company_checkmemo where company_appid=@company_appid", DBHelper.CreateParameter("company_appid", DbType.String, list[i]), DBHelper.CreateParameter("company_checkmemo", DbType.String, returnData["reason"].ToString().Replace("\"", " ")));
-                                Log.WriteSysLog("Temp\\Open", companyInfo["company_pinpai"].ToString() + "|" + returnData["reason"].ToString().ToString().Replace("\"", " "));
+                                Log.WriteSysLog("Temp\\Open", companyInfo["company_pinpai"].ToString() + "|" + returnData["reason"].ToString().Replace("\"", " "));
                                 companyInfo["company_checking"] = 0;
                                 //重置缓存
                                 GestDao.CompanyById(datas_index, companyInfo["company_id"].ToString(), false);

@@ -307,7 +307,7 @@ namespace BLL
                                             }
                                             if (((Convert.ToInt16(((Dictionary<string, object>)rmp10.data)["rule_sendauto"]) == 1 && (member_models & (1 * 32)) != (1 * 32) && member_openid2 == "") || Convert.ToInt16(((Dictionary<string, object>)rmp10.data)["rule_sendsms"]) == 1) && (Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && member_code.Length == 11 && member_code.Substring(0, 1) == "1") && rule_memo != "")
                                             {
-                                                bool smsResult = Sms.SmsSend.SmsJuanSend(datas_index, config_company, store_idn, member_id, member_code, store_sign, rule_memo, (decimal)1);
+                                                bool smsResult = Sms.SmsSend.SmsJuanSend(datas_index, config_company, store_idn, member_id, member_code, store_sign, rule_memo, 1);
                                             }
                                         }
                                     }
@@ -965,7 +965,7 @@ namespace BLL
                                     }
                                     if (((Convert.ToInt16(((Dictionary<string, object>)rmp10.data)["rule_sendauto"]) == 1 && (member_models & (1 * 32)) != (1 * 32) && member_openid2 == "") || Convert.ToInt16(((Dictionary<string, object>)rmp10.data)["rule_sendsms"]) == 1) && (Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && member_code.Length == 11 && member_code.Substring(0, 1) == "1") && rule_memo != "")
                                     {
-                                        bool smsResult = Sms.SmsSend.SmsJuanSend(datas_index, config_company, store_idn, member_id, member_code, store_sign, rule_memo, (decimal)1);
+                                        bool smsResult = Sms.SmsSend.SmsJuanSend(datas_index, config_company, store_idn, member_id, member_code, store_sign, rule_memo, 1);
                                     }
                                 }
                             }

@@ -536,7 +536,7 @@ namespace BLL
                     infoydrizi["ydrizi_yuding"] = yuding_id;
                     infoydrizi["ydrizi_adddate"] = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     infoydrizi["ydrizi_type"] = 1;
-                    infoydrizi["ydrizi_duixian"] = info.ContainsKey("yuding_duixian") ? info["yuding_duixian"] : (int)2;
+                    infoydrizi["ydrizi_duixian"] = info.ContainsKey("yuding_duixian") ? info["yuding_duixian"] : 2;
                     DALHelp.Insert(datas_index, infoydrizi, "db_ydrizi");
                     deatilInfo["ydrizi_islook"] = infoydrizi["ydrizi_islook"];
                     deatilInfo["ydrizi_adddate"] = infoydrizi["ydrizi_adddate"];
