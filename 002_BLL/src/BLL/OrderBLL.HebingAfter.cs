@@ -330,7 +330,7 @@ namespace BLL
                 }
 
                 // 发送短信
-                if ((((store_send & 32) == 32 && (member_models & 16) != 16 && member_openid2 == "") || (store_send & 8) == 8) &&
+                if ((((store_send & (long)SendMode.Out) == (long)SendMode.Out && (member_models & (long)Models.VIP) != (long)Models.VIP && member_openid2 == "") || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2) &&
                     (member_code.Substring(0, 1) == "1" && member_code.Length == 11) && Convert.ToInt32(store["store_smsnumbe"]) > 0)
                 {
                     string message = "尊敬的会员，您的会员转入已撤销本金" + order_moneys.ToString("F2") + 
@@ -345,7 +345,7 @@ namespace BLL
                 }
 
                 // 发送微信
-                if (((store_send & 32) == 32 || (store_send & 16) == 16) && ((member_models & 16) == 16 || member_openid2 != ""))
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out || (store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin) && ((member_models & (long)Models.VIP) == (long)Models.VIP || member_openid2 != ""))
                 {
                     if (member_openid2 != "" && store_model != "" && store_appid != "" && store_secret != "")
                     {
@@ -353,7 +353,7 @@ namespace BLL
                             (Convert.ToDecimal(dbData["order_moneyy"]) + Convert.ToDecimal(dbData["order_moneysongy"])).ToString("F2"),
                             dbData["order_bianhao"].ToString(), store_name, store_appid, store_secret, store_model);
                     }
-                    else if ((member_models & 16) == 16)
+                    else if ((member_models & (long)Models.VIP) == (long)Models.VIP)
                     {
                         WXMessageBLL.sendBack(member_company, store_id, member_openid, (order_moneys + order_moneysongs).ToString("F2"),
                             "卡合并撤销 余额：" + (Convert.ToDecimal(dbData["order_moneyy"]) + Convert.ToDecimal(dbData["order_moneysongy"])).ToString("F2"),
@@ -361,7 +361,7 @@ namespace BLL
                     }
                 }
 
-                if ((((store_send & 32) == 32 && (member_models2 & 16) != 16 && member_openid222 == "") || (store_send & 8) == 8) &&
+                if ((((store_send & (long)SendMode.Out) == (long)SendMode.Out && (member_models2 & (long)Models.VIP) != (long)Models.VIP && member_openid222 == "") || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2) &&
                     (member_code2.Substring(0, 1) == "1" && member_code2.Length == 11) && Convert.ToInt32(store["store_smsnumbe"]) > 0)
                 {
                     string message = "尊敬的会员，您的会员转出已撤销本金" + order_moneys.ToString("F2") + 
@@ -375,7 +375,7 @@ namespace BLL
                         member_code2, member_sign, message, 1);
                 }
 
-                if (((store_send & 32) == 32 || (store_send & 16) == 16) && ((member_models2 & 16) == 16 || member_openid222 != ""))
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out || (store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin) && ((member_models2 & (long)Models.VIP) == (long)Models.VIP || member_openid222 != ""))
                 {
                     if (member_openid222 != "" && store_model != "" && store_appid != "" && store_secret != "")
                     {
@@ -383,7 +383,7 @@ namespace BLL
                             (Convert.ToDecimal(dbData2["order_moneyy"]) + Convert.ToDecimal(dbData2["order_moneysongy"])).ToString("F2"),
                             dbData2["order_bianhao"].ToString(), store_name, store_appid, store_secret, store_model);
                     }
-                    else if ((member_models2 & 16) == 16)
+                    else if ((member_models2 & (long)Models.VIP) == (long)Models.VIP)
                     {
                         WXMessageBLL.sendBack(member_company, store_id, member_openid22, (order_moneys + order_moneysongs).ToString("F2"),
                             "卡合并撤销 余额：" + (Convert.ToDecimal(dbData2["order_moneyy"]) + Convert.ToDecimal(dbData2["order_moneysongy"])).ToString("F2"),

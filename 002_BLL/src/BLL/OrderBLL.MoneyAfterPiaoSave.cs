@@ -382,7 +382,7 @@ namespace BLL
                         store_sign = get_storeinfo["store_sign"].ToString();
                     }
                 }
-                if ((((store_send & 32) == 32 && ((member_models & 16) != 16) && member_openid2 == "" || (store_send & 8) == 8) && (member_code.Substring(0, 1) == "1" && member_code.Length == 11)) && Convert.ToInt32(get_storeinfo["store_smsnumbe"]) > 0)
+                if ((((store_send & (long)SendMode.Out) == (long)SendMode.Out && ((member_models & (long)Models.VIP) != (long)Models.VIP) && member_openid2 == "" || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2) && (member_code.Substring(0, 1) == "1" && member_code.Length == 11)) && Convert.ToInt32(get_storeinfo["store_smsnumbe"]) > 0)
                 {
                     //短信
                     string sendmsg2 = "尊敬的会员，您的储值已撤销" + (-order_moneys).ToString("F2") + "，余额" + (Convert.ToDecimal(Newinfo["order_moneyy"]) + Convert.ToDecimal(Newinfo["order_moneysongy"])).ToString("F2");
@@ -392,14 +392,14 @@ namespace BLL
                     }
                     Sms.SmsSend.SmsYuDingSend(datas_index, member_company, order_store, member_id, member_code, store_sign, sendmsg2, 1);
                 }
-                if ((((store_send & 32) == 32 || ((store_send & 16) == 16)) && (((member_models & 16) == 16) || member_openid2 != "")))
+                if ((((store_send & (long)SendMode.Out) == (long)SendMode.Out || ((store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin)) && (((member_models & (long)Models.VIP) == (long)Models.VIP) || member_openid2 != "")))
                 {
                     if ((member_openid2 != "" && model2 != "") && (appid2 != "" && secret2 != ""))
                     {
 
                         WXMessageBLL.sendOrder(member_company, order_store, member_openid2, "储值撤销", (-order_moneys).ToString("F2"), (Convert.ToDecimal(Newinfo["order_moneyy"]) + Convert.ToDecimal(Newinfo["order_moneysongy"])).ToString("F2"), Newinfo["order_bianhao"].ToString(), store_name, appid2, secret2, model2);
                     }
-                    else if ((member_models & 16) == 16)
+                    else if ((member_models & (long)Models.VIP) == (long)Models.VIP)
                     {
                         WXMessageBLL.sendBack(member_company, order_store, member_openid, (-order_moneys).ToString("F2"), "储值撤销 余额：" + (Convert.ToDecimal(Newinfo["order_moneyy"]) + Convert.ToDecimal(Newinfo["order_moneysongy"])).ToString("F2"), Newinfo["order_bianhao"].ToString(), store_name);
                     }

@@ -600,7 +600,7 @@ namespace BLL
                     }
                 }
 
-                if (((store_send & 32) == 32 && (member1_models & 2) != 2 && member1_openid2 == "" || (store_send & 8) == 8)  //次数、充值
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out && (member1_models & 2) != 2 && member1_openid2 == "" || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2)  //次数、充值
                     && member1_code.Substring(0, 1) == "1" && member1_code.Length == 11 && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && issms == 1)
                 {
                     string smsmsg = "尊敬的会员，您的会员卡已转入本金" + order_moneys.ToString("F2") + (order_moneysongs > 0 ? "，转入赠送" + order_moneysongs.ToString("F2") : "")
@@ -613,7 +613,7 @@ namespace BLL
                     Sms.SmsSend.SmsYuDingSend(datas_index, company_id, store_id, member1_id, member1_code, store_sign, smsmsg, 1);
                 }
 
-                if (((store_send & 32) == 32 || (store_send & 16) == 16) && ((member1_models & 2) == 2 || member1_openid2 != "") && issms == 1)   //金额、积分
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out || (store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin) && ((member1_models & 2) == 2 || member1_openid2 != "") && issms == 1)   //金额、积分
                 {
                     if (member1_openid2 != "" && template_id != "" && appid != "" && secret != "")
                     {
@@ -630,7 +630,7 @@ namespace BLL
                     }
                 }
 
-                if (((store_send & 32) == 32 && (member2_models & 2) != 2 && member2_openid2 == "" || (store_send & 8) == 8)  //次数、充值
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out && (member2_models & 2) != 2 && member2_openid2 == "" || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2)  //次数、充值
                    && member2_code.Substring(0, 1) == "1" && member2_code.Length == 11 && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && issms == 1)
                 {
                     string smsmsg = "尊敬的会员，您的会员卡已转出本金" + order_moneys.ToString("F2") + (order_moneysongs > 0 ? "，转出赠送" + order_moneysongs.ToString("F2") : "")
@@ -643,7 +643,7 @@ namespace BLL
                     Sms.SmsSend.SmsYuDingSend(datas_index, company_id, store_id, member2_id, member2_code, store_sign, smsmsg, 1);
                 }
 
-                if (((store_send & 32) == 32 || (store_send & 16) == 16) && ((member2_models & 2) == 2 || member2_openid2 != "") && issms == 1)   //金额、积分
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out || (store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin) && ((member2_models & 2) == 2 || member2_openid2 != "") && issms == 1)   //金额、积分
                 {
                     if (member2_openid2 != "" && template_id != "" && appid != "" && secret != "")
                     {

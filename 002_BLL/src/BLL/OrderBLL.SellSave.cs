@@ -729,7 +729,7 @@ namespace BLL
                     }
                 }
                 //短信
-                if (((store_send & 32) == 32 && (member_models & 8) != 8 && member_openid2 == "" || (store_send & 8) == 8) && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && order_issms == 1)
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out && (member_models & 8) != 8 && member_openid2 == "" || (store_send & (long)SendMode.Out2) == (long)SendMode.Out2) && member_code.Substring(0, 1) == "1" && member_code.Length == 11 && Convert.ToInt32(storeInfo["store_smsnumbe"]) > 0 && order_issms == 1)
                 {
                     string memo = @"尊敬的会员，您已消费成功" + Convert.ToDecimal(orderInfo["order_money"]).ToString("F2") + "（含" + (order_moneyf + order_moneysongf == 0 ? "" : "储值消费" + (order_moneyf + order_moneysongf).ToString("F2")) +
                         (order_pointf == 0 ? "" : "，积分消费" + order_pointf.ToString("F2")) + (order_xjf == 0 ? "" : "，现金消费" + order_xjf.ToString("F2")) + (order_juanf == 0 ? "" : "，券消费" + order_juanf.ToString("F2") + "：" + orderInfo["order_juanfstr"].ToString()) +
@@ -740,7 +740,7 @@ namespace BLL
                     }
                     Sms.SmsSend.SmsYuDingSend(datas_index, member_company, store_id, member_id, member_code, yjfrom, memo, 1);
                 }
-                if (((store_send & 32) == 32 || (store_send & 16) == 16) && ((member_models & 8) == 8 || member_openid2 != "") && order_issms == 1)
+                if (((store_send & (long)SendMode.Out) == (long)SendMode.Out || (store_send & (long)SendMode.OutWeixin) == (long)SendMode.OutWeixin) && ((member_models & 8) == 8 || member_openid2 != "") && order_issms == 1)
                 {
                     //微信
                     if (member_openid2 != "" && store_model3 != "" && store_appid2 != "" && store_secret2 != "")
