@@ -248,7 +248,7 @@ namespace KdsServer
         }
         public static void Tingxing()
         {
-            Form1.PlayNmusinc("message.mp3");
+            Form1.PlayMusic("message.mp3");
             List<User> listconid = KdsHub.db.Users;
             if (listconid.Count > 0)
             {

@@ -183,7 +183,7 @@ namespace KdsServer
         /// <summary>
         /// 播放程序目录下 Sound 中的提示音
         /// </summary>
-        public static void PlayNmusinc(string file)
+        public static void PlayMusic(string file)
         {
             try
             {
