@@ -390,9 +390,6 @@ namespace BLL
 
                 foreach (var dir in moneysongsList)//分配赠送余额
                 {
-                    Dictionary<string, object> membersong = new Dictionary<string, object>();
-                    membersong["member_id"] = dir["member_id"];
-                    membersong["member_moneysong"] = dir["member_moneysong"];
                     tsHelper.ExecuteNonQuery("update db_member set member_moneysong=member_moneysong+@money where member_id=@member_id",
                         DBHelper.CreateParameter("member_id", DbType.Int32, dir["member_id"]), DBHelper.CreateParameter("money", DbType.Decimal, Convert.ToDecimal(dir["money"])));
                     Dictionary<string, object> dirorder = new Dictionary<string, object>();

@@ -969,10 +969,7 @@ namespace BLL
                         foreach(DataRow item in dtNP.Rows)
                         {
                             yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
-                            if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString()== item["store_id"].ToString())==-1)
-                            {
-                                yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
-                            }
+                            yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
                         }
                     }
                     if (setNewList[10] != setOldList[10])
@@ -983,10 +980,7 @@ namespace BLL
                         foreach (DataRow item in dtCYX.Rows)
                         {
                             yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
-                            if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
-                            {
-                                yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
-                            }
+                            yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
                         }
                     }
                     if(setNewList[28] != setOldList[28])
@@ -997,10 +991,7 @@ namespace BLL
                         foreach (DataRow item in dtYXD.Rows)
                         {
                             yaoqinghanlist.RemoveAll(a => a["store_id"].ToString() == item["store_id"].ToString());
-                            if (yaoqinghanlist.FindIndex(a => a["store_id"].ToString() == item["store_id"].ToString()) == -1)
-                            {
-                                yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
-                            }
+                            yaoqinghanlist.Add(new Dictionary<string, object> { { "store_id", item["store_id"] }, { "store_yaoqinghanset", item["store_yaoqinghanset"] } });
                         }
                     }
                     foreach(Dictionary<string, object> item in yaoqinghanlist)
