@@ -157,6 +157,10 @@ namespace CyriFen
         /// <param name="para">条件匹配参数</param>
         public void PageSelectBy(string where, string tableName, string selectStr, string orderStr, Dictionary<string, string> sumObj, string keyName, string groupStr, params IDbDataParameter[] para)
         {
+            if (selectStr == "")
+            {
+                selectStr = "*";
+            }
             if (where == "")
             {
                 where = "where 1=1";
@@ -168,7 +172,7 @@ namespace CyriFen
                 sum.Append("isnull(sum(" + item.Value + "),0) as " + item.Key + ",");
             }
             sum.Remove(sum.Length - 1, 1);
-            string sql_temp_table = string.Format("select {0} from {1} {2} {3}", selectStr == "" ? "*" : selectStr, tableName, where, groupStr);
+            string sql_temp_table = string.Format("select {0} from {1} {2} {3}", selectStr, tableName, where, groupStr);
             string sql2 = string.Format("select {0} from ({1}) as tmp", sum, sql_temp_table);
             SumInfo = DALHelp.SelectOne(datas2_index,sql2, para);
             RecordCount = int.Parse(SumInfo["recordcount"].ToString());
@@ -179,10 +183,6 @@ namespace CyriFen
             else
             {
                 PageCount = (RecordCount - 1) / PageSize + 1;
-            }
-            if (selectStr == "")
-            {
-                selectStr = "*";
             }
             if (orderStr == "")
             {

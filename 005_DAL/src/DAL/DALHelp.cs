@@ -336,7 +336,8 @@ namespace CyriFen
                 throw new Exception("参数错误,操作中止!");
             }
 
-            string sql = string.Format("select {0} from {1} {2}", selectStr, tableName, orderStr.Replace("order by", "").Trim() == "" ? "" : "order by " + orderStr.Replace("order by", "").Trim());
+            string order = orderStr.Replace("order by", "").Trim();
+            string sql = string.Format("select {0} from {1} {2}", selectStr, tableName, order == "" ? "" : "order by " + order);
             return Selects(datas_index, sql);
 
         }
@@ -361,7 +362,8 @@ namespace CyriFen
                 selectStr = "*";
             }
 
-            string sql = string.Format("select {0} from {1} {2} {3}", selectStr, tableName, where, orderStr.Replace("order by", "").Trim() == "" ? "" : "order by " + orderStr.Replace("order by", "").Trim());
+            string order = orderStr.Replace("order by", "").Trim();
+            string sql = string.Format("select {0} from {1} {2} {3}", selectStr, tableName, where, order == "" ? "" : "order by " + order);
             return Selects(datas_index, sql, para);
         }
 
