@@ -434,13 +434,13 @@ namespace BLL
             {
                 return rt;
             }
-            Dictionary<string, object> obj = DALHelp.SelectKey(datas_index, "rijie_id", info["rijie_id"].ToString(), "db_rijie with (nolock)", "rijie_date,rijie_store,rijie_company");
             if (DALHelp.Update(datas_index, info, "db_rijie", "rijie_id"))
             {
                 rt.code = 0;
                 rt.msg = "操作成功";
                 if (loginInfo.Count > 0)
                 {
+                    Dictionary<string, object> obj = DALHelp.SelectKey(datas_index, "rijie_id", info["rijie_id"].ToString(), "db_rijie with (nolock)", "rijie_date,rijie_store,rijie_company");
                     LoginBLL.RiziInsert(datas_index, 1, (info.ContainsKey("rijie_company") ? info["rijie_company"] : obj["rijie_company"]).ToString(), loginInfo["login_id"].ToString(), "修改门店日结 " + (info.ContainsKey("rijie_date") ? info["rijie_date"] : obj["rijie_date"]).ToString(), "门店日结", (info.ContainsKey("rijie_store") ? info["rijie_store"] : obj["rijie_store"]).ToString());
                 }
             }
