@@ -57,6 +57,14 @@ namespace Tests
             Assert.Equal("K14丁|gh_k14b", string.Join("|", Z.ExecuteReader("select company_pinpai,company_appid3 from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)).Rows[0].ItemArray));
             Assert.Equal("程序已锁定", GestBLL.CompanyOneByAppID(Db, id).msg);
 
+            // 商户资金: 有公司修改权限的可加, 门店操作员与空会话不行
+            Func<Dictionary<string, object>> money = () => new Dictionary<string, object> { { "money_company", id }, { "money_class", "充值" }, { "money_money", 50 }, { "money_adddate", DateTime.Now }, { "money_memo", "" } };
+            LoginTests.Store(1421, 1420, "十四资金店");
+            Assert.Equal("没有权限", GestBLL.MoneyInsert(Db, money(), LoginTests.Operator("op1421", 1420, 1421)).msg);
+            Assert.Equal("没有权限", GestBLL.MoneyInsert(Db, money(), "").msg);
+            Assert.Equal("操作成功", GestBLL.MoneyInsert(Db, money(), admin).msg);
+            Assert.Equal(50m, Convert.ToDecimal(DBHelper.DBNList[Db].ExecuteScalar("select company_money from db_company where company_id=@i", DBHelper.CreateParameter("i", id))));
+
             Assert.Equal("操作成功", GestBLL.CompanyDelete(Db, Convert.ToInt32(id), admin).msg);
             Assert.Empty((Dictionary<string, object>)GestBLL.CompanyOne(Db, Convert.ToInt32(id), "").data);
             Assert.Null(Z.ExecuteScalar("select company_index from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)));

@@ -491,6 +491,18 @@ namespace BLL
                 loginInfo = b.loginInfo;
                 if (rem.code != 0)
                     return rem;
+                if ((Convert.ToInt64(loginInfo["login_quanxian4"]) & (long)Math.Pow(2, 3)) != (long)Math.Pow(2, 3) && Convert.ToInt16(loginInfo["login_adminsuper"]) == 0)
+                {
+                    rem.code = -1;
+                    rem.msg = "没有权限";
+                    return rem;
+                }
+            }
+            else
+            {
+                rem.code = -1;
+                rem.msg = "没有权限";
+                return rem;
             }
             Dictionary<string, object> companyInfo = DALHelp.SelectKey(datas_index, "company_id", info["money_company"].ToString(), "db_company with (nolock)", "company_id,company_money");
             decimal money = Convert.ToDecimal(companyInfo["company_money"]);
