@@ -78,6 +78,7 @@ namespace Tests
             Assert.Equal("提交成功", GysBLL.MoneyTixian(Db, "1682", "工商银行", "102", "1", "62220000", 20).msg);
             string back = Row("select money_bianhao from db_money where money_gys=1682 and money_class=N'提现' and money_statu=0")["money_bianhao"].ToString();
             Assert.Equal(0, GysBLL.TixianBack(Db, back, "账号有误", session).code);
+            Assert.Equal("提现记录已撤回！", GysBLL.TixianBack(Db, back, "账号有误", session).msg);
             Assert.Equal(20m, Dec("select gys_money from db_gys where gys_id=1682"));
             Assert.Equal("提现失败 原因：账号有误", Row("select money_memo from db_money where money_bianhao='" + back + "'")["money_memo"]);
             Assert.Equal(20m, Dec("select money_money from db_money where money_gys=1682 and money_memo=N'提现撤回 原因：账号有误'"));

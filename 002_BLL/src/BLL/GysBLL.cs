@@ -764,7 +764,13 @@ namespace BLL
                     levelliushui.Add("money_statu", 1);
                     levelliushui.Add("money_txtype", moneyinfo["money_txtype"]);
                     MoneyBLL.MoneyInsert(datas_index, levelliushui, ts);
-                    ts.ExecuteNonQuery("update db_money set money_memo=@money_memo,money_paydate=getdate(),money_statu=1 where money_bianhao=@money_bianhao", new IDbDataParameter[] { DBHelper.CreateParameter("money_bianhao", DbType.String, money_bianhao), DBHelper.CreateParameter("money_memo", DbType.String, "提现失败 原因：" + memo) });
+                    if (ts.ExecuteNonQuery("update db_money set money_memo=@money_memo,money_paydate=getdate(),money_statu=1 where money_bianhao=@money_bianhao and money_memo not like N'提现失败%'", new IDbDataParameter[] { DBHelper.CreateParameter("money_bianhao", DbType.String, money_bianhao), DBHelper.CreateParameter("money_memo", DbType.String, "提现失败 原因：" + memo) }) == 0)
+                    {
+                        ts.TSRollback();
+                        rm.code = -1;
+                        rm.msg = "提现记录已撤回！";
+                        return rm;
+                    }
                 }
                 ts.TSCommit();
                 if (moneyinfo["money_member"].ToString() != "0")
