@@ -188,7 +188,7 @@ namespace CyriFen
             {
                 orderStr = "order by " + keyName;
             }
-            if ((orderStr.ToLower().Contains("union ") || orderStr.ToLower().Contains("select ")) || orderStr.ToLower().Contains("$"))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
             {
                 throw new Exception("参数错误,操作中止!");
             }

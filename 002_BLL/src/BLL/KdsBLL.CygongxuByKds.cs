@@ -135,6 +135,10 @@ namespace BLL
                     }
                 }
 
+                if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
+                {
+                    throw new Exception("参数错误,操作中止!");
+                }
                 mt += " order by" + orderStr.Replace("order by", "");
                 rm.list = DALHelp.Selects(datas_index, mt, paramsSb.ToArray());
                 rm.code = 0;

@@ -331,7 +331,7 @@ namespace CyriFen
         /// <returns>符合条件的集合</returns>
         public static List<Dictionary<string, object>> SelectAll(int datas_index, string tableName, string orderStr, string selectStr)
         {
-            if (orderStr.ToLower().Contains("union ") || orderStr.ToLower().Contains("select ") || orderStr.ToLower().Contains("$"))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
             {
                 throw new Exception("参数错误,操作中止!");
             }
@@ -353,7 +353,7 @@ namespace CyriFen
         /// <returns>符合条件的集合</returns>
         public static List<Dictionary<string, object>> SelectBy(int datas_index, string where, string tableName, string selectStr, string orderStr, params IDbDataParameter[] para)
         {
-            if (orderStr.ToLower().Contains("union ") || orderStr.ToLower().Contains("select ") || orderStr.ToLower().Contains("$"))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
             {
                 throw new Exception("参数错误,操作中止!");
             }
