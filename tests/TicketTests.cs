@@ -29,12 +29,14 @@ namespace Tests
             Big, "流水号:" + no, Small, "\n桌台号:A2", Small, "\n人数:4\n" + Line, "菜品            数量\n" + Line,
             At, Big, "1." + dish, Small, "  ", Big, "1/份\n" + Line, "开单:" + time, Small, "\n操作:" + time, Small, "\n");
 
-        /// <summary>发到 9100, 返回收银机收到的应答字节</summary>
-        internal static int Send(byte[] ticket)
+        /// <summary>发到 9100 (给了 split 时分两次写, 中间停 20 毫秒), 返回收银机收到的应答字节</summary>
+        internal static int Send(byte[] ticket, int split = 0)
         {
             using (var c = new TcpClient("127.0.0.1", 9100))
             {
-                c.GetStream().Write(ticket, 0, ticket.Length);
+                c.GetStream().Write(ticket, 0, split);
+                Thread.Sleep(split > 0 ? 20 : 0);
+                c.GetStream().Write(ticket, split, ticket.Length - split);
                 return c.GetStream().ReadByte();
             }
         }
@@ -82,7 +84,7 @@ namespace Tests
                 using (var cook = await KdsHubTests.Screen.Open(Form1.config.kdsurl, id.ToString(), "1"))
                 using (var tv = await KdsHubTests.Screen.Open(Form1.config.kdsurl, (id + 1).ToString(), "2"))
                 {
-                    Assert.Equal(1, Send(ticket("order")));
+                    Assert.Equal(1, Send(ticket("order"), 60)); // 一张单分两次到达
                     Assert.StartsWith("showPerson:", cook.Next());
                     Assert.StartsWith("showArea:", tv.Next());
                     Assert.Contains(string.Join(",", Gbk.GetBytes(dish)), string.Join(",", printer.NextJob(10000)));

@@ -62,6 +62,10 @@ namespace KdsServer {
                         i++;
                         len = sck.Receive(bytes);
                         if (len == 0) break;
+                        //一张单可能分几次到达: 把随后 0.1 秒内到的接在后面
+                        while (len < bytes.Length && sck.Poll(100000, SelectMode.SelectRead) && sck.Available > 0) {
+                            len += sck.Receive(bytes, len, bytes.Length - len, SocketFlags.None);
+                        }
                         if (Form1.config.databasetype == "98") {
                             System.Threading.Thread.Sleep(300);
                         }
