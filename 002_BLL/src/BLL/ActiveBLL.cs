@@ -246,10 +246,6 @@ namespace BLL
                 return rm;
             }
 
-            int juan_id = ActiveDao.CreateJuanID(datas_index);
-
-            info.Add("juan_id", juan_id);
-
             if (info.ContainsKey("juan_name"))
             {
                 System.Data.DataRow drC = DBHelper.DBNList[datas_index].ExecuteReader("select top 1 juan_id from db_juan where juan_name=@juan_name and juan_company=@juan_company",
@@ -267,7 +263,7 @@ namespace BLL
             TSHelper tsh = new TSHelper(datas_index);
             try
             {
-                tsh.Insert(info, "db_juan");
+                info["juan_id"] = tsh.Insert(info, "db_juan", "juan_id");
 
                 tsh.TSCommit();
 
@@ -1636,7 +1632,7 @@ namespace BLL
             {
                 whereStr.Append(" and member_company=@member_company_1");
 
-                wm.para.Add(DBHelper.CreateParameter("member_company_1", DbType.Int32, list[0]["gpitem_company"]));
+                wm.para.Add(DBHelper.CreateParameter("member_company_1", DbType.Int32, list.Count > 0 ? list[0]["gpitem_company"] : 0));
             }
 
             whereStr.Append(" and member_isok=1 and member_noactive=0");
