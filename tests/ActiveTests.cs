@@ -276,6 +276,7 @@ namespace Tests
             ReturnModel one = ActiveBLL.GroupOne(Db, group);
             Assert.Equal("男宾", one.data["group_name"]);
             Assert.Equal(2, Convert.ToInt32(ActiveBLL.GroupMemberSum(Db, one.list, s).attr));
+            Assert.Equal(0, Convert.ToInt32(ActiveBLL.GroupMemberSum(Db, new List<Dictionary<string, object>>(), s).attr)); // 还没有条件
             var members = new Dictionary<string, object> { { "group_id", group }, { "member_company", 1626 } };
             Assert.Equal(new[] { a, b }, ActiveBLL.GroupMemberSelect(Db, members, "order by member_id", s).list.Select(r => r["member_id"].ToString()));
 

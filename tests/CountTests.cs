@@ -198,6 +198,12 @@ namespace Tests
             var pc = Assert.Single(CountBLL.YudingPinCiCount(Db, new Dictionary<string, object> { { "company", 1574 }, { "count_group", "store" } }, "order by count_name", sid).list);
             Assert.Equal(1, Convert.ToInt32(pc["two"]));
             Assert.Equal(0, Convert.ToInt32(pc["one"]));
+            // 前 1 名按到店一次的会员数: 二号店的乙
+            Store(1574, 1575);
+            int m2 = Add("db_member", "member_company", 1574, "member_store", 1575, "member_code", "13915740002", "member_name", "乙", "member_adddate", Noon);
+            Add("db_yuding", "yuding_company", 1574, "yuding_store", 1575, "yuding_member", m2, "yuding_statu", 3, "yuding_date", noon, "yuding_date2", noon, "yuding_shiduan", "午餐", "yuding_area", a1, "yuding_areas", a1.ToString());
+            pc = Assert.Single(CountBLL.YudingPinCiCount(Db, new Dictionary<string, object> { { "company", 1574 }, { "count_group", "store" }, { "topnum", "1" } }, "order by one desc", sid).list);
+            Assert.Equal("二号店", pc["count_name"]);
         }
 
         [Fact]

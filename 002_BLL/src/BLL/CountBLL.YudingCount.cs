@@ -663,7 +663,7 @@ namespace BLL
                 string from = "(select ";
                 if (topnum != "")
                 {
-                    from = from + "top " + topnum + " ";
+                    select = "top " + topnum + " " + select;
                 }
                 from += "sum(one) as one,sum(two) as two,sum(three) as three";
                 if (count_group == "store")
