@@ -404,9 +404,9 @@ namespace BLL
             string appid = apiInfo["api_appid"].ToString();
             string secret = apiInfo["api_secret"].ToString();
             string machine_code = apiInfo["api_attr"].ToString();
-            string print_num = apiInfo["api_attr2"].ToString();
+            string machine_key = apiInfo["api_attr2"].ToString();
             //api_attr  打印机编号
-            //api_attr2 打印联数
+            //api_attr2 终端密钥
             string time = "";
             string sign = "";
             time = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
@@ -414,7 +414,7 @@ namespace BLL
             Dic.Add("machine_code", machine_code);  //终端号
             Dic.Add("partner", appid);              //应用ID
             Dic.Add("time", time);                  //时间（10位，时间戳）
-            sign = getSign(Dic, secret, print_num);
+            sign = getSign(Dic, secret, machine_key);
 
             try
             {
