@@ -147,6 +147,10 @@ namespace Tests
                 // 没有打印时间 (#p) 的单以收到的时间下单
                 Assert.Equal(1, TicketTests.Send(gbk.GetBytes("\x1b@#t总单#t\n#aA09#a\n#c大厅#c\n#b0013#b\n#r2#r\n#loop|热菜|宫保鸡丁|1|份|||#loop\n")));
                 AssertReached(got, printer, "宫保鸡丁");
+                // 等叫的菜 (菜名带 [等叫]) 之后的菜照常出, 不等叫
+                Assert.Equal(1, TicketTests.Send(gbk.GetBytes("\x1b@#t总单#t\n#aA10#a\n#c大厅#c\n#b0014#b\n#r2#r\n#loop|热菜|鱼香肉丝[等叫]|1|份|||@|热菜|宫保鸡丁|1|份|||#loop\n")));
+                AssertReached(got, printer, "鱼香肉丝");
+                Assert.Equal(0, Convert.ToInt32(DBHelper.DBNList[Form1.datas_indexlocal].ExecuteScalar("select top 1 cygoods_serveway from db_cygoods where cygoods_store=1 and cygoods_goodsname=N'宫保鸡丁' order by cygoods_id desc")));
             }
         }
 

@@ -849,6 +849,7 @@ namespace KdsServer {
                                 memo2 += "|";
                             }
                             string goodsname = caiinfo[2];
+                            serve_way = 0;
                             if (goodsname.Contains("[等叫]")) {
                                 goodsname = goodsname.Replace("[等叫]", "");
                                 serve_way = 1;
@@ -961,6 +962,7 @@ namespace KdsServer {
                             string[] caiinfo = ms[i].Split(new char[] { '|' });
                             if (caiinfo.Length < 6) continue;
                             string goodsname = caiinfo[1];
+                            serve_way = 0;
                             if (goodsname.Contains("[等叫]")) {
                                 goodsname = goodsname.Replace("[等叫]", "");
                                 serve_way = 1;
