@@ -88,6 +88,7 @@ namespace Tests
             ReturnModel login = MemberBLL.MemberLogin(Db, "1601", "13800001611", "123456");
             Assert.Equal("登入成功", login.msg);
             Assert.Equal(a, login.data["member_id"].ToString());
+            Assert.Equal(0m, Convert.ToDecimal(SqlDao.MemberDao.MemberLoginById(Db, a)["member_commission"])); // 登录缓存的行仍有佣金列 (佣金、供应商用)
             Assert.Equal(0, MemberBLL.MemberCheckPass(Db, a, "123456", "1").code);
             Assert.NotEqual(0, MemberBLL.MemberCheckPass(Db, a, "1234567", "1").code);
 
