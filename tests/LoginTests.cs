@@ -175,9 +175,17 @@ namespace Tests
             Assert.Equal("操作成功", LoginBLL.MsgLook(Db, "", first.ToString(), admin).msg);
             Assert.Equal(1, Convert.ToInt32(LoginBLL.MsgCountIndex(Db, unread).list[0]["numbe"]));
             Assert.Equal("操作成功", LoginBLL.MsgUpdate(Db, new Dictionary<string, object> { { "msg_id", second }, { "msg_canlook", 0 } }, admin).msg);
-            Assert.Equal("当前状态不能设置为已处理", LoginBLL.MsgLook(Db, "", second.ToString(), admin).msg);
+            ReturnModel look = LoginBLL.MsgLook(Db, "", second.ToString(), admin);
+            Assert.Equal("当前状态不能设置为已处理", look.msg);
+            Assert.NotEqual(0, look.code);
             Assert.Equal("操作成功", LoginBLL.MsgDelete(Db, second, admin).msg);
             Assert.Single(LoginBLL.MsgSelect(Db, new Dictionary<string, object> { { "msg_store", 1407 } }, "order by msg_id", admin).list);
+            // 按人统计的前 1 名: 消息最多的
+            int to2 = LoginId(Admin("tb1407"));
+            foreach (string text in new[] { "十四丙的生日", "十四丁的生日" })
+                Assert.Equal("操作成功", LoginBLL.MsgInsert(Db, new Dictionary<string, object> { { "msg_company", 1407 }, { "msg_store", 1407 }, { "msg_login", to2 }, { "msg_content", text } }, admin).msg);
+            var top = Assert.Single(LoginBLL.MsgCountIndex2(Db, new Dictionary<string, object> { { "count_group", "msg_login" }, { "topnum", "1" }, { "msg_store", 1407 } }, "order by msgnumber desc").list);
+            Assert.Equal(to2, Convert.ToInt32(top["msg_login"]));
 
             // 操作日志: 按日期、公司分页
             Assert.True(LoginBLL.RiziInsert(Db, 1, "1407", to.ToString(), "十四改了桌台", "桌台", "1407"));

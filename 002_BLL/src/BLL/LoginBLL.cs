@@ -1972,6 +1972,7 @@ namespace BLL
                 }
                 else
                 {
+                    ret.code = -1;
                     ret.msg = "当前状态不能设置为已处理";
                 }
             }
@@ -2022,7 +2023,7 @@ namespace BLL
             int topcount;
             if(topnum!="" && int.TryParse(topnum, out topcount))
             {
-                 selectstr = selectstr + $"top " + topcount.ToString() + " ";
+                 fromstr = $"top " + topcount.ToString() + " " + fromstr;
             }
             selectstr += "count(msg_id) as msgnumber";
             fromstr += ",msgnumber_1,msgnumber_0";
