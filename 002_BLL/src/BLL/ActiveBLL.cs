@@ -2251,19 +2251,19 @@ namespace BLL
             {
                 whereStr.Append(" and gameorder_active=@gameorder_active");
 
-                wm.para.Add(DBHelper.CreateParameter("gameorder_active", DbType.Int16, whereObj["gameorder_active"]));
+                wm.para.Add(DBHelper.CreateParameter("gameorder_active", DbType.Int32, whereObj["gameorder_active"]));
             }
             if (whereObj.ContainsKey("gameorder_acjuan") && whereObj["gameorder_acjuan"].ToString() != "")
             {
                 whereStr.Append(" and gameorder_acjuan=@gameorder_acjuan");
 
-                wm.para.Add(DBHelper.CreateParameter("gameorder_acjuan", DbType.Int16, whereObj["gameorder_acjuan"]));
+                wm.para.Add(DBHelper.CreateParameter("gameorder_acjuan", DbType.Int32, whereObj["gameorder_acjuan"]));
             }
             if (whereObj.ContainsKey("gameorder_juan") && whereObj["gameorder_juan"].ToString() != "")
             {
                 whereStr.Append(" and gameorder_juan=@gameorder_juan");
 
-                wm.para.Add(DBHelper.CreateParameter("gameorder_juan", DbType.Int16, whereObj["gameorder_juan"]));
+                wm.para.Add(DBHelper.CreateParameter("gameorder_juan", DbType.Int32, whereObj["gameorder_juan"]));
             }
             if (whereObj.ContainsKey("gameorder_zj") && whereObj["gameorder_zj"].ToString() != "")
             {
