@@ -191,6 +191,16 @@ namespace Tests
             Assert.Equal(xf, Convert.ToInt32(Assert.Single(ActiveBLL.ActiveXF(Db, m, "1623", Convert.ToDecimal(o["order_xjf"]), Convert.ToDecimal(o["order_moneyf"])).list)["juanstock_juan"]));
             Assert.Empty(ActiveBLL.ActiveXF(Db, m, "1623", 20, 10).list);
 
+            // 经收银: 首充送券看本次之前的储值; 当日累计消费 100-1000 送券, 之前没有消费的会员付现 60 不够
+            int sc = Juan(1623, "首充券", 5, s), lj = Juan(1623, "累计券", 5, s);
+            Active(1623, 7, "首充送", s, Rule(1623, new[] { sc }, ("rule_moneytype1", 2), ("rule_money1", "100"), ("rule_money2", "1000")));
+            Active(1623, 8, "累计送", s, Rule(1623, new[] { lj }, ("rule_moneytype1", 4), ("rule_money1", "100"), ("rule_money2", "1000")));
+            string m3 = MemberTests.Member(1623, "13800001633", "郑三", s);
+            var none = new List<Dictionary<string, object>>();
+            Assert.Equal(0, OrderBLL.MoneySave(Db, OrderTests.Kv("order_company", 1623, "order_store", 1623, "order_member", m3, "order_money", 200, "order_moneys", 200, "order_xjtype", "现金"), none, none, s).code);
+            Assert.Equal(0, OrderBLL.SellSave(Db, OrderTests.Kv("order_company", 1623, "order_store", 1623, "order_member", m3, "order_money", 60, "order_xjf", 60, "order_xjtype", "现金"), none, s).code);
+            Assert.Equal(new[] { sc, xf }, Coupons(m3));
+
             // 升级到金卡送券
             Active(1623, 10, "升级送", s, Rule(1623, new[] { sj }, ("rule_memberclass1", 0), ("rule_memberclass2", gold)));
             Assert.Equal(sj, Convert.ToInt32(Assert.Single(ActiveBLL.ActiveSJ(Db, m, gold).list)["juanstock_juan"]));

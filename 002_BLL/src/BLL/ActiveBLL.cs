@@ -3474,8 +3474,8 @@ namespace BLL
                         }
                         int jbbeishu = Convert.ToInt16(ruleInfo["rule_songbeishu0"]);
                         int jbbs = 1;
-                        decimal xjfnum = Convert.ToDecimal(userInfo["member_xjfcountday"]);
-                        decimal ordernum = Convert.ToDecimal(userInfo["member_moneyfcountday"]);
+                        decimal xjfnum = Convert.ToDecimal(userInfo["member_xjfcountday"]) - order_xjf; //本单之前的当日累计 (SellSave 已把本单记入会员)
+                        decimal ordernum = Convert.ToDecimal(userInfo["member_moneyfcountday"]) - order_moneyf;
                         int issell = Convert.ToInt16(userInfo["member_issellcountday"]);
 
                         switch (jb8)
@@ -3760,7 +3760,7 @@ namespace BLL
             }
 
             string company_id = userInfo["member_company"].ToString();
-            decimal member_moneycount = Convert.ToDecimal(userInfo["member_moneycount"]);
+            decimal member_moneycount = Convert.ToDecimal(userInfo["member_moneycount"]) - order_moneys; //本次之前的储值累计 (MoneySave 已把本次记入会员)
 
             Dictionary<string, object> whereObj = new Dictionary<string, object>();
             whereObj.Add("active_company", company_id);
