@@ -56,6 +56,10 @@ namespace Tests
             Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_pinpai", "K14丁" }, { "company_appid3", "gh_k14b" }, { "company_isok", 0 } }, admin).msg);
             Assert.Equal("K14丁|gh_k14b", string.Join("|", Z.ExecuteReader("select company_pinpai,company_appid3 from db_company where company_id2=@i", DBHelper.CreateParameter("i", id)).Rows[0].ItemArray));
             Assert.Equal("程序已锁定", GestBLL.CompanyOneByAppID(Db, id).msg);
+            // 换了 appid, 旧的不再找到它
+            Assert.Equal("操作成功", GestBLL.CompanyUpdate(Db, new Dictionary<string, object> { { "company_id", id }, { "company_appid", "wxk14" } }, admin).msg);
+            Assert.Equal("系统错误", GestBLL.CompanyOneByAppID(Db, id).msg);
+            Assert.Equal("程序已锁定", GestBLL.CompanyOneByAppID(Db, "wxk14").msg);
 
             // 商户资金: 有公司修改权限的可加, 门店操作员与空会话不行
             Func<Dictionary<string, object>> money = () => new Dictionary<string, object> { { "money_company", id }, { "money_class", "充值" }, { "money_money", 50 }, { "money_adddate", DateTime.Now }, { "money_memo", "" } };

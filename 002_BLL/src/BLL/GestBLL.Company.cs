@@ -358,6 +358,10 @@ namespace BLL
             {
                 //重置缓存
                 GestDao.CompanyById(datas_index, info["company_id"].ToString(), false);
+                if (info.ContainsKey("company_appid") && info["company_appid"].ToString() != oldInfo["company_appid"].ToString())
+                    Utils.SetCache("company_" + datas_index.ToString() + "_" + oldInfo["company_appid"].ToString(), null);
+                if (info.ContainsKey("company_appid2") && info["company_appid2"].ToString() != oldInfo["company_appid2"].ToString())
+                    Utils.SetCache("company2_" + datas_index.ToString() + "_" + oldInfo["company_appid2"].ToString(), null);
                 if (DBHelper.DBNH != null)
                 {
                     string commSql = "";
