@@ -40,6 +40,8 @@ namespace Tests
             Assert.Equal(0, GysBLL.GysUpdate(Db, new Dictionary<string, object> { { "gys_id", id }, { "gys_name", "鲜菜行二店" }, { "gys_admin", 1681 } }, session).code);
             Assert.Equal(new object[] { "鲜菜行二店", "会员1681" }, new[] { Gys(id)["gys_name"], Gys(id)["member_name"] });
             Assert.Equal(new[] { 0, id }, new[] { Convert.ToInt32(MemberDao.MemberLoginById(Db, "1680")["member_gysadmin"]), Convert.ToInt32(MemberDao.MemberLoginById(Db, "1681")["member_gysadmin"]) });
+            Assert.Equal(0, GysBLL.GysUpdate(Db, new Dictionary<string, object> { { "gys_id", id }, { "gys_check", 1 } }, session).code); // 只审核, 不动管理员
+            Assert.Equal(id, Convert.ToInt32(MemberDao.MemberLoginById(Db, "1681")["member_gysadmin"]));
 
             // 删除: 有余额或进销存单的不删
             Exec("update db_gys set gys_money=1 where gys_id=" + id2);

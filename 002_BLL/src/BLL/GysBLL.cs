@@ -370,7 +370,7 @@ namespace BLL
             }
             Dictionary<string, object> dbinfo = DALHelp.SelectKey(datas_index, "gys_id", info["gys_id"].ToString(), "db_gys with (nolock)", "gys_name,gys_company,gys_admin");
             string old_admin = dbinfo["gys_admin"].ToString();
-            string adminid = info["gys_admin"].ToString();
+            string adminid = info.ContainsKey("gys_admin") ? info["gys_admin"].ToString() : old_admin;
             Dictionary<string, object> old_member = new Dictionary<string, object>();
             Dictionary<string, object> member = new Dictionary<string, object>();
             if(old_admin != "0")
