@@ -94,8 +94,13 @@ namespace Tests
                 string code = System.Text.RegularExpressions.Regex.Match(Assert.Single(sms.Received).Content, @"\d{6}$").Value;
                 Assert.Equal("短信验证码错误", LoginBLL.SendPass2(Db, me["login_id"].ToString(), "000000", "pw14x").msg);
                 Assert.Equal("密码已成功重置", LoginBLL.SendPass2(Db, me["login_id"].ToString(), code, "pw14x").msg);
+                Assert.NotEqual(0, new BLLBase(Db).CheckUserAuthorization(session).code); // 重置后旧会话作废
             }
             Assert.Equal(9, Convert.ToInt32(DBHelper.DBNList[Db].ExecuteScalar("select store_smsnumbe from db_store where store_id=1401")));
+            session = ((Dictionary<string, object>)Login("13914010001", "pw14x").data)["login_sessionid"].ToString();
+            // 管理员改了密码: 旧会话同样作废
+            Assert.Equal("操作成功", LoginBLL.LoginUpdate(Db, new Dictionary<string, object> { { "login_id", me["login_id"] }, { "login_pass", "pw14x" } }, admin).msg);
+            Assert.NotEqual(0, new BLLBase(Db).CheckUserAuthorization(session).code);
             session = ((Dictionary<string, object>)Login("13914010001", "pw14x").data)["login_sessionid"].ToString();
 
             // 平台管理员 (login_type 2): 登录时把会话同步到其它库里同名的账号 (各库都有 db_login; 测试的 DBNList[0] 是程序的本地库)

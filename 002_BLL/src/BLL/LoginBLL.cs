@@ -371,11 +371,15 @@ namespace BLL
                 }
                 Utils.SetCache("loginsendpass_" + datas_index.ToString() + "_" + login_id, null);
                 string sessionid = Guid.NewGuid().ToString("N");
-                DBHelper.DBNList[datas_index].ExecuteNonQuery("update db_login set login_pass=@login_pass,login_sessionid=@login_sessionid where login_id=@login_id",
+                DataRow sessionrow = DBHelper.DBNList[datas_index].ExecuteReader("update db_login set login_pass=@login_pass,login_sessionid=@login_sessionid output Deleted.login_sessionid where login_id=@login_id", true,
                     DBHelper.CreateParameter("login_id", DbType.Int32, login_id),
                     DBHelper.CreateParameter("login_pass", DbType.String, BLLHelp.DESEncrypt(login_pass_new)),
                     DBHelper.CreateParameter("login_sessionid", DbType.String, sessionid)
                     );
+                if (sessionrow != null)
+                {
+                    Utils.SetCache("login_" + datas_index.ToString() + "_" + sessionrow["login_sessionid"]?.ToString(), null);
+                }
                 ret.code = 0;
                 ret.msg = "密码已成功重置";
                 return ret;
@@ -967,6 +971,10 @@ namespace BLL
             if (DALHelp.Update(datas_index, info, "db_login", "login_id"))
             {
                 SqlDao.LoginDao.LoginBySessionId(datas_index, loginobj2["login_sessionid"].ToString(), "", false);
+                if (info.ContainsKey("login_pass"))
+                {
+                    Utils.SetCache("login_" + datas_index.ToString() + "_" + loginobj2["login_sessionid"].ToString(), null);
+                }
                 if (loginobj2["login_iskds"].ToString() == "1" || (info.ContainsKey("login_iskds") && info["login_iskds"].ToString() == "1"))
                 {
                     string store_id = loginobj2["login_store1"].ToString();
