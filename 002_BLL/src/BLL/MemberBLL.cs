@@ -3175,6 +3175,10 @@ namespace BLL
                 if (config_paymode == 3 && money_txtype == 2 && money_money < 1000)
                 {
                     rm = APIBLL.JoinpayTixian(restppeizhi["config_joinpay_mchid"].ToString(), restppeizhi["config_joinpay_mchkey"].ToString(), moneyBianhao, member_bankcode, member_bankname, member_banktype == "1" ? "201" : "204", member_bankno, (money_money - money_feiyong).ToString("F2"), website + "/Api/Pay/JoinPayNotify2.aspx");
+                    if (rm.code != 0)
+                    {
+                        GysBLL.TixianBack(datas_index, moneyBianhao, rm.msg, "");//提现失败 返回提现金额
+                    }
                 }
                 else if (config_paymode == 1 && money_txtype == 1 && money_money <= 200)
                 {
