@@ -74,7 +74,7 @@ namespace Tests
             var info = new Dictionary<string, object>
             {
                 { "order_company", 1802 }, { "order_username", "李四" }, { "order_address2", "科苑路15号" }, { "order_tel", "13800001802" },
-                { "store_name", "王团长" }, { "order_bianhao", "D1802001" }, { "store2_name", "南山仓" }, { "order_memo", "" }
+                { "store_name", "王团长" }, { "order_bianhao", "D1802001" }, { "store2_name", "南山仓" }, { "order_memo", "少辣&多葱" }
             };
             var list = new List<Dictionary<string, object>>
             {
@@ -90,6 +90,7 @@ namespace Tests
                 Assert.Contains("宫保鸡丁 x2\r", print.Content);
                 Assert.Contains("米饭（大份） x1\r", print.Content);
                 Assert.Contains("合计数量：3", print.Content);
+                Assert.Contains("备注：少辣&多葱", print.Content);
                 Assert.EndsWith("<FH>谢谢惠顾</FH>", print.Content);
 
                 r = APIBLL.OrderPrint(BllDb.Index, info, list, wrong);

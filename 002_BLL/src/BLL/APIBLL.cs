@@ -459,7 +459,7 @@ namespace BLL
 
                 string form = "partner={0}&machine_code={1}&time={2}&sign={3}&content={4}";
                 form = form.Replace("{0}", appid).Replace("{1}", machine_code).Replace("{2}", time);
-                form = form.Replace("{3}", sign).Replace("{4}", content);
+                form = form.Replace("{3}", sign).Replace("{4}", Utils.UrlEncode(content, Encoding.UTF8));
 
                 var h = new NetHelper();
                 h.Method = NetHelper.RequestMethod.POST;
