@@ -204,6 +204,10 @@ namespace Tests
             Add("db_yuding", "yuding_company", 1574, "yuding_store", 1575, "yuding_member", m2, "yuding_statu", 3, "yuding_date", noon, "yuding_date2", noon, "yuding_shiduan", "午餐", "yuding_area", a1, "yuding_areas", a1.ToString());
             pc = Assert.Single(CountBLL.YudingPinCiCount(Db, new Dictionary<string, object> { { "company", 1574 }, { "count_group", "store" }, { "topnum", "1" } }, "order by one desc", sid).list);
             Assert.Equal("二号店", pc["count_name"]);
+            // 按活跃度: 没有会员的预订自成一组, 也计入总数
+            Add("db_yuding", "yuding_company", 1574, "yuding_store", 1574, "yuding_member", 0, "yuding_statu", 3, "yuding_date", noon, "yuding_date2", noon, "yuding_shiduan", "午餐", "yuding_area", a1, "yuding_areas", a1.ToString());
+            page = CountBLL.YudingPage(Db, 1, 10, new Dictionary<string, object> { { "yuding_company", 1574 }, { "count_group", "huoyuedu" } }, "order by count_name", sid);
+            Assert.Equal(page.list.Count, page.count);
         }
 
         [Fact]

@@ -153,7 +153,7 @@ namespace CyriFen
         /// <param name="groupStr">分组(如:group by tb.ID)</param>
         /// <param name="orderStr">排序语句(如:ORDER BY id ASC)</param>
         /// <param name="sumObj">需要指定合计值 指定后会在datas自动添加键名对应的合计值</param>
-        /// <param name="keyName">唯一键或主键,将用于排序、汇总和计数</param>
+        /// <param name="keyName">唯一键或主键,将用于排序和汇总 (计数按行)</param>
         /// <param name="para">条件匹配参数</param>
         public void PageSelectBy(string where, string tableName, string selectStr, string orderStr, Dictionary<string, string> sumObj, string keyName, string groupStr, params IDbDataParameter[] para)
         {
@@ -166,7 +166,7 @@ namespace CyriFen
                 where = "where 1=1";
             }
             StringBuilder sum = new StringBuilder();
-            sum.Append("count(" + keyName + ") as recordcount,");
+            sum.Append("count(*) as recordcount,");
             foreach (var item in sumObj)
             {
                 sum.Append("isnull(sum(" + item.Value + "),0) as " + item.Key + ",");
