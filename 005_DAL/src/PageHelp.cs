@@ -188,7 +188,7 @@ namespace CyriFen
             {
                 orderStr = "order by " + keyName;
             }
-            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
+            if (!DALHelp.IsSafeOrder(orderStr))
             {
                 throw new Exception("参数错误,操作中止!");
             }

@@ -315,7 +315,7 @@ namespace BLL
                     return result;
                 }
             }
-            if (!IsSafeOrder(orderStr))
+            if (!DALHelp.IsSafeOrder(orderStr))
             {
                 result.code = -1;
                 result.msg = "排序参数不正确";

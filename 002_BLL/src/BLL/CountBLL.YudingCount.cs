@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Text.RegularExpressions;
 using CyriFen;
 using SqlDao;
 using Newtonsoft.Json;
@@ -31,7 +30,7 @@ namespace BLL
                 return returnModel;
             }
 
-            if (!IsSafeOrder(orderStr))
+            if (!DALHelp.IsSafeOrder(orderStr))
             {
                 returnModel.code = -1;
                 returnModel.msg = "排序参数不正确";
@@ -304,11 +303,6 @@ namespace BLL
                 returnModel.msg = "系统错误";
                 return returnModel;
             }
-        }
-
-        private static bool IsSafeOrder(string orderStr)
-        {
-            return Regex.IsMatch(orderStr ?? "", @"^[\w\s,\.]*$");
         }
 
         /// <summary>

@@ -135,7 +135,7 @@ namespace BLL
                     }
                 }
 
-                if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
+                if (!DALHelp.IsSafeOrder(orderStr))
                 {
                     throw new Exception("参数错误,操作中止!");
                 }

@@ -323,6 +323,14 @@ namespace CyriFen
 
 
         /// <summary>
+        /// 排序语句只许列名、逗号、空格与 asc/desc
+        /// </summary>
+        public static bool IsSafeOrder(string orderStr)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(orderStr ?? "", @"^[\w\s,\.]*$");
+        }
+
+        /// <summary>
         /// 查询整张表格
         /// </summary>
         /// <param name="tableName">表名称</param>
@@ -331,7 +339,7 @@ namespace CyriFen
         /// <returns>符合条件的集合</returns>
         public static List<Dictionary<string, object>> SelectAll(int datas_index, string tableName, string orderStr, string selectStr)
         {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
+            if (!IsSafeOrder(orderStr))
             {
                 throw new Exception("参数错误,操作中止!");
             }
@@ -353,7 +361,7 @@ namespace CyriFen
         /// <returns>符合条件的集合</returns>
         public static List<Dictionary<string, object>> SelectBy(int datas_index, string where, string tableName, string selectStr, string orderStr, params IDbDataParameter[] para)
         {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(orderStr, @"^[\w\s,\.]*$"))
+            if (!IsSafeOrder(orderStr))
             {
                 throw new Exception("参数错误,操作中止!");
             }
