@@ -970,10 +970,14 @@ namespace BLL
             }
             if (DALHelp.Update(datas_index, info, "db_login", "login_id"))
             {
-                SqlDao.LoginDao.LoginBySessionId(datas_index, loginobj2["login_sessionid"].ToString(), "", false);
                 if (info.ContainsKey("login_pass"))
                 {
+                    //会话已换新: 旧会话的缓存作废
                     Utils.SetCache("login_" + datas_index.ToString() + "_" + loginobj2["login_sessionid"].ToString(), null);
+                }
+                else
+                {
+                    SqlDao.LoginDao.LoginBySessionId(datas_index, loginobj2["login_sessionid"].ToString(), "", false);
                 }
                 if (loginobj2["login_iskds"].ToString() == "1" || (info.ContainsKey("login_iskds") && info["login_iskds"].ToString() == "1"))
                 {
